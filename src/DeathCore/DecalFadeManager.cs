@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DeathCore
+{
+	// Grows registered decals toward their full size each frame.
+	internal static class DecalFadeManager
+	{
+		internal static float DecalSizeFactor = 0.45f;
+
+		internal static float FadeSpeed = 2.5f;
+
+		private static readonly List<ShrinkingDecal> decals = new List<ShrinkingDecal>();
+
+		internal static void Register(ShrinkingDecal decal)
+		{
+			if (!decals.Contains(decal))
+			{
+				decals.Add(decal);
+			}
+		}
+
+		internal static void UpdateAll()
+		{
+			// Frame-rate independent easing: at FadeSpeed 2.5 about 92% of the gap closes per
+			// second.
+			float num = 1f - Mathf.Exp(-Time.deltaTime * FadeSpeed);
+			for (int num2 = decals.Count - 1; num2 >= 0; num2--)
+			{
+				if (!decals[num2].Shrink(num))
+				{
+					decals.RemoveAt(num2);
+				}
+			}
+		}
+
+		internal static void ClearAll()
+		{
+			decals.Clear();
+		}
+	}
+}
