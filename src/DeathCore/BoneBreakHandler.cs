@@ -134,7 +134,7 @@ namespace DeathCore
             spineCrack = false;
             // Arms are checked before feet, and the head before the torso. The first match decides
             // zone and side.
-            side = Throe.SideIndex(creature, part);
+            side = Throe.GetTouchingSide(creature, part);
             if (side >= 0)
             {
                 RagdollHand hand = side == 0 ? creature.handLeft : creature.handRight;
@@ -142,7 +142,7 @@ namespace DeathCore
                 return true;
             }
 
-            side = Throe.FootSideIndex(creature, part);
+            side = Throe.GetFootIndex(creature, part);
             if (side >= 0)
             {
                 RagdollPart foot = side == 0 ? creature.footLeft : creature.footRight;

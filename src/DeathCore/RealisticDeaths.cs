@@ -19,7 +19,7 @@ namespace DeathCore
             VoiceData.Dialog dialog = default;
             try
             {
-                if (speak != null && speak.voiceData.TryGetDialog(BrainModuleSpeak.hashMuffledDeath, ref dialog) && dialog.audioContainer != null)
+                if (speak != null && speak.voiceData.TryGetDialog(BrainModuleSpeak.hashMuffledDeath, out dialog) && dialog.audioContainer != null)
                 {
                     clip = dialog.audioContainer.PickAudioClip();
                 }
@@ -202,7 +202,7 @@ namespace DeathCore
         private bool TrySay(BrainModuleSpeak speak, int dialogId)
         {
             VoiceData.Dialog dialog = default;
-            if (!speak.voiceData.TryGetDialog(dialogId, ref dialog))
+            if (!speak.voiceData.TryGetDialog(dialogId, out dialog))
             {
                 return false;
             }
@@ -250,7 +250,7 @@ namespace DeathCore
         internal static float bloodStainInitialWidth = 0.16f;
         internal static float bloodStainGrowRate = 0.075f;
         internal static float throesStep = 0.25f;
-        internal static float decalThickness = 0.3f;
+        internal static float DecalDepth = 0.3f;
         internal static float revealSize = 0.05f;
         internal static float revealAlphaScale = 0.85f;
         internal static float stainGrowth = 0.012f;
@@ -286,7 +286,15 @@ namespace DeathCore
         internal static float turnSpeed = 1.2f;
         internal static float crawlFacingAngle = 110f;
         internal static float crawlSpeed = 2.5f;
+        /// <summary>Throes progress at which a living creature's backward crawl ends.</summary>
+        internal static float crawlEnd = 0.7f;
+        internal static float heldCrawlSpeedScale = 0.5f;
         internal static float crawlLift = 0.04f;
+        /// <summary>Backward crawl speed in m/s used when the clip gives no root motion.</summary>
+        internal static float CrawlDriveSpeed = 0.35f;
+        internal static float DriveGain = 0.15f;
+        internal static float DriveDownForce = 4f;
+        internal static bool ArmsEnabled = true;
         internal static float awayDistance = 12f;
         internal static float weaponDistance = 3f;
         internal static float weaponChance = 0.6f;
@@ -310,9 +318,35 @@ namespace DeathCore
         internal static float armSwingAngle = 60f;
         internal static float armSlerpWeight = 0.6f;
         internal static float armStrength = 1f;
+        // Throe.3.cs reads these through this., so they are instance fields.
+        internal float TurnGain = 0.015f;
+        internal float MaxTurnSpeed = 0.8f;
+        internal float EvadeBias = 50f;
+        internal float GrabDistance = 0.1f;
+        internal float ReachTimeout = 4f;
+        internal float FloorClearance = 0.3f;
+        internal float ReachForward = 0.45f;
+        internal float ReachSide = 0.15f;
+        internal float RestSide = 0.22f;
+        internal float ReachTime = 0.5f;
+        internal float PullBeat = 0.8f;
+        internal float ReleasePlant = 0.15f;
+        internal float Rest = 0.2f;
+        internal float ReachArc = 0.08f;
+        internal float PullDepth = 0.15f;
+        internal float OffArmV = 0.5f;
+        internal float DragSpring = 60f;
+        internal float DragDamp = 8f;
+        internal float DragMax = 25f;
+        internal float AntiTwist = 0.5f;
+        internal float YawPreserve = 0.25f;
+        internal float LimbYawShare = 0.5f;
+        internal float Lift = 6f;
         internal static float graceDelay = 1.2f;
         internal static float GraceTime = 1.2f;
-        internal static string forcedPose = null;
+        /// <summary>Impact speed in m/s below which a blow that is not a spell cannot end the throes.</summary>
+        internal static float MinSwingSpeed = 3f;
+        internal static string forcedClip = null;
         internal static float PullForce = 1.3f;
         internal static float severedDuration = 1.1f;
         internal static float pullInterval = 0.25f;
@@ -341,10 +375,27 @@ namespace DeathCore
         internal static float bellyOffset = 0.16f;
         internal static float bellyWidth = 0.28f;
         internal static float BellyScaleC = 0.7f;
+        internal static float RollForceScale = 0.4f;
+        internal static float RollDuration = 1.2f;
+        /// <summary>Target spin in rad/s about the body axis while rolling, and its largest change per second.</summary>
+        internal static float RollSpinSpeed = 3f;
+        internal static float RollMaxStep = 10f;
+        internal static float RollAngleScale = 1f;
         internal static float groundBlend = 0.6f;
         internal static float groundOffset = 0.3f;
         internal static float groundProbe = 0.42f;
         internal static float GroundHeightThreshold = 0.6f;
+        /// <summary>Torso height above the ground past which the pin forces weaken.</summary>
+        internal static float LiftHeight = 0.4f;
+        internal static float CrawlLiftHeight = 0.55f;
+        internal static float TorsoClearance = 0.16f;
+        internal static float SpineClearance = 0.18f;
+        internal static float HeadClearance = 0.2f;
+        internal static float TorsoSupportClearance = 0.22f;
+        /// <summary>Downward pull in m/s² per metre above the clearance, and its caps.</summary>
+        internal static float PullStiffness = 120f;
+        internal static float PullLimit = 20f;
+        internal static float DefaultPullLimit = 30f;
         internal static float ForceDelay = 0.35f;
         internal static float forceRamp = 0.3f;
         internal static float heightRatioScale = 1f;
@@ -353,8 +404,12 @@ namespace DeathCore
         internal static float throwScale = 1f;
         internal static float InjuryChance = 0.55f;
         internal static float injuryScale = 1.1f;
-        internal static float gripSpring = 4.5f;
-        internal static float gripDamper = 20f;
+        internal static float GripSpring = 4.5f;
+        internal static float GripDamping = 20f;
+        internal static float GripMaxAccel = 12f;
+        /// <summary>Seconds between attempts to clamp a leg stump, and how long a clamp is held.</summary>
+        internal static float GripInterval = 6f;
+        internal static float GripHoldTime = 3f;
         internal static float gripHoldRatio = 0.72f;
         internal static float gripReleaseRatio = 0.85f;
         internal static float armSpreadBlend = 0.4f;
@@ -364,17 +419,17 @@ namespace DeathCore
         /// <summary>
         /// Static, so cached clips are shared by every Throe and are never cleared here.
         /// </summary>
-        private static readonly Dictionary<string, AnimationClip> clipCache = new Dictionary<string, AnimationClip>();
+        private static readonly Dictionary<string, AnimationClip> ClipCache = new Dictionary<string, AnimationClip>();
         /// <summary>
         /// One static buffer shared by all instances, so a cast into it keeps at most 8 hits.
         /// </summary>
-        private static readonly RaycastHit[] raycastHits = new RaycastHit[8];
+        private static readonly RaycastHit[] GroundHits = new RaycastHit[8];
         /// <summary>
         /// Hashes are computed once. The strings must match the animator's parameter and state
         /// names exactly.
         /// </summary>
         private static readonly int SpeedParamHash = Animator.StringToHash("Injured");
-        private static readonly int HeavyBreathHash = Animator.StringToHash("heavybreath");
+        private static readonly int BreathHash = Animator.StringToHash("heavybreath");
         private static readonly int LocomotionHash = Animator.StringToHash("muffled");
         private static int BaseLayer = -2;
         private static readonly int PlayStateHash = Animator.StringToHash("FullBody.Dynamic Loop");
@@ -391,12 +446,18 @@ namespace DeathCore
         internal static float WoundHoldChance = 0.6f;
         internal static float LimbStrengthRatio = 2.5f;
         internal static float TorsoDistance = 0.26f;
-        internal static float eyeCloseTime = 0.9f;
+        internal static float CloseEyesDuration = 0.9f;
+        /// <summary>Chances that the eyes droop instead of closing, for head causes and for the others.</summary>
+        internal static float BrainDroopChance = 0.5f;
+        internal static float DroopChance = 0.25f;
+        /// <summary>Range of the droop amount, the closeScale given to EyeDroopRoutine.</summary>
+        internal static float DroopMin = 0.45f;
+        internal static float DroopMax = 0.8f;
         /// <summary>
         /// Shared by all Throe instances. Membership is what keeps a creature's EyeCloseRoutine
         /// running.
         /// </summary>
-        private static readonly HashSet<Creature> closingEyes = new HashSet<Creature>();
+        private static readonly HashSet<Creature> closedEyes = new HashSet<Creature>();
         internal static float tonicStart = 0.33f;
         internal static float tonicEnd = 0.83f;
         internal static float spasmBlendIn = 0.3f;
@@ -408,12 +469,24 @@ namespace DeathCore
         internal static float twitchMinForce = 3.5f;
         internal static float twitchMaxForce = 6f;
         internal static float twitchDecay = 0.75f;
-        internal static float twitchDuration = 2f;
+        internal static float TwitchDuration = 2f;
+        /// <summary>Chance that a leg re-roll is a kick.</summary>
+        internal static float SpasmChance = 0.25f;
         internal static float ThroesSpeedScale = 0.05f;
         internal static float throesFade = 0.85f;
         internal static float throesRampTime = 1.5f;
+        /// <summary>Last share of the throes over which their strength fades out.</summary>
+        internal static float FadeFraction = 0.2f;
+        internal static float AssistLeadIn = 0.15f;
+        /// <summary>Multiplier of the bone layering in LateTick; 0 turns it off.</summary>
+        internal static float ThroesIntensity = 1f;
+        internal static float TonicStrengthScale = 0.5f;
+        internal static float GrabbedForceScale = 0.4f;
+        /// <summary>Horizontal drag in metres of a held body that ends its throes.</summary>
+        internal static float DragReleaseDistance = 1.5f;
         internal static float jitterAmount = 0.005f;
         internal static float jitterFrequency = 7f;
+        internal static float JitterScale = 0.6f;
         internal static float groanInterval = 2f;
         internal static float strongIntensity = 0.3f;
         internal static float groanAngle = 110f;
@@ -426,19 +499,43 @@ namespace DeathCore
         /// </summary>
         internal static float gurgleVolume = 0.35f;
         internal static float breathVolume = 0.8f;
-        internal static float moanVolume = 0.7f;
+        internal static float PainBreathVolume = 0.8f;
+        internal static float MoanVolume = 0.7f;
         internal static float snoreVolume = 0.75f;
         /// <summary>
         /// Seconds before the end time in which a new light gurgle may not still be playing.
         /// </summary>
         internal static float gurgleEndMargin = 0.4f;
         internal static float cryVolume = 0.55f;
+        /// <summary>Seconds into settling at which heart and lung causes hush and a choking cause first gurgles.</summary>
+        internal static float ChokeThreshold = 1f;
+        /// <summary>Ratio of progress to FallProgressA past which lung gurgles come 1.3 times further apart.</summary>
+        internal static float LungBreathThreshold = 0.6f;
+        /// <summary>Chance that a cry of a living fall is a hit cry.</summary>
+        internal static float LivingHitChance = 0.45f;
+        internal static float JawOpenWeight = 0.35f;
+        internal static float JawRestWeight = 0.15f;
+        /// <summary>Jaw weight change per second.</summary>
+        internal static float JawSpeed = 1.2f;
+        /// <summary>Seconds after a sever during which the jaw still moves.</summary>
+        internal static float FinishedJawWindow = 3f;
+        /// <summary>Gaze dot above which the player counts as looking at a possum.</summary>
+        internal static float PossumViewDot = 0.8f;
+        internal static float PossumStartDistance = 4f;
+        internal static float PossumKeepDistance = 6f;
+        /// <summary>Throes progress after which no possum starts.</summary>
+        internal static float PossumMaxProgress = 0.6f;
+        /// <summary>Seconds the player may look away before a possum moves again.</summary>
+        internal static float PossumWaitTime = 3f;
+        /// <summary>Seconds during which a stab is traced again as it goes deeper, and the depth step in metres.</summary>
+        internal static float StabWindow = 1.5f;
+        internal static float StabDepthStep = 0.02f;
 
         private sealed class EyeRevealer
         {
             public Creature creature;
 
-            internal void OnRevealProgress(float amount)
+            internal void OnProjectionCompleted(float amount)
             {
                 // Only a positive amount on a live creature requests a reveal update. Zero or
                 // negative leaves the flag alone.
@@ -483,16 +580,16 @@ namespace DeathCore
                 if (state == 0)
                 {
                     startTime = Time.time;
-                    // The close runs over twice eyeCloseTime: 0.9 gives 1.8 s.
-                    duration = eyeCloseTime * 2f;
+                    // The close runs over twice CloseEyesDuration: 0.9 gives 1.8 s.
+                    duration = CloseEyesDuration * 2f;
                 }
                 else if (state != 1)
                 {
                     return false;
                 }
                 state = -1;
-                // Removing the creature from closingEyes stops this routine on its next frame.
-                if (creature == null || !creature.gameObject.activeInHierarchy || !closingEyes.Contains(creature))
+                // Removing the creature from closedEyes stops this routine on its next frame.
+                if (creature == null || !creature.gameObject.activeInHierarchy || !closedEyes.Contains(creature))
                 {
                     return false;
                 }
@@ -554,7 +651,7 @@ namespace DeathCore
                         state = -1;
                         // Waits 0.2 s past the eye-close time (2.0 s with 0.9), so the duration is
                         // restored only after the close routine has finished.
-                        current = new WaitForSeconds(eyeCloseTime * 2f + 0.2f);
+                        current = new WaitForSeconds(CloseEyesDuration * 2f + 0.2f);
                         state = 1;
                         return true;
                     case 1:
@@ -569,6 +666,11 @@ namespace DeathCore
             {
                 throw new NotSupportedException();
             }
+        }
+
+        private IEnumerator RunGripRoutine()
+        {
+            return new ThroeLoopRoutine(0) { owner = this };
         }
 
         private sealed class ThroeLoopRoutine : IEnumerator<object>

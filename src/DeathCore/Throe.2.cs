@@ -305,7 +305,7 @@ namespace DeathCore
             cachedHitCount = zone;
         }
 
-        internal void OnHit(RagdollPart part)
+        internal void OnPartHit(RagdollPart part)
         {
             // Possum ends on any hit, even when the phase check below rejects the hit.
             EndPossum("hit");
@@ -536,7 +536,7 @@ namespace DeathCore
             cause = Cause.Severed;
             LastGripTime = time;
             sequenceDelay = UnityEngine.Random.Range(minSeverDuration, maxSeverDuration);
-            if (phase == Phase.None)
+            if (phase == Phase.Settling)
             {
                 phase = Phase.Throes;
             }
@@ -621,7 +621,7 @@ namespace DeathCore
             // The spasm lasts for the remaining throes time, at least 2.5 s. For example, Duration
             // 8 at progress 0.75 gives 2, raised to 2.5.
             sensoryFade = Mathf.Max(2.5f, Duration * (1f - Mathf.Clamp01(GetThroesProgress())));
-            if (phase == Phase.None)
+            if (phase == Phase.Settling)
             {
                 phase = Phase.Throes;
             }

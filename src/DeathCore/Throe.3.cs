@@ -8,7 +8,7 @@ namespace DeathCore
 	{
 		private void ApplyBalanceTorque()
 		{
-			if (!this.CanCrawl() || this.crawlGoal == Goal.None || this.isSuffocating || Mathf.Abs(this.crawlAngle) < 3f)
+			if (!this.CanCrawl || this.crawlGoal == Goal.None || this.isSuffocating || Mathf.Abs(this.crawlAngle) < 3f)
 			{
 				return;
 			}
@@ -36,7 +36,7 @@ namespace DeathCore
 
 		private float GetBalanceFactor()
 		{
-			if (!this.CanCrawl() || this.crawlGoal == Goal.None)
+			if (!this.CanCrawl || this.crawlGoal == Goal.None)
 			{
 				return 1f;
 			}
@@ -115,7 +115,7 @@ namespace DeathCore
 				return;
 			}
 			Vector3 handlePosition = handle.transform.position;
-			float armLength = Vector3.Distance(shoulder.transform.position, hand.parentPart.transform.position) + Vector3.Distance(hand.parentPart.transform.position, hand.transform.position) + this.ReachDistance;
+			float armLength = Vector3.Distance(shoulder.transform.position, hand.parentPart.transform.position) + Vector3.Distance(hand.parentPart.transform.position, hand.transform.position) + ReachDistance;
 			float distance = Vector3.Distance(shoulder.transform.position, handlePosition);
 			// For an arm length of 0.7, the reach starts under 0.945 m and isSuffocating is set
 			// under 0.644 m. isSuffocating stops the balance torque and the body push.
@@ -321,7 +321,7 @@ namespace DeathCore
 			RaycastHit hit;
 			// Finds ground up to 0.8 m below the point and puts the point 3.5 cm above it. With no
 			// hit the point is unchanged.
-			if (Physics.Raycast(point + Vector3.up * 0.4f, Vector3.down, out hit, 1.2f, this.GetGroundLayerMask(), QueryTriggerInteraction.Ignore))
+			if (Physics.Raycast(point + Vector3.up * 0.4f, Vector3.down, out hit, 1.2f, GetGroundLayerMask(), QueryTriggerInteraction.Ignore))
 			{
 				point.y = hit.point.y + 0.035f;
 			}
@@ -389,7 +389,7 @@ namespace DeathCore
 				return;
 			}
 			this.lastPosition = away;
-			if (this.CanCrawl() && this.crawlGoal != Goal.None)
+			if (this.CanCrawl && this.crawlGoal != Goal.None)
 			{
 				// Bends the heading toward the goal by at most 30°. A crawlAngle of 50 turns it by
 				// 30.
@@ -546,7 +546,7 @@ namespace DeathCore
 
 			Transform head = this.headPart.bone.animation;
 			Transform spine = this.spinePart.bone.animation;
-			this.RotateTowardsDirection(head, head.position - spine.position, -back, (8f + 16f * this.coolingRate) * Mathf.Clamp01(blend + 0.3f));
+			RotateTowardsDirection(head, head.position - spine.position, -back, (8f + 16f * this.coolingRate) * Mathf.Clamp01(blend + 0.3f));
 		}
 
 		private bool IsLimbBlocked(int side)
@@ -759,7 +759,7 @@ namespace DeathCore
 
 			Transform head = this.headPart.bone.animation;
 			Transform spine = this.spinePart.bone.animation;
-			this.RotateTowardsDirection(head, head.position - spine.position, -back, 22f * this.rigidity);
+			RotateTowardsDirection(head, head.position - spine.position, -back, 22f * this.rigidity);
 		}
 
 		private void ApplyLiftForce()

@@ -78,6 +78,25 @@ namespace DeathCore
 			return -1;
 		}
 
+		/// <summary>
+		/// True for an arm part (upper arm, forearm, hand), a shin or a foot of this creature whose
+		/// limb is still attached above it: the limbs whose loss starts a "Lost Limbs" fall.
+		/// </summary>
+		internal static bool CanLoseLimb(Creature target, RagdollPart part)
+		{
+			if (target == null || target.ragdoll == null || part == null) return false;
+			int leg = GetFootIndex(target, part);
+			RagdollPart foot = leg == 0 ? target.footLeft : leg == 1 ? target.footRight : null;
+			// Of a leg only the foot and the shin count; the thigh is no lower leg.
+			if (foot != null ? part != foot && part != foot.parentPart : GetTouchingSide(target, part) < 0) return false;
+			// A piece of a limb already cut off higher up is not lost again.
+			for (RagdollPart above = part.parentPart; above != null && above != target.ragdoll.rootPart; above = above.parentPart)
+			{
+				if (above.isSliced) return false;
+			}
+			return true;
+		}
+
 		// Walks up the parent chain from the start part until it hits the stop part or the root.
 		private static bool IsAncestorOf(RagdollPart start, RagdollPart stop, RagdollPart part)
 		{
@@ -113,7 +132,7 @@ namespace DeathCore
 		/// These checks cover every dereference in the constructor (hands, feet, head's
 		/// grandparent), so construct only after this returns true.
 		/// </summary>
-		private static bool CanStartThroes(Creature target)
+		internal static bool CanStartThroes(Creature target)
 		{
 			Ragdoll body = target.ragdoll;
 			if (body == null || body.rootPart == null || body.headPart == null) return false;
@@ -121,6 +140,12 @@ namespace DeathCore
 			if (body.headPart.parentPart == null || body.headPart.parentPart.parentPart == null) return false;
 			if (target.animator == null || target.animator.runtimeAnimatorController == null) return false;
 			return FindCachedClip(target, "LayingInjured") != null;
+		}
+
+		// A fall is for a living NPC that could also go through throes.
+		internal static bool CanStartFall(Creature target)
+		{
+			return target != null && !target.isPlayer && !target.isKilled && CanStartThroes(target);
 		}
 
 		internal Throe(Creature target, CollisionInstance collision, bool byPlayer, bool living = false, RealisticDeaths.Fall fall = RealisticDeaths.Fall.None)
@@ -349,7 +374,7 @@ namespace DeathCore
 				+ (IsCrawlingBackwards() ? " rv=" + Velocity.magnitude.ToString("0.00") : "");
 		}
 
-		internal bool CanBeHitBy(Item item)
+		internal bool AcceptsFinisher(Item item)
 		{
 			float num = UnityEngine.Time.time - StartTime;
 			// StartTime is shifted by holds, so the grace period counts only unheld time.
@@ -362,20 +387,28 @@ namespace DeathCore
 			return item == null || item != SourceItem || (!item.isPenetrating && num > 3f);
 		}
 
-		internal void Finish(string reason)
+		// True while this is a running living fall.
+		internal bool IsActive()
+		{
+			return IsLiving && phase != Phase.Done;
+		}
+
+		// Always false, so a tick can return it to stop.
+		internal bool Stop(string reason)
 		{
 			// Only the first reason is kept.
 			if (phase == Phase.Done)
 			{
-				return;
+				return false;
 			}
 			EndReason = reason;
 			phase = Phase.Done;
+			return false;
 		}
 
-		internal void End()
+		internal void Release()
 		{
-			// End without an earlier Finish or SetEndReason is reported as "released".
+			// Release without an earlier Stop or SetEndReason is reported as "released".
 			if (EndReason == null)
 			{
 				EndReason = "released";
@@ -665,7 +698,7 @@ namespace DeathCore
 				return true;
 			}
 			progress = GetProgress(now);
-			// Sets phase directly rather than through Finish, so "done" replaces any earlier
+			// Sets phase directly rather than through Stop, so "done" replaces any earlier
 			// reason.
 			if (progress >= 1f)
 			{

@@ -249,8 +249,8 @@ namespace DeathCore
         }
 
         /// <summary>
-        /// One fixed tick of the simulation. Returns the result of finishing
-        /// when the held body has been dragged too far.
+        /// One fixed tick of the simulation. Returns false, through Stop, once
+        /// the held body has been dragged too far.
         /// </summary>
         private bool UpdateBalance(float u, float strength, float tm)
         {
@@ -298,7 +298,7 @@ namespace DeathCore
                 moved.y = 0f;
                 if (moved.magnitude > DragReleaseDistance)
                 {
-                    return Finish("dragged");
+                    return Stop("dragged");
                 }
             }
 
@@ -428,7 +428,7 @@ namespace DeathCore
                 IsBackFall = false;
                 IsBellyFall = true;
                 // The target is ±180 in the roll direction, so the pelvis angle built up in
-                // LateUpdateDeath keeps moving the same way.
+                // LateTick keeps moving the same way.
                 rollTargetAngle = woundWidth * 180f;
                 stunFrames = ClipIndex + 1;
                 // Resetting this restarts the pull-force ramp from the moment the roll ended.
@@ -644,7 +644,7 @@ namespace DeathCore
         /// Per-frame bone adjustments during the throes: pelvis roll, head turn,
         /// limb twitches and spasms layered over the playing lay clip.
         /// </summary>
-        internal void LateUpdateDeath()
+        internal void LateTick()
         {
             if (phase == Throe.Phase.Done || KinematicStartTime >= 0f)
             {

@@ -324,7 +324,7 @@ namespace DeathCore
             RagdollHand hand = woundedHand == 0 ? leftHand : rightHand;
             // A middle break without an end break targets the arm root. Otherwise the forearm is
             // targeted.
-            RagdollPart target = BoneBreakHandler.HasBreak(creature, Phase.Middle, woundedHand) && !BoneBreakHandler.HasBreak(creature, Phase.End, woundedHand) ? GetArmRoot(woundedHand) : hand.parentPart;
+            RagdollPart target = BoneBreakHandler.HasBreak(creature, DeathCore.Phase.Middle, woundedHand) && !BoneBreakHandler.HasBreak(creature, DeathCore.Phase.End, woundedHand) ? GetArmRoot(woundedHand) : hand.parentPart;
             if (GripState != woundedArm && target != null && (holdingOtherArm || (!HasStump && GripState != Grip.Throat && Random.value < RegripChance))) { GripState = woundedArm; gripTarget = target; }
             gripFrames = otherHand; LimbGripped[otherHand] = true; LimbGripped[woundedHand] = false;
         }

@@ -43,7 +43,7 @@ private void ResolveDeath() {
   // side 0 has no limb break.
   if(IsBrokenFall()){try{if(ragdoll.state!=Ragdoll.State.Inert)ragdoll.SetState(Ragdoll.State.Inert);}catch(System.Exception ex){ModLogger.LogError("rest",ex);}WoundTracker.ForceLegGiveWay(creature,!BoneBreakHandler.HasAnyLimbBreak(creature,0)?1:0);ModLogger.LogDebug("rests "+creature.name+" reason="+EndReason);return;}
   // The ragdoll is set inert before Kill. The catch keeps StopDeathModule below running.
-  try{if(ragdoll.state!=Ragdoll.State.Inert)ragdoll.SetState(Ragdoll.State.Inert);creature.Kill(DamageContext.A(creature));}catch(System.Exception ex){ModLogger.LogError("bleed out",ex);}
+  try{if(ragdoll.state!=Ragdoll.State.Inert)ragdoll.SetState(Ragdoll.State.Inert);creature.Kill(DamageContext.ToDamageStruct(creature));}catch(System.Exception ex){ModLogger.LogError("bleed out",ex);}
   StopDeathModule();ModLogger.LogDebug("bled out "+creature.name+" reason="+EndReason);
 }
 internal string GetStatus() { return HandPose; }
@@ -63,13 +63,14 @@ internal static void ApplyEyeDroop(Creature target, float amount) {
   try{target.autoEyeClipsActive=false;closedEyes.Add(target);CoroutineRunner.StartRoutine(EyeDroopRoutine(target,amount));}catch(System.Exception ex){ModLogger.LogError("eyes droop",ex);}
 }
 private static System.Collections.IEnumerator EyeDroopRoutine(Creature target, float closeScale) {
-  for(float elapsed=0f;elapsed<closeScale;elapsed+=Time.deltaTime){if(target==null||!RealisticDeaths.Settings.EyesClosed)yield break;try{target.closeAmount=Mathf.Lerp(target.closeAmount,1f,elapsed*6f);for(int index=0;index<target.allEyes.Count;index++){var eye=target.allEyes[index];if(eye==null)continue;eye.closeAmount=target.closeAmount;eye.SetClose();}}catch(System.Exception ex){ModLogger.LogError("close",ex);}yield return null;}
+  for(float elapsed=0f;elapsed<closeScale;elapsed+=Time.deltaTime){if(target==null||!RealisticDeaths.Settings.CloseEyes)yield break;try{target.closeAmount=Mathf.Lerp(target.closeAmount,1f,elapsed*6f);for(int index=0;index<target.allEyes.Count;index++){var eye=target.allEyes[index];if(eye==null)continue;eye.closeAmount=target.closeAmount;eye.SetClose();}}catch(System.Exception ex){ModLogger.LogError("close",ex);}yield return null;}
 }
 internal static void OpenEyes(Creature target) {
   // Only creatures recorded as closed are reopened, and their automatic eye clips come back.
   if(target==null||!closedEyes.Remove(target))return;try{target.autoEyeClipsActive=true;foreach(var eye in target.allEyes){if(eye==null)continue;eye.closeAmount=0f;eye.SetClose();}}catch(System.Exception ex){ModLogger.LogError("eyes open",ex);}
 }
-internal static void ClearEyeState() { closedEyes.Clear(); }
+internal static void ClearPending() { closedEyes.Clear(); }
+internal static void ForgetCreature(Creature target) { closedEyes.Remove(target); }
 private static System.Collections.IEnumerator EyeClipRoutine(CreatureData.EyeClip eyeClip, float targetDuration) {
   for(float elapsed=0f;elapsed<targetDuration;elapsed+=Time.deltaTime){eyeClip.lastEndTime=Time.time-eyeClip.duration;eyeClip.nextPlayDelay=-1f;yield return null;}
 }
@@ -79,7 +80,7 @@ private void UpdateSpeech(float deltaTime) {
   // Otherwise it drifts to half the rest weight, and only within FinishedJawWindow.
   if(IsFinished){float since=Time.time-LastGripTime;if(since>FinishedJawWindow)return;float noise=Mathf.PerlinNoise(RandomSeed,since*3.5f);crawlLimit=Mathf.MoveTowards(crawlLimit,noise>0.62f?(noise-0.62f)*1.2f:JawRestWeight*0.5f,deltaTime*JawSpeed*0.6f);isCrawlingLeft=true;ApplyJawWeight(speak,crawlLimit);return;}
   // A final-phase break holds the jaw at least ReserveRatio open.
-  float reserve=BoneBreakHandler.HasBreak(creature,Phase.Final,0)?BoneBreakHandler.ReserveRatio:0f,target=-1f;
+  float reserve=BoneBreakHandler.HasBreak(creature,DeathCore.Phase.Final,0)?BoneBreakHandler.ReserveRatio:0f,target=-1f;
   // Later sources overwrite earlier ones: head-wound noise (0.08 to 0.43), then the groan
   // envelope, then flinch when it is higher. An envelope of 0.5 gives 0.2+0.45 = 0.65.
   if(hasHeadWound)target=0.08f+0.35f*Mathf.PerlinNoise(RandomSeed+7f,Time.time*5f);
@@ -100,7 +101,7 @@ private void ApplyJawWeight(BrainModuleSpeak speak, float weight) {
 }
 private void RefreshJaw(bool open) {
   if(!isCrawlingLeft&&!open)return;var speak=GetSpeakModule();if(speak==null||speak.isSpeaking){return;}
-  float reserve=BoneBreakHandler.HasBreak(creature,Phase.Final,0)?BoneBreakHandler.ReserveRatio:0f;
+  float reserve=BoneBreakHandler.HasBreak(creature,DeathCore.Phase.Final,0)?BoneBreakHandler.ReserveRatio:0f;
   // Opening never goes below JawOpenWeight or the reserve. Closing falls to the reserve, not zero.
   ApplyJawWeight(speak,open?Mathf.Max(Mathf.Max(JawOpenWeight,reserve),speak.jawCurrentWeight*0.5f):reserve);
 }
@@ -157,8 +158,8 @@ private void UpdateStab(float time) {
   OrganHit=organ;ExitTag=description;SetCause(DeathRules.CauseFromOrgan(organ,WoundPart==spinePart),description);
 }
 private void SetCause(RealisticDeaths.Cause newCause, string detail) {
-  // The cause can change only during Phase.Start. Setting the same cause does nothing.
-  if(newCause==cause||phase!=Phase.Start)return;ModLogger.LogDebug("cause "+creature.name+" "+cause+" -> "+newCause+" "+detail);
+  // The cause can change only during Phase.Settling. Setting the same cause does nothing.
+  if(newCause==cause||phase!=Phase.Settling)return;ModLogger.LogDebug("cause "+creature.name+" "+cause+" -> "+newCause+" "+detail);
   // A heart cause can only shorten the rolled duration, never lengthen it.
   cause=newCause;if(!IsLiving)Duration=cause==RealisticDeaths.Cause.Heart?Mathf.Min(RolledDuration,UnityEngine.Random.Range(HeartMinDelay,HeartMaxDelay)):RolledDuration;
   RollCrawlAndSeizure();LimbGripped[0]=LimbGripped[1]=false;ChooseGrip();UpdateHandGrip();RollDeathTimeline();
@@ -168,9 +169,9 @@ private float GetClampWeight(int side) { return side==LimbCheckIndex?impactForce
 private int GetStumpSide() { return HasStump&&WoundPart!=null?BrokenLimbIndex:-1; }
 internal bool IsArmStump() { return IsArmStump2; }
 private bool IsLimbGrip() { return GripState==Grip.LegL||GripState==Grip.LegR||GripState==Grip.ArmL||GripState==Grip.ArmR; }
-private bool HasArmWound(int side) { return BoneBreakHandler.HasBreak(creature,Phase.Start,side)||BoneBreakHandler.HasBreak(creature,Phase.StartAlt,side)||BoneBreakHandler.HasBreak(creature,Phase.Middle,side); }
-private bool HasLegWound(int side) { return BoneBreakHandler.HasBreak(creature,Phase.EndAlt,side)||BoneBreakHandler.HasBreak(creature,Phase.End,side); }
-private bool HasAnyLimbWound(int side) { return HasLegWound(side)||BoneBreakHandler.HasBreak(creature,Phase.MiddleAlt,side); }
+private bool HasArmWound(int side) { return BoneBreakHandler.HasBreak(creature,DeathCore.Phase.Start,side)||BoneBreakHandler.HasBreak(creature,DeathCore.Phase.StartAlt,side)||BoneBreakHandler.HasBreak(creature,DeathCore.Phase.Middle,side); }
+private bool HasLegWound(int side) { return BoneBreakHandler.HasBreak(creature,DeathCore.Phase.EndAlt,side)||BoneBreakHandler.HasBreak(creature,DeathCore.Phase.End,side); }
+private bool HasAnyLimbWound(int side) { return HasLegWound(side)||BoneBreakHandler.HasBreak(creature,DeathCore.Phase.MiddleAlt,side); }
 private bool IsHandHeld(int side) { return HasArmWound(side)||(IsArmStump2&&BrokenLimbIndex==side); }
 private bool IsFootHeld(int side) { return HasLegWound(side)||(HasStump&&!IsArmStump2&&BrokenLimbIndex==side); }
 private bool AreBothHandsHeld() { return IsHandHeld(0) && IsHandHeld(1); }
@@ -211,7 +212,7 @@ private bool IsThroatOrLung() { return cause==RealisticDeaths.Cause.Throat || ca
 private bool CanChoke() { return IsThroatOrLung() && RealisticDeaths.Settings.BloodChoke && RealisticDeaths.Settings.Groans; }
 private bool IsBreathingCause() { return IsThroatOrLung() || cause==RealisticDeaths.Cause.Heart; }
 private bool IsBrainCause() { return cause==RealisticDeaths.Cause.Brain || cause==RealisticDeaths.Cause.Spine || cause==RealisticDeaths.Cause.Shock || cause==RealisticDeaths.Cause.Severed || cause==RealisticDeaths.Cause.Strangle; }
-private bool IsNonFatalCause() { return (cause==RealisticDeaths.Cause.None) || cause==RealisticDeaths.Cause.Limb || cause==RealisticDeaths.Cause.Gut || cause==RealisticDeaths.Cause.Burn; }
+private bool IsNonFatalCause() { return (cause==RealisticDeaths.Cause.Body) || cause==RealisticDeaths.Cause.Limb || cause==RealisticDeaths.Cause.Gut || cause==RealisticDeaths.Cause.Burn; }
 private bool IsFemale() { return creature.data!=null && creature.data.gender==CreatureData.Gender.Female; }
 /// <summary>
 /// Brain causes and throat hush at once, heart and lung at ChokeThreshold, and any other cause

@@ -168,6 +168,7 @@ namespace DeathCore
         private bool IsBellyFall;
         private float dripDelay;
         private float clotTimer;
+        private float rollTargetAngle;
         private float bloodAmount;
         private RagdollPart LeftThigh;
         private RagdollPart RightThigh;
@@ -695,7 +696,7 @@ namespace DeathCore
                         // follows the BloodLasts setting.
                         decal.sizeRandomRange = 0f;
                         decal.baseLifeTime = RealisticDeaths.Settings.BloodLasts;
-                        decal.size = new Vector3(size, size, decalThickness);
+                        decal.size = new Vector3(size, size, DecalDepth);
                         instance.Play(0, false, false);
                         return true;
                     }
@@ -770,7 +771,7 @@ namespace DeathCore
                 }
                 decal.sizeRandomRange = 0f;
                 decal.baseLifeTime = RealisticDeaths.Settings.BloodLasts;
-                decal.size = new Vector3(size, size, decalThickness);
+                decal.size = new Vector3(size, size, DecalDepth);
                 instance.Play(0, false, false);
                 // Only decals that were actually spawned and played are counted.
                 bloodStainCount++;
@@ -855,7 +856,7 @@ namespace DeathCore
 
         private bool IsSlowCause()
         {
-            return cause == RealisticDeaths.Cause.None || cause == RealisticDeaths.Cause.Limb || cause == RealisticDeaths.Cause.Gut || cause == RealisticDeaths.Cause.Lung || cause == RealisticDeaths.Cause.Throat || cause == RealisticDeaths.Cause.Skull;
+            return cause == RealisticDeaths.Cause.Body || cause == RealisticDeaths.Cause.Limb || cause == RealisticDeaths.Cause.Gut || cause == RealisticDeaths.Cause.Lung || cause == RealisticDeaths.Cause.Throat || cause == RealisticDeaths.Cause.Skull;
         }
 
         /// <summary>
@@ -965,7 +966,7 @@ namespace DeathCore
                     threshold = DamageKind == DamageType.Blunt ? 0.66f : 0.35f;
                     // For blunt damage: 66% fencing, about 18.7% decerebrate and about 15.3%
                     // decorticate. For other damage: 35%, about 35.75% and about 29.25%.
-                    posture = roll < threshold ? Posture.Fencing : roll < threshold + (1f - threshold) * 0.55f ? Posture.Decerebrate : Posture.Decorticate;
+                    posture = roll < threshold ? Posture.Fencing : roll < threshold + (1f - threshold) * 0.55f ? Posture.Extensor : Posture.Flexor;
                     fencingSide = Random.Range(0, 2);
                     postureDuration = Mathf.Clamp((baseHealth + (posture == Posture.Fencing ? Random.Range(1.8f, 3.2f) : Random.Range(2.5f, 4f))) / duration, 0.1f, 0.5f);
                     FallProgressA = postureDuration;

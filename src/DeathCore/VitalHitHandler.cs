@@ -350,7 +350,7 @@ namespace DeathCore
 				return true;
 			}
 			WoundTracker wound = WoundTracker.Find(creature);
-			return wound != null && wound.BloodLoss() >= WoundTracker.bloodLossThreshold;
+			return wound != null && wound.BloodLoss >= WoundTracker.bloodLossThreshold;
 		}
 
 		// Throat cuts and deep stabs to the brain, nape or heart kill outright.
@@ -365,7 +365,7 @@ namespace DeathCore
 			{
 				return;
 			}
-			if (damageStruct.damageType != DamageType.Slice && damageStruct.damageType != DamageType.Pierce)
+			if (damageStruct.damageType != DamageType.Slash && damageStruct.damageType != DamageType.Pierce)
 			{
 				return;
 			}
@@ -652,9 +652,9 @@ namespace DeathCore
 			// The contact point is used only within 0.6 m of the part's centre; otherwise the
 			// part's position stands in.
 			Vector3 vector = ((instance.contactPoint != Vector3.zero && (instance.contactPoint - ragdollPart.transform.position).sqrMagnitude < 0.36f) ? instance.contactPoint : ragdollPart.transform.position);
-			int leg = Throe.LegSide(creature, ragdollPart);
+			int leg = Throe.GetFootIndex(creature, ragdollPart);
 			// Arm side is only looked up when the part is not a leg; -1 means neither.
-			int arm = ((leg < 0) ? Throe.ArmSide(creature, ragdollPart) : (-1));
+			int arm = ((leg < 0) ? Throe.GetTouchingSide(creature, ragdollPart) : (-1));
 			OpenWound(creature, instance, ragdollPart, vector, leg);
 			float weight = HitWeight(damageStruct);
 			if (weight <= 0f)
@@ -707,7 +707,7 @@ namespace DeathCore
 			WoundTracker.AddShock(creature, 0.3f);
 			if (RealisticDeaths.Settings.Crippling && value.Legs[0] >= LimbCrippleThreshold && value.Legs[1] >= LimbCrippleThreshold)
 			{
-				RealisticDeaths.Throes.TryStartFall(creature, instance, BoneBreakHandler.HasAnyLimbBreak(creature, 0) && BoneBreakHandler.HasAnyLimbBreak(creature, 1) ? RealisticDeaths.Fall.BrokenLegs : RealisticDeaths.Fall.Legs);
+				RealisticDeaths.Throes.TryStartFall(creature, instance, BoneBreakHandler.HasAnyLimbBreak(creature, 0) && BoneBreakHandler.HasAnyLimbBreak(creature, 1) ? RealisticDeaths.Fall.Broken : RealisticDeaths.Fall.Legs);
 			}
 		}
 
@@ -715,7 +715,7 @@ namespace DeathCore
 		private static void OpenWound(Creature creature, CollisionInstance instance, RagdollPart part, Vector3 hitPoint, int leg)
 		{
 			DamageStruct damageStruct = instance.damageStruct;
-			if (damageStruct.damageType != DamageType.Slice && damageStruct.damageType != DamageType.Pierce)
+			if (damageStruct.damageType != DamageType.Slash && damageStruct.damageType != DamageType.Pierce)
 			{
 				return;
 			}
@@ -753,7 +753,7 @@ namespace DeathCore
 				intensity = DefaultDepth;
 			}
 			Vector3 offset = hitPoint - part.physicBody.worldCenterOfMass;
-			WoundTracker.AddBleed(creature, part, hitPoint, offset, intensity, fault, DamageSource.FromCollision(instance));
+			WoundTracker.AddBleed(creature, part, hitPoint, offset, intensity, fault, CollisionSnapshot.FromCollision(instance));
 		}
 
 		// A thrust reaching the femoral artery bleeds out.
@@ -796,7 +796,7 @@ namespace DeathCore
 			bool flag = damageStruct.penetration != DamageStruct.Penetration.None;
 			switch (damageStruct.damageType)
 			{
-			case DamageType.Slice:
+			case DamageType.Slash:
 				if (!flag)
 				{
 					return 0.15f;

@@ -488,7 +488,7 @@ namespace DeathCore
             if (!RealisticDeaths.Settings.CloseEyes || wound.eyesClosed) { return; }
 
             wound.eyesClosed = true;
-            Throe.A(target, UnityEngine.Random.Range(closeEyesMin, closeEyesMax));
+            Throe.ApplyEyeDroop(target, UnityEngine.Random.Range(closeEyesMin, closeEyesMax));
         }
 
         internal static void TriggerCry(ThunderRoad.Creature target, int kind)
@@ -580,7 +580,7 @@ namespace DeathCore
             }
         }
 
-        internal static void AddBleed(ThunderRoad.Creature target, ThunderRoad.RagdollPart part, UnityEngine.Vector3 point, UnityEngine.Vector3 direction, float rate, bool artery, f source)
+        internal static void AddBleed(ThunderRoad.Creature target, ThunderRoad.RagdollPart part, UnityEngine.Vector3 point, UnityEngine.Vector3 direction, float rate, bool artery, CollisionSnapshot source)
         {
             if (rate <= 0f || part == null) { return; }
 
@@ -654,7 +654,7 @@ namespace DeathCore
             // Each later streak sits 6 mm lower than the one before, up to 24 mm, starting 12 mm
             // below the head point.
             UnityEngine.Vector3 point = HeadPoint(creature) + side * faceStainSideStep - up * (0.012f + UnityEngine.Mathf.Min(faceStainCount * 0.006f, 0.024f));
-            if (Throe.A(creature, revealControllers, point, gaze, up, faceStainOffset, strength * faceStainScale, true)) { faceStainCount++; }
+            if (Throe.SpawnRevealStain(creature, revealControllers, point, gaze, up, faceStainOffset, strength * faceStainScale, true)) { faceStainCount++; }
         }
 
         private void UpdateNosebleed(float now)
@@ -668,8 +668,8 @@ namespace DeathCore
             float strength = UnityEngine.Mathf.Clamp01((noseBleedUntil - now) / UnityEngine.Mathf.Max(1f, noseBleedUntil - noseStart));
             nextNoseDrip = now + noseDripInterval * UnityEngine.Random.Range(0.7f, 1.3f) / UnityEngine.Mathf.Lerp(0.5f, 1.2f, strength);
             UnityEngine.Vector3 nose = HeadPoint(creature);
-            if (Throe.A(nose, UnityEngine.Vector3.Slerp(DeathRules.GetGazeDirection(creature), UnityEngine.Vector3.down, 0.75f), ((ThunderRoad.ThunderBehaviour)head).transform, decalSize * UnityEngine.Mathf.Lerp(0.5f, 1f, strength))) { noseDripCount++; }
-            if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.3f && Throe.A(nose, 0.04f + UnityEngine.Random.value * 0.03f)) { bloodMarkCount++; }
+            if (Throe.SpawnBloodDrip(nose, UnityEngine.Vector3.Slerp(DeathRules.GetGazeDirection(creature), UnityEngine.Vector3.down, 0.75f), ((ThunderRoad.ThunderBehaviour)head).transform, decalSize * UnityEngine.Mathf.Lerp(0.5f, 1f, strength))) { noseDripCount++; }
+            if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.3f && Throe.SpawnFloorBlood(nose, 0.04f + UnityEngine.Random.value * 0.03f)) { bloodMarkCount++; }
             if (UnityEngine.Random.value < 0.35f) { AddFaceStain(0.6f); }
         }
 
@@ -709,7 +709,7 @@ namespace DeathCore
             if (!BloodActive || faceStainCount >= 8) { return; }
             UnityEngine.Vector3 up = (creature.centerEyes != null) ? creature.centerEyes.up : UnityEngine.Vector3.up;
 
-            if (Throe.A(creature, revealControllers, DeathRules.GetMouthPosition(creature) - up * 0.015f, DeathRules.GetGazeDirection(creature), up, 0.04f, strength, false)) { faceStainCount++; }
+            if (Throe.SpawnRevealStain(creature, revealControllers, DeathRules.GetMouthPosition(creature) - up * 0.015f, DeathRules.GetGazeDirection(creature), up, 0.04f, strength, false)) { faceStainCount++; }
         }
 
         private void UpdateJaw(float now)
@@ -734,9 +734,9 @@ namespace DeathCore
             UnityEngine.Vector3 mouth = DeathRules.GetMouthPosition(creature);
             UnityEngine.Vector3 gaze = DeathRules.GetGazeDirection(creature);
 
-            Throe.A(mouth + gaze * 0.015f, UnityEngine.Vector3.Slerp(gaze, UnityEngine.Vector3.down, 0.8f), ((ThunderRoad.ThunderBehaviour)head).transform, decalSize * 0.8f);
+            Throe.SpawnBloodDrip(mouth + gaze * 0.015f, UnityEngine.Vector3.Slerp(gaze, UnityEngine.Vector3.down, 0.8f), ((ThunderRoad.ThunderBehaviour)head).transform, decalSize * 0.8f);
 
-            if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.3f && Throe.A(mouth + gaze * 0.03f, 0.04f + UnityEngine.Random.value * 0.03f)) { bloodMarkCount++; }
+            if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.3f && Throe.SpawnFloorBlood(mouth + gaze * 0.03f, 0.04f + UnityEngine.Random.value * 0.03f)) { bloodMarkCount++; }
             if (UnityEngine.Random.value < 0.3f) { AddMouthStain(0.6f); }
         }
 
@@ -760,9 +760,9 @@ namespace DeathCore
 
             if (BloodActive)
             {
-                Throe.A(mouth + gaze * 0.02f, UnityEngine.Vector3.Slerp(gaze, UnityEngine.Vector3.down, 0.35f), ((ThunderRoad.ThunderBehaviour)head).transform, coughDecalSize);
-                if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.5f && Throe.A(mouth + gaze * 0.15f, 0.05f + UnityEngine.Random.value * 0.04f)) { bloodMarkCount++; }
-                if (faceStainCount < 8 && Throe.A(creature, revealControllers, mouth - up * 0.012f, gaze, up, 0.05f, 0.8f, false)) { faceStainCount++; }
+                Throe.SpawnBloodDrip(mouth + gaze * 0.02f, UnityEngine.Vector3.Slerp(gaze, UnityEngine.Vector3.down, 0.35f), ((ThunderRoad.ThunderBehaviour)head).transform, coughDecalSize);
+                if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.5f && Throe.SpawnFloorBlood(mouth + gaze * 0.15f, 0.05f + UnityEngine.Random.value * 0.04f)) { bloodMarkCount++; }
+                if (faceStainCount < 8 && Throe.SpawnRevealStain(creature, revealControllers, mouth - up * 0.012f, gaze, up, 0.05f, 0.8f, false)) { faceStainCount++; }
             }
 
             coughCount++;
@@ -1097,7 +1097,7 @@ namespace DeathCore
             UnityEngine.Vector3 sideDirection = (leg == 0) ? -((ThunderRoad.ThunderBehaviour)creature).transform.right : ((ThunderRoad.ThunderBehaviour)creature).transform.right;
 
             // The chest leans over the bad leg.
-            Throe.a(chestBone, chestBone.position - rootBone.position, sideDirection, limpForce * limpPhase * speedScale);
+            Throe.RotateTowardsDirection(chestBone, chestBone.position - rootBone.position, sideDirection, limpForce * limpPhase * speedScale);
 
             // The knee stays stiff while the leg swings.
             UnityEngine.Vector3 thigh = kneeBone.position - hipBone.position;
@@ -1106,7 +1106,7 @@ namespace DeathCore
             float kneeAngle = UnityEngine.Vector3.Angle(thigh, shin);
             // The knee is pushed toward the thigh line in proportion to its bend, and only while
             // the leg swings (1 - limpPhase). A planted leg is left to bear the weight.
-            Throe.a(kneeBone, shin, thigh.normalized, kneeAngle * limpAngleForce * (1f - limpPhase) * speedScale);
+            Throe.RotateTowardsDirection(kneeBone, shin, thigh.normalized, kneeAngle * limpAngleForce * (1f - limpPhase) * speedScale);
             limpStrength = limpForce * limpPhase * speedScale;
 
             if (!loggedLimp && limpStrength > 1f)
@@ -1264,7 +1264,7 @@ namespace DeathCore
             {
                 // At 130 bpm one beat is 60 / 130, about 0.46 s, varied by ±5%.
                 nextBeatTime = now + 60f / heartRateBpm * UnityEngine.Random.Range(0.95f, 1.05f);
-                if (Throe.A(point, direction, ((ThunderRoad.ThunderBehaviour)source.Part).transform, beatDecalSize * factor)) { beatCount++; }
+                if (Throe.SpawnBloodDrip(point, direction, ((ThunderRoad.ThunderBehaviour)source.Part).transform, beatDecalSize * factor)) { beatCount++; }
             }
 
             // A bead of blood, more of them the harder it bleeds.
@@ -1274,8 +1274,8 @@ namespace DeathCore
             // to 2.5. A rate of 0.01 at 100% gives 1.5, so 0.8 s becomes about 0.53 s before the
             // ±30% jitter. Weak bleeds are never slower than twice the base interval.
             nextDripTime = now + dripInterval * UnityEngine.Random.Range(0.7f, 1.3f) / UnityEngine.Mathf.Clamp(source.Rate * bleedScale * 150f, 0.5f, 2.5f);
-            if (Throe.A(point, UnityEngine.Vector3.Lerp(direction, UnityEngine.Vector3.down, 0.6f), ((ThunderRoad.ThunderBehaviour)source.Part).transform, dripSize * factor)) { dripCount++; }
-            if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.35f && Throe.A(point, 0.06f + UnityEngine.Random.value * 0.05f)) { bloodMarkCount++; }
+            if (Throe.SpawnBloodDrip(point, UnityEngine.Vector3.Lerp(direction, UnityEngine.Vector3.down, 0.6f), ((ThunderRoad.ThunderBehaviour)source.Part).transform, dripSize * factor)) { dripCount++; }
+            if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.35f && Throe.SpawnFloorBlood(point, 0.06f + UnityEngine.Random.value * 0.05f)) { bloodMarkCount++; }
         }
 
         private static bool BloodActive
@@ -1435,7 +1435,7 @@ namespace DeathCore
             if (eyesClosed)
             {
                 eyesClosed = false;
-                Throe.b(creature);
+                Throe.OpenEyes(creature);
             }
 
             // An unsteady recovery after waking.
@@ -1963,7 +1963,7 @@ namespace DeathCore
             }
             ThunderRoad.RagdollPart part = bleeds[worst].Part;
 
-            int woundSide = Throe.b(creature, part);
+            int woundSide = Throe.GetTouchingSide(creature, part);
             ThunderRoad.IkController ik = creature.ragdoll.ik;
 
             // A hand on the other side of the wound, not dead, not holding anything and not anchored elsewhere.
@@ -2031,9 +2031,9 @@ namespace DeathCore
 
             // The damage source for the final fall or kill comes from the worst live bleed, then
             // from the most recent bleed. With no bleeds at all, a pierce source is used.
-            f source = (worst >= 0) ? bleeds[worst].Source : ((bleeds.Count > 0) ? bleeds[bleeds.Count - 1].Source : new f
+            CollisionSnapshot source = (worst >= 0) ? bleeds[worst].Source : ((bleeds.Count > 0) ? bleeds[bleeds.Count - 1].Source : new CollisionSnapshot
                 {
-                    sr = ThunderRoad.DamageType.Pierce
+                    damageType = ThunderRoad.DamageType.Pierce
                 });
 
             ModLogger.LogDebug("collapse " + ((UnityEngine.Object)creature).name + " blood=" + bloodLoss.ToString("0.00"));
@@ -2044,7 +2044,7 @@ namespace DeathCore
 
             if (RealisticDeaths.Settings.Crippling)
             {
-                RealisticDeaths.Throes.TryStartFall(creature, source.a(creature), RealisticDeaths.Fall.Blood);
+                RealisticDeaths.Throes.TryStartFall(creature, source.ToPenetratingDamage(creature), RealisticDeaths.Fall.Blood);
             }
 
             // Killing is only a fallback, for when no death throe took over and the creature still
@@ -2052,7 +2052,7 @@ namespace DeathCore
             if (creature.isKilled || RealisticDeaths.Throes.FindThroe(creature) != null) { return; }
             try
             {
-                creature.Kill(source.A(creature));
+                creature.Kill(source.ToDamageStruct(creature));
             }
             catch (Exception error)
             {
@@ -2078,7 +2078,7 @@ namespace DeathCore
                 if (creature.brain != null) { creature.brain.RemoveNoStandUpModifier((object)this); }
                 // Eyes are reopened unless the creature died or went into throes, which leave them
                 // closed.
-                if (eyesClosed && endReason != "dying" && endReason != "killed") { Throe.b(creature); }
+                if (eyesClosed && endReason != "dying" && endReason != "killed") { Throe.OpenEyes(creature); }
                 eyesClosed = false;
                 if (speedModified)
                 {
@@ -2171,7 +2171,7 @@ namespace DeathCore
             public UnityEngine.Vector3 LocalDirection;
             public float Rate;
             public bool IsArtery;
-            public f Source;
+            public CollisionSnapshot Source;
         }
     }
 }

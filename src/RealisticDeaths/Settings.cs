@@ -268,5 +268,13 @@ namespace RealisticDeaths
         {
             return TextRow(Branding.GetBrandLine());
         }
+
+        /// <summary>
+        /// A read-only row shows its one entry, the text itself.
+        /// </summary>
+        static ModOptionParameter[] TextRow(string text)
+        {
+            return new ModOptionParameter[] { new ModOptionString(text, null, text) };
+        }
     }
 }
