@@ -1,8 +1,10 @@
+using System.Linq;
 using ThunderRoad;
 using Xunit;
 
 namespace RealisticDeaths.Tests
 {
+    /// <summary>J1 loading the mod, J2 its menu.</summary>
     [Collection("game")]
     public sealed class MenuTests
     {
@@ -12,6 +14,18 @@ namespace RealisticDeaths.Tests
         {
             this.game = game;
             game.Reset();
+        }
+
+        [Fact]
+        public void LoadingRegistersHandlersLoadsSoundsAndRequestsBanks()
+        {
+            Assert.Contains("[RealisticDeaths] gurgles loaded 3 +last envelopes 0 bones 3", game.LoadLog);
+            Assert.Contains("[game] loaded Bas.AudioGroup.Voice.Male.Exhausted for RealisticDeaths", game.LoadLog);
+            Assert.Contains("[game] loaded Bas.AudioGroup.Voice.Female.Exhausted for RealisticDeaths", game.LoadLog);
+            // The kill handler is registered: a kill starts throes.
+            var goblin = game.Spawn("goblin");
+            goblin.Kill();
+            Assert.Single(game.Lines("throes start goblin"));
         }
 
         [Fact]
@@ -45,6 +59,23 @@ namespace RealisticDeaths.Tests
         public void AboutRowShowsTheBrandLine()
         {
             Assert.Equal(DeathCore.Branding.GetBrandLine(), game.Shown("Credit"));
+        }
+
+        [Fact]
+        public void EnabledOffStopsReactionsAndDebugLogHidesTheLines()
+        {
+            game.Set("Enabled", false);
+            var goblin = game.Spawn("goblin");
+            game.Hit(goblin, "Chest", DamageType.Pierce, 80f, 0.12f, game.Player, 4f);
+            game.Set("Enabled", true);
+            Assert.True(goblin.isKilled);
+            Assert.Empty(game.Lines("throes start"));
+
+            game.Set("Debug Log", false);
+            var orc = game.Spawn("orc");
+            orc.Kill();
+            GameLoop.Wait(1f);
+            Assert.DoesNotContain("[RealisticDeaths]", game.Log);
         }
     }
 }

@@ -154,6 +154,7 @@ namespace ThunderRoad
 
         public void Despawn()
         {
+            if (this == null) return;
             string creatureName = name;
             EventManager.InvokeCreatureDespawn(this, EventTime.OnStart);
             foreach (RagdollPart part in ragdoll.parts)

@@ -1,0 +1,124 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using ThunderRoad;
+using Xunit;
+
+namespace RealisticDeaths.Tests
+{
+    /// <summary>J3 death throes and J4 the cause of death.</summary>
+    [Collection("game")]
+    public sealed class DyingTests
+    {
+        readonly ModFixture game;
+
+        public DyingTests(ModFixture game)
+        {
+            this.game = game;
+            game.Reset();
+        }
+
+        static float Duration(string line) => float.Parse(Regex.Match(line, @" dur=([\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+
+        [Fact]
+        public void AKillPlaysThroesThatEndAndCloseTheEyes()
+        {
+            var goblin = game.Spawn("goblin");
+            game.Hit(goblin, "Chest", DamageType.Pierce, 80f, 0.12f, game.Player, 4f);
+            string start = Assert.Single(game.Lines("throes start goblin"));
+            Assert.Contains("byPlayer=True", start);
+            Assert.InRange(Duration(start), 6f, 11f);
+
+            GameLoop.Wait(Duration(start) + 20f);
+            Assert.Matches("throes end goblin reason=done clips=Laying", Assert.Single(game.Lines("throes end goblin")));
+            // The eyes close with the eye clip, or droop half shut.
+            Assert.True(game.Log.Contains("[game] eye clip CloseEyes goblin") || goblin.closeAmount > 0.3f);
+        }
+
+        [Fact]
+        public void ShortestAndLongestSetTheDuration()
+        {
+            game.Set("Shortest", 20f);
+            game.Set("Longest", 3f);
+            game.Spawn("goblin").Kill();
+            // Swapped bounds still give a range.
+            Assert.InRange(Duration(game.Lines("throes start goblin").Single()), 3f, 20f);
+        }
+
+        [Fact]
+        public void ChanceZeroGivesNoThroes()
+        {
+            game.Set("Chance", 0);
+            game.Spawn("goblin").Kill();
+            Assert.Single(game.Lines("no throes for goblin (chance)"));
+            Assert.Empty(game.Lines("throes start"));
+        }
+
+        [Fact]
+        public void OnlyMyKillsIgnoresKillsByOthers()
+        {
+            game.Set("Only My Kills", true);
+            var orc = game.Spawn("orc");
+            var goblin = game.Spawn("goblin");
+            game.Hit(goblin, "Chest", DamageType.Pierce, 80f, 0.12f, orc, 4f);
+            Assert.True(goblin.isKilled);
+            Assert.Empty(game.Lines("throes start"));
+
+            game.Hit(orc, "Chest", DamageType.Pierce, 80f, 0.12f, game.Player, 4f);
+            Assert.Single(game.Lines("throes start orc"));
+        }
+
+        [Fact]
+        public void MostAtOnceReleasesTheOldest()
+        {
+            game.Set("Most At Once", 1);
+            game.Spawn("goblin").Kill();
+            game.Spawn("orc").Kill();
+            Assert.Matches("reason=released", Assert.Single(game.Lines("throes end goblin")));
+            Assert.Single(game.Lines("throes start orc"));
+            Assert.Empty(game.Lines("throes end orc"));
+        }
+
+        [Fact]
+        public void CloseTheirEyesOffLeavesThemOpen()
+        {
+            game.Set("Close Their Eyes", false);
+            var goblin = game.Spawn("goblin");
+            goblin.Kill();
+            GameLoop.Wait(35f);
+            Assert.Single(game.Lines("throes end goblin"));
+            Assert.DoesNotContain("eye clip", game.Log);
+            Assert.Equal(0f, goblin.closeAmount);
+        }
+
+        [Theory]
+        [InlineData("Head", DamageType.Pierce, 0.08f, "Brain")]
+        [InlineData("Head", DamageType.Blunt, 0f, "Skull")]
+        [InlineData("Neck", DamageType.Slash, 0.03f, "Throat")]
+        [InlineData("Neck", DamageType.Blunt, 0f, "Strangle")]
+        [InlineData("Chest", DamageType.Pierce, 0.12f, "Heart")]
+        [InlineData("Spine", DamageType.Pierce, 0.1f, "Gut")]
+        [InlineData("Chest", DamageType.Blunt, 0f, "Body")]
+        [InlineData("LeftThigh", DamageType.Slash, 0.03f, "Limb")]
+        [InlineData("Chest", DamageType.Energy, 0f, "Shock")]
+        public void TheFatalHitSetsTheCause(string part, DamageType type, float depth, string cause)
+        {
+            var goblin = game.Spawn("goblin");
+            game.Hit(goblin, part, type, 80f, depth, game.Player, 4f);
+            Assert.Contains(" cause=" + cause + " ", game.Lines("throes start goblin").Single());
+        }
+
+        [Fact]
+        public void BurnAndSeverAreCauses()
+        {
+            var goblin = game.Spawn("goblin");
+            var burn = CollisionInstance.Hit(goblin, 0, DamageType.Energy, 80f, 0f, game.Player, 1f, false, "Chest");
+            burn.damageStruct.isStatus = true;
+            goblin.Damage(burn);
+            Assert.Contains(" cause=Burn ", game.Lines("throes start goblin").Single());
+
+            var orc = game.Spawn("orc");
+            game.Slice(orc, "Head", game.Player);
+            Assert.Contains(" cause=Severed ", game.Lines("throes start orc").Single());
+        }
+    }
+}
