@@ -1,5 +1,6 @@
 // Stand-in for the game (ThunderRoad): creatures, their humanoid body, eyes, animation, health and death.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using ThunderRoad.Reveal;
@@ -88,6 +89,14 @@ namespace ThunderRoad
         readonly Dictionary<ColorModifier, Color> colors = new Dictionary<ColorModifier, Color>();
         CreatureData.EyeClip closeEyesClip;
         bool killing;
+        const string DynamicLoop = "FullBody.Dynamic Loop";
+        static readonly Quaternion PartAxes = Quaternion.LookRotation(Vector3.forward, Vector3.right);
+        const float LyingHeight = 0.12f;
+        Vector3 lastPush;
+        bool lyingClip, holdingRig;
+        Vector3 rigHips;
+        Quaternion rigRotation;
+        int poseVersion;
 
         public Locomotion currentLocomotion => locomotion;
 
@@ -104,14 +113,21 @@ namespace ThunderRoad
         {
             isPlayingDynamicAnimation = true;
             animator.SetFloat(hashDynamicSpeedMultiplier, speedMultiplier);
-            animator.Play(Animator.StringToHash(clip.name), animator.GetLayerIndex("FullBody"), 0f);
+            animator.SetStateClip(DynamicLoop, clip);
+            animator.Play(Animator.StringToHash(DynamicLoop), animator.GetLayerIndex("FullBody"), 0f);
+            lyingClip = clip.name.StartsWith("Laying") || clip.name.StartsWith("Crawl");
+            if (lyingClip) PoseRigLying();
+            else PoseStanding(AnimationBones());
             Debug.Log("[game] animation " + clip.name + " " + name);
         }
 
         public void StopAnimation(bool immediate)
         {
             isPlayingDynamicAnimation = false;
+            lyingClip = false;
+            animator.SetStateClip(DynamicLoop, null);
             animator.Play(Animator.StringToHash("Empty"), animator.GetLayerIndex("FullBody"), 0f);
+            PoseStanding(AnimationBones());
         }
 
         public void SetAnimatorHeightRatio(float ratio) { animator.SetFloat(hashHeightRatio, ratio); }
@@ -129,6 +145,7 @@ namespace ThunderRoad
             if (collision.damageStruct.sliceDone && part != null && part.ragdoll == ragdoll && !part.isSliced) Slice(part);
             float damage = collision.damageStruct.damage * GetDamageMultiplier();
             if (!isKilled && !float.IsNaN(damage)) health = Mathf.Max(0f, health - damage);
+            lastPush = collision.impactVelocity;
             Creature attacker = collision.Attacker();
             if (attacker != null && attacker != this) lastInteractionCreature = attacker;
             Debug.Log("[game] hit " + name + " " + (part != null ? part.name : "none") + " " + collision.damageStruct.damageType + " "
@@ -177,6 +194,85 @@ namespace ThunderRoad
             Debug.Log("[game] sliced " + part.name + " off " + name);
             EventManager.InvokeRagdollSliced(part, EventTime.OnStart);
             EventManager.InvokeRagdollSliced(part, EventTime.OnEnd);
+        }
+
+        Transform[] AnimationBones() => Array.ConvertAll(ragdoll.parts, p => p != null ? p.bone.animation : null);
+        Transform[] BodyParts() => Array.ConvertAll(ragdoll.parts, p => p != null && !p.isSliced ? p.transform : null);
+
+        // Places the transforms (one per plan entry) as the standing layout turned by rotation, the hips joint at hips.
+        static void Pose(Transform[] bones, Vector3 hips, Quaternion rotation)
+        {
+            for (int i = 0; i < Plan.Length; i++)
+                if (bones[i] != null) bones[i].SetPositionAndRotation(hips + rotation * (Plan[i].joint - Plan[0].joint), rotation * PartAxes);
+        }
+
+        void PoseStanding(Transform[] bones) => Pose(bones, transform.TransformPoint(Plan[0].joint), transform.rotation);
+
+        // The body lying on the back (front up) or the belly, head toward headDirection (horizontal).
+        static Quaternion Lying(bool onBack, Vector3 headDirection) => Quaternion.LookRotation(onBack ? Vector3.up : Vector3.down, headDirection);
+
+        bool Upright => -ragdoll.rootPart.transform.right.y > 0.7f;
+
+        // The lying clips are poses on the back (the mod rolls the pelvis bone over for a belly fall): the animation rig
+        // lies supine on the ground under the physical body, head toward its head; like the animator, the pose is held
+        // (relative to the creature) every frame while the clip plays.
+        void PoseRigLying()
+        {
+            Transform hips = ragdoll.rootPart.transform;
+            Vector3 head = ragdoll.headPart.transform.position - hips.position;
+            head.y = 0f;
+            if (head.sqrMagnitude < 0.01f) head = -transform.forward;
+            rigHips = transform.InverseTransformPoint(new Vector3(hips.position.x, transform.position.y + LyingHeight, hips.position.z));
+            rigRotation = Quaternion.Inverse(transform.rotation) * Lying(true, head.normalized);
+            if (!holdingRig) StartCoroutine(HoldRig());
+        }
+
+        IEnumerator HoldRig()
+        {
+            holdingRig = true;
+            while (lyingClip)
+            {
+                Pose(AnimationBones(), transform.TransformPoint(rigHips), transform.rotation * rigRotation);
+                yield return null;
+            }
+            holdingRig = false;
+        }
+
+        // The ragdoll went limp: an upright body falls flat, toward where the last hit pushed it (no hit: on the back).
+        internal void FallDown()
+        {
+            if (!Upright) return;
+            StartCoroutine(Fall(++poseVersion));
+        }
+
+        IEnumerator Fall(int version)
+        {
+            yield return null;
+            Transform hips = ragdoll.rootPart.transform;
+            Quaternion from = hips.rotation * Quaternion.Inverse(PartAxes);
+            Vector3 start = hips.position, facing = from * Vector3.forward;
+            bool onBack = Vector3.Dot(lastPush, facing) <= 0f;
+            Vector3 head = new Vector3(lastPush.x, 0f, lastPush.z);
+            if (head.sqrMagnitude < 0.0001f) head = onBack ? -facing : facing;
+            Quaternion to = Lying(onBack, head.normalized);
+            Vector3 end = new Vector3(start.x, transform.position.y + LyingHeight, start.z);
+            for (float t = 0f; version == poseVersion; t += Time.deltaTime)
+            {
+                float k = Mathf.Clamp01(t / 0.3f);
+                Pose(BodyParts(), Vector3.Lerp(start, end, k * k), Quaternion.Slerp(from, to, k * k));
+                if (k >= 1f) break;
+                yield return null;
+            }
+            if (version == poseVersion)
+                foreach (RagdollPart part in ragdoll.parts) if (part != null) part.physicBody.velocity = part.physicBody.angularVelocity = Vector3.zero;
+        }
+
+        // A living creature back on its feet: the parts return to the standing layout (unless a lying clip holds them down).
+        internal void StandUp()
+        {
+            if (isKilled || lyingClip) return;
+            poseVersion++;
+            PoseStanding(BodyParts());
         }
 
         // name, parent index, type, joint (creature frame: x right, y up, z forward), box center from the joint, box size, mass

@@ -35,8 +35,11 @@ namespace ThunderRoad
         public void SetState(State newState, bool force = false)
         {
             if (newState == state) return;
+            bool wasDown = state == State.Inert || state == State.Destabilized;
             state = newState;
             Debug.Log("[game] ragdoll " + creature.name + " " + newState);
+            if ((newState == State.Inert || newState == State.Destabilized) && !wasDown) creature.FallDown();
+            else if (newState == State.Standing && wasDown) creature.StandUp();
         }
 
         public Bone GetBone(Transform transform)

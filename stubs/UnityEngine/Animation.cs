@@ -42,6 +42,7 @@ namespace UnityEngine
         readonly Dictionary<int, LayerState> states = new Dictionary<int, LayerState>();
         readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         readonly Dictionary<int, int> ints = new Dictionary<int, int>();
+        readonly Dictionary<int, AnimationClip> stateClips = new Dictionary<int, AnimationClip>();
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
@@ -53,7 +54,8 @@ namespace UnityEngine
             if (layer < 0) layer = 0;
             var s = new LayerState { hash = stateNameHash, normalizedTime = float.IsInfinity(normalizedTime) ? 0f : normalizedTime };
             var ctrl = runtimeAnimatorController;
-            if (ctrl != null)
+            if (stateClips.TryGetValue(stateNameHash, out var set)) s.clip = set;
+            else if (ctrl != null)
             {
                 string layerName = layer < ctrl.layerNames.Length ? ctrl.layerNames[layer] : null;
                 foreach (var clip in ctrl.animationClips)
@@ -67,6 +69,15 @@ namespace UnityEngine
                 }
             }
             states[layer] = s;
+        }
+
+        // Host: sets the clip a named state ("Layer.State") plays, or none; layers in that state switch to it.
+        public void SetStateClip(string stateName, AnimationClip clip)
+        {
+            int hash = StringToHash(stateName);
+            if (clip == null) stateClips.Remove(hash);
+            else stateClips[hash] = clip;
+            foreach (var s in states.Values) if (s.hash == hash) s.clip = clip;
         }
 
         public void Update(float deltaTime)
