@@ -10,7 +10,7 @@ namespace ThunderRoad
 
     public struct DamageStruct
     {
-        public enum Penetration { None, Skewer }
+        public enum Penetration { None, Hit, Skewer }
 
         public float damage;
         public DamageType damageType;
@@ -68,6 +68,7 @@ namespace ThunderRoad
         public ColliderGroup sourceColliderGroup;
         public ColliderGroup targetColliderGroup;
         public SpellCaster casterHand;
+        internal bool lodges;
 
         public CollisionInstance(DamageStruct damageStruct, MaterialData sourceMaterial = null, MaterialData targetMaterial = null)
         {
@@ -114,12 +115,13 @@ namespace ThunderRoad
             ds.pushLevel = damage >= 40f ? 4 : damage >= 25f ? 3 : damage >= 12f ? 2 : damage >= 4f ? 1 : 0;
             if (depth > 0f && (type == DamageType.Pierce || type == DamageType.Slash))
             {
-                ds.penetration = DamageStruct.Penetration.Skewer;
+                // The blade enters with the hit and lodges once it is deep: Creature.Damage turns it into a skewer.
+                ds.penetration = DamageStruct.Penetration.Hit;
+                collision.lodges = depth >= 0.05f;
                 Transform point = new GameObject("PenetrationPoint").transform;
                 point.SetParent(part.transform, false);
                 point.position = contact + direction * depth;
                 ds.penetrationPoint = point;
-                ds.penetrationDeepReached = depth >= 0.05f;
             }
 
             if (attacker != null)

@@ -151,6 +151,11 @@ namespace ThunderRoad
             Debug.Log("[game] hit " + name + " " + (part != null ? part.name : "none") + " " + collision.damageStruct.damageType + " "
                 + CollisionInstance.Format(collision.damageStruct.damage) + " health " + CollisionInstance.Format(health));
             EventManager.InvokeCreatureHit(this, collision, EventTime.OnEnd);
+            if (collision.lodges)
+            {
+                collision.damageStruct.penetration = DamageStruct.Penetration.Skewer;
+                collision.damageStruct.penetrationDeepReached = true;
+            }
             if (!isKilled && health <= 0f) Kill(collision);
         }
 
