@@ -135,6 +135,8 @@ namespace ThunderRoad
                 else if (item != null)
                 {
                     collision.sourceColliderGroup = item.colliderGroup;
+                    // At the moment of the blow the weapon is where it strikes.
+                    item.transform.position += contact - item.physicBody.worldCenterOfMass;
                     Damager damager = item.GetDamager(type);
                     if (damager != null)
                     {
@@ -174,6 +176,16 @@ namespace ThunderRoad.Skill
             if (creature == null) return;
             Debug.Log("[game] stun " + creature.name + " " + CollisionInstance.Format(duration));
             creature.ragdoll.SetState(Ragdoll.State.Destabilized);
+            creature.brain.isUnconscious = true;
+            creature.StartCoroutine(WakeAfter(creature, duration));
+        }
+
+        // The stunned creature comes round after the stun's time and gets up if it still lives.
+        static System.Collections.IEnumerator WakeAfter(Creature creature, float duration)
+        {
+            yield return new WaitForSeconds(duration);
+            creature.brain.isUnconscious = false;
+            if (!creature.isKilled) creature.ragdoll.SetState(Ragdoll.State.Standing);
         }
     }
 }
