@@ -61,6 +61,7 @@ namespace RealisticDeaths.Tests
             foreach (var creature in spawned) if (creature != null) creature.Despawn();
             spawned.Clear();
             GameLoop.UnloadLevel();
+            Player.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
             foreach (var option in Mod.modOptions.Where(o => o.name != "Preset" && o.parameterValues.Length > 1))
                 if (option.currentValueIndex != option.defaultValueIndex) option.Apply(option.defaultValueIndex);
             Set("Debug Log", true);
