@@ -108,6 +108,17 @@ namespace RealisticDeaths.Tests
         }
 
         [Fact]
+        public void AHitWithNoPartStillEndsInThroes()
+        {
+            var goblin = game.Spawn("goblin");
+            var hit = CollisionInstance.Hit(goblin, 0, DamageType.Pierce, 80f, 0f, game.Player, 4f, false, "Chest");
+            hit.damageStruct.hitRagdollPart = null;
+            hit.targetColliderGroup = null;
+            goblin.Damage(hit);
+            Assert.Contains(" cause=Body ", game.Lines("throes start goblin").Single());
+        }
+
+        [Fact]
         public void BurnAndSeverAreCauses()
         {
             var goblin = game.Spawn("goblin");

@@ -203,16 +203,26 @@ namespace RealisticDeaths.Tests
         [Fact]
         public void DownedEnemiesPlayDeadWhileWatched()
         {
-            game.Reset(2);
-            game.Set("Playing Possum", 60);
-            game.Player.transform.position = new Vector3(0f, 0f, -2f);
-            var goblin = game.Spawn("goblin", health: 200f);
-            CutBothThighs(goblin);
-            GameLoop.Wait(20f);
+            // Often is a 60% roll per downed enemy.
+            for (int seed = 1; seed <= 8 && game.Lines("possum").Length == 0; seed++)
+            {
+                game.Reset(seed);
+                game.Set("Playing Possum", 60);
+                game.Player.transform.position = new Vector3(0f, 0f, -2f);
+                CutBothThighs(game.Spawn("goblin", health: 200f));
+                GameLoop.Wait(20f);
+            }
             Assert.Single(game.Lines("possum goblin plays dead"));
             game.Player.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
             GameLoop.Wait(5f);
             Assert.Single(game.Lines("possum goblin moves again (player away)"));
+
+            game.Reset();
+            game.Set("Playing Possum", 0);
+            game.Player.transform.position = new Vector3(0f, 0f, -2f);
+            CutBothThighs(game.Spawn("orc", health: 200f));
+            GameLoop.Wait(20f);
+            Assert.Empty(game.Lines("possum"));
         }
 
         [Fact]

@@ -28,12 +28,35 @@ namespace RealisticDeaths.Tests
         [Fact]
         public void DyingEnemiesCrawlAwayFromThePlayer()
         {
-            game.Set("Crawl Chance", 100);
-            GutStabbed("goblin");
-            Assert.Contains(" crawl=True ", game.Lines("throes start goblin").Single());
-            GameLoop.Wait(40f);
+            // Every one of them crawls; those that end up crawling backwards pick a goal.
+            for (int seed = 1; seed <= 6 && game.Lines("goal").Length == 0; seed++)
+            {
+                game.Reset(seed);
+                game.Set("Crawl Chance", 100);
+                GutStabbed("goblin");
+                Assert.Contains(" crawl=True ", game.Lines("throes start goblin").Single());
+                GameLoop.Wait(40f);
+            }
             Assert.Single(game.Lines("goal Away goblin"));
             Assert.Matches("reason=done clips=LayingInjured>CrawlBackwards.* traveled=", game.Lines("throes end goblin").Single());
+        }
+
+        [Fact]
+        public void DownedCrawlersGoForTheirWeaponWhenItLiesInFront()
+        {
+            // Stabbed in the lower back from behind, an enemy falls on its belly onto the sword it
+            // held out in front; it goes for it on the weapon roll, else it crawls away.
+            for (int seed = 1; seed <= 8 && game.Lines("goal weapon").Length == 0; seed++)
+            {
+                game.Reset(seed);
+                game.Player.transform.SetPositionAndRotation(new Vector3(0f, 0f, 2.4f), Quaternion.Euler(0f, 180f, 0f));
+                var goblin = game.Spawn("goblin");
+                goblin.handRight.grabbedHandle.item.transform.position += new Vector3(0f, 0f, -0.7f);
+                game.Hit(goblin, "Spine", DamageType.Pierce, 20f, 0.1f, game.Player, 4f);
+                GameLoop.Wait(2f);
+                Assert.Single(game.Lines("goal"));
+            }
+            Assert.Single(game.Lines("goal weapon goblin SwordShortCommon"));
         }
 
         [Fact]
