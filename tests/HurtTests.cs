@@ -94,6 +94,10 @@ namespace RealisticDeaths.Tests
             game.Hit(goblin, "LeftThigh", DamageType.Slash, 20f, 0.04f, game.Player);
             game.Hit(goblin, "LeftThigh", DamageType.Slash, 20f, 0.04f, game.Player);
             Assert.Contains(game.Lines("speed goblin"), l => l.EndsWith("limp left"));
+            // Walking on the hurt leg, it buckles now and then.
+            goblin.locomotion.physicBody.velocity = new Vector3(0f, 0f, -1.2f);
+            GameLoop.Wait(12f);
+            Assert.NotEmpty(game.Lines("buckle goblin left"));
             game.Hit(goblin, "RightForearm", DamageType.Slash, 12f, 0.03f, game.Player);
             game.Hit(goblin, "RightUpperArm", DamageType.Slash, 12f, 0.03f, game.Player);
             GameLoop.Wait(5f);
@@ -128,6 +132,30 @@ namespace RealisticDeaths.Tests
             game.Set("Broken Bones", false);
             game.Hit(orc, "Chest", DamageType.Blunt, 30f, 0f, game.Player, 30f);
             Assert.Empty(game.Lines("bone roll"));
+        }
+
+        [Fact]
+        public void ABlowToTheMouthShiftsTheJawAndBrokenRibsMayPunctureALung()
+        {
+            var goblin = game.Spawn("goblin", health: 500f);
+            for (int i = 0; i < 4 && game.Lines("broken goblin final ").Length == 0; i++)
+            {
+                var hit = CollisionInstance.Hit(goblin, 0, DamageType.Blunt, 30f, 0f, game.Player, 20f, false, "Head");
+                hit.contactPoint = goblin.centerEyes.position - goblin.centerEyes.up * 0.11f + goblin.centerEyes.forward * 0.02f;
+                goblin.Damage(hit);
+            }
+            Assert.Single(game.Lines("jaw shift goblin"));
+
+            // A rib break punctures a lung now and then, and the lung fails some seconds later.
+            for (int seed = 1; seed <= 40 && game.Lines("rib puncture").Length == 0; seed++)
+            {
+                game.Reset(seed);
+                var orc = game.Spawn("orc", health: 500f);
+                for (int i = 0; i < 6; i++) game.Hit(orc, i % 2 == 0 ? "Chest" : "Spine", DamageType.Blunt, 30f, 0f, game.Player, 22f);
+            }
+            Assert.Single(game.Lines("rib puncture orc"));
+            GameLoop.Wait(31f);
+            Assert.Single(game.Lines("lung orc"));
         }
 
         [Fact]
