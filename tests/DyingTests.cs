@@ -108,6 +108,21 @@ namespace RealisticDeaths.Tests
         }
 
         [Fact]
+        public void ADeathWithoutAHitTakesTheLastHitAsItsCause()
+        {
+            var goblin = game.Spawn("goblin", health: 200f);
+            game.Hit(goblin, "Head", DamageType.Blunt, 10f, 0f, game.Player, 2f);
+            goblin.Kill();
+            Assert.Contains(" cause=Skull ", game.Lines("throes start goblin").Single());
+
+            // A fall that starts as a limb comes off takes that cut, not the earlier blow.
+            var orc = game.Spawn("orc", health: 200f);
+            game.Hit(orc, "Chest", DamageType.Blunt, 5f, 0f, game.Player, 2f);
+            game.Slice(orc, "LeftForearm", game.Player);
+            Assert.Contains(" cause=Limb ", game.Lines("fell Limb orc").Single());
+        }
+
+        [Fact]
         public void AHitWithNoPartStillEndsInThroes()
         {
             var goblin = game.Spawn("goblin");

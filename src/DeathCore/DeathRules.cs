@@ -22,26 +22,31 @@ namespace DeathCore
         /// <summary>Impact speed in m/s from which a blunt blow crushes hard enough to sever.</summary>
         internal static float CrushSpeed = 5f;
 
-        static readonly Dictionary<Creature, DeathInfo> pending = new Dictionary<Creature, DeathInfo>();
-        static readonly Dictionary<Creature, DeathInfo> marked = new Dictionary<Creature, DeathInfo>();
+        struct Recorded { public CollisionInstance Collision; public DeathInfo Info; }
+
+        static readonly Dictionary<Creature, Recorded> pending = new Dictionary<Creature, Recorded>();
+        static readonly Dictionary<Creature, Recorded> marked = new Dictionary<Creature, Recorded>();
 
         internal static void RecordPendingCause(Creature creature, CollisionInstance collision)
         {
             if (creature == null || collision == null) return;
-            pending[creature] = Describe(creature, collision);
+            pending[creature] = new Recorded { Collision = collision, Info = Describe(creature, collision) };
         }
 
         internal static void MarkCreatureCause(Creature creature)
         {
             // The last hit before the kill is the cause; later hits on the body no longer change it.
-            if (pending.TryGetValue(creature, out DeathInfo info)) marked[creature] = info;
+            if (pending.TryGetValue(creature, out Recorded recorded)) marked[creature] = recorded;
             pending.Remove(creature);
         }
 
         internal static DeathInfo TakePendingCause(Creature creature, CollisionInstance collision)
         {
-            if (!marked.TryGetValue(creature, out DeathInfo info) && !pending.TryGetValue(creature, out info))
-                info = Describe(creature, collision);
+            // A cause recorded from this collision keeps the body as it was hit. Another collision
+            // (a fall starting as the hit lands, a death dealt by a wound) is its own cause, and
+            // without one the last hit is.
+            bool found = marked.TryGetValue(creature, out Recorded recorded) || pending.TryGetValue(creature, out recorded);
+            DeathInfo info = found && (collision == null || recorded.Collision == collision) ? recorded.Info : Describe(creature, collision);
             marked.Remove(creature);
             pending.Remove(creature);
             ModLogger.LogDebug("cause " + creature.name + " " + info.CauseOfDeath + " " + info.Description);
