@@ -158,6 +158,15 @@ namespace RealisticDeaths.Tests
             GameLoop.Wait(30f);
             Assert.DoesNotContain("effect DropBlood at", game.Log);
             Assert.DoesNotContain("effect PenetrationDeepBleeding at", game.Log);
+
+            // The mod follows the game's blood setting too.
+            game.Reset();
+            GameManager.options.blood = false;
+            var imp = game.Spawn("imp");
+            game.Hit(imp, "Chest", DamageType.Pierce, 80f, 0.12f, game.Player, 4f);
+            GameLoop.Wait(30f);
+            GameManager.options.blood = true;
+            Assert.DoesNotContain("effect PenetrationDeepBleeding at", game.Log);
         }
 
         [Fact]

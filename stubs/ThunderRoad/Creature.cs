@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using ThunderRoad.Reveal;
 
@@ -79,7 +80,7 @@ namespace ThunderRoad
         public Brain brain;
         public Locomotion locomotion;
         public float health;
-        public float maxHealth;
+        float height;
         public bool isKilled;
         public bool isPlayer;
         public Creature lastInteractionCreature;
@@ -100,7 +101,7 @@ namespace ThunderRoad
 
         public Locomotion currentLocomotion => locomotion;
 
-        public float GetHeight() => 1.75f;
+        public float GetHeight() => height * transform.lossyScale.y;
         public float GetDamageMultiplier() => 1f;
 
         public Color GetColor(ColorModifier modifier) => colors.TryGetValue(modifier, out Color color) ? color : new Color(1f, 1f, 1f, 1f);
@@ -322,7 +323,9 @@ namespace ThunderRoad
         void Build(bool female, float startHealth)
         {
             data = new CreatureData { id = female ? "HumanFemale" : "HumanMale", name = name, gender = female ? CreatureData.Gender.Female : CreatureData.Gender.Male };
-            maxHealth = health = startHealth;
+            health = startHealth;
+            // Standing height: the top of the highest part in the body plan.
+            height = Plan.Max(s => s.joint.y + s.center.y + s.size.y / 2f);
             colors[ColorModifier.Skin] = new Color(0.87f, 0.69f, 0.58f, 1f);
             closeEyesClip = new CreatureData.EyeClip { name = "CloseEyes", duration = 0.5f };
             allEyes.Add(new CreatureEye());

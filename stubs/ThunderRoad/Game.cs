@@ -8,12 +8,15 @@ namespace ThunderRoad
     {
         public static Options options = new Options();
 
-        public static bool CheckContentActive(BuildSettings.ContentFlag flag, BuildSettings.ContentFlagBehaviour behaviour = default) => true;
+        public static bool CheckContentActive(BuildSettings.ContentFlag flag, BuildSettings.ContentFlagBehaviour behaviour = default)
+            => flag != BuildSettings.ContentFlag.Blood || options.blood;
 
         public class Options
         {
             public bool enableCharacterReveal = true;
             public int maxDecals = 100;
+            // The player's blood setting.
+            public bool blood = true;
         }
     }
 

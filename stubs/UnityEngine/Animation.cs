@@ -108,7 +108,6 @@ namespace UnityEngine
         }
 
         public void SetFloat(int id, float value) => floats[id] = value;
-        public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetInteger(int id, int value) => ints[id] = value;
         public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : 0;
 

@@ -49,11 +49,6 @@ namespace UnityEngine
 
         internal void Stop() { finished = true; running.Remove(this); }
 
-        internal static void StopAll(MonoBehaviour owner)
-        {
-            foreach (var c in running.ToArray()) if (ReferenceEquals(c.owner, owner)) c.Stop();
-        }
-
         internal static void Clear() { foreach (var c in running) c.finished = true; running.Clear(); }
 
         bool OwnerGone => owner is null || owner.destroyed || owner.gameObject is null || owner.gameObject.destroyed;

@@ -53,7 +53,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer { get; set; }
-        public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy
         {
             get
@@ -139,7 +138,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
-        public void StopAllCoroutines() => Coroutine.StopAll(this);
     }
 
     public class Renderer : Component
@@ -162,8 +160,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -250,7 +246,6 @@ namespace UnityEngine
     {
         internal static double timeD, fixedTimeD;
         public static float time => (float)timeD;
-        public static float fixedTime => (float)fixedTimeD;
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
