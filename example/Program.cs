@@ -1,6 +1,7 @@
 // The start: plays the game's part. It loads the built mod folder as the game does, then plays a
 // scenario (from the file named first, else from standard input), one command a line; the game
-// log goes to standard output.
+// log goes to standard output. `walk` hands a creature to the game's AI, whose movement is the
+// stand-in's plain approximation of the game's physics and AI.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -67,6 +68,10 @@ static class Program
                 var collision = CollisionInstance.Hit(target, 0, slice ? DamageType.Slash : (DamageType)Enum.Parse(typeof(DamageType), w[3], true),
                     slice ? float.PositiveInfinity : F(w[4]), Word(w, "depth", 0f), attacker, Word(w, "speed", 5f), slice, w[2]);
                 target.Damage(collision);
+                break;
+            case "walk": // walk <creature> <x> <z>
+                Creature walker = creatures[w[1]];
+                walker.WalkTo(new Vector3(F(w[2]), walker.transform.position.y, F(w[3])));
                 break;
             case "kill":
                 creatures[w[1]].Kill();

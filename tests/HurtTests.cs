@@ -94,10 +94,12 @@ namespace RealisticDeaths.Tests
             game.Hit(goblin, "LeftThigh", DamageType.Slash, 20f, 0.04f, game.Player);
             game.Hit(goblin, "LeftThigh", DamageType.Slash, 20f, 0.04f, game.Player);
             Assert.Contains(game.Lines("speed goblin"), l => l.EndsWith("limp left"));
-            // Walking on the hurt leg, it buckles now and then.
-            goblin.locomotion.physicBody.velocity = new Vector3(0f, 0f, -1.2f);
-            GameLoop.Wait(12f);
+            // Walked on the hurt leg, it limps, buckles now and then, and is slower than a sound one.
+            goblin.WalkTo(new Vector3(0f, 0f, -4f));
+            GameLoop.Wait(4f);
+            Assert.NotEmpty(game.Lines("limp rig goblin left"));
             Assert.NotEmpty(game.Lines("buckle goblin left"));
+            float walked = 1.2f - goblin.transform.position.z;
             game.Hit(goblin, "RightForearm", DamageType.Slash, 12f, 0.03f, game.Player);
             game.Hit(goblin, "RightUpperArm", DamageType.Slash, 12f, 0.03f, game.Player);
             GameLoop.Wait(5f);
@@ -110,6 +112,9 @@ namespace RealisticDeaths.Tests
             game.Hit(orc, "LeftThigh", DamageType.Slash, 20f, 0.04f, game.Player);
             game.Hit(orc, "LeftThigh", DamageType.Slash, 20f, 0.04f, game.Player);
             Assert.Empty(game.Lines("speed orc"));
+            orc.WalkTo(new Vector3(0f, 0f, -4f));
+            GameLoop.Wait(4f);
+            Assert.True(1.2f - orc.transform.position.z > walked + 1f);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using DeathCore;
 using ThunderRoad;
@@ -38,7 +39,9 @@ namespace RealisticDeaths.Tests
                 GameLoop.Wait(40f);
             }
             Assert.Single(game.Lines("goal Away goblin"));
-            Assert.Matches("reason=done clips=LayingInjured>CrawlBackwards.* traveled=", game.Lines("throes end goblin").Single());
+            var end = game.Lines("throes end goblin").Single();
+            Assert.Matches("reason=done clips=LayingInjured>CrawlBackwards.* traveled=", end);
+            Assert.True(float.Parse(end.Substring(end.IndexOf("traveled=") + 9), CultureInfo.InvariantCulture) > 0.3f, end);
         }
 
         [Fact]

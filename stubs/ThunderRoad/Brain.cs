@@ -1,4 +1,5 @@
 // Stand-in for the game (ThunderRoad): the creature's brain, its modules and its voice.
+// Its move cycle is the stand-in's plain approximation of the game's AI.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -83,15 +84,27 @@ namespace ThunderRoad
         public enum MoveType { None, Direct, NavMesh }
 
         public MoveType moveType;
+        internal Vector3 target;
+        internal float speed;
 
         public void StopMove() { moveType = MoveType.None; }
         public void StopTurn(object handler) { }
         public void TurnTo(Vector3 direction, object handler, float speed) { }
         public void TurnToNavDirection(object handler, float speed) { }
 
+        // Heads for the target at the speed given (the creature walks each fixed step); Success once there.
         public AI.State UpdateMoveCycle(Vector3 target, float a, float b, float speed, float runFactor, float c, bool d, float e, float f)
         {
+            Vector3 toTarget = target - creature.transform.position;
+            toTarget.y = 0f;
+            if (toTarget.magnitude < 0.05f)
+            {
+                StopMove();
+                return AI.State.Success;
+            }
             moveType = MoveType.Direct;
+            this.target = target;
+            this.speed = speed;
             return AI.State.Running;
         }
     }

@@ -1,4 +1,5 @@
 // Stand-in for the game (ThunderRoad): creatures, their humanoid body, eyes, animation, health and death.
+// How they move (walking, a body down) is the stand-in's plain approximation of the game's physics and AI.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -98,6 +99,10 @@ namespace ThunderRoad
         Vector3 rigHips;
         Quaternion rigRotation;
         int poseVersion;
+        static readonly List<Creature> all = new List<Creature>();
+        const float WalkSpeed = 1.5f, StrideLength = 1.4f, GroundFriction = 3f;
+        Vector3? walkOrder;
+        float gaitPhase;
 
         public Locomotion currentLocomotion => locomotion;
 
@@ -273,6 +278,87 @@ namespace ThunderRoad
                 foreach (RagdollPart part in ragdoll.parts) if (part != null) part.physicBody.velocity = part.physicBody.angularVelocity = Vector3.zero;
         }
 
+        // The game's AI walks the creature to the point at its walk speed, through its brain's move cycle.
+        public void WalkTo(Vector3 point) { walkOrder = point; }
+
+        // Each fixed step, after the scripts: a body lying down (limp, or pinned to a lying clip) moves as one; a creature
+        // on its feet walks toward its move target.
+        internal static void MoveAll(float deltaTime)
+        {
+            all.RemoveAll(c => c == null);
+            foreach (Creature creature in all.ToArray())
+            {
+                if (!creature.Upright) creature.MoveLying(deltaTime);
+                else if (creature.ragdoll.state == Ragdoll.State.Standing) creature.Walk(deltaTime);
+            }
+        }
+
+        void Walk(float deltaTime)
+        {
+            var move = brain.instance.GetModule<BrainModuleMove>(false);
+            if (walkOrder.HasValue && move.UpdateMoveCycle(walkOrder.Value, 0f, 1f, WalkSpeed, 0f, 0f, false, 0f, 0f) == AI.State.Success)
+            {
+                walkOrder = null;
+                Debug.Log("[game] arrived " + name + " at " + CollisionInstance.Format(Time.time) + " s");
+            }
+            Vector3 velocity = Vector3.zero;
+            if (!isKilled && move.moveType != BrainModuleMove.MoveType.None)
+            {
+                // The speed asked, times the locomotion's speed modifiers.
+                float speed = move.speed;
+                foreach (float modifier in locomotion.speedModifiers.Values) speed *= modifier;
+                Vector3 toTarget = move.target - transform.position;
+                toTarget.y = 0f;
+                Vector3 step = Vector3.ClampMagnitude(toTarget, speed * deltaTime);
+                transform.position += step;
+                velocity = step / deltaTime;
+                if (!lyingClip) Gait(step.magnitude);
+            }
+            if (!locomotion.physicBody.isKinematic) locomotion.physicBody.velocity = velocity;
+        }
+
+        // The walk cycle the animator would play on the rig: the thighs swing in turn, one cycle a stride.
+        void Gait(float distance)
+        {
+            gaitPhase += distance / StrideLength * 2f * Mathf.PI;
+            PoseStanding(AnimationBones());
+            float swing = Mathf.Sin(gaitPhase) * 25f;
+            Transform left = footLeft.parentPart.parentPart.bone.animation, right = footRight.parentPart.parentPart.bone.animation;
+            left.RotateAround(left.position, transform.right, swing);
+            right.RotateAround(right.position, transform.right, -swing);
+        }
+
+        // A body down moves as one, by what the forces on its parts left them: along the ground by their mass-weighted
+        // mean horizontal velocity, and about its long axis (hips to head) by their mean spin about it. The ground holds
+        // it at lying height and its friction takes away the velocity that no force renews.
+        void MoveLying(float deltaTime)
+        {
+            Transform hips = ragdoll.rootPart.transform;
+            Vector3 axis = -hips.right, velocity = Vector3.zero;
+            float mass = 0f, spin = 0f;
+            int count = 0;
+            foreach (RagdollPart part in ragdoll.parts)
+            {
+                if (part == null || part.isSliced || part.physicBody.isKinematic) continue;
+                PhysicBody body = part.physicBody;
+                velocity += new Vector3(body.velocity.x, 0f, body.velocity.z) * body.mass;
+                mass += body.mass;
+                spin += Vector3.Dot(body.angularVelocity, axis);
+                count++;
+            }
+            if (count == 0) return;
+            transform.position += velocity / mass * deltaTime;
+            hips.RotateAround(hips.position, axis, spin / count * deltaTime * 180f / Mathf.PI);
+            float keep = Mathf.Max(0f, 1f - GroundFriction * deltaTime);
+            foreach (RagdollPart part in ragdoll.parts)
+            {
+                if (part == null || part.isSliced || part.physicBody.isKinematic) continue;
+                Vector3 v = part.physicBody.velocity;
+                part.physicBody.velocity = new Vector3(v.x, 0f, v.z) * keep;
+                part.physicBody.angularVelocity *= keep;
+            }
+        }
+
         // A living creature back on its feet: the parts return to the standing layout (unless a lying clip holds them down).
         internal void StandUp()
         {
@@ -317,6 +403,7 @@ namespace ThunderRoad
                 Item sword = Item.SpawnSword();
                 creature.handRight.Grab(sword.handles[0], true, false);
             }
+            all.Add(creature);
             return creature;
         }
 

@@ -1,4 +1,5 @@
 // Stand-in for the game (ThunderRoad): the game loop that runs mod scripts every frame, and level unload.
+// After the scripts' fixed step, creatures move: the stand-in's plain approximation of the game's physics and AI.
 using System;
 using UnityEngine;
 
@@ -29,6 +30,7 @@ namespace ThunderRoad
         static void FixedUpdate()
         {
             foreach (ThunderScript script in ModManager.scripts.ToArray()) script.ScriptFixedUpdate();
+            Creature.MoveAll(Time.fixedDeltaTime);
         }
 
         static void Update()
