@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using DeathCore;
 using ThunderRoad;
 using Xunit;
 
@@ -22,16 +23,24 @@ namespace RealisticDeaths.Tests
         [Fact]
         public void AKillPlaysThroesThatEndAndCloseTheEyes()
         {
-            var goblin = game.Spawn("goblin");
-            game.Hit(goblin, "Chest", DamageType.Pierce, 80f, 0.12f, game.Player, 4f);
-            string start = Assert.Single(game.Lines("throes start goblin"));
-            Assert.Contains("byPlayer=True", start);
-            Assert.InRange(Duration(start), 6f, 11f);
+            bool closed = false, drooped = false;
+            for (int seed = 1; seed <= 12 && !(closed && drooped); seed++)
+            {
+                game.Reset(seed);
+                var goblin = game.Spawn("goblin");
+                game.Hit(goblin, "Spine", DamageType.Pierce, 80f, 0.1f, game.Player, 4f);
+                string start = Assert.Single(game.Lines("throes start goblin"));
+                Assert.Contains("byPlayer=True", start);
+                Assert.InRange(Duration(start), 6f, 11f);
 
-            GameLoop.Wait(Duration(start) + 20f);
-            Assert.Matches("throes end goblin reason=done clips=Laying", Assert.Single(game.Lines("throes end goblin")));
-            // The eyes close with the eye clip, or droop half shut.
-            Assert.True(game.Log.Contains("[game] eye clip CloseEyes goblin") || goblin.closeAmount > 0.3f);
+                GameLoop.Wait(Duration(start) + 20f);
+                Assert.Matches("throes end goblin reason=done clips=Laying", Assert.Single(game.Lines("throes end goblin")));
+                // The eyes shut with the eye clip, or droop part shut.
+                float shut = goblin.allEyes[0].closeAmount;
+                if (game.Log.Contains("[game] eye clip CloseEyes goblin")) { Assert.Equal(1f, shut); closed = true; }
+                else { Assert.InRange(shut, Throe.DroopMin, Throe.DroopMax); drooped = true; }
+            }
+            Assert.True(closed && drooped);
         }
 
         [Fact]
@@ -145,6 +154,11 @@ namespace RealisticDeaths.Tests
             var orc = game.Spawn("orc");
             game.Slice(orc, "Head", game.Player);
             Assert.Contains(" cause=Severed ", game.Lines("throes start orc").Single());
+
+            // A thigh cut off (it starts no fall) kills as a lost limb, the stump on the leg.
+            var imp = game.Spawn("imp");
+            game.Slice(imp, "LeftThigh", game.Player);
+            Assert.Contains(" cause=Limb stump=leg ", game.Lines("throes start imp").Single());
         }
     }
 }

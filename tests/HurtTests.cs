@@ -51,9 +51,11 @@ namespace RealisticDeaths.Tests
             game.Slice(goblin, "LeftForearm", game.Player);
             Assert.Contains("living fall=Limb", game.Lines("fell Limb goblin").Single());
             Assert.False(goblin.isKilled);
-            // A part already cut off changes nothing.
+            // A part already cut off, or one below it, changes nothing while the fall runs.
             game.Slice(goblin, "LeftForearm", game.Player);
+            game.Slice(goblin, "LeftHand", game.Player);
             Assert.Single(game.Lines("fell"));
+            Assert.False(goblin.isKilled);
             GameLoop.Wait(40f);
             Assert.Single(game.Lines("bled out goblin"));
             Assert.True(goblin.isKilled);

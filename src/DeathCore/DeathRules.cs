@@ -73,15 +73,13 @@ namespace DeathCore
             DamageStruct damage = collision.damageStruct;
             info.DamageKind = damage.damageType;
             info.ImpactForce = collision.impactVelocity.magnitude;
-            RagdollPart part = VitalHitHandler.FindHitPart(creature, collision);
+            // A part cut off is no longer found on the body: the damage names it.
+            RagdollPart cut = damage.sliceDone ? damage.hitRagdollPart : null;
+            RagdollPart part = cut != null && cut.ragdoll == creature.ragdoll ? cut : VitalHitHandler.FindHitPart(creature, collision);
             // Burning is damage from a status; lightning and other spells are energy.
             if (damage.isStatus) info.CauseOfDeath = Cause.Burn;
             else if (damage.damageType == DamageType.Energy) info.CauseOfDeath = Cause.Shock;
-            if (part == null)
-            {
-                if (damage.sliceDone && damage.hitRagdollPart != null) info.CauseOfDeath = Cause.Severed;
-                return info;
-            }
+            if (part == null) return info;
             Vector3 point = collision.contactPoint != Vector3.zero ? collision.contactPoint : part.transform.position;
             Vector3 inward = collision.impactVelocity.sqrMagnitude > 0.01f ? collision.impactVelocity.normalized : -collision.contactNormal.normalized;
             Vector3 outward = collision.contactNormal.sqrMagnitude > 0.0001f ? collision.contactNormal.normalized : -inward;

@@ -450,7 +450,7 @@ namespace DeathCore
         /// <summary>Chances that the eyes droop instead of closing, for head causes and for the others.</summary>
         internal static float BrainDroopChance = 0.5f;
         internal static float DroopChance = 0.25f;
-        /// <summary>Range of the droop amount, the closeScale given to EyeDroopRoutine.</summary>
+        /// <summary>Range of the droop amount, the closeScale given to EyeCloseRoutine.</summary>
         internal static float DroopMin = 0.45f;
         internal static float DroopMax = 0.8f;
         /// <summary>

@@ -79,8 +79,8 @@ namespace DeathCore
 		}
 
 		/// <summary>
-		/// True for an arm part (upper arm, forearm, hand), a shin or a foot of this creature whose
-		/// limb is still attached above it: the limbs whose loss starts a "Lost Limbs" fall.
+		/// True for an arm part (upper arm, forearm, hand), a shin or a foot of this creature: the
+		/// limbs whose loss starts a "Lost Limbs" fall.
 		/// </summary>
 		internal static bool CanLoseLimb(Creature target, RagdollPart part)
 		{
@@ -88,13 +88,7 @@ namespace DeathCore
 			int leg = GetFootIndex(target, part);
 			RagdollPart foot = leg == 0 ? target.footLeft : leg == 1 ? target.footRight : null;
 			// Of a leg only the foot and the shin count; the thigh is no lower leg.
-			if (foot != null ? part != foot && part != foot.parentPart : GetTouchingSide(target, part) < 0) return false;
-			// A piece of a limb already cut off higher up is not lost again.
-			for (RagdollPart above = part.parentPart; above != null && above != target.ragdoll.rootPart; above = above.parentPart)
-			{
-				if (above.isSliced) return false;
-			}
-			return true;
+			return foot != null ? part == foot || part == foot.parentPart : GetTouchingSide(target, part) >= 0;
 		}
 
 		// Walks up the parent chain from the start part until it hits the stop part or the root.

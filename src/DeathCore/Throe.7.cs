@@ -60,7 +60,7 @@ private void CloseEyes() {
 private void PlayEyeDroop() {
   float amount=UnityEngine.Random.Range(DroopMin,DroopMax);HandPose="droop "+amount.ToString("0.00");ApplyEyeDroop(creature,amount); }
 internal static void ApplyEyeDroop(Creature target, float amount) {
-  try{target.autoEyeClipsActive=false;closedEyes.Add(target);CoroutineRunner.StartRoutine(EyeDroopRoutine(target,amount));}catch(System.Exception ex){ModLogger.LogError("eyes droop",ex);}
+  try{target.autoEyeClipsActive=false;closedEyes.Add(target);CoroutineRunner.StartRoutine(new EyeCloseRoutine(0){creature=target,closeScale=amount});}catch(System.Exception ex){ModLogger.LogError("eyes droop",ex);}
 }
 private static System.Collections.IEnumerator EyeDroopRoutine(Creature target, float closeScale) {
   for(float elapsed=0f;elapsed<closeScale;elapsed+=Time.deltaTime){if(target==null||!RealisticDeaths.Settings.CloseEyes)yield break;try{target.closeAmount=Mathf.Lerp(target.closeAmount,1f,elapsed*6f);for(int index=0;index<target.allEyes.Count;index++){var eye=target.allEyes[index];if(eye==null)continue;eye.closeAmount=target.closeAmount;eye.SetClose();}}catch(System.Exception ex){ModLogger.LogError("close",ex);}yield return null;}

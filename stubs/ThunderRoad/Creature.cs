@@ -113,7 +113,12 @@ namespace ThunderRoad
         public void SetColor(Color color, ColorModifier modifier, bool updateMaterials) { colors[modifier] = color; }
 
         public CreatureData.EyeClip GetEyeClip(string clipName) => clipName == "CloseEyes" ? closeEyesClip : null;
-        public void PlayEyeClip(CreatureData.EyeClip clip) { Debug.Log("[game] eye clip " + clip.name + " " + name); }
+        public void PlayEyeClip(CreatureData.EyeClip clip)
+        {
+            // The close clip shuts the lids.
+            if (clip == closeEyesClip) foreach (CreatureEye eye in allEyes) eye.closeAmount = 1f;
+            Debug.Log("[game] eye clip " + clip.name + " " + name);
+        }
 
         public void PlayAnimation(AnimationClip clip, bool blend, float speedMultiplier, Action onEnd, bool loop, bool mirror, bool upperBodyOnly)
         {
