@@ -59,7 +59,7 @@ static class Program
             case "player": // player <x> <y> <z> [yaw <deg>]
                 creatures["player"] = Player.Spawn(new Vector3(F(w[1]), F(w[2]), F(w[3])), Word(w, "yaw", 0f)).creature;
                 break;
-            case "hit": // hit <creature> <part> <type> <damage> [depth <m>] [by <creature>] [speed <m/s>]
+            case "hit": // hit <creature> <part> <type> <damage> [depth <m>] [by <creature>] [speed <m/s>] [status]
             case "slice": // slice <creature> <part> [by <creature>]
                 Creature target = creatures[w[1]];
                 bool slice = w[0] == "slice";
@@ -67,6 +67,7 @@ static class Program
                 Creature attacker = by > 0 ? creatures[w[by + 1]] : null;
                 var collision = CollisionInstance.Hit(target, 0, slice ? DamageType.Slash : (DamageType)Enum.Parse(typeof(DamageType), w[3], true),
                     slice ? float.PositiveInfinity : F(w[4]), Word(w, "depth", 0f), attacker, Word(w, "speed", 5f), slice, w[2]);
+                collision.damageStruct.isStatus = w.Contains("status"); // damage from a status: burning
                 target.Damage(collision);
                 break;
             case "walk": // walk <creature> <x> <z>

@@ -194,6 +194,8 @@ namespace RealisticDeaths.Tests
             game.Set("Sure Footing", false);
             game.Hit(goblin, "Chest", DamageType.Blunt, 15f, 0f, game.Player, 3f);
             Assert.Single(game.Lines("footing"));
+            // The game applies the push each blow ends with.
+            Assert.Equal(new[] { "push 1", "push 2" }, game.Log.Split('\n').Where(l => l.StartsWith("[game] hit goblin")).Select(l => l.Substring(l.IndexOf("push")).TrimEnd()));
         }
 
         [Fact]

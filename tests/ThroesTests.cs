@@ -185,6 +185,16 @@ namespace RealisticDeaths.Tests
             GameLoop.Frame();
             Assert.Contains("reason=hit Pierce 30", game.Lines("throes end goblin").Single());
 
+            // The killing blade, still in the body, ends no throe; the next blow, with it out, does.
+            var imp = GutStabbed("imp");
+            GameLoop.Wait(4f);
+            game.Hit(imp, "Chest", DamageType.Pierce, 30f, 0.01f, game.Player, 5f);
+            GameLoop.Frame();
+            Assert.Empty(game.Lines("throes end imp"));
+            game.Hit(imp, "Chest", DamageType.Pierce, 30f, 0.01f, game.Player, 5f);
+            GameLoop.Frame();
+            Assert.Contains("reason=hit Pierce 30", game.Lines("throes end imp").Single());
+
             game.Reset();
             game.Set("Finishing Blow", false);
             var orc = game.Spawn("orc");

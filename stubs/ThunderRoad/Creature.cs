@@ -159,9 +159,14 @@ namespace ThunderRoad
             lastPush = collision.impactVelocity;
             Creature attacker = collision.Attacker();
             if (attacker != null && attacker != this) lastInteractionCreature = attacker;
-            Debug.Log("[game] hit " + name + " " + (part != null ? part.name : "none") + " " + collision.damageStruct.damageType + " "
-                + CollisionInstance.Format(collision.damageStruct.damage) + " health " + CollisionInstance.Format(health));
             EventManager.InvokeCreatureHit(this, collision, EventTime.OnEnd);
+            // The push the hit ends with, after the handlers, is the one the game applies.
+            Debug.Log("[game] hit " + name + " " + (part != null ? part.name : "none") + " " + collision.damageStruct.damageType + " "
+                + CollisionInstance.Format(collision.damageStruct.damage) + " health " + CollisionInstance.Format(health)
+                + " push " + collision.damageStruct.pushLevel);
+            // A blade that lodges stays in, penetrating, until the next blow with it pulls it out.
+            Item item = collision.sourceColliderGroup?.collisionHandler?.item;
+            if (item != null) item.isPenetrating = collision.lodges;
             if (collision.lodges)
             {
                 collision.damageStruct.penetration = DamageStruct.Penetration.Skewer;
