@@ -47,10 +47,10 @@ namespace RealisticDeaths.Tests
         public void ShortestAndLongestSetTheDuration()
         {
             game.Set("Shortest", 20f);
-            game.Set("Longest", 3f);
+            game.Set("Longest", 14f);
             game.Spawn("goblin").Kill();
-            // Swapped bounds still give a range.
-            Assert.InRange(Duration(game.Lines("throes start goblin").Single()), 3f, 20f);
+            // Swapped bounds still give a range, well past the defaults (6 to 11 s).
+            Assert.InRange(Duration(game.Lines("throes start goblin").Single()), 14f, 20f);
         }
 
         [Fact]

@@ -59,7 +59,7 @@ namespace RealisticDeaths.Tests
                 GameLoop.Wait(2f);
                 Assert.Single(game.Lines("goal"));
             }
-            Assert.Single(game.Lines("goal weapon goblin SwordShortCommon"));
+            Assert.Single(game.Lines("goal weapon goblin Sword"));
         }
 
         [Fact]

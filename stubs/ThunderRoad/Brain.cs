@@ -16,11 +16,10 @@ namespace ThunderRoad
         public bool isDying;
         public bool isUnconscious;
         public bool isManuallyControlled;
-        internal readonly HashSet<object> noStandUpModifiers = new HashSet<object>();
 
         public void Stop() { if (instance != null) instance.isActive = false; }
-        public void AddNoStandUpModifier(object handler) { noStandUpModifiers.Add(handler); }
-        public void RemoveNoStandUpModifier(object handler) { noStandUpModifiers.Remove(handler); }
+        public void AddNoStandUpModifier(object handler) { }
+        public void RemoveNoStandUpModifier(object handler) { }
     }
 
     public class BrainData
@@ -126,7 +125,7 @@ namespace ThunderRoad
     {
         public class PushBehaviour
         {
-            public enum Effect { None, StaggerLight, StaggerMedium, StaggerFull }
+            public enum Effect { StaggerMedium = 2, StaggerFull = 3 }
         }
     }
 

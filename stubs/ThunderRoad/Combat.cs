@@ -54,9 +54,8 @@ namespace ThunderRoad
     {
         public Item item;
         internal RagdollPart ragdollPart;
-        internal readonly HashSet<object> physicModifiers = new HashSet<object>();
 
-        public void RemovePhysicModifier(object handler) { physicModifiers.Remove(handler); }
+        public void RemovePhysicModifier(object handler) { }
     }
 
     public class CollisionInstance

@@ -65,8 +65,8 @@ namespace ThunderRoad
             {
                 ["PenetrationDeepBleeding"] = new EffectData { id = "PenetrationDeepBleeding" },
                 ["DropBlood"] = new EffectData { id = "DropBlood" },
-                ["PenetrationFlesh"] = RevealEffect("PenetrationFlesh", "Bas.Reveal.Mask.FleshPierce"),
-                ["HitBladeDecalFlesh"] = RevealEffect("HitBladeDecalFlesh", "Bas.Reveal.Mask.FleshSlash"),
+                ["PenetrationFlesh"] = RevealEffect("PenetrationFlesh", "Mask.FleshPierce"),
+                ["HitBladeDecalFlesh"] = RevealEffect("HitBladeDecalFlesh", "Mask.FleshSlash"),
             };
         }
 
@@ -103,7 +103,6 @@ namespace ThunderRoad
             {
                 int samples = (int)(lengths[i] * frequency);
                 AudioClip clip = AudioClip.Create(clipName + (i + 1), samples, 1, frequency, false);
-                clip.SetData(new float[samples], 0);
                 bank.sounds.Add(clip);
             }
             return bank;
@@ -124,7 +123,6 @@ namespace ThunderRoad
 
     public class MaterialData
     {
-        public string id;
     }
 
     public class TextureContainer

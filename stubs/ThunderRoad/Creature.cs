@@ -52,7 +52,7 @@ namespace ThunderRoad
 
     public class Creature : ThunderBehaviour
     {
-        public enum ColorModifier { Hair, Skin }
+        public enum ColorModifier { Skin }
 
         public class RendererData
         {
@@ -419,7 +419,7 @@ namespace ThunderRoad
 
         void Build(bool female, float startHealth)
         {
-            data = new CreatureData { id = female ? "HumanFemale" : "HumanMale", name = name, gender = female ? CreatureData.Gender.Female : CreatureData.Gender.Male };
+            data = new CreatureData { id = female ? "Female" : "Male", name = name, gender = female ? CreatureData.Gender.Female : CreatureData.Gender.Male };
             health = startHealth;
             // Standing height: the top of the highest part in the body plan.
             height = Plan.Max(s => s.joint.y + s.center.y + s.size.y / 2f);
@@ -513,7 +513,7 @@ namespace ThunderRoad
             locomotion.physicBody = new PhysicBody(capsule);
 
             var speak = new BrainModuleSpeak { creature = this, voiceData = VoiceData.For(female), jawOrgLocalRotation = jawAnimation.localRotation };
-            brain = new Brain { instance = new BrainData { id = "HumanMelee" } };
+            brain = new Brain { instance = new BrainData { id = "Melee" } };
             brain.instance.modules.AddRange(new BrainData.Module[]
             {
                 speak, new BrainModuleDeath { creature = this }, new BrainModuleMelee { creature = this },

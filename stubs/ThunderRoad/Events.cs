@@ -6,7 +6,6 @@ namespace ThunderRoad
     public class LevelData
     {
         public enum Mode { Default }
-        public string id = "Level";
     }
 
     public static class EventManager

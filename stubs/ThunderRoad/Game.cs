@@ -22,9 +22,9 @@ namespace ThunderRoad
 
     public static class BuildSettings
     {
-        public enum ContentFlag { None, Blood }
+        public enum ContentFlag { Blood }
 
-        public enum ContentFlagBehaviour { Discard, Keep }
+        public enum ContentFlagBehaviour { Discard }
     }
 
     public enum AudioMixerName { Master, Effect, Music, Ambient, Voice, UI }

@@ -6,7 +6,7 @@ namespace ThunderRoad
 {
     public class ItemData
     {
-        public enum Type { Misc, Weapon, Shield }
+        public enum Type { Weapon, Shield }
 
         public string id;
         public Type type;
@@ -51,9 +51,9 @@ namespace ThunderRoad
         // A short sword: the handle at the origin, the blade along +Y.
         internal static Item SpawnSword()
         {
-            var go = new GameObject("SwordShortCommon") { layer = LayerMask.NameToLayer("Item") };
+            var go = new GameObject("Sword") { layer = LayerMask.NameToLayer("Item") };
             Item item = go.AddComponent<Item>();
-            item.data = new ItemData { id = "SwordShortCommon", type = ItemData.Type.Weapon };
+            item.data = new ItemData { id = "Sword", type = ItemData.Type.Weapon };
             item.localBounds = new Bounds(new Vector3(0f, 0.33f, 0f), new Vector3(0.18f, 0.9f, 0.03f));
             Rigidbody body = go.AddComponent<Rigidbody>();
             body.mass = 1.2f;
@@ -78,7 +78,7 @@ namespace ThunderRoad
                 damagerObject.transform.localRotation = Quaternion.LookRotation(Vector3.up, Vector3.forward);
                 Damager damager = damagerObject.AddComponent<Damager>();
                 damager.type = type;
-                damager.data = new DamagerData { id = "SwordShortCommon" + type };
+                damager.data = new DamagerData { id = "Sword" + type };
                 item.damagers.Add(damager);
             }
             return item;

@@ -4,7 +4,7 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
 
     public class AnimationClip : Object
     {

@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14 }
+    public enum AudioType { OGGVORBIS = 14 }
 
     public class AudioClip : Object
     {

@@ -7,7 +7,7 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
+        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, DataProcessingError = 4 }
 
         static readonly List<UnityWebRequest> pending = new List<UnityWebRequest>();
 

@@ -33,7 +33,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : (other == null && destroyed);
         public override int GetHashCode() => id;
         public override string ToString() => name + " (" + GetType().Name + ")";
@@ -114,7 +113,6 @@ namespace UnityEngine
             get => gameObject != null ? gameObject.name : base.name;
             set { if (gameObject != null) gameObject.name = value; else base.name = value; }
         }
-        public T GetComponent<T>() where T : class => gameObject?.GetComponent<T>();
         public T GetComponentInParent<T>() where T : class => gameObject?.FindInParents<T>();
 
         internal override void DestroyNow()
@@ -159,7 +157,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
 
         public void SetParent(Transform p, bool worldPositionStays)
         {

@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     public struct RaycastHit
     {
@@ -20,8 +20,7 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, int> layers = new Dictionary<string, int>
         {
-            { "Default", 0 }, { "TransparentFX", 1 }, { "Ignore Raycast", 2 }, { "Water", 4 }, { "UI", 5 },
-            { "NoLocomotion", 8 }, { "LocomotionOnly", 9 }, { "Ragdoll", 10 }, { "Item", 11 },
+            { "Default", 0 }, { "NoLocomotion", 8 }, { "LocomotionOnly", 9 }, { "Ragdoll", 10 }, { "Item", 11 },
         };
 
         public static int NameToLayer(string layerName) =>
@@ -93,8 +92,7 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.position + transform.rotation * centerOfMass;
+        public Vector3 worldCenterOfMass => transform.position;
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
