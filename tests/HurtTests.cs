@@ -23,6 +23,12 @@ namespace RealisticDeaths.Tests
                 game.Hit(target, part, DamageType.Slash, 20f, 0.04f, game.Player);
         }
 
+        void CutSwordArm(Creature target)
+        {
+            game.Hit(target, "RightForearm", DamageType.Slash, 12f, 0.03f, game.Player);
+            game.Hit(target, "RightUpperArm", DamageType.Slash, 12f, 0.03f, game.Player);
+        }
+
         [Fact]
         public void ABladeInTheBrainKillsWhateverTheHealth()
         {
@@ -102,8 +108,7 @@ namespace RealisticDeaths.Tests
             Assert.NotEmpty(game.Lines("limp rig goblin left"));
             Assert.NotEmpty(game.Lines("buckle goblin left"));
             float walked = 1.2f - goblin.transform.position.z;
-            game.Hit(goblin, "RightForearm", DamageType.Slash, 12f, 0.03f, game.Player);
-            game.Hit(goblin, "RightUpperArm", DamageType.Slash, 12f, 0.03f, game.Player);
+            CutSwordArm(goblin);
             GameLoop.Wait(5f);
             Assert.Single(game.Lines("dead arm goblin right"));
             Assert.NotEmpty(game.Lines("drops weapons goblin"));
@@ -220,8 +225,7 @@ namespace RealisticDeaths.Tests
         {
             game.Set("Will To Fight", 3);
             var goblin = game.Spawn("goblin", health: 200f);
-            game.Hit(goblin, "RightForearm", DamageType.Slash, 12f, 0.03f, game.Player);
-            game.Hit(goblin, "RightUpperArm", DamageType.Slash, 12f, 0.03f, game.Player);
+            CutSwordArm(goblin);
             game.Hit(goblin, "Chest", DamageType.Slash, 30f, 0.03f, game.Player);
             GameLoop.Wait(10f);
             Assert.NotEmpty(game.Lines("mood goblin Fight -> "));
@@ -230,8 +234,7 @@ namespace RealisticDeaths.Tests
             game.Reset(3);
             game.Set("Will To Fight", 0);
             var orc = game.Spawn("orc", health: 200f);
-            game.Hit(orc, "RightForearm", DamageType.Slash, 12f, 0.03f, game.Player);
-            game.Hit(orc, "RightUpperArm", DamageType.Slash, 12f, 0.03f, game.Player);
+            CutSwordArm(orc);
             game.Hit(orc, "Chest", DamageType.Slash, 30f, 0.03f, game.Player);
             GameLoop.Wait(10f);
             Assert.Empty(game.Lines("mood"));

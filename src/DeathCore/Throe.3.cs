@@ -822,7 +822,7 @@ namespace DeathCore
 			return true;
 		}
 
-		internal static bool IsKnockedDown(Creature creature)
+		internal static bool CanStartFall(Creature creature)
 		{
 			if (creature == null || creature.isPlayer || creature.isKilled || !Throe.CanStartThroes(creature))
 			{

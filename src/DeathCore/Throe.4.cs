@@ -136,12 +136,6 @@ namespace DeathCore
 			return FindCachedClip(target, "LayingInjured") != null;
 		}
 
-		// A fall is for a living NPC that could also go through throes.
-		internal static bool CanStartFall(Creature target)
-		{
-			return target != null && !target.isPlayer && !target.isKilled && CanStartThroes(target);
-		}
-
 		internal Throe(Creature target, CollisionInstance collision, bool byPlayer, bool living = false, RealisticDeaths.Fall fall = RealisticDeaths.Fall.None)
 		{
 			creature = target;
