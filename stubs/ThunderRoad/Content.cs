@@ -1,7 +1,6 @@
 // Stand-in for the game (ThunderRoad): the catalog of content and the effects it spawns (blank placeholders).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using ThunderRoad.Reveal;
 using UnityEngine;
 
@@ -149,7 +148,7 @@ namespace ThunderRoad
 
         public EffectInstance Spawn(Vector3 position, Quaternion rotation, Transform parent, object collisionInstance, bool pooled, object parentColliderGroup, bool isHandleEffect, float intensity, float speed)
         {
-            Debug.Log("[game] effect " + id + " at " + EffectInstance.Format(position));
+            Debug.Log("[game] effect " + id + " at " + position);
             var instance = new EffectInstance { id = id };
             if (id == "DropBlood")
             {
@@ -208,9 +207,6 @@ namespace ThunderRoad
                 instance.ReturnToPool();
             }
         }
-
-        internal static string Format(Vector3 v) =>
-            string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
     }
 
     public class Effect : MonoBehaviour { }
@@ -231,7 +227,7 @@ namespace ThunderRoad
             Vector3 scale = size;
             if (sizeRandomRange > 0f) scale = scale * (1f + UnityEngine.Random.Range(-sizeRandomRange, sizeRandomRange));
             if (meshRenderer != null) meshRenderer.transform.localScale = scale;
-            Debug.Log("[game] decal size " + EffectInstance.Format(size));
+            Debug.Log("[game] decal size " + size);
         }
     }
 }

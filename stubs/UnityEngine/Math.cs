@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: vectors, quaternions, colours, Mathf and Random.
 using System;
+using System.Globalization;
 using N = System.Numerics;
 
 namespace UnityEngine
@@ -123,7 +124,8 @@ namespace UnityEngine
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
         public override string ToString() => ToString("F2");
         public string ToString(string format) =>
-            "(" + x.ToString(format) + ", " + y.ToString(format) + ", " + z.ToString(format) + ")";
+            "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", "
+            + z.ToString(format, CultureInfo.InvariantCulture) + ")";
 
     }
 
