@@ -47,19 +47,21 @@ namespace RealisticDeaths.Tests
         [Fact]
         public void DownedCrawlersGoForTheirWeaponWhenItLiesInFront()
         {
-            // Stabbed in the lower back from behind, an enemy falls on its belly onto the sword it
-            // held out in front; it goes for it on the weapon roll, else it crawls away.
+            // Stabbed in the lower back from behind, an enemy falls on its belly, the sword it held
+            // out landing a metre in front; it goes for it on the weapon roll, else it crawls away.
             for (int seed = 1; seed <= 8 && game.Lines("goal weapon").Length == 0; seed++)
             {
                 game.Reset(seed);
                 game.Player.transform.SetPositionAndRotation(new Vector3(0f, 0f, 2.4f), Quaternion.Euler(0f, 180f, 0f));
                 var goblin = game.Spawn("goblin");
-                goblin.handRight.grabbedHandle.item.transform.position += new Vector3(0f, 0f, -0.7f);
+                goblin.handRight.grabbedHandle.item.transform.position += new Vector3(0f, 0f, -3f);
                 game.Hit(goblin, "Spine", DamageType.Pierce, 20f, 0.1f, game.Player, 4f);
                 GameLoop.Wait(2f);
                 Assert.Single(game.Lines("goal"));
             }
             Assert.Single(game.Lines("goal weapon goblin Sword"));
+            GameLoop.Wait(10f);
+            Assert.EndsWith(" ok=True", game.Lines("grab weapon goblin Sword").Single());
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 // Stand-in for the game (ThunderRoad): creatures, their humanoid body, eyes, animation, health and death.
-// How they move (walking, a body down) is the stand-in's plain approximation of the game's physics and AI.
+// How they move (walking, a body down) is the stand-in's plain approximation of the game's physics and AI; of the
+// game's pins, only a lying body's arms follow their animation bones.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -291,14 +292,18 @@ namespace ThunderRoad
         // The game's AI walks the creature to the point at its walk speed, through its brain's move cycle.
         public void WalkTo(Vector3 point) { walkOrder = point; }
 
-        // Each fixed step, after the scripts: a body lying down (limp, or pinned to a lying clip) moves as one; a creature
-        // on its feet walks toward its move target.
+        // Each fixed step, after the scripts: a body lying down (limp, or pinned to a lying clip) moves as one and its arms
+        // take the pose of their animation bones; a creature on its feet walks toward its move target.
         internal static void MoveAll(float deltaTime)
         {
             all.RemoveAll(c => c == null);
             foreach (Creature creature in all.ToArray())
             {
-                if (!creature.Upright) creature.MoveLying(deltaTime);
+                if (!creature.Upright)
+                {
+                    creature.MoveLying(deltaTime);
+                    creature.FollowArms();
+                }
                 else if (creature.ragdoll.state == Ragdoll.State.Standing) creature.Walk(deltaTime);
             }
         }
@@ -367,6 +372,14 @@ namespace ThunderRoad
                 part.physicBody.velocity = new Vector3(v.x, 0f, v.z) * keep;
                 part.physicBody.angularVelocity *= keep;
             }
+        }
+
+        // The game's pins carry the physical arms to the pose the animation bones hold. Only the arms: a trunk and legs
+        // that followed the held lying pose would stop the body crawling and rolling.
+        void FollowArms()
+        {
+            foreach (RagdollPart part in ragdoll.parts)
+                if (part != null && !part.isSliced && part.type >= RagdollPart.Type.LeftArm && part.type <= RagdollPart.Type.RightHand) part.transform.rotation = part.bone.animation.rotation;
         }
 
         // A living creature back on its feet: the parts return to the standing layout (unless a lying clip holds them down).
