@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using ThunderRoad;
 using UnityEngine;
@@ -177,9 +178,15 @@ namespace RealisticDeaths.Tests
             var goblin = game.Spawn("goblin", health: 300f);
             foreach (var part in new[] { "Chest", "Spine", "Hips", "Chest", "Spine", "Hips", "LeftUpperArm", "RightUpperArm" })
                 game.Hit(goblin, part, DamageType.Slash, 8f, 0.04f, game.Player);
+            // It walks off before it collapses; the fall still bleeds from the wound where it is now.
+            goblin.WalkTo(new Vector3(3f, 0f, 4f));
             GameLoop.Wait(20f);
             foreach (var line in new[] { "pale goblin", "breathing hard goblin", "reel goblin", "collapse goblin", "fell Blood goblin" })
                 Assert.NotEmpty(game.Lines(line));
+            string fallen = game.Log.Substring(game.Log.IndexOf("fell Blood goblin"));
+            string at = fallen.Substring(fallen.IndexOf("effect PenetrationDeepBleeding at (") + 35).Split(')')[0];
+            float[] xyz = at.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            Assert.True(Vector3.Distance(new Vector3(xyz[0], xyz[1], xyz[2]), goblin.ragdoll.rootPart.transform.position) < 1f, at);
 
             game.Reset();
             game.Set("Wound Bleeding", 0);

@@ -2035,6 +2035,8 @@ namespace DeathCore
                 {
                     damageType = ThunderRoad.DamageType.Pierce
                 });
+            // A live bleed's hit lands where its wound is now, as the body may have moved since.
+            if (worst >= 0) { source.contactPoint = ((ThunderRoad.ThunderBehaviour)bleeds[worst].Part).transform.TransformPoint(bleeds[worst].LocalPoint); }
 
             ModLogger.LogDebug("collapse " + ((UnityEngine.Object)creature).name + " blood=" + bloodLoss.ToString("0.00"));
             // The wound is ended before the fall or the kill, so its speed, physics, anchor and
