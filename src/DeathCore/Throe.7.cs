@@ -63,7 +63,7 @@ internal static void ApplyEyeDroop(Creature target, float amount) {
   try{target.autoEyeClipsActive=false;closedEyes.Add(target);CoroutineRunner.StartRoutine(new EyeCloseRoutine(0){creature=target,closeScale=amount});}catch(System.Exception ex){ModLogger.LogError("eyes droop",ex);}
 }
 private static System.Collections.IEnumerator EyeDroopRoutine(Creature target, float closeScale) {
-  for(float elapsed=0f;elapsed<closeScale;elapsed+=Time.deltaTime){if(target==null||!RealisticDeaths.Settings.CloseEyes)yield break;try{target.closeAmount=Mathf.Lerp(target.closeAmount,1f,elapsed*6f);for(int index=0;index<target.allEyes.Count;index++){var eye=target.allEyes[index];if(eye==null)continue;eye.closeAmount=target.closeAmount;eye.SetClose();}}catch(System.Exception ex){ModLogger.LogError("close",ex);}yield return null;}
+  for(float elapsed=0f;elapsed<closeScale;elapsed+=Time.deltaTime){if(target==null||!RealisticDeaths.Settings.CloseEyes)yield break;try{target.closeAmount=Mathf.Lerp(target.closeAmount,closeScale,elapsed*6f);for(int index=0;index<target.allEyes.Count;index++){var eye=target.allEyes[index];if(eye==null)continue;eye.closeAmount=target.closeAmount;eye.SetClose();}}catch(System.Exception ex){ModLogger.LogError("close",ex);}yield return null;}
 }
 internal static void OpenEyes(Creature target) {
   // Only creatures recorded as closed are reopened, and their automatic eye clips come back.
