@@ -138,7 +138,7 @@ namespace DeathCore
             if (side >= 0)
             {
                 RagdollHand hand = side == 0 ? creature.handLeft : creature.handRight;
-                zone = part == (RagdollPart)hand ? Phase.Start : part == ((RagdollPart)hand).parentPart ? Phase.StartAlt : Phase.Middle;
+                zone = part == hand ? Phase.Start : part == hand.parentPart ? Phase.StartAlt : Phase.Middle;
                 return true;
             }
 

@@ -107,14 +107,14 @@ namespace DeathCore
 
         internal static string BankStatus()
         {
-            string text = "banks";
+            string summary = "banks";
             for (int i = 0; i < banks.Length; i++)
             {
                 // A dash means the bank has not loaded (yet or at all). Otherwise this shows its
                 // clip count.
-                text += " " + ((banks[i] != null && banks[i].sounds != null) ? banks[i].sounds.Count.ToString() : "-");
+                summary += " " + ((banks[i] != null && banks[i].sounds != null) ? banks[i].sounds.Count.ToString() : "-");
             }
-            return text;
+            return summary;
         }
 
         internal static void LoadSoundsFrom(string folder)
@@ -247,7 +247,7 @@ namespace DeathCore
                 if (!clip.GetData(samples, 0)) return null;
                 // A window is 20 ms of frames across all channels. At 44100 Hz in stereo that is
                 // 882 × 2 = 1764 samples.
-                int window = Mathf.Max(1, Mathf.RoundToInt((float)clip.frequency * 0.02f)) * channels;
+                int window = Mathf.Max(1, Mathf.RoundToInt(clip.frequency * 0.02f)) * channels;
                 // Rounds up so a partial window at the end still gets a frame.
                 int frames = (total + window - 1) / window;
                 float[] envelope = new float[frames];
@@ -257,7 +257,7 @@ namespace DeathCore
                     int start = i * window;
                     int end = Mathf.Min(total, start + window);
                     double sum = 0.0;
-                    for (int j = start; j < end; j++) sum += (double)(samples[j] * samples[j]);
+                    for (int j = start; j < end; j++) sum += samples[j] * samples[j];
                     // RMS over the window. The divisor uses the real length of the final, shorter
                     // window.
                     envelope[i] = Mathf.Sqrt((float)(sum / Mathf.Max(1, end - start)));

@@ -24,12 +24,12 @@ namespace DeathCore
 		{
 			// Frame-rate independent easing: at FadeSpeed 2.5 about 92% of the gap closes per
 			// second.
-			float num = 1f - Mathf.Exp(-Time.deltaTime * FadeSpeed);
-			for (int num2 = decals.Count - 1; num2 >= 0; num2--)
+			float step = 1f - Mathf.Exp(-Time.deltaTime * FadeSpeed);
+			for (int i = decals.Count - 1; i >= 0; i--)
 			{
-				if (!decals[num2].Shrink(num))
+				if (!decals[i].Shrink(step))
 				{
-					decals.RemoveAt(num2);
+					decals.RemoveAt(i);
 				}
 			}
 		}

@@ -431,7 +431,7 @@ namespace DeathCore
         private static readonly int SpeedParamHash = Animator.StringToHash("Injured");
         private static readonly int BreathHash = Animator.StringToHash("heavybreath");
         private static readonly int LocomotionHash = Animator.StringToHash("muffled");
-        private static int BaseLayer = -2;
+        private static int FullBodyLayer = -2;
         private static readonly int PlayStateHash = Animator.StringToHash("FullBody.Dynamic Loop");
         private static readonly int ClipModeHash = Animator.StringToHash("DynamicOneShot");
         internal static int MaxRetakes = 4;

@@ -68,10 +68,10 @@ namespace DeathCore
 				}
 				// Grows from the smaller size, so a shrinking refresh never snaps down from the
 				// old scale.
-				float num = ((currentSize > 0f) ? currentSize : decal.size.x);
+				float startSize = ((currentSize > 0f) ? currentSize : decal.size.x);
 				decal.size = new Vector3(size, size, Throe.DecalDepth);
 				decal.Play();
-				StartGrowing(Mathf.Min(num, size));
+				StartGrowing(Mathf.Min(startSize, size));
 			}
 			catch (Exception e)
 			{
@@ -107,14 +107,14 @@ namespace DeathCore
 				{
 					return false;
 				}
-				float num = decal.size.x;
-				currentSize += (num - currentSize) * step;
-				if (num - currentSize < 0.002f)
+				float fullSize = decal.size.x;
+				currentSize += (fullSize - currentSize) * step;
+				if (fullSize - currentSize < 0.002f)
 				{
-					currentSize = num;
+					currentSize = fullSize;
 				}
 				Grow();
-				return currentSize < num;
+				return currentSize < fullSize;
 			}
 			catch (Exception)
 			{
@@ -125,8 +125,8 @@ namespace DeathCore
 		private void Grow()
 		{
 			// Scales only x and y; depth is kept.
-			float num = currentSize / Mathf.Max(0.001f, decal.size.x);
-			decal.meshRenderer.transform.localScale = new Vector3(baseScale.x * num, baseScale.y * num, baseScale.z);
+			float scale = currentSize / Mathf.Max(0.001f, decal.size.x);
+			decal.meshRenderer.transform.localScale = new Vector3(baseScale.x * scale, baseScale.y * scale, baseScale.z);
 		}
 	}
 }

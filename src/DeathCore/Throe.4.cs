@@ -364,15 +364,15 @@ namespace DeathCore
 
 		internal bool AcceptsFinisher(Item item)
 		{
-			float num = UnityEngine.Time.time - StartTime;
+			float elapsed = UnityEngine.Time.time - StartTime;
 			// StartTime is shifted by holds, so the grace period counts only unheld time.
-			if (num < GraceTime)
+			if (elapsed < GraceTime)
 			{
 				return false;
 			}
 			// The item that caused the death can hit again only when not penetrating and more than
 			// 3 s in; any other item, or none, always can.
-			return item == null || item != SourceItem || (!item.isPenetrating && num > 3f);
+			return item == null || item != SourceItem || (!item.isPenetrating && elapsed > 3f);
 		}
 
 		// True while this is a running living fall.
@@ -401,10 +401,10 @@ namespace DeathCore
 			{
 				EndReason = "released";
 			}
-			bool flag = EndReason == "done";
+			bool finished = EndReason == "done";
 			// Natural end, a kill, or any reason starting with "hit" counts as a real death for
 			// the jaw.
-			bool flag2 = flag || EndReason == "killed" || EndReason.StartsWith("hit");
+			bool realDeath = finished || EndReason == "killed" || EndReason.StartsWith("hit");
 			phase = Phase.Done;
 			ThroesBlend = 0f;
 			ReleaseWeapon();
@@ -413,8 +413,8 @@ namespace DeathCore
 				ResolveDeath();
 			}
 			ReleaseRagdoll();
-			TriggerGroan(flag);
-			RefreshJaw(flag2);
+			TriggerGroan(finished);
+			RefreshJaw(realDeath);
 			// Eyes stay open when the body vanished or revived, and after a broken fall unless the
 			// creature is actually killed.
 			if (EndReason != "despawn" && EndReason != "gone" && EndReason != "revived")
@@ -425,7 +425,7 @@ namespace DeathCore
 				}
 			}
 			StopBleeding();
-			StopVoice(flag);
+			StopVoice(finished);
 			ModLogger.LogDebug("throes end " + creature.name + " reason=" + EndReason + " clips=" + ClipHistory + " traveled=" + GetDistanceTraveled().ToString("0.00"));
 		}
 
@@ -448,13 +448,13 @@ namespace DeathCore
 			if (LayerMaskCache == -1)
 			{
 				LayerMaskCache = 0;
-				string[] array = new string[3] { "Default", "NoLocomotion", "LocomotionOnly" };
-				foreach (string layerName in array)
+				string[] layerNames = new string[3] { "Default", "NoLocomotion", "LocomotionOnly" };
+				foreach (string layerName in layerNames)
 				{
-					int num = LayerMask.NameToLayer(layerName);
-					if (num >= 0)
+					int layer = LayerMask.NameToLayer(layerName);
+					if (layer >= 0)
 					{
-						LayerMaskCache |= 1 << num;
+						LayerMaskCache |= 1 << layer;
 					}
 				}
 				if (LayerMaskCache == 0)
@@ -520,17 +520,17 @@ namespace DeathCore
 		// must hold. A kinematic spell longer than KinematicTimeout ends the throes as "kinematic".
 		private bool UpdateKinematicPause()
 		{
-			bool flag = torsoPart.physicBody.isKinematic || ragdoll.state == Ragdoll.State.Frozen || ragdoll.state == Ragdoll.State.Kinematic;
+			bool kinematic = torsoPart.physicBody.isKinematic || ragdoll.state == Ragdoll.State.Frozen || ragdoll.state == Ragdoll.State.Kinematic;
 			float time = UnityEngine.Time.time;
-			if (!flag)
+			if (!kinematic)
 			{
 				if (KinematicStartTime >= 0f)
 				{
 					// The whole length of the hold is pushed onto the clocks so progress resumes
 					// where it stopped.
-					float num = time - KinematicStartTime;
+					float heldTime = time - KinematicStartTime;
 					KinematicStartTime = -1f;
-					ShiftTimers(num);
+					ShiftTimers(heldTime);
 					if (GroanSource != null && GroanPaused)
 					{
 						GroanSource.UnPause();
@@ -813,7 +813,7 @@ namespace DeathCore
 				return 1f;
 			}
 			// During a transition the incoming state's time is used.
-			return (animator.IsInTransition(BaseLayer) ? animator.GetNextAnimatorStateInfo(BaseLayer) : animator.GetCurrentAnimatorStateInfo(BaseLayer)).normalizedTime;
+			return (animator.IsInTransition(FullBodyLayer) ? animator.GetNextAnimatorStateInfo(FullBodyLayer) : animator.GetCurrentAnimatorStateInfo(FullBodyLayer)).normalizedTime;
 		}
 
 		private float GetFacingPitch()
@@ -959,7 +959,7 @@ namespace DeathCore
 			{
 				return false;
 			}
-			return !IsClipPlaying(animator, BaseLayer, 0.5f);
+			return !IsClipPlaying(animator, FullBodyLayer, 0.5f);
 		}
 
 		private void RetakeAnimation()
@@ -977,8 +977,8 @@ namespace DeathCore
 				// Clamped so an index left at -1 or past the end still picks an entry.
 				creature.PlayAnimation(animationClip, true, ClipEntries[Mathf.Clamp(ClipIndex, 0, ClipEntries.Count - 1)].pitch, null, IsLooping, false, false);
 				creature.animator.SetInteger(ClipModeHash, 0);
-				bool flag = SimulateAnimator();
-				ModLogger.LogDebug("retake " + creature.name + " #" + RetakeCount.ToString() + " ok=" + flag.ToString() + " " + DescribeAnimatorState());
+				bool simulated = SimulateAnimator();
+				ModLogger.LogDebug("retake " + creature.name + " #" + RetakeCount.ToString() + " ok=" + simulated.ToString() + " " + DescribeAnimatorState());
 			}
 			catch (Exception ex)
 			{
@@ -1001,9 +1001,9 @@ namespace DeathCore
 				if (UseBlendAnim && GetFullBodyLayer() >= 0)
 				{
 					// The same random start time is used on both layers so they stay in step.
-					float num = UnityEngine.Random.value;
-					animator.Play(PlayStateHash, BaseLayer, num);
-					animator.Play(736359815, 0, num);
+					float startTime = UnityEngine.Random.value;
+					animator.Play(PlayStateHash, FullBodyLayer, startTime);
+					animator.Play(BaseStateHash, 0, startTime);
 				}
 				for (int i = 0; i < 3 && !result; i++)
 				{

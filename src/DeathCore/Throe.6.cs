@@ -188,8 +188,8 @@ namespace DeathCore
         {
             // -2 means "not looked up yet". GetLayerIndex gives -1 when the layer is absent, and
             // that result is cached too.
-            if (BaseLayer == -2 && creature.animator != null) BaseLayer = creature.animator.GetLayerIndex("FullBody");
-            return BaseLayer;
+            if (FullBodyLayer == -2 && creature.animator != null) FullBodyLayer = creature.animator.GetLayerIndex("FullBody");
+            return FullBodyLayer;
         }
 
         private bool IsFullBodyPlaying()
@@ -198,8 +198,8 @@ namespace DeathCore
             if (animator == null || ClipName == null) return false;
             // Without a FullBody layer the clip is treated as playing.
             if (GetFullBodyLayer() < 0) return true;
-            if (animator.IsInTransition(BaseLayer)) return false;
-            if (!IsClipPlaying(animator, BaseLayer, 0.9f)) return false;
+            if (animator.IsInTransition(FullBodyLayer)) return false;
+            if (!IsClipPlaying(animator, FullBodyLayer, 0.9f)) return false;
             // Layer 0 must be empty or also play the clip above half weight.
             return animator.GetCurrentAnimatorClipInfo(0).Length == 0 || IsClipPlaying(animator, 0, 0.5f);
         }
@@ -217,13 +217,13 @@ namespace DeathCore
         {
             Animator animator = creature.animator;
             // Empty when there is no animator or the layer is unresolved or absent (-2 or -1).
-            if (animator == null || BaseLayer < 0) return "";
-            string text = "trans=" + animator.IsInTransition(BaseLayer);
-            foreach (AnimatorClipInfo info in animator.GetCurrentAnimatorClipInfo(BaseLayer))
+            if (animator == null || FullBodyLayer < 0) return "";
+            string state = "trans=" + animator.IsInTransition(FullBodyLayer);
+            foreach (AnimatorClipInfo info in animator.GetCurrentAnimatorClipInfo(FullBodyLayer))
             {
-                if (info.clip != null) text += " " + info.clip.name + "@" + info.weight.ToString("0.00");
+                if (info.clip != null) state += " " + info.clip.name + "@" + info.weight.ToString("0.00");
             }
-            return text;
+            return state;
         }
 
         private bool IsStanding()

@@ -92,7 +92,7 @@ namespace DeathCore
         private const RagdollPart.Type HeartPartMask = RagdollPart.Type.LeftLeg | RagdollPart.Type.LeftFoot;
         private const RagdollPart.Type BrainPartMask = RagdollPart.Type.RightLeg | RagdollPart.Type.RightFoot;
         private int frameCounter;
-        private const int HashSeed = 736359815;
+        private const int BaseStateHash = 736359815;
         private int RetakeCount;
         internal readonly Creature creature;
         private readonly Ragdoll ragdoll;

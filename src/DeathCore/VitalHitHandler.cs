@@ -194,23 +194,23 @@ namespace DeathCore
 				return;
 			}
 			RagdollPart headPart = creature.ragdoll.headPart;
-			RagdollPart item;
+			RagdollPart neckPart;
 			if (headPart != null)
 			{
-				item = headPart.parentPart;
+				neckPart = headPart.parentPart;
 			}
 			else
 			{
-				item = null;
+				neckPart = null;
 			}
 			// Head, neck and decapitation hits only, to keep the log short.
-			if (hitRagdollPart != headPart && hitRagdollPart != item && !damageStruct.sliceDone)
+			if (hitRagdollPart != headPart && hitRagdollPart != neckPart && !damageStruct.sliceDone)
 			{
 				return;
 			}
-			Item item2 = ((instance.sourceColliderGroup != null && instance.sourceColliderGroup.collisionHandler != null) ? instance.sourceColliderGroup.collisionHandler.item : null);
-			string text = ((damageStruct.damager != null && damageStruct.damager.data != null) ? damageStruct.damager.data.id : "none");
-			ModLogger.LogDebug("hit " + creature.name + " " + hitRagdollPart.name + " " + damageStruct.damageType.ToString() + " sliceDone=" + damageStruct.sliceDone.ToString() + " pen=" + damageStruct.penetration.ToString() + " speed=" + instance.impactVelocity.magnitude.ToString("0.0") + " item=" + ((item2 != null && item2.data != null) ? item2.data.id : "none") + " damager=" + text + " easyDismemberment=" + Damager.easyDismemberment.ToString());
+			Item sourceItem = ((instance.sourceColliderGroup != null && instance.sourceColliderGroup.collisionHandler != null) ? instance.sourceColliderGroup.collisionHandler.item : null);
+			string damagerId = ((damageStruct.damager != null && damageStruct.damager.data != null) ? damageStruct.damager.data.id : "none");
+			ModLogger.LogDebug("hit " + creature.name + " " + hitRagdollPart.name + " " + damageStruct.damageType.ToString() + " sliceDone=" + damageStruct.sliceDone.ToString() + " pen=" + damageStruct.penetration.ToString() + " speed=" + instance.impactVelocity.magnitude.ToString("0.0") + " item=" + ((sourceItem != null && sourceItem.data != null) ? sourceItem.data.id : "none") + " damager=" + damagerId + " easyDismemberment=" + Damager.easyDismemberment.ToString());
 		}
 
 		/// <summary>
@@ -391,7 +391,7 @@ namespace DeathCore
 			RagdollPart parentPart = headPart.parentPart;
 			// The part two steps below the head is treated as the upper chest, where the low
 			// throat and the heart are checked.
-			RagdollPart item = ((parentPart != null) ? parentPart.parentPart : null);
+			RagdollPart upperChest = ((parentPart != null) ? parentPart.parentPart : null);
 			Vector3 hitPoint = ((instance.contactPoint != Vector3.zero) ? instance.contactPoint : ragdollPart.transform.position);
 			bool stab = damageStruct.damageType == DamageType.Pierce;
 			if (ragdollPart == headPart)
@@ -420,7 +420,7 @@ namespace DeathCore
 					TrackStab(creature, instance, ragdollPart, hitPoint, Aim.Nape);
 				}
 			}
-			else if (ragdollPart == item)
+			else if (ragdollPart == upperChest)
 			{
 				if (DeathRules.IsNearNeck(creature, hitPoint) && !DeathRules.IsBehindHead(creature, hitPoint))
 				{
@@ -439,8 +439,8 @@ namespace DeathCore
 			{
 				return false;
 			}
-			Vector3 vector = ((creature.centerEyes != null) ? creature.centerEyes.up : Vector3.up);
-			return Vector3.Dot(point - DeathRules.GetMouthPosition(creature), vector) < -BelowEyeMargin;
+			Vector3 eyesUp = ((creature.centerEyes != null) ? creature.centerEyes.up : Vector3.up);
+			return Vector3.Dot(point - DeathRules.GetMouthPosition(creature), eyesUp) < -BelowEyeMargin;
 		}
 
 		/// <summary>
@@ -453,11 +453,11 @@ namespace DeathCore
 			if (ragdollPart == null && instance.targetColliderGroup != null)
 			{
 				RagdollPart[] parts = creature.ragdoll.parts;
-				foreach (RagdollPart ragdollPart2 in parts)
+				foreach (RagdollPart candidate in parts)
 				{
-					if (!(ragdollPart2 == null) && ragdollPart2.colliderGroup == instance.targetColliderGroup)
+					if (!(candidate == null) && candidate.colliderGroup == instance.targetColliderGroup)
 					{
-						ragdollPart = ragdollPart2;
+						ragdollPart = candidate;
 						break;
 					}
 				}
@@ -486,29 +486,29 @@ namespace DeathCore
 			// without a damager it is the reverse of the contact normal. A near-zero vector ends
 			// the check.
 			DamageStruct damageStruct = instance.damageStruct;
-			Vector3 vector = Vector3.zero;
+			Vector3 direction = Vector3.zero;
 			if (damageStruct.damager != null)
 			{
-				vector = damageStruct.damager.transform.forward;
-				if (Vector3.Dot(vector, instance.impactVelocity) < 0f)
+				direction = damageStruct.damager.transform.forward;
+				if (Vector3.Dot(direction, instance.impactVelocity) < 0f)
 				{
-					vector = -vector;
+					direction = -direction;
 				}
 			}
-			if (vector.sqrMagnitude < 0.0001f)
+			if (direction.sqrMagnitude < 0.0001f)
 			{
-				vector = -instance.contactNormal;
+				direction = -instance.contactNormal;
 			}
-			if (vector.sqrMagnitude < 0.0001f)
+			if (direction.sqrMagnitude < 0.0001f)
 			{
 				return;
 			}
-			vector.Normalize();
+			direction.Normalize();
 			// A non-negative MissValue stands in for the measured depth and decides at once;
 			// nothing is queued.
 			if (OrganHitTester.MissValue >= 0f)
 			{
-				if (ReachedOrgan(creature, aim, hitPoint, vector, OrganHitTester.MissValue, out var kind))
+				if (ReachedOrgan(creature, aim, hitPoint, direction, OrganHitTester.MissValue, out var kind))
 				{
 					MarkVital(creature, instance, aim + " " + kind);
 				}
@@ -516,8 +516,8 @@ namespace DeathCore
 			}
 			if (damageStruct.penetrationPoint != null)
 			{
-				float depth = Mathf.Max(0f, Vector3.Dot(damageStruct.penetrationPoint.position - hitPoint, vector));
-				if (ReachedOrgan(creature, aim, hitPoint, vector, depth, out string kind))
+				float depth = Mathf.Max(0f, Vector3.Dot(damageStruct.penetrationPoint.position - hitPoint, direction));
+				if (ReachedOrgan(creature, aim, hitPoint, direction, depth, out string kind))
 				{
 					MarkVital(creature, instance, aim + " " + kind);
 					return;
@@ -537,7 +537,7 @@ namespace DeathCore
 				Collision = instance,
 				Part = part,
 				LocalPoint = part.transform.InverseTransformPoint(hitPoint),
-				LocalDirection = part.transform.InverseTransformDirection(vector),
+				LocalDirection = part.transform.InverseTransformDirection(direction),
 				HitTime = Time.time,
 				HitAim = aim
 			});
@@ -580,30 +580,30 @@ namespace DeathCore
 		internal static void ProcessPendingHits()
 		{
 			float time = Time.time;
-			for (int num = pendingHits.Count - 1; num >= 0; num--)
+			for (int i = pendingHits.Count - 1; i >= 0; i--)
 			{
-				PendingHit pending = pendingHits[num];
+				PendingHit pending = pendingHits[i];
 				Creature target = pending.Target;
 				if (target == null || target.isKilled || !target.gameObject.activeInHierarchy || pending.Part == null || time - pending.HitTime > PendingHitLifetime)
 				{
-					pendingHits.RemoveAt(num);
+					pendingHits.RemoveAt(i);
 					continue;
 				}
 				DamageStruct damageStruct = pending.Collision.damageStruct;
 				if (damageStruct.hitRagdollPart != pending.Part || damageStruct.penetration == DamageStruct.Penetration.None)
 				{
-					pendingHits.RemoveAt(num);
+					pendingHits.RemoveAt(i);
 				}
 				else if (!(damageStruct.penetrationPoint == null))
 				{
-					Vector3 vector = pending.Part.transform.TransformPoint(pending.LocalPoint);
-					Vector3 vector2 = pending.Part.transform.TransformDirection(pending.LocalDirection);
+					Vector3 hitPoint = pending.Part.transform.TransformPoint(pending.LocalPoint);
+					Vector3 direction = pending.Part.transform.TransformDirection(pending.LocalDirection);
 					// Depth is measured along the stored direction, rebuilt from the part's
 					// current pose.
-					float depth = Mathf.Max(0f, Vector3.Dot(damageStruct.penetrationPoint.position - vector, vector2));
-					if (ReachedOrgan(target, pending.HitAim, vector, vector2, depth, out var kind))
+					float depth = Mathf.Max(0f, Vector3.Dot(damageStruct.penetrationPoint.position - hitPoint, direction));
+					if (ReachedOrgan(target, pending.HitAim, hitPoint, direction, depth, out var kind))
 					{
-						pendingHits.RemoveAt(num);
+						pendingHits.RemoveAt(i);
 						ApplyVitalKill(target, pending.Collision, pending.HitAim + " " + kind);
 					}
 				}
@@ -651,11 +651,11 @@ namespace DeathCore
 			}
 			// The contact point is used only within 0.6 m of the part's centre; otherwise the
 			// part's position stands in.
-			Vector3 vector = ((instance.contactPoint != Vector3.zero && (instance.contactPoint - ragdollPart.transform.position).sqrMagnitude < 0.36f) ? instance.contactPoint : ragdollPart.transform.position);
+			Vector3 hitPoint = ((instance.contactPoint != Vector3.zero && (instance.contactPoint - ragdollPart.transform.position).sqrMagnitude < 0.36f) ? instance.contactPoint : ragdollPart.transform.position);
 			int leg = Throe.GetFootIndex(creature, ragdollPart);
 			// Arm side is only looked up when the part is not a leg; -1 means neither.
 			int arm = ((leg < 0) ? Throe.GetTouchingSide(creature, ragdollPart) : (-1));
-			OpenWound(creature, instance, ragdollPart, vector, leg);
+			OpenWound(creature, instance, ragdollPart, hitPoint, leg);
 			float weight = HitWeight(damageStruct);
 			if (weight <= 0f)
 			{
@@ -721,7 +721,7 @@ namespace DeathCore
 			}
 			bool stab = damageStruct.penetration != DamageStruct.Penetration.None;
 			RagdollPart headPart = creature.ragdoll.headPart;
-			RagdollPart item = headPart.parentPart;
+			RagdollPart neckPart = headPart.parentPart;
 			float intensity;
 			bool fault = false;
 			if (!stab)
@@ -733,7 +733,7 @@ namespace DeathCore
 				intensity = FemoralArteryDepth;
 				fault = true;
 			}
-			else if (part == item)
+			else if (part == neckPart)
 			{
 				intensity = NeckDepth;
 				fault = !DeathRules.IsBehindHead(creature, hitPoint);
@@ -761,30 +761,30 @@ namespace DeathCore
 		{
 			// Walks foot to knee to hip for both legs; the other leg's hip sets which direction
 			// counts as the inner thigh.
-			RagdollPart ragdollPart = ((leg == 0) ? creature.footLeft : creature.footRight);
-			RagdollPart ragdollPart2 = ((leg == 0) ? creature.footRight : creature.footLeft);
-			RagdollPart ragdollPart3 = ((ragdollPart != null) ? ragdollPart.parentPart : null);
-			RagdollPart ragdollPart4 = ((ragdollPart3 != null) ? ragdollPart3.parentPart : null);
-			RagdollPart ragdollPart5 = ((ragdollPart2 != null && ragdollPart2.parentPart != null) ? ragdollPart2.parentPart.parentPart : null);
-			if (ragdollPart4 == null || ragdollPart5 == null || part != ragdollPart4)
+			RagdollPart foot = ((leg == 0) ? creature.footLeft : creature.footRight);
+			RagdollPart otherFoot = ((leg == 0) ? creature.footRight : creature.footLeft);
+			RagdollPart knee = ((foot != null) ? foot.parentPart : null);
+			RagdollPart hip = ((knee != null) ? knee.parentPart : null);
+			RagdollPart otherHip = ((otherFoot != null && otherFoot.parentPart != null) ? otherFoot.parentPart.parentPart : null);
+			if (hip == null || otherHip == null || part != hip)
 			{
 				return false;
 			}
-			Vector3 position = ragdollPart4.transform.position;
-			Vector3 vector = ragdollPart3.transform.position - position;
-			if (vector.sqrMagnitude < 0.01f)
+			Vector3 position = hip.transform.position;
+			Vector3 thigh = knee.transform.position - position;
+			if (thigh.sqrMagnitude < 0.01f)
 			{
 				return false;
 			}
 			// Fraction along hip to knee, for example 0.5 at mid-thigh; only 0.05 to 0.7 counts,
 			// with the point offset toward the other leg by more than FemoralMargin.
-			float num = Vector3.Dot(hitPoint - position, vector) / vector.sqrMagnitude;
-			Vector3 normalized = vector.normalized;
-			Vector3 normalized2 = Vector3.ProjectOnPlane(ragdollPart5.transform.position - position, normalized).normalized;
-			float num2 = Vector3.Dot(Vector3.ProjectOnPlane(hitPoint - position, normalized), normalized2);
-			bool flag = num >= 0.05f && num <= 0.7f && num2 > FemoralMargin;
-			ModLogger.LogDebug("femoral " + creature.name + " " + (flag ? "artery" : "miss") + " t=" + num.ToString("0.00") + " m=" + num2.ToString("0.000"));
-			return flag;
+			float along = Vector3.Dot(hitPoint - position, thigh) / thigh.sqrMagnitude;
+			Vector3 thighAxis = thigh.normalized;
+			Vector3 inward = Vector3.ProjectOnPlane(otherHip.transform.position - position, thighAxis).normalized;
+			float inset = Vector3.Dot(Vector3.ProjectOnPlane(hitPoint - position, thighAxis), inward);
+			bool isArtery = along >= 0.05f && along <= 0.7f && inset > FemoralMargin;
+			ModLogger.LogDebug("femoral " + creature.name + " " + (isArtery ? "artery" : "miss") + " t=" + along.ToString("0.00") + " m=" + inset.ToString("0.000"));
+			return isArtery;
 		}
 
 		/// <summary>
@@ -793,11 +793,11 @@ namespace DeathCore
 		/// </summary>
 		private static float HitWeight(DamageStruct damageStruct)
 		{
-			bool flag = damageStruct.penetration != DamageStruct.Penetration.None;
+			bool penetrated = damageStruct.penetration != DamageStruct.Penetration.None;
 			switch (damageStruct.damageType)
 			{
 			case DamageType.Slash:
-				if (!flag)
+				if (!penetrated)
 				{
 					return 0.15f;
 				}
@@ -807,7 +807,7 @@ namespace DeathCore
 				}
 				return 1f;
 			case DamageType.Pierce:
-				if (!flag)
+				if (!penetrated)
 				{
 					return 0.1f;
 				}
@@ -841,13 +841,13 @@ namespace DeathCore
 			}
 			RagdollPart headPart = creature.ragdoll.headPart;
 			// The neck and upper chest are excluded so those stabs are left to the vital checks.
-			RagdollPart item = ((headPart.parentPart != null) ? headPart.parentPart.parentPart : null);
-			if (part == item || part == headPart.parentPart)
+			RagdollPart upperChest = ((headPart.parentPart != null) ? headPart.parentPart.parentPart : null);
+			if (part == upperChest || part == headPart.parentPart)
 			{
 				return false;
 			}
-			Vector3 vector = ((instance.contactPoint != Vector3.zero) ? instance.contactPoint : part.transform.position);
-			return Mathf.Abs(Vector3.Dot(vector - part.transform.position, creature.transform.right)) < SideTolerance;
+			Vector3 hitPoint = ((instance.contactPoint != Vector3.zero) ? instance.contactPoint : part.transform.position);
+			return Mathf.Abs(Vector3.Dot(hitPoint - part.transform.position, creature.transform.right)) < SideTolerance;
 		}
 
 		internal static float GetLimbDamage(Creature creature, int side)
@@ -866,11 +866,11 @@ namespace DeathCore
 		{
 			injuries.Remove(creature);
 			knockoutFrames.Remove(creature);
-			for (int num = pendingHits.Count - 1; num >= 0; num--)
+			for (int i = pendingHits.Count - 1; i >= 0; i--)
 			{
-				if (pendingHits[num].Target == creature)
+				if (pendingHits[i].Target == creature)
 				{
-					pendingHits.RemoveAt(num);
+					pendingHits.RemoveAt(i);
 				}
 			}
 		}

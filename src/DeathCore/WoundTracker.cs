@@ -543,17 +543,17 @@ namespace DeathCore
             wound.cryKind = 1;
             wound.cryTime = now + UnityEngine.Random.Range(0.03f, 0.12f);
             wound.cryDeadline = wound.cryTime + 2f;
-            ModLogger.LogDebug("rib pain " + ((UnityEngine.Object)target).name);
+            ModLogger.LogDebug("rib pain " + target.name);
 
             if (!wound.IsStanding) { return true; }
             try
             {
                 // The stagger follows the impact velocity, flattened to the ground. A negligible
                 // impact, or one that is purely vertical, falls back to pushing backwards.
-                UnityEngine.Vector3 push = collision.impactVelocity.sqrMagnitude > 0.01f ? collision.impactVelocity : -((ThunderRoad.ThunderBehaviour)target).transform.forward;
+                UnityEngine.Vector3 push = collision.impactVelocity.sqrMagnitude > 0.01f ? collision.impactVelocity : -target.transform.forward;
 
                 push.y = 0f;
-                target.ForceStagger(push.sqrMagnitude > 0.0001f ? push.normalized : -((ThunderRoad.ThunderBehaviour)target).transform.forward, StaggerEffect, ThunderRoad.RagdollPart.Type.Torso);
+                target.ForceStagger(push.sqrMagnitude > 0.0001f ? push.normalized : -target.transform.forward, StaggerEffect, ThunderRoad.RagdollPart.Type.Torso);
             }
             catch (Exception error)
             {
@@ -585,18 +585,17 @@ namespace DeathCore
             if (rate <= 0f || part == null) { return; }
 
             WoundTracker wound = GetOrCreate(target);
-            List<BleedWound> list = wound.bleeds;
             BleedWound bleed = default(BleedWound);
 
             bleed.Part = part;
-            bleed.LocalPoint = ((ThunderRoad.ThunderBehaviour)part).transform.InverseTransformPoint(point);
-            bleed.LocalDirection = ((ThunderRoad.ThunderBehaviour)part).transform.InverseTransformDirection(direction.sqrMagnitude > 0.0001f ? direction.normalized : ((ThunderRoad.ThunderBehaviour)part).transform.forward);
+            bleed.LocalPoint = part.transform.InverseTransformPoint(point);
+            bleed.LocalDirection = part.transform.InverseTransformDirection(direction.sqrMagnitude > 0.0001f ? direction.normalized : part.transform.forward);
             bleed.Rate = rate;
             bleed.IsArtery = artery;
             bleed.Source = source;
-            list.Add(bleed);
+            wound.bleeds.Add(bleed);
             wound.shock = UnityEngine.Mathf.Min(0.4f, wound.shock + (artery ? 0.3f : 0.1f));
-            ModLogger.LogDebug("bleed " + ((UnityEngine.Object)target).name + " " + ((UnityEngine.Object)part).name + " rate=" + rate.ToString("0.0000") + (artery ? " artery" : "") + " total=" + wound.TotalBleedRate.ToString("0.0000"));
+            ModLogger.LogDebug("bleed " + target.name + " " + part.name + " rate=" + rate.ToString("0.0000") + (artery ? " artery" : "") + " total=" + wound.TotalBleedRate.ToString("0.0000"));
         }
 
         // A strike to the face: a nose bleed for a while.
@@ -619,7 +618,7 @@ namespace DeathCore
             }
             wound.noseBleedUntil = UnityEngine.Mathf.Max(wound.noseBleedUntil, now + UnityEngine.Random.Range(bleedDurationMin, bleedDurationMax));
             wound.AddFaceStain(1f);
-            ModLogger.LogDebug("nosebleed " + ((UnityEngine.Object)target).name + " for " + (wound.noseBleedUntil - now).ToString("0") + "s");
+            ModLogger.LogDebug("nosebleed " + target.name + " for " + (wound.noseBleedUntil - now).ToString("0") + "s");
         }
 
         internal static void StartLungCollapse(ThunderRoad.Creature target)
@@ -630,7 +629,7 @@ namespace DeathCore
 
             wound.lungCollapsed = true;
             wound.nextCoughTime = UnityEngine.Time.time + UnityEngine.Random.Range(1.5f, 3f);
-            ModLogger.LogDebug("lung " + ((UnityEngine.Object)target).name);
+            ModLogger.LogDebug("lung " + target.name);
         }
 
         internal static UnityEngine.Vector3 HeadPoint(ThunderRoad.Creature target)
@@ -668,7 +667,7 @@ namespace DeathCore
             float strength = UnityEngine.Mathf.Clamp01((noseBleedUntil - now) / UnityEngine.Mathf.Max(1f, noseBleedUntil - noseStart));
             nextNoseDrip = now + noseDripInterval * UnityEngine.Random.Range(0.7f, 1.3f) / UnityEngine.Mathf.Lerp(0.5f, 1.2f, strength);
             UnityEngine.Vector3 nose = HeadPoint(creature);
-            if (Throe.SpawnBloodDrip(nose, UnityEngine.Vector3.Slerp(DeathRules.GetGazeDirection(creature), UnityEngine.Vector3.down, 0.75f), ((ThunderRoad.ThunderBehaviour)head).transform, decalSize * UnityEngine.Mathf.Lerp(0.5f, 1f, strength))) { noseDripCount++; }
+            if (Throe.SpawnBloodDrip(nose, UnityEngine.Vector3.Slerp(DeathRules.GetGazeDirection(creature), UnityEngine.Vector3.down, 0.75f), head.transform, decalSize * UnityEngine.Mathf.Lerp(0.5f, 1f, strength))) { noseDripCount++; }
             if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.3f && Throe.SpawnFloorBlood(nose, 0.04f + UnityEngine.Random.value * 0.03f)) { bloodMarkCount++; }
             if (UnityEngine.Random.value < 0.35f) { AddFaceStain(0.6f); }
         }
@@ -701,7 +700,7 @@ namespace DeathCore
             if (wound.lungCollapsed || wound.punctureTime >= 0f || UnityEngine.Random.value >= ((wound.ribBreakCount > 1) ? punctureChanceRepeat : punctureChanceFirst)) { return; }
 
             wound.punctureTime = UnityEngine.Time.time + UnityEngine.Random.Range(punctureDelayMin, punctureDelayMax);
-            ModLogger.LogDebug("rib puncture " + ((UnityEngine.Object)target).name + " in " + (wound.punctureTime - UnityEngine.Time.time).ToString("0") + "s");
+            ModLogger.LogDebug("rib puncture " + target.name + " in " + (wound.punctureTime - UnityEngine.Time.time).ToString("0") + "s");
         }
 
         private void AddMouthStain(float strength)
@@ -734,7 +733,7 @@ namespace DeathCore
             UnityEngine.Vector3 mouth = DeathRules.GetMouthPosition(creature);
             UnityEngine.Vector3 gaze = DeathRules.GetGazeDirection(creature);
 
-            Throe.SpawnBloodDrip(mouth + gaze * 0.015f, UnityEngine.Vector3.Slerp(gaze, UnityEngine.Vector3.down, 0.8f), ((ThunderRoad.ThunderBehaviour)head).transform, decalSize * 0.8f);
+            Throe.SpawnBloodDrip(mouth + gaze * 0.015f, UnityEngine.Vector3.Slerp(gaze, UnityEngine.Vector3.down, 0.8f), head.transform, decalSize * 0.8f);
 
             if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.3f && Throe.SpawnFloorBlood(mouth + gaze * 0.03f, 0.04f + UnityEngine.Random.value * 0.03f)) { bloodMarkCount++; }
             if (UnityEngine.Random.value < 0.3f) { AddMouthStain(0.6f); }
@@ -760,7 +759,7 @@ namespace DeathCore
 
             if (BloodActive)
             {
-                Throe.SpawnBloodDrip(mouth + gaze * 0.02f, UnityEngine.Vector3.Slerp(gaze, UnityEngine.Vector3.down, 0.35f), ((ThunderRoad.ThunderBehaviour)head).transform, coughDecalSize);
+                Throe.SpawnBloodDrip(mouth + gaze * 0.02f, UnityEngine.Vector3.Slerp(gaze, UnityEngine.Vector3.down, 0.35f), head.transform, coughDecalSize);
                 if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.5f && Throe.SpawnFloorBlood(mouth + gaze * 0.15f, 0.05f + UnityEngine.Random.value * 0.04f)) { bloodMarkCount++; }
                 if (faceStainCount < 8 && Throe.SpawnRevealStain(creature, revealControllers, mouth - up * 0.012f, gaze, up, 0.05f, 0.8f, false)) { faceStainCount++; }
             }
@@ -831,7 +830,7 @@ namespace DeathCore
             // return above. EndWound unsubscribes both hands.
             if (hand != null) { hand.OnGrabEvent += wound.OnHandGrab; }
 
-            ModLogger.LogDebug("dead arm " + ((UnityEngine.Object)target).name + " " + ((side == 0) ? "left" : "right"));
+            ModLogger.LogDebug("dead arm " + target.name + " " + ((side == 0) ? "left" : "right"));
             wound.UpdateSpeed();
             wound.HoldPhysics();
         }
@@ -847,7 +846,7 @@ namespace DeathCore
             {
                 creature.ragdoll.forcePhysic.Add((object)this);
                 physicsForced = true;
-                ModLogger.LogDebug("physics held " + ((UnityEngine.Object)creature).name + ((LimpLeg >= 0) ? " limp" : "") + ((armDead[0] || armDead[1]) ? " dead arm" : ""));
+                ModLogger.LogDebug("physics held " + creature.name + ((LimpLeg >= 0) ? " limp" : "") + ((armDead[0] || armDead[1]) ? " dead arm" : ""));
             }
             catch (Exception error)
             {
@@ -880,7 +879,7 @@ namespace DeathCore
             {
                 ModLogger.LogError("regrab", error);
             }
-            ModLogger.LogDebug("regrab blocked " + ((UnityEngine.Object)creature).name + " " + ((index == 0) ? "left" : "right") + " " + ((handle != null) ? ((ThunderRoad.Interactable)handle).name : "?"));
+            ModLogger.LogDebug("regrab blocked " + creature.name + " " + ((index == 0) ? "left" : "right") + " " + ((handle != null) ? handle.name : "?"));
         }
 
         private float BleedFactor(int index)
@@ -952,7 +951,7 @@ namespace DeathCore
             if (walk >= 1f && run >= 1f && !speedModified) { return; }
             if (UnityEngine.Mathf.Abs(walk - lastWalkSpeed) > 0.01f || UnityEngine.Mathf.Abs(run - lastRunSpeed) > 0.01f)
             {
-                ModLogger.LogDebug("speed " + ((UnityEngine.Object)creature).name + " walk=" + walk.ToString("0.00") + " run=" + run.ToString("0.00") + ((leg >= 0) ? " limp " + ((leg == 0) ? "left" : "right") : "") + ((bloodLoss >= bloodLossThreshold) ? " blood loss" : ""));
+                ModLogger.LogDebug("speed " + creature.name + " walk=" + walk.ToString("0.00") + " run=" + run.ToString("0.00") + ((leg >= 0) ? " limp " + ((leg == 0) ? "left" : "right") : "") + ((bloodLoss >= bloodLossThreshold) ? " blood loss" : ""));
 
                 lastWalkSpeed = walk;
                 lastRunSpeed = run;
@@ -1094,7 +1093,7 @@ namespace DeathCore
             limpPhase = UnityEngine.Mathf.MoveTowards(limpPhase, planted ? 1f : 0f, deltaTime * 6f);
 
             float speedScale = UnityEngine.Mathf.Clamp01(speed);
-            UnityEngine.Vector3 sideDirection = (leg == 0) ? -((ThunderRoad.ThunderBehaviour)creature).transform.right : ((ThunderRoad.ThunderBehaviour)creature).transform.right;
+            UnityEngine.Vector3 sideDirection = (leg == 0) ? -creature.transform.right : creature.transform.right;
 
             // The chest leans over the bad leg.
             Throe.RotateTowardsDirection(chestBone, chestBone.position - rootBone.position, sideDirection, limpForce * limpPhase * speedScale);
@@ -1112,7 +1111,7 @@ namespace DeathCore
             if (!loggedLimp && limpStrength > 1f)
             {
                 loggedLimp = true;
-                ModLogger.LogDebug("limp rig " + ((UnityEngine.Object)creature).name + " " + ((leg == 0) ? "left" : "right") + " speed=" + speed.ToString("0.00"));
+                ModLogger.LogDebug("limp rig " + creature.name + " " + ((leg == 0) ? "left" : "right") + " speed=" + speed.ToString("0.00"));
             }
         }
 
@@ -1136,7 +1135,7 @@ namespace DeathCore
         {
             get
             {
-                return creature != null && ((ThunderRoad.ThunderBehaviour)creature).gameObject.activeInHierarchy && !creature.isKilled && !ended;
+                return creature != null && creature.gameObject.activeInHierarchy && !creature.isKilled && !ended;
             }
         }
 
@@ -1183,7 +1182,7 @@ namespace DeathCore
             if (now >= nextLogTime)
             {
                 nextLogTime = now + 5f;
-                ModLogger.LogDebug("wounded " + ((UnityEngine.Object)creature).name + " t=" + (now - startTime).ToString("0") + "s " + DebugSummary());
+                ModLogger.LogDebug("wounded " + creature.name + " t=" + (now - startTime).ToString("0") + "s " + DebugSummary());
             }
 
             bool unconscious = IsUnconscious;
@@ -1255,8 +1254,8 @@ namespace DeathCore
             if (worst < 0) { return; }
 
             BleedWound source = bleeds[worst];
-            UnityEngine.Vector3 point = ((ThunderRoad.ThunderBehaviour)source.Part).transform.TransformPoint(source.LocalPoint);
-            UnityEngine.Vector3 direction = ((ThunderRoad.ThunderBehaviour)source.Part).transform.TransformDirection(source.LocalDirection);
+            UnityEngine.Vector3 point = source.Part.transform.TransformPoint(source.LocalPoint);
+            UnityEngine.Vector3 direction = source.Part.transform.TransformDirection(source.LocalDirection);
             float factor = BleedFactor(worst);
 
             // An artery spurts with each heartbeat.
@@ -1264,7 +1263,7 @@ namespace DeathCore
             {
                 // At 130 bpm one beat is 60 / 130, about 0.46 s, varied by ±5%.
                 nextBeatTime = now + 60f / heartRateBpm * UnityEngine.Random.Range(0.95f, 1.05f);
-                if (Throe.SpawnBloodDrip(point, direction, ((ThunderRoad.ThunderBehaviour)source.Part).transform, beatDecalSize * factor)) { beatCount++; }
+                if (Throe.SpawnBloodDrip(point, direction, source.Part.transform, beatDecalSize * factor)) { beatCount++; }
             }
 
             // A bead of blood, more of them the harder it bleeds.
@@ -1274,7 +1273,7 @@ namespace DeathCore
             // to 2.5. A rate of 0.01 at 100% gives 1.5, so 0.8 s becomes about 0.53 s before the
             // ±30% jitter. Weak bleeds are never slower than twice the base interval.
             nextDripTime = now + dripInterval * UnityEngine.Random.Range(0.7f, 1.3f) / UnityEngine.Mathf.Clamp(source.Rate * bleedScale * 150f, 0.5f, 2.5f);
-            if (Throe.SpawnBloodDrip(point, UnityEngine.Vector3.Lerp(direction, UnityEngine.Vector3.down, 0.6f), ((ThunderRoad.ThunderBehaviour)source.Part).transform, dripSize * factor)) { dripCount++; }
+            if (Throe.SpawnBloodDrip(point, UnityEngine.Vector3.Lerp(direction, UnityEngine.Vector3.down, 0.6f), source.Part.transform, dripSize * factor)) { dripCount++; }
             if (bloodMarkCount < RealisticDeaths.Settings.BloodMarks && UnityEngine.Random.value < 0.35f && Throe.SpawnFloorBlood(point, 0.06f + UnityEngine.Random.value * 0.05f)) { bloodMarkCount++; }
         }
 
@@ -1344,7 +1343,7 @@ namespace DeathCore
                 if (tenth != lastPaleTenth)
                 {
                     lastPaleTenth = tenth;
-                    ModLogger.LogDebug("pale " + ((UnityEngine.Object)creature).name + " " + target.ToString("0.00") + " blood=" + bloodLoss.ToString("0.00"));
+                    ModLogger.LogDebug("pale " + creature.name + " " + target.ToString("0.00") + " blood=" + bloodLoss.ToString("0.00"));
                 }
             }
             catch (Exception error)
@@ -1417,11 +1416,11 @@ namespace DeathCore
 
             try
             {
-                UnityEngine.Vector3 direction = (leg == 0) ? -((ThunderRoad.ThunderBehaviour)creature).transform.right : ((ThunderRoad.ThunderBehaviour)creature).transform.right;
+                UnityEngine.Vector3 direction = (leg == 0) ? -creature.transform.right : creature.transform.right;
 
                 creature.ForceStagger(direction, HeavyStaggerEffect, (leg == 0) ? ThunderRoad.RagdollPart.Type.LeftLeg : ThunderRoad.RagdollPart.Type.RightLeg);
                 buckleCount++;
-                ModLogger.LogDebug("buckle " + ((UnityEngine.Object)creature).name + " " + ((leg == 0) ? "left" : "right"));
+                ModLogger.LogDebug("buckle " + creature.name + " " + ((leg == 0) ? "left" : "right"));
             }
             catch (Exception error)
             {
@@ -1431,7 +1430,7 @@ namespace DeathCore
 
         private void OnWake(float now)
         {
-            ModLogger.LogDebug("woke " + ((UnityEngine.Object)creature).name + " state=" + creature.ragdoll.state.ToString());
+            ModLogger.LogDebug("woke " + creature.name + " state=" + creature.ragdoll.state.ToString());
             if (eyesClosed)
             {
                 eyesClosed = false;
@@ -1442,7 +1441,7 @@ namespace DeathCore
             groggyDuration = RealisticDeaths.Settings.Groggy;
             groggyUntil = groggyDuration > 0f ? now + groggyDuration : -1f;
 
-            if (groggyDuration > 0f) { ModLogger.LogDebug("groggy " + ((UnityEngine.Object)creature).name + " " + groggyDuration.ToString("0") + "s"); }
+            if (groggyDuration > 0f) { ModLogger.LogDebug("groggy " + creature.name + " " + groggyDuration.ToString("0") + "s"); }
         }
 
         private void UpdateLegDown(float now)
@@ -1465,7 +1464,7 @@ namespace DeathCore
                     cryKind = 3;
                     cryTime = now + UnityEngine.Random.Range(0.3f, 0.7f);
                 }
-                ModLogger.LogDebug("leg gives way " + ((UnityEngine.Object)creature).name + " " + ((downLeg == 0) ? "left" : "right"));
+                ModLogger.LogDebug("leg gives way " + creature.name + " " + ((downLeg == 0) ? "left" : "right"));
             }
 
             // The no-stand-up modifier is added again every tick while the leg is down, keyed by
@@ -1480,7 +1479,7 @@ namespace DeathCore
                 {
                     ragdoll.CancelGetUp(true);
                     ragdoll.ResetPinForce(true, false, 0);
-                    ModLogger.LogDebug("stand stopped " + ((UnityEngine.Object)creature).name);
+                    ModLogger.LogDebug("stand stopped " + creature.name);
                 }
                 else if (ragdoll.state == ThunderRoad.Ragdoll.State.Standing || ragdoll.state == ThunderRoad.Ragdoll.State.NoPhysic)
                 {
@@ -1529,7 +1528,7 @@ namespace DeathCore
                 if (!speak.voiceData.TryGetDialog(hash, out dialog)) { return; }
                 speak.Play(hash);
                 cryCount++;
-                ModLogger.LogDebug("cry " + ((UnityEngine.Object)creature).name + " " + dialog.id);
+                ModLogger.LogDebug("cry " + creature.name + " " + dialog.id);
             }
             catch (Exception error)
             {
@@ -1561,13 +1560,13 @@ namespace DeathCore
             nextReelTime = now + UnityEngine.Random.Range(6f, 10f);
             try
             {
-                creature.ForceStagger(-((ThunderRoad.ThunderBehaviour)creature).transform.forward, StaggerEffect, ThunderRoad.RagdollPart.Type.Torso);
+                creature.ForceStagger(-creature.transform.forward, StaggerEffect, ThunderRoad.RagdollPart.Type.Torso);
             }
             catch (Exception error)
             {
                 ModLogger.LogError("reel", error);
             }
-            ModLogger.LogDebug("reel " + ((UnityEngine.Object)creature).name + " blood=" + bloodLoss.ToString("0.00"));
+            ModLogger.LogDebug("reel " + creature.name + " blood=" + bloodLoss.ToString("0.00"));
         }
 
         private bool IsUnconscious
@@ -1603,7 +1602,7 @@ namespace DeathCore
 
         private void SetMood(Mood next, float now)
         {
-            ModLogger.LogDebug("mood " + ((UnityEngine.Object)creature).name + " " + mood + " -> " + next + " shock=" + ShockLevel.ToString("0.00"));
+            ModLogger.LogDebug("mood " + creature.name + " " + mood + " -> " + next + " shock=" + ShockLevel.ToString("0.00"));
 
             if (next == Mood.BackOff)
             {
@@ -1634,7 +1633,7 @@ namespace DeathCore
 
         private void DropWeapons(Mood next)
         {
-            ModLogger.LogDebug("drops weapons " + ((UnityEngine.Object)creature).name + " " + next);
+            ModLogger.LogDebug("drops weapons " + creature.name + " " + next);
 
             for (int side = 0; side < 2; side++)
             {
@@ -1661,13 +1660,13 @@ namespace DeathCore
 
             if (move == null) { return; }
 
-            UnityEngine.Vector3 position = ((ThunderRoad.ThunderBehaviour)creature).transform.position;
-            UnityEngine.Vector3 away = position - ((ThunderRoad.ThunderBehaviour)player).transform.position;
+            UnityEngine.Vector3 position = creature.transform.position;
+            UnityEngine.Vector3 away = position - player.transform.position;
 
             away.y = 0f;
             float distance = away.magnitude;
 
-            UnityEngine.Vector3 awayDirection = distance > 0.01f ? away / distance : -((ThunderRoad.ThunderBehaviour)creature).transform.forward;
+            UnityEngine.Vector3 awayDirection = distance > 0.01f ? away / distance : -creature.transform.forward;
 
             try
             {
@@ -1690,7 +1689,7 @@ namespace DeathCore
                     // The goal is dropped when it is within 1.2 m, or when it is no longer at
                     // least half a metre further from the player, along the away line, than the
                     // creature now is.
-                    if (!hasGoal || toGoal.magnitude < 1.2f || UnityEngine.Vector3.Dot(moveGoal - ((ThunderRoad.ThunderBehaviour)player).transform.position, awayDirection) < distance + 0.5f) { hasGoal = false; }
+                    if (!hasGoal || toGoal.magnitude < 1.2f || UnityEngine.Vector3.Dot(moveGoal - player.transform.position, awayDirection) < distance + 0.5f) { hasGoal = false; }
 
                     if (!hasGoal || StepMove(move, moveGoal, fleeing ? fleeSpeed : guardDistance, fleeing ? 1f : 0f) == MoveFailure) { hasGoal = PickGoal(move, position, awayDirection, fleeing ? fleeDistance : guardOffset, fleeing ? fleeSpeed : guardDistance, fleeing ? 1f : 0f); }
                 }
@@ -1698,7 +1697,7 @@ namespace DeathCore
                 if ((caught || fleeing && !hasGoal) && mood != Mood.BackOff)
                 {
                     // Caught up with, or nowhere to go: it cowers.
-                    ModLogger.LogDebug("cower " + ((UnityEngine.Object)creature).name + " " + (caught ? "caught" : "trapped") + " dist=" + distance.ToString("0.0") + " mood=" + mood);
+                    ModLogger.LogDebug("cower " + creature.name + " " + (caught ? "caught" : "trapped") + " dist=" + distance.ToString("0.0") + " mood=" + mood);
                     move.StopMove();
                     hasGoal = false;
                     if (fear != null) { fear.Panic(UnityEngine.Random.Range(4f, 7f)); }
@@ -1740,7 +1739,7 @@ namespace DeathCore
                 if (StepMove(move, candidate, speed, runFactor) == MoveFailure) { continue; }
 
                 moveGoal = candidate;
-                ModLogger.LogDebug("goal " + ((UnityEngine.Object)creature).name + " " + mood + " " + range.ToString("0.0") + "m turn=" + goalTurns[index].ToString("0"));
+                ModLogger.LogDebug("goal " + creature.name + " " + mood + " " + range.ToString("0.0") + "m turn=" + goalTurns[index].ToString("0"));
                 return true;
             }
             return false;
@@ -1863,7 +1862,7 @@ namespace DeathCore
                 if (!loggedBreathing)
                 {
                     loggedBreathing = true;
-                    ModLogger.LogDebug("breathing hard " + ((UnityEngine.Object)creature).name + " blood=" + bloodLoss.ToString("0.00"));
+                    ModLogger.LogDebug("breathing hard " + creature.name + " blood=" + bloodLoss.ToString("0.00"));
                 }
             }
             catch (Exception error)
@@ -1882,7 +1881,7 @@ namespace DeathCore
             if (head == null) { return null; }
             UnityEngine.GameObject holder = new UnityEngine.GameObject("RealisticDeaths Breath");
 
-            holder.transform.SetParent(((ThunderRoad.ThunderBehaviour)head).transform, false);
+            holder.transform.SetParent(head.transform, false);
             breathSource = holder.AddComponent<UnityEngine.AudioSource>();
             breathSource.playOnAwake = false;
             breathSource.spatialBlend = 1f;
@@ -1919,7 +1918,7 @@ namespace DeathCore
             {
                 ReleasePress();
 
-                UnityEngine.Transform bone = (bleed.Part.bone != null && bleed.Part.bone.animation != null) ? bleed.Part.bone.animation : ((ThunderRoad.ThunderBehaviour)bleed.Part).transform;
+                UnityEngine.Transform bone = (bleed.Part.bone != null && bleed.Part.bone.animation != null) ? bleed.Part.bone.animation : bleed.Part.transform;
 
                 pressAnchor = new UnityEngine.GameObject("RealisticDeaths Press").transform;
                 pressAnchor.SetParent(bone, false);
@@ -1928,11 +1927,11 @@ namespace DeathCore
 
                 // The palm turned onto the wound, with the grip offset taken back so the palm meets it.
                 UnityEngine.Vector3 normal = bone.TransformDirection(bleed.LocalDirection).normalized;
-                UnityEngine.Quaternion handRotation = ((ThunderRoad.ThunderBehaviour)ragdollHand).transform.rotation;
+                UnityEngine.Quaternion handRotation = ragdollHand.transform.rotation;
                 // This rotates the back of the hand to face the wound normal, so the palm faces
                 // the wound, keeping the rest of the current hand rotation.
                 UnityEngine.Quaternion rotation = UnityEngine.Quaternion.FromToRotation(handRotation * UnityEngine.Vector3.back, -normal) * handRotation;
-                UnityEngine.Vector3 gripOffset = (ragdollHand.grip != null) ? (UnityEngine.Quaternion.Inverse(handRotation) * (ragdollHand.grip.position - ((ThunderRoad.ThunderBehaviour)ragdollHand).transform.position)) : UnityEngine.Vector3.zero;
+                UnityEngine.Vector3 gripOffset = (ragdollHand.grip != null) ? (UnityEngine.Quaternion.Inverse(handRotation) * (ragdollHand.grip.position - ragdollHand.transform.position)) : UnityEngine.Vector3.zero;
 
                 // The anchor sits pressOffset above the wound along its normal. The grip offset is
                 // rotated into the new rotation and subtracted so the grip lands there.
@@ -1940,7 +1939,7 @@ namespace DeathCore
                 pressAnchor.rotation = rotation;
                 pressHand = hand;
                 pressIndex = index;
-                ModLogger.LogDebug("press " + ((UnityEngine.Object)creature).name + " " + ((hand == 0) ? "left" : "right") + " on " + ((UnityEngine.Object)bleed.Part).name);
+                ModLogger.LogDebug("press " + creature.name + " " + ((hand == 0) ? "left" : "right") + " on " + bleed.Part.name);
             }
 
             if (((hand == 0) ? ik.handLeftTarget : ik.handRightTarget) != pressAnchor)
@@ -1998,7 +1997,7 @@ namespace DeathCore
         private void ReleasePress()
         {
             if (pressAnchor == null && pressHand < 0) { return; }
-            ModLogger.LogDebug("press off " + ((creature != null) ? ((UnityEngine.Object)creature).name : "?"));
+            ModLogger.LogDebug("press off " + ((creature != null) ? creature.name : "?"));
 
             try
             {
@@ -2018,7 +2017,7 @@ namespace DeathCore
                 ModLogger.LogError("unpress", error);
             }
 
-            if (pressAnchor != null) { UnityEngine.Object.Destroy((UnityEngine.Object)((UnityEngine.Component)pressAnchor).gameObject); }
+            if (pressAnchor != null) { UnityEngine.Object.Destroy(pressAnchor.gameObject); }
 
             pressAnchor = null;
             pressHand = -1;
@@ -2036,9 +2035,9 @@ namespace DeathCore
                     damageType = ThunderRoad.DamageType.Pierce
                 });
             // A live bleed's hit lands where its wound is now, as the body may have moved since.
-            if (worst >= 0) { source.contactPoint = ((ThunderRoad.ThunderBehaviour)bleeds[worst].Part).transform.TransformPoint(bleeds[worst].LocalPoint); }
+            if (worst >= 0) { source.contactPoint = bleeds[worst].Part.transform.TransformPoint(bleeds[worst].LocalPoint); }
 
-            ModLogger.LogDebug("collapse " + ((UnityEngine.Object)creature).name + " blood=" + bloodLoss.ToString("0.00"));
+            ModLogger.LogDebug("collapse " + creature.name + " blood=" + bloodLoss.ToString("0.00"));
             // The wound is ended before the fall or the kill, so its speed, physics, anchor and
             // control hooks are released first. When the tracker is next visited, Tick sees the
             // ended flag and removes it from the list.
@@ -2068,11 +2067,11 @@ namespace DeathCore
             // it for the same tracker.
             if (ended) { return; }
             ended = true;
-            ModLogger.LogDebug("wounded end " + (creature != null ? ((UnityEngine.Object)creature).name : "?") + " " + endReason + " blood=" + bloodLoss.ToString("0.00") + " bleeds=" + bleeds.Count + ((startTime >= 0f) ? " after " + (UnityEngine.Time.time - startTime).ToString("0.0") + "s" : ""));
+            ModLogger.LogDebug("wounded end " + (creature != null ? creature.name : "?") + " " + endReason + " blood=" + bloodLoss.ToString("0.00") + " bleeds=" + bleeds.Count + ((startTime >= 0f) ? " after " + (UnityEngine.Time.time - startTime).ToString("0.0") + "s" : ""));
             ReleasePress();
             if (manualControl) { ReleaseManualControl(); }
             // A breath already playing is given 3 s to finish before its holder is destroyed.
-            if (breathSource != null) { UnityEngine.Object.Destroy((UnityEngine.Object)((UnityEngine.Component)breathSource).gameObject, breathSource.isPlaying ? 3f : 0f); }
+            if (breathSource != null) { UnityEngine.Object.Destroy(breathSource.gameObject, breathSource.isPlaying ? 3f : 0f); }
             breathSource = null;
             if (creature == null) { return; }
             try
