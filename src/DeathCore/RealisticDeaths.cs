@@ -41,7 +41,7 @@ namespace DeathCore
 
         private void PlaySnore(float volume)
         {
-            // fallTicks is the counter reported as snores in DescribeState2. It rises only when
+            // fallTicks is the counter reported as snores in DescribeVoice. It rises only when
             // the clip actually plays.
             AudioClip clip = DeathSounds.PickVoiceClip(IsFemale());
             if (clip != null && PlayClip(clip, volume, UnityEngine.Random.Range(0.7f, 0.78f)))
@@ -220,7 +220,7 @@ namespace DeathCore
             }
         }
 
-        internal string DescribeState2()
+        internal string DescribeVoice()
         {
             return "cause=" + cause.ToString() + " gurgles=" + gurgleCount.ToString() + " breaths=" + breathCount.ToString() + " moans=" + moanCount.ToString() + " snores=" + fallTicks.ToString() + " cries=" + cryCount.ToString() + " hushes=" + hushCount.ToString() + " hushed=" + hushed.ToString();
         }

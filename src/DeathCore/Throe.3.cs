@@ -789,7 +789,7 @@ namespace DeathCore
 			return Vector3.Dot(this.GetHandPosition(side) - part.transform.position, away);
 		}
 
-		internal int HitCount2()
+		internal int FrameCount()
 		{
 			return this.frameCounter;
 		}

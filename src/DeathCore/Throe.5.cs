@@ -875,7 +875,7 @@ namespace DeathCore
             {
                 return;
             }
-            var part = GetPartByIndex2(cachedHitCount);
+            var part = GetSpasmPart(cachedHitCount);
             if (part == null || part.bone.animation == null)
             {
                 return;
@@ -886,7 +886,7 @@ namespace DeathCore
             RotateTransform(part.bone.animation, UnityEngine.Quaternion.AngleAxis(twitchStrength * UnityEngine.Mathf.Sin(t * UnityEngine.Mathf.PI) * UnityEngine.Mathf.Max(face, 0.4f), cachedNormal));
         }
 
-        private ThunderRoad.RagdollPart GetPartByIndex2(int index)
+        private ThunderRoad.RagdollPart GetSpasmPart(int index)
         {
             switch (index)
             {

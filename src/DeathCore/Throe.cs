@@ -820,7 +820,7 @@ namespace DeathCore
             }
         }
 
-        internal string DescribeState3()
+        internal string DescribeBlood()
         {
             return "bleeder=" + ShouldSettleOnWound.ToString() + " bleeds=" + bleedCount.ToString() + " mouth=" + mouthBleedCount.ToString() + " stains=" + stainCount.ToString() + " decals=" + bloodStainCount.ToString() + " trail=" + ContactRecords.Count.ToString() + " pool=" + bloodStainWidth.ToString("0.00") + "/" + WoundOffset.ToString("0.00") + " mouthPool=" + mouthPoolAmount.ToString("0.00");
         }

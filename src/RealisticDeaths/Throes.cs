@@ -20,9 +20,9 @@ namespace RealisticDeaths
         static readonly int[] signatureCodes =
             { 112, 114, 103, 100, 120, 119, 107, 114, 117 };
 
-        public override void ScriptLoaded(ModManager.ModData b)
+        public override void ScriptLoaded(ModManager.ModData modData)
         {
-            base.ScriptLoaded(b);
+            base.ScriptLoaded(modData);
 
             CoroutineRunner.GetOrCreate();
             // Every handler is static and added once, when the script loads.
@@ -33,9 +33,9 @@ namespace RealisticDeaths
             // track slices
             EventManager.onRagdollSliced += new EventManager.RagdollSlicedEvent(OnRagdollSliced);
 
-            DeathSounds.LoadSoundsFrom(b?.fullPath);
+            DeathSounds.LoadSoundsFrom(modData?.fullPath);
             DeathSounds.EnsureBanksLoaded();
-            StylePresets.Attach(b);
+            StylePresets.Attach(modData);
             Branding.ReportBranding();
 
             // log when the signature does not match the branding
@@ -65,11 +65,11 @@ namespace RealisticDeaths
             // into a slot we already passed.
             for (int i = activeThroes.Count - 1; i >= 0; i--)
             {
-                var fg = activeThroes[i];
+                var throe = activeThroes[i];
                 bool keep;
                 // A throe whose Tick throws is treated as finished, so one faulty throe cannot
                 // keep throwing every physics step.
-                try { keep = fg.Tick(); }
+                try { keep = throe.Tick(); }
                 catch (Exception e)
                 {
                     ModLogger.LogError("tick", e);
@@ -80,7 +80,7 @@ namespace RealisticDeaths
                 {
                     // The throe is removed even if Release throws, so a broken release cannot
                     // leave it in the list.
-                    try { fg.Release(); }
+                    try { throe.Release(); }
                     catch (Exception e) { ModLogger.LogError("release", e); }
                     activeThroes.RemoveAt(i);
                 }
@@ -109,30 +109,30 @@ namespace RealisticDeaths
             }
         }
 
-        static void OnCreatureKill(Creature b, Player c, CollisionInstance d, EventTime e)
+        static void OnCreatureKill(Creature creature, Player player, CollisionInstance collision, EventTime eventTime)
         {
             // At the start of the kill only the cause is recorded. Throes begin at OnEnd, once the
             // kill has gone through.
-            if (e == EventTime.OnStart)
+            if (eventTime == EventTime.OnStart)
             {
                 // just mark the cause at the start of the kill
-                try { if (b != null && !b.isPlayer) DeathRules.MarkCreatureCause(b); }
-                catch (Exception x) { ModLogger.LogError("mark", x); }
+                try { if (creature != null && !creature.isPlayer) DeathRules.MarkCreatureCause(creature); }
+                catch (Exception e) { ModLogger.LogError("mark", e); }
                 return;
             }
 
-            if (e != EventTime.OnEnd) return;
+            if (eventTime != EventTime.OnEnd) return;
 
             try
             {
                 // A kill reported with a Player argument, or with the mod turned off, gets no
                 // throes.
-                if (!Settings.Enabled || b == null || b.isPlayer || c != null) return;
+                if (!Settings.Enabled || creature == null || creature.isPlayer || player != null) return;
                 // One creature never has two throes; a running fall blocks new dying throes too.
-                if (FindThroe(b) != null) return;
-                if (!Throe.CanStartThroes(b)) return;
+                if (FindThroe(creature) != null) return;
+                if (!Throe.CanStartThroes(creature)) return;
 
-                bool fromPlayer = IsPlayerCaused(b, d);
+                bool fromPlayer = IsPlayerCaused(creature, collision);
                 if (Settings.OnlyPlayerKills && !fromPlayer) return;
 
                 // Random.Range with ints never returns the upper bound, so the roll is 0 to 99. A
@@ -140,7 +140,7 @@ namespace RealisticDeaths
                 // less never does.
                 if (UnityEngine.Random.Range(0, 100) >= Settings.Chance)
                 {
-                    ModLogger.LogDebug("no throes for " + b.name + " (chance)");
+                    ModLogger.LogDebug("no throes for " + creature.name + " (chance)");
                     return;
                 }
 
@@ -153,32 +153,32 @@ namespace RealisticDeaths
                     activeThroes.RemoveAt(0);
                 }
 
-                var fg = new Throe(b, d, fromPlayer, false, Fall.None);
-                activeThroes.Add(fg);
+                var throe = new Throe(creature, collision, fromPlayer, false, Fall.None);
+                activeThroes.Add(throe);
                 startCount++;
-                ModLogger.LogDebug("throes start " + fg.Describe());
+                ModLogger.LogDebug("throes start " + throe.Describe());
             }
-            catch (Exception x) { ModLogger.LogError("kill", x); }
+            catch (Exception e) { ModLogger.LogError("kill", e); }
         }
 
         // lastInteractionCreature first, then the item that struck and the
         // hand that cast a spell
-        internal static bool IsPlayerCaused(Creature b, CollisionInstance c)
+        internal static bool IsPlayerCaused(Creature creature, CollisionInstance collision)
         {
-            var p = Player.local != null ? Player.local.creature : null;
-            if (p == null) return false;
+            var playerCreature = Player.local != null ? Player.local.creature : null;
+            if (playerCreature == null) return false;
             // The last creature to interact with the victim decides first. A collision is only
             // checked when that is not the player.
-            if (b.lastInteractionCreature == p) return true;
-            if (c == null) return false;
+            if (creature.lastInteractionCreature == playerCreature) return true;
+            if (collision == null) return false;
 
-            var item = c.sourceColliderGroup != null && c.sourceColliderGroup.collisionHandler != null
-                ? c.sourceColliderGroup.collisionHandler.item : null;
+            var item = collision.sourceColliderGroup != null && collision.sourceColliderGroup.collisionHandler != null
+                ? collision.sourceColliderGroup.collisionHandler.item : null;
             // An item counts when the player last handled it, even if it has since been thrown.
-            if (item != null && item.lastHandler != null && item.lastHandler.creature == p) return true;
+            if (item != null && item.lastHandler != null && item.lastHandler.creature == playerCreature) return true;
 
             // a spell cast by the player
-            if (c.casterHand != null && c.casterHand.mana != null && c.casterHand.mana.creature == p)
+            if (collision.casterHand != null && collision.casterHand.mana != null && collision.casterHand.mana.creature == playerCreature)
                 return true;
 
             return false;
@@ -188,151 +188,151 @@ namespace RealisticDeaths
         private struct SlicedEntry { public Creature Creature; public float SlicedTime; }
         private static readonly List<SlicedEntry> recentSlices = new List<SlicedEntry>();
 
-        static void OnRagdollSliced(RagdollPart b, EventTime c)
+        static void OnRagdollSliced(RagdollPart part, EventTime eventTime)
         {
-            if (b == null || b.ragdoll == null || b.ragdoll.creature == null) return;
-            var fh = b.ragdoll.creature;
-            if (fh.isPlayer) return;
+            if (part == null || part.ragdoll == null || part.ragdoll.creature == null) return;
+            var creature = part.ragdoll.creature;
+            if (creature.isPlayer) return;
             while (recentSlices.Count > 0 && Time.time - recentSlices[0].SlicedTime > 5f) recentSlices.RemoveAt(0);
-            recentSlices.Add(new SlicedEntry { Creature = fh, SlicedTime = Time.time });
+            recentSlices.Add(new SlicedEntry { Creature = creature, SlicedTime = Time.time });
 
-            if (c != EventTime.OnEnd || !ModLogger.DebugEnabled()) return;
-            ModLogger.LogDebug("sliced " + fh.name + " " + b.name
-                + " killed=" + fh.isKilled
+            if (eventTime != EventTime.OnEnd || !ModLogger.DebugEnabled()) return;
+            ModLogger.LogDebug("sliced " + creature.name + " " + part.name
+                + " killed=" + creature.isKilled
                 + " easyDismemberment=" + Damager.easyDismemberment);
         }
 
-        internal static bool WasRecentlySliced(Creature b, float c)
+        internal static bool WasRecentlySliced(Creature creature, float window)
         {
-            float fa = Time.time;
+            float now = Time.time;
             bool found = false;
             for (int i = recentSlices.Count - 1; i >= 0; i--)
             {
                 // Removing while walking backwards is safe. Entries for destroyed creatures and
-                // entries older than five seconds are dropped. A window c above five seconds
+                // entries older than five seconds are dropped. A window above five seconds
                 // therefore behaves like five.
-                if (fa - recentSlices[i].SlicedTime > 5f || recentSlices[i].Creature == null) recentSlices.RemoveAt(i);
-                else if (recentSlices[i].Creature == b && fa - recentSlices[i].SlicedTime <= c) found = true;
+                if (now - recentSlices[i].SlicedTime > 5f || recentSlices[i].Creature == null) recentSlices.RemoveAt(i);
+                else if (recentSlices[i].Creature == creature && now - recentSlices[i].SlicedTime <= window) found = true;
             }
             return found;
         }
 
-        static void OnCreatureHit(Creature b, CollisionInstance c, EventTime d)
+        static void OnCreatureHit(Creature creature, CollisionInstance collision, EventTime eventTime)
         {
-            if (b == null || c == null || b.isPlayer) return;
+            if (creature == null || collision == null || creature.isPlayer) return;
 
-            if (d == EventTime.OnStart)
+            if (eventTime == EventTime.OnStart)
             {
-                try { VitalHitHandler.LogHit(b, c); }
-                catch (Exception f) { ModLogger.LogError("cut log", f); }
-                try { CheckLostLimb(b, c); }
-                catch (Exception f) { ModLogger.LogError("cripple", f); }
-                try { VitalHitHandler.ProcessHit(b, c); }
-                catch (Exception f) { ModLogger.LogError("injury", f); }
+                try { VitalHitHandler.LogHit(creature, collision); }
+                catch (Exception e) { ModLogger.LogError("cut log", e); }
+                try { CheckLostLimb(creature, collision); }
+                catch (Exception e) { ModLogger.LogError("cripple", e); }
+                try { VitalHitHandler.ProcessHit(creature, collision); }
+                catch (Exception e) { ModLogger.LogError("injury", e); }
                 return;
             }
 
-            if (d != EventTime.OnEnd) return;
+            if (eventTime != EventTime.OnEnd) return;
 
             try
             {
                 // While the creature lives, the hit is stored as a possible cause of death and may
                 // knock it out.
-                if (!b.isKilled)
+                if (!creature.isKilled)
                 {
-                    DeathRules.RecordPendingCause(b, c);
-                    VitalHitHandler.TryKnockOut(b, c);
+                    DeathRules.RecordPendingCause(creature, collision);
+                    VitalHitHandler.TryKnockOut(creature, collision);
 
                     // a running fall gets the hit part
-                    var have = FindThroe(b);
+                    var running = FindThroe(creature);
                     // Only an active fall reacts to the hit; a throe that exists but is not active
                     // ignores it.
-                    if (have != null && have.IsActive())
-                        have.OnPartHit(c.damageStruct.hitRagdollPart);
+                    if (running != null && running.IsActive())
+                        running.OnPartHit(collision.damageStruct.hitRagdollPart);
                     return;
                 }
 
                 // from here the creature is already dead
                 if (!Settings.FinishingBlow) return;
 
-                var fg = FindThroe(b);
-                if (fg == null) return;
+                var throe = FindThroe(creature);
+                if (throe == null) return;
 
-                var item = c.sourceColliderGroup != null && c.sourceColliderGroup.collisionHandler != null
-                    ? c.sourceColliderGroup.collisionHandler.item : null;
+                var item = collision.sourceColliderGroup != null && collision.sourceColliderGroup.collisionHandler != null
+                    ? collision.sourceColliderGroup.collisionHandler.item : null;
                 // a spell from someone other than the dying creature
-                bool heldOnly = c.casterHand != null
-                    && (c.casterHand.mana == null || c.casterHand.mana.creature != b);
+                bool byOther = collision.casterHand != null
+                    && (collision.casterHand.mana == null || collision.casterHand.mana.creature != creature);
 
                 // a weapon held by someone else, or flying / grabbed by
                 // telekinesis and last handled by someone else
                 if (item != null)
                 {
                     foreach (var hand in item.handlers)
-                        if (hand != null && hand.creature != b) heldOnly = true;
+                        if (hand != null && hand.creature != creature) byOther = true;
 
                     if (item.isFlying || item.isTelekinesisGrabbed)
                     {
-                        if (item.lastHandler == null || item.lastHandler.creature != b) heldOnly = true;
+                        if (item.lastHandler == null || item.lastHandler.creature != creature) byOther = true;
                     }
                 }
 
                 // A blow must come from someone other than the dying creature and deal at least 3
                 // damage, and the throe must accept the item. Anything else leaves the throes
                 // running.
-                if (!heldOnly || c.damageStruct.damage < 3f || !fg.AcceptsFinisher(item)) return;
+                if (!byOther || collision.damageStruct.damage < 3f || !throe.AcceptsFinisher(item)) return;
 
                 // A dismembering blow ends the throes at once; a lighter one only makes the struck
                 // part react.
-                if (IsDismemberingBlow(b, c)) fg.Stop("hit " + c.damageStruct.damageType
-                    + " " + c.damageStruct.damage.ToString("0.#"));
-                else fg.OnPartHit(c.damageStruct.hitRagdollPart);
+                if (IsDismemberingBlow(creature, collision)) throe.Stop("hit " + collision.damageStruct.damageType
+                    + " " + collision.damageStruct.damage.ToString("0.#"));
+                else throe.OnPartHit(collision.damageStruct.hitRagdollPart);
             }
             catch (Exception e) { ModLogger.LogError("hit", e); }
         }
 
         // a severed limb on a living creature starts a fall
-        static void CheckLostLimb(Creature b, CollisionInstance c)
+        static void CheckLostLimb(Creature creature, CollisionInstance collision)
         {
-            if (!Settings.Enabled || !Settings.LostLimbs || b.isKilled) return;
-            var damage = c.damageStruct;
+            if (!Settings.Enabled || !Settings.LostLimbs || creature.isKilled) return;
+            var damage = collision.damageStruct;
             // Only a completed slice or an infinite-damage hit counts as a lost limb.
             if (!damage.sliceDone && !float.IsPositiveInfinity(damage.damage)) return;
-            if (!Throe.CanLoseLimb(b, damage.hitRagdollPart)) return;
+            if (!Throe.CanLoseLimb(creature, damage.hitRagdollPart)) return;
 
-            var fg = FindThroe(b);
-            if (fg != null)
+            var throe = FindThroe(creature);
+            if (throe != null)
             {
                 // Infinite damage is set to zero so that the creature stays alive for its fall
                 // instead of being killed by the same hit.
-                if (fg.IsActive() && float.IsPositiveInfinity(damage.damage))
-                    c.damageStruct.damage = 0f;
+                if (throe.IsActive() && float.IsPositiveInfinity(damage.damage))
+                    collision.damageStruct.damage = 0f;
                 return;
             }
 
             // Damage is only zeroed when a fall really started. If the chance roll or a limit
             // refuses it, the hit kills as usual.
-            if (StartFall(b, c, Fall.Limb) && float.IsPositiveInfinity(damage.damage))
-                c.damageStruct.damage = 0f;
+            if (StartFall(creature, collision, Fall.Limb) && float.IsPositiveInfinity(damage.damage))
+                collision.damageStruct.damage = 0f;
         }
 
-        internal static bool TryStartFall(Creature b, CollisionInstance c, Fall d)
+        internal static bool TryStartFall(Creature creature, CollisionInstance collision, Fall fall)
         {
             // The same guards CheckLostLimb applies before it calls StartFall, for callers outside
             // this class.
-            if (!Settings.Enabled || b == null || b.isKilled || FindThroe(b) != null) return false;
-            return StartFall(b, c, d);
+            if (!Settings.Enabled || creature == null || creature.isKilled || FindThroe(creature) != null) return false;
+            return StartFall(creature, collision, fall);
         }
 
-        static bool StartFall(Creature b, CollisionInstance c, Fall d)
+        static bool StartFall(Creature creature, CollisionInstance collision, Fall fall)
         {
-            if (!Throe.CanStartFall(b)) return false;
-            bool fromPlayer = IsPlayerCaused(b, c);
+            if (!Throe.CanStartFall(creature)) return false;
+            bool fromPlayer = IsPlayerCaused(creature, collision);
             if (Settings.OnlyPlayerKills && !fromPlayer) return false;
 
             if (UnityEngine.Random.Range(0, 100) >= Settings.Chance)
             {
-                ModLogger.LogDebug("no crawl for " + b.name + " (chance)");
+                ModLogger.LogDebug("no crawl for " + creature.name + " (chance)");
                 return false;
             }
 
@@ -343,21 +343,21 @@ namespace RealisticDeaths
                 activeThroes.RemoveAt(0);
             }
 
-            var fg = new Throe(b, c, fromPlayer, true, d);
-            activeThroes.Add(fg);
+            var throe = new Throe(creature, collision, fromPlayer, true, fall);
+            activeThroes.Add(throe);
             startCount++;
-            ModLogger.LogDebug("fell " + d + " " + fg.Describe());
+            ModLogger.LogDebug("fell " + fall + " " + throe.Describe());
             return true;
         }
 
         // whether a finishing blow ends the throes outright
-        static bool IsDismemberingBlow(Creature b, CollisionInstance c)
+        static bool IsDismemberingBlow(Creature creature, CollisionInstance collision)
         {
-            var damage = c.damageStruct;
+            var damage = collision.damageStruct;
             if (damage.sliceDone) return true;
 
             // too slow, unless a spell
-            if (c.impactVelocity.sqrMagnitude < Throe.MinSwingSpeed * Throe.MinSwingSpeed && c.casterHand == null) return false;
+            if (collision.impactVelocity.sqrMagnitude < Throe.MinSwingSpeed * Throe.MinSwingSpeed && collision.casterHand == null) return false;
 
             // 25 or more damage ends the throes whatever the type or part.
             if (damage.damage >= 25f) return true;
@@ -374,35 +374,35 @@ namespace RealisticDeaths
                 || part.type == RagdollPart.Type.Neck) return true;
 
             // a pierce two parts below the head
-            var chest = b.ragdoll != null ? b.ragdoll.headPart : null;
-            var pelvis = chest != null && chest.parentPart != null ? chest.parentPart.parentPart : null;
-            return part == pelvis && damage.damageType == DamageType.Pierce;
+            var head = creature.ragdoll != null ? creature.ragdoll.headPart : null;
+            var upperChest = head != null && head.parentPart != null ? head.parentPart.parentPart : null;
+            return part == upperChest && damage.damageType == DamageType.Pierce;
         }
 
-        static void OnCreatureDespawn(Creature b, EventTime c)
+        static void OnCreatureDespawn(Creature creature, EventTime eventTime)
         {
             // The cleanup runs once, at the start of the despawn, while the creature still exists.
-            if (c != EventTime.OnStart) return;
+            if (eventTime != EventTime.OnStart) return;
 
-            DeathRules.ForgetCreature(b);
-            VitalHitHandler.ForgetCreature(b);
-            BoneBreakHandler.ForgetCreature(b);
-            WoundTracker.RemoveWound(b, true);
-            Throe.ForgetCreature(b);
+            DeathRules.ForgetCreature(creature);
+            VitalHitHandler.ForgetCreature(creature);
+            BoneBreakHandler.ForgetCreature(creature);
+            WoundTracker.RemoveWound(creature, true);
+            Throe.ForgetCreature(creature);
 
-            var fg = FindThroe(b);
-            if (fg == null) return;
+            var throe = FindThroe(creature);
+            if (throe == null) return;
             // Stop comes before Release, and the throe leaves the list after both, so a throwing
             // Release still removes it.
-            fg.Stop("despawn");
-            try { fg.Release(); }
+            throe.Stop("despawn");
+            try { throe.Release(); }
             catch (Exception e) { ModLogger.LogError("despawn", e); }
-            activeThroes.Remove(fg);
+            activeThroes.Remove(throe);
         }
 
-        static void OnLevelUnload(LevelData b, LevelData.Mode c, EventTime d)
+        static void OnLevelUnload(LevelData level, LevelData.Mode mode, EventTime eventTime)
         {
-            if (d != EventTime.OnStart) return;
+            if (eventTime != EventTime.OnStart) return;
             DeathRules.ClearAll();
             recentSlices.Clear();
             DecalFadeManager.ClearAll();
@@ -412,21 +412,21 @@ namespace RealisticDeaths
             Throe.ClearPending();
             // The list is cleared after the loop, because removing from it inside the foreach
             // would throw.
-            foreach (var fg in activeThroes)
+            foreach (var throe in activeThroes)
             {
-                fg.Stop("unload");
-                try { fg.Release(); }
+                throe.Stop("unload");
+                try { throe.Release(); }
                 catch (Exception e) { ModLogger.LogError("unload", e); }
             }
             // This runs even when a Release failed, so no throe outlives the level.
             activeThroes.Clear();
         }
 
-        internal static Throe FindThroe(Creature b)
+        internal static Throe FindThroe(Creature creature)
         {
-            if (b == null) return null;
-            foreach (var fg in activeThroes)
-                if (fg.creature == b) return fg;
+            if (creature == null) return null;
+            foreach (var throe in activeThroes)
+                if (throe.creature == creature) return throe;
             return null;
         }
     }
