@@ -318,7 +318,7 @@ namespace DeathCore
         internal static float armSwingAngle = 60f;
         internal static float armSlerpWeight = 0.6f;
         internal static float armStrength = 1f;
-        // Throe.3.cs reads these through this., so they are instance fields.
+        // Throe.Reaching.cs reads these through this., so they are instance fields.
         internal float TurnGain = 0.015f;
         internal float MaxTurnSpeed = 0.8f;
         internal float EvadeBias = 50f;
