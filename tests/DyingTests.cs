@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RealisticDeaths.Tests
 {
-    /// <summary>J3 death throes and J4 the cause of death.</summary>
+    /// <summary>Death throes and the cause of death.</summary>
     [Collection("game")]
     public sealed class DyingTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RealisticDeaths.Tests
 {
-    /// <summary>J11 to J21: what wounds do to enemies that still live, and the cleanup.</summary>
+    /// <summary>What wounds do to enemies that still live, and the cleanup.</summary>
     [Collection("game")]
     public sealed class HurtTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RealisticDeaths.Tests
 {
-    /// <summary>J1 loading the mod, J2 its menu.</summary>
+    /// <summary>Loading the mod, and its menu.</summary>
     [Collection("game")]
     public sealed class MenuTests
     {

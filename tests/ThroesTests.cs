@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RealisticDeaths.Tests
 {
-    /// <summary>J5 crawling, J6 seizures, J7 holding wounds, J8 sounds, J9 blood, J10 the finishing blow.</summary>
+    /// <summary>Crawling, seizures, holding wounds, sounds, blood and the finishing blow.</summary>
     [Collection("game")]
     public sealed class ThroesTests
     {
