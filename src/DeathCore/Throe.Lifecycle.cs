@@ -34,7 +34,7 @@ namespace DeathCore
 		private float ScrapeTimer = -1f;
 		private float LastFlinchTime = -1f;
 		private readonly float[] LimbLoads = new float[2];
-		private readonly List<DialogEntry> ClipEntries = new List<DialogEntry>();
+		private readonly List<PoseEntry> ClipEntries = new List<PoseEntry>();
 		private int ClipIndex = -1;
 		private string ClipHistory = "";
 		private float FirstContactTime = -1f;
@@ -731,10 +731,10 @@ namespace DeathCore
 			IsBackFall = GetFacingPitch() > 0f;
 			ChooseLayingPose();
 			// ClipEntries must hold at least one entry once ChooseLayingPose returns.
-			AnimationClip clip = FindCachedClip(creature, ClipEntries[0].id);
+			AnimationClip clip = FindCachedClip(creature, ClipEntries[0].clipName);
 			if (clip == null)
 			{
-				ModLogger.LogDebug("no clip " + ClipEntries[0].id + " on " + creature.name);
+				ModLogger.LogDebug("no clip " + ClipEntries[0].clipName + " on " + creature.name);
 				BeginSpasm("noclip");
 				return;
 			}
@@ -975,7 +975,7 @@ namespace DeathCore
 				// Set on both sides of PlayAnimation so the value is 0 whatever that call leaves.
 				creature.animator.SetInteger(ClipModeHash, 0);
 				// Clamped so an index left at -1 or past the end still picks an entry.
-				creature.PlayAnimation(animationClip, true, ClipEntries[Mathf.Clamp(ClipIndex, 0, ClipEntries.Count - 1)].pitch, null, IsLooping, false, false);
+				creature.PlayAnimation(animationClip, true, ClipEntries[Mathf.Clamp(ClipIndex, 0, ClipEntries.Count - 1)].speed, null, IsLooping, false, false);
 				creature.animator.SetInteger(ClipModeHash, 0);
 				bool simulated = SimulateAnimator();
 				ModLogger.LogDebug("retake " + creature.name + " #" + RetakeCount.ToString() + " ok=" + simulated.ToString() + " " + DescribeAnimatorState());

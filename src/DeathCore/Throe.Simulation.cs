@@ -6,8 +6,8 @@ namespace DeathCore
     internal sealed partial class Throe
     {
         /// <summary>
-        /// Builds the pose timeline. Each entry holds a clip, the throes progress at which it ends
-        /// (volume), its playback speed (pitch) and whether it starts a roll (looping).
+        /// Builds the pose timeline. Each entry holds a clip, the throes progress at which it ends,
+        /// its playback speed and whether it starts a roll.
         /// </summary>
         private void ChooseLayingPose()
         {
@@ -79,7 +79,7 @@ namespace DeathCore
                 if (CanCrawl2)
                 {
                     QueuePose("LayingInjured", 0.1f, 1f);
-                    // The looping flag makes this entry start the roll onto the back, holding the
+                    // The roll flag makes this entry start the roll onto the back, holding the
                     // timeline at progress 0.35 until the roll succeeds or fails.
                     QueuePose("LayingInjured", 0.35f, 1f, true);
                     QueuePose("LayingInjured", 0.72f, 1f);
@@ -123,7 +123,7 @@ namespace DeathCore
             {
                 return;
             }
-            var orig = new List<DialogEntry>(ClipEntries);
+            var orig = new List<PoseEntry>(ClipEntries);
             ClipEntries.Clear();
             var prevEnd = 0f;
             var added = false;
@@ -131,7 +131,7 @@ namespace DeathCore
             {
                 // The entry lies wholly before the window, or the window has already been passed;
                 // either way it is kept unchanged.
-                if (p.volume <= srt || prevEnd >= end)
+                if (p.endProgress <= srt || prevEnd >= end)
                 {
                     if (prevEnd >= end && !added)
                     {
@@ -139,14 +139,14 @@ namespace DeathCore
                         added = true;
                     }
                     ClipEntries.Add(p);
-                    prevEnd = p.volume;
+                    prevEnd = p.endProgress;
                     continue;
                 }
                 // An entry that straddles the window start keeps a copy cut at the window start,
                 // at its own speed.
                 if (prevEnd < srt)
                 {
-                    QueuePose(p.id, srt, p.pitch);
+                    QueuePose(p.clipName, srt, p.speed);
                 }
                 if (!added)
                 {
@@ -155,11 +155,11 @@ namespace DeathCore
                 }
                 // The original entry survives only if it runs past the window. Entries that end
                 // inside the window are replaced by the seizure.
-                if (p.volume > end)
+                if (p.endProgress > end)
                 {
                     ClipEntries.Add(p);
                 }
-                prevEnd = p.volume;
+                prevEnd = p.endProgress;
             }
             if (!added)
             {
@@ -167,7 +167,7 @@ namespace DeathCore
             }
             // The timeline must end at progress 1, or the last pose would be reached too early and
             // held.
-            if (ClipEntries[ClipEntries.Count - 1].volume < 1f)
+            if (ClipEntries[ClipEntries.Count - 1].endProgress < 1f)
             {
                 QueuePose("LayingInjured", 1f, 0.5f);
             }
@@ -175,7 +175,7 @@ namespace DeathCore
 
         private void QueuePose(string cl, float en, float spd, bool rl = false)
         {
-            ClipEntries.Add(new DialogEntry { id = cl, volume = en, pitch = spd, looping = rl });
+            ClipEntries.Add(new PoseEntry { clipName = cl, endProgress = en, speed = spd, startsRoll = rl });
         }
 
         /// <summary>Randomized start times per limb and per effect so they do not fire in sync.</summary>
@@ -202,7 +202,7 @@ namespace DeathCore
             ClipName = cl.name;
             ClipHistory += (ClipHistory.Length > 0 ? ">" : "") + cl.name;
             // The speed comes from the current entry, so ClipIndex must already point at it.
-            creature.PlayAnimation(cl, true, ClipEntries[ClipIndex].pitch, null, IsLooping, false, false);
+            creature.PlayAnimation(cl, true, ClipEntries[ClipIndex].speed, null, IsLooping, false, false);
         }
 
         /// <summary>
@@ -267,7 +267,7 @@ namespace DeathCore
             // While a roll is locked, the timeline waits for it to succeed or fail.
             if (!crawlLocked)
             {
-                while (tgt < ClipEntries.Count - 1 && u >= ClipEntries[tgt].volume)
+                while (tgt < ClipEntries.Count - 1 && u >= ClipEntries[tgt].endProgress)
                 {
                     tgt++;
                 }
@@ -381,7 +381,7 @@ namespace DeathCore
         private void SetCurrentPose(int tgt, float tm)
         {
             ClipIndex = tgt;
-            var clip = FindCachedClip(creature, ClipEntries[tgt].id);
+            var clip = FindCachedClip(creature, ClipEntries[tgt].clipName);
             // Consecutive entries with the same clip only change the speed multiplier, so the clip
             // is not restarted.
             if (clip != null && clip.name != ClipName)
@@ -390,11 +390,11 @@ namespace DeathCore
             }
             else if (clip != null)
             {
-                creature.animator.SetFloat(ThunderRoad.Creature.hashDynamicSpeedMultiplier, ClipEntries[tgt].pitch);
+                creature.animator.SetFloat(ThunderRoad.Creature.hashDynamicSpeedMultiplier, ClipEntries[tgt].speed);
             }
             // A looping entry arms a roll. isPulseWeak is set after a failed roll and blocks any
             // second attempt.
-            if (ClipEntries[tgt].looping && !isPulseWeak)
+            if (ClipEntries[tgt].startsRoll && !isPulseWeak)
             {
                 crawlLocked = true;
                 PinElapsed = tm;
@@ -452,7 +452,7 @@ namespace DeathCore
                 return;
             }
             // The roll gives up 1.6 s past its nominal duration. Later non-seizure entries become
-            // plain LayingInjured at speed 1, and their looping flag no longer arms a roll.
+            // plain LayingInjured at speed 1, and their roll flag no longer arms a roll.
             if (tm - PinElapsed > RollDuration + 1.6f)
             {
                 ModLogger.LogDebug($"roll failed {creature.name} facing={GetFacingPitch():0.00}");
@@ -461,10 +461,10 @@ namespace DeathCore
                 for (var i = ClipIndex + 1; i < ClipEntries.Count; i++)
                 {
                     var q = ClipEntries[i];
-                    if (q.id != "LayingSeizure")
+                    if (q.clipName != "LayingSeizure")
                     {
-                        q.id = "LayingInjured";
-                        q.pitch = 1f;
+                        q.clipName = "LayingInjured";
+                        q.speed = 1f;
                         ClipEntries[i] = q;
                     }
                 }
@@ -570,7 +570,7 @@ namespace DeathCore
             var speed = new UnityEngine.Vector3(Velocity.x, 0f, Velocity.z).magnitude;
             if (speed < 0.02f)
             {
-                speed = CrawlDriveSpeed * ClipEntries[ClipIndex].pitch * creature.animator.speed;
+                speed = CrawlDriveSpeed * ClipEntries[ClipIndex].speed * creature.animator.speed;
             }
             var target = dir * UnityEngine.Mathf.Min(speed, 1.2f) * blend * GetBalanceFactor();
             var blocked = CheckGroundContact(dir);

@@ -839,12 +839,12 @@ namespace DeathCore
             Pull
         }
 
-        private struct DialogEntry
+        private struct PoseEntry
         {
-            public string id;
-            public float volume;
-            public float pitch;
-            public bool looping;
+            public string clipName;
+            public float endProgress;
+            public float speed;
+            public bool startsRoll;
         }
     }
 
