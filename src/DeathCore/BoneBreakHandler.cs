@@ -41,11 +41,11 @@ namespace DeathCore
                 (collisionInstance.contactPoint - part.transform.position).sqrMagnitude < 0.36f
                 ? collisionInstance.contactPoint
                 : part.transform.position;
-            if (!TryResolveZone(creature, part, hitPoint, collisionInstance, out Phase zone, out int side, out bool spineCrack))
+            if (!TryResolveZone(creature, part, hitPoint, collisionInstance, out Phase zone, out int side, out bool crosswiseBlow))
                 return false;
-            bool weaponHit = handler != null && handler.item == null;
+            bool unarmedHit = handler != null && handler.item == null;
             // When the handler carries no item, only zones Final and FinalAlt may break.
-            if (weaponHit && zone != Phase.Final && zone != Phase.FinalAlt)
+            if (unarmedHit && zone != Phase.Final && zone != Phase.FinalAlt)
                 return false;
             // Each bone and side breaks at most once. A repeat hit returns before any roll.
             if (HasBreak(creature, zone, side))
@@ -62,15 +62,15 @@ namespace DeathCore
             float mass = handler == null
                 ? NoPartMass
                 : body != null ? InstantCenterMass(handler.item, body, collisionInstance.contactPoint != Vector3.zero ? collisionInstance.contactPoint : body.worldCenterOfMass, normal) : FallbackImpulse;
-            bool dynamicHit = body != null && handler.item.handlers.Count > 0;
-            float forceCap = weaponHit ? UnheldImpulseCap : dynamicHit
+            bool heldHit = body != null && handler.item.handlers.Count > 0;
+            float speedCap = unarmedHit ? UnheldImpulseCap : heldHit
                 ? HeldMassScale * Mathf.Pow(Mathf.Max(body.mass, 0.2f), -MassExponent) : float.MaxValue;
             // Heavier held items add up to 40% effective speed: 1 + 0.06·m, which reaches the 1.4
             // cap at about m = 6.7.
-            float bendFactor = dynamicHit ? Mathf.Min(1f + MassWeight * body.mass, MaxMassFactor) : 1f;
+            float speedFactor = heldHit ? Mathf.Min(1f + MassWeight * body.mass, MaxMassFactor) : 1f;
             // Only the speed component along the contact normal counts. A glancing blow at 60°
             // keeps half.
-            float normalSpeed = Mathf.Min(speed * bendFactor, forceCap) * Mathf.Abs(Vector3.Dot(direction, normal));
+            float normalSpeed = Mathf.Min(speed * speedFactor, speedCap) * Mathf.Abs(Vector3.Dot(direction, normal));
 
             float limbMass = protectiveMass[(int)zone];
             bool braced = limbMass <= 0f || (creature.ragdoll.state != Ragdoll.State.Standing && Vector3.Dot(direction, Vector3.down) > 0.5f);
@@ -82,8 +82,8 @@ namespace DeathCore
             float kinetic = 0.5f * mobileMass * normalSpeed * normalSpeed;
             LastImpulse = kinetic;
             float breakEnergy = rollEnergy[(int)zone] / ImpulseScale;
-            // A blow that spineCrack marks as crosswise needs 2.2 times less energy on zone Final.
-            if (zone == Phase.Final && spineCrack)
+            // A blow that crosswiseBlow marks as crosswise needs 2.2 times less energy on zone Final.
+            if (zone == Phase.Final && crosswiseBlow)
                 breakEnergy /= HeadBreakDivisor;
             // A smooth curve that gives exactly 0.5 when kinetic equals breakEnergy. The exponent
             // is 1.702 / 0.45 ≈ 3.78. Kinetic at twice the need gives 1 / (1 + 0.5^3.78) ≈ 0.93,
@@ -92,7 +92,7 @@ namespace DeathCore
             // Only blows of 1 J or more are logged, to keep light taps out of the log.
             if (kinetic >= 1f)
             {
-                string effective = body != null ? "/" + body.mass.ToString("0.00") + " r=" + (collisionInstance.contactPoint - body.worldCenterOfMass).magnitude.ToString("0.00") + " k=" + (kMassCache.TryGetValue(handler.item, out float skin) ? skin : 0f).ToString("0.00") : "";
+                string effective = body != null ? "/" + body.mass.ToString("0.00") + " r=" + (collisionInstance.contactPoint - body.worldCenterOfMass).magnitude.ToString("0.00") + " k=" + (kMassCache.TryGetValue(handler.item, out float lengthScale) ? lengthScale : 0f).ToString("0.00") : "";
                 ModLogger.LogDebug("bone roll " + creature.name + " " + BoneName(zone, side) + " m=" + mass.ToString("0.00") + effective
                     + " mu=" + mobileMass.ToString("0.00") + " v=" + speed.ToString("0.0") + " vn=" + normalSpeed.ToString("0.0") + " J=" + kinetic.ToString("0")
                     + " need=" + breakEnergy.ToString("0") + " p=" + chance.ToString("0.00") + (braced ? " braced" : ""));
@@ -113,25 +113,25 @@ namespace DeathCore
             float mass = Mathf.Min(body.mass, MaxMassCap);
             if (mass <= 0f)
                 return FallbackImpulse;
-            if (!kMassCache.TryGetValue(item, out float skin))
+            if (!kMassCache.TryGetValue(item, out float lengthScale))
             {
                 Vector3 size = item.GetLocalBounds().size;
                 // Per-item length scale is 0.25 of the largest bounds axis, never below 0.04. A
                 // 1.2 m item gives 0.3. It is cached per Item until ResetAll.
-                skin = Mathf.Max(0.04f, BoundsScale * Mathf.Max(size.x, Mathf.Max(size.y, size.z)));
-                kMassCache[item] = skin;
+                lengthScale = Mathf.Max(0.04f, BoundsScale * Mathf.Max(size.x, Mathf.Max(size.y, size.z)));
+                kMassCache[item] = lengthScale;
             }
             float radius = Vector3.Cross(contact - body.worldCenterOfMass, normal).magnitude;
             // The mass felt at the contact is lower the farther the hit lands from the centre of
-            // mass. With mass 2, skin 0.1 and radius 0.1, the result is 1. A hit through the
+            // mass. With mass 2, lengthScale 0.1 and radius 0.1, the result is 1. A hit through the
             // centre (radius 0) gives the full mass.
-            return mass / (1f + radius * radius / (skin * skin));
+            return mass / (1f + radius * radius / (lengthScale * lengthScale));
         }
 
-        private static bool TryResolveZone(Creature creature, RagdollPart part, Vector3 worldPoint, CollisionInstance collisionInstance, out Phase zone, out int side, out bool spineCrack)
+        private static bool TryResolveZone(Creature creature, RagdollPart part, Vector3 worldPoint, CollisionInstance collisionInstance, out Phase zone, out int side, out bool crosswiseBlow)
         {
             zone = Phase.FinalAlt;
-            spineCrack = false;
+            crosswiseBlow = false;
             // Arms are checked before feet, and the head before the torso. The first match decides
             // zone and side.
             side = Throe.GetTouchingSide(creature, part);
@@ -167,7 +167,7 @@ namespace DeathCore
                 if (vertical > (Mathf.Abs(Vector3.Dot(offset, crosswise)) > HeadSideTolerance ? HeadDepthTolerance : 0.01f) || vertical < -0.08f || Vector3.Dot(offset, forward) < -0.1f)
                     return false;
                 Vector3 incoming = collisionInstance.impactVelocity.sqrMagnitude > 0.01f ? collisionInstance.impactVelocity.normalized : -collisionInstance.contactNormal;
-                spineCrack = Mathf.Abs(Vector3.Dot(incoming, crosswise)) > 0.6f;
+                crosswiseBlow = Mathf.Abs(Vector3.Dot(incoming, crosswise)) > 0.6f;
                 float lateral = Vector3.Dot(offset, crosswise);
                 // Within 0.01 of the midline, the side is picked at random.
                 side = lateral > 0.01f ? 1 : lateral < -0.01f ? 0 : UnityEngine.Random.Range(0, 2);
@@ -268,13 +268,13 @@ namespace DeathCore
 
         private static void RestoreSkull(Creature creature)
         {
-            if (creature == null || !jawTurns.TryGetValue(creature, out Vector3 value))
+            if (creature == null || !jawTurns.TryGetValue(creature, out Vector3 originalRotation))
                 return;
             // The entry is removed before assignment, so a failing restore is not retried.
             jawTurns.Remove(creature);
             try
             {
-                creature.jawMaxRotation = value;
+                creature.jawMaxRotation = originalRotation;
             }
             catch (Exception error)
             {
@@ -291,10 +291,10 @@ namespace DeathCore
                 return;
             try
             {
-                GameObject loci = new GameObject("RealisticDeaths Crack");
-                loci.transform.SetParent(part.transform, false);
-                loci.transform.position = worldPoint;
-                AudioSource source = loci.AddComponent<AudioSource>();
+                GameObject soundObject = new GameObject("RealisticDeaths Crack");
+                soundObject.transform.SetParent(part.transform, false);
+                soundObject.transform.position = worldPoint;
+                AudioSource source = soundObject.AddComponent<AudioSource>();
                 source.playOnAwake = false;
                 source.spatialBlend = 1f;
                 source.dopplerLevel = 0f;
@@ -306,7 +306,7 @@ namespace DeathCore
                 source.Play();
                 // Lifetime scales with pitch. A clip played at 1.08 ends sooner than its length,
                 // and 0.2 s of slack is added.
-                GameObject.Destroy(loci, clip.length / source.pitch + 0.2f);
+                GameObject.Destroy(soundObject, clip.length / source.pitch + 0.2f);
             }
             catch (Exception error)
             {
@@ -334,13 +334,13 @@ namespace DeathCore
         {
             if (creature == null || !breaks.TryGetValue(creature, out int mask) || mask == 0)
                 return "none";
-            string value = "";
+            string names = "";
             for (int side = 0; side < 2; side++)
                 for (Phase part = Phase.Start; (int)part <= 7; part++)
                     if (side != 1 || (int)part < 6)
                         if ((mask & Mask(part, side)) != 0)
-                            value += (value.Length > 0 ? "," : "") + BoneName(part, side);
-            return value;
+                            names += (names.Length > 0 ? "," : "") + BoneName(part, side);
+            return names;
         }
 
         internal static bool HasBreakNamed(Creature creature, string name)

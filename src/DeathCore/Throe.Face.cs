@@ -288,7 +288,7 @@ private void PlayHitVocal(BrainModuleSpeak speak, float pain, float time) {
   if(hash==LocomotionHash&&cause==RealisticDeaths.Cause.Skull){PlayMoan(0.7f);return;}
   if(TrySay(speak,hash))cryCount++;
 }
-private void TriggerGroan(bool triggered) {
-  if(!triggered||!RealisticDeaths.Settings.Groans||cause==RealisticDeaths.Cause.Severed)return;if(CanChoke()){PlayGurgle(0.9f,true);return;}PlayBreath(0.6f,0.9f);
+private void TriggerGroan(bool finished) {
+  if(!finished||!RealisticDeaths.Settings.Groans||cause==RealisticDeaths.Cause.Severed)return;if(CanChoke()){PlayGurgle(0.9f,true);return;}PlayBreath(0.6f,0.9f);
 }
 }}

@@ -512,8 +512,8 @@ namespace DeathCore
 		// The head, spine, torso or neck part has been sliced off.
 		private bool HasSlicedPart()
 		{
-			RagdollPart ragdollPart = headPart.parentPart;
-			return headPart.isSliced || spinePart.isSliced || torsoPart.isSliced || (ragdollPart != null && ragdollPart.isSliced);
+			RagdollPart neck = headPart.parentPart;
+			return headPart.isSliced || spinePart.isSliced || torsoPart.isSliced || (neck != null && neck.isSliced);
 		}
 
 		// True when the body is kinematic (grabbed, physics-off, pinned) and the throes timeline
@@ -759,11 +759,11 @@ namespace DeathCore
 				{
 					creature.SetAnimatorHeightRatio(0.2f);
 				}
-				foreach (RagdollPart ragdollPart in ragdoll.parts)
+				foreach (RagdollPart part in ragdoll.parts)
 				{
-					if (ragdollPart != null && ragdollPart.collisionHandler != null)
+					if (part != null && part.collisionHandler != null)
 					{
-						ragdollPart.collisionHandler.RemovePhysicModifier(ragdoll);
+						part.collisionHandler.RemovePhysicModifier(ragdoll);
 					}
 				}
 				if (creature.locomotion != null)

@@ -36,25 +36,25 @@ namespace DeathCore
             if (lowerCurrent.sqrMagnitude > 0.0001f) lowerBone.rotation = Quaternion.FromToRotation(lowerCurrent, Vector3.Slerp(lowerCurrent.normalized, lowerTarget, weight)) * lowerBone.rotation;
         }
 
-        private void UpdateHandHold(float elapsed, float deltaTime, float time, float intensity, Vector3 up, Vector3 forward, Vector3 right, bool allowReach)
+        private void UpdateHandHold(float now, float deltaTime, float time, float intensity, Vector3 up, Vector3 forward, Vector3 right, bool allowReach)
         {
             // A reach starts only when idle (timer negative), after the scheduled next time, at
             // enough intensity, before 75% of the throes, and while at least one arm is unwounded.
-            if (allowReach && TwitchTimer < 0f && elapsed >= dripInterval && intensity > 0.35f && GetThroesProgress() < 0.75f && (!HasArmWound(0) || !HasArmWound(1)))
+            if (allowReach && TwitchTimer < 0f && now >= dripInterval && intensity > 0.35f && GetThroesProgress() < 0.75f && (!HasArmWound(0) || !HasArmWound(1)))
             {
-                TwitchTimer = elapsed;
+                TwitchTimer = now;
                 // Picks the unwounded hand. When both are unwounded, the int overload of
                 // Random.Range returns 0 or 1.
                 gripHandIndex = HasArmWound(0) ? 1 : (HasArmWound(1) ? 0 : Random.Range(0, 2));
                 isHoldingWeapon = LimbGripped[gripHandIndex] && Random.value < WoundHoldChance;
                 grabDuration = isHoldingWeapon ? Random.Range(1.6f, 2.6f) : Random.Range(1.1f, 1.9f);
                 // The next reach can start no sooner than 2.5 to 6 s after this one ends.
-                dripInterval = elapsed + grabDuration + Random.Range(2.5f, 6f);
+                dripInterval = now + grabDuration + Random.Range(2.5f, 6f);
             }
             float reach = 0f;
             if (TwitchTimer >= 0f)
             {
-                float progress = (elapsed - TwitchTimer) / grabDuration;
+                float progress = (now - TwitchTimer) / grabDuration;
                 if (progress >= 1f)
                 {
                     // A negative timer marks "no reach in progress" for the start check above.

@@ -369,10 +369,10 @@ namespace DeathCore
 			return this.SnapToGround(part.transform.position + this.lastPosition * 0.06f + this.GetSideOffset(side, this.lastPosition) * this.RestSide);
 		}
 
-		private void BeginReach(int side, float t0)
+		private void BeginReach(int side, float startTime)
 		{
 			this.Strokes[side] = Stroke.Reach;
-			this.StrokeSpeeds[side] = t0;
+			this.StrokeSpeeds[side] = startTime;
 			this.StrokeEnds[side] = this.GetHandPosition(side);
 		}
 
@@ -383,36 +383,36 @@ namespace DeathCore
 		private void UpdateArms(float deltaTime, float blend, Vector3 outward, Vector3 back, Vector3 side)
 		{
 			float now = Time.time;
-			Vector3 away = this.GetBodyForward();
-			if (away == Vector3.zero)
+			Vector3 bodyForward = this.GetBodyForward();
+			if (bodyForward == Vector3.zero)
 			{
 				return;
 			}
-			this.lastPosition = away;
+			this.lastPosition = bodyForward;
 			if (this.CanCrawl && this.crawlGoal != Goal.None)
 			{
 				// Bends the heading toward the goal by at most 30°. A crawlAngle of 50 turns it by
 				// 30.
-				this.lastPosition = Quaternion.AngleAxis(Mathf.Clamp(this.crawlAngle, -30f, 30f), Vector3.up) * away;
+				this.lastPosition = Quaternion.AngleAxis(Mathf.Clamp(this.crawlAngle, -30f, 30f), Vector3.up) * bodyForward;
 			}
 
 			float dimmed = Mathf.Clamp01(0.3f + blend);
 			bool any = false;
-			for (int sideIx = 0; sideIx < 2; sideIx++)
+			for (int handSide = 0; handSide < 2; handSide++)
 			{
-				bool res = this.CanPlantHand(sideIx);
-				this.StrokeDurations[sideIx] = Mathf.MoveTowards(this.StrokeDurations[sideIx], res ? 1f : 0f, deltaTime * 3f);
-				if (res)
+				bool canPlant = this.CanPlantHand(handSide);
+				this.StrokeDurations[handSide] = Mathf.MoveTowards(this.StrokeDurations[handSide], canPlant ? 1f : 0f, deltaTime * 3f);
+				if (canPlant)
 				{
 					any = true;
 				}
 				else
 				{
-					if (this.ActiveStroke == sideIx)
+					if (this.ActiveStroke == handSide)
 					{
 						this.ActiveStroke = -1;
 					}
-					this.Strokes[sideIx] = Stroke.Tucked;
+					this.Strokes[handSide] = Stroke.Tucked;
 				}
 			}
 			if (!any)
@@ -423,24 +423,24 @@ namespace DeathCore
 
 			// When both hands can plant, IsLooping picks side 1, otherwise side 0. When only one
 			// can plant, that one is used.
-			int prio = (this.CanPlantHand(0) && this.CanPlantHand(1)) ? (this.IsLooping ? 1 : 0) : ((!this.CanPlantHand(0)) ? 1 : 0);
+			int prioritySide = (this.CanPlantHand(0) && this.CanPlantHand(1)) ? (this.IsLooping ? 1 : 0) : ((!this.CanPlantHand(0)) ? 1 : 0);
 			// A fresh reach starts only when no hand is pulling, reaching or planted.
 			if (this.ActiveStroke < 0 && this.Strokes[0] != Stroke.Reach && this.Strokes[1] != Stroke.Reach && this.Strokes[0] != Stroke.Planted && this.Strokes[1] != Stroke.Planted)
 			{
-				this.BeginReach(prio, now);
+				this.BeginReach(prioritySide, now);
 			}
 
-			for (int sideIx2 = 0; sideIx2 < 2; sideIx2++)
+			for (int handSide = 0; handSide < 2; handSide++)
 			{
 				// Low blend slows the reach. Blend 0 gives dimmed 0.3 and stretches ReachTime by
 				// 1.35×.
-				if (this.Strokes[sideIx2] == Stroke.Reach && now - this.StrokeSpeeds[sideIx2] >= this.ReachTime * Mathf.Lerp(1.5f, 1f, dimmed))
+				if (this.Strokes[handSide] == Stroke.Reach && now - this.StrokeSpeeds[handSide] >= this.ReachTime * Mathf.Lerp(1.5f, 1f, dimmed))
 				{
-					this.Strokes[sideIx2] = Stroke.Planted;
-					this.StrokeSpeeds[sideIx2] = now;
+					this.Strokes[handSide] = Stroke.Planted;
+					this.StrokeSpeeds[handSide] = now;
 					// The plant point is fixed at this moment, and the hand is held there until
 					// its pull ends.
-					this.StrokeStarts[sideIx2] = this.GetReachTarget(sideIx2);
+					this.StrokeStarts[handSide] = this.GetReachTarget(handSide);
 				}
 			}
 			if (this.ActiveStroke >= 0)
@@ -449,26 +449,26 @@ namespace DeathCore
 				// How far the planted point lies ahead of the arm root along the heading. As the
 				// body drags past the hand this value drops, and once it falls below ReleasePlant
 				// the pull ends.
-				float plant = (pullRoot != null) ? Vector3.Dot(this.StrokeStarts[this.ActiveStroke] - pullRoot.transform.position, this.lastPosition) : 0f;
-				float prog = (now - this.HoldTimer) / (this.PullBeat * Mathf.Lerp(1.4f, 1f, dimmed));
+				float plantDistance = (pullRoot != null) ? Vector3.Dot(this.StrokeStarts[this.ActiveStroke] - pullRoot.transform.position, this.lastPosition) : 0f;
+				float pullProgress = (now - this.HoldTimer) / (this.PullBeat * Mathf.Lerp(1.4f, 1f, dimmed));
 				int alternateIx = 1 - this.ActiveStroke;
 				// The other hand starts reaching 35% into the pull, so the strokes overlap instead
 				// of alternating with a stall.
-				if (prog >= 0.35f && this.Strokes[alternateIx] == Stroke.Tucked && this.StrokeDurations[alternateIx] > 0.5f)
+				if (pullProgress >= 0.35f && this.Strokes[alternateIx] == Stroke.Tucked && this.StrokeDurations[alternateIx] > 0.5f)
 				{
 					this.BeginReach(alternateIx, now);
 				}
 				// The pull strength is a sine bell over the stroke and stays at 0.25 past the end.
-				// It is at least 0.35 in the first half and is then scaled by dimmed. At prog 0.25
+				// It is at least 0.35 in the first half and is then scaled by dimmed. At pullProgress 0.25
 				// it is sin(45°), about 0.71.
-				this.coolingRate = ((prog < 1f) ? Mathf.Sin(Mathf.Clamp01(prog) * 3.14159274f) : 0.25f);
-				this.coolingRate = Mathf.Max(this.coolingRate, (prog < 0.5f) ? 0.35f : 0f) * dimmed;
-				if (plant < this.ReleasePlant || prog >= 1.2f)
+				this.coolingRate = ((pullProgress < 1f) ? Mathf.Sin(Mathf.Clamp01(pullProgress) * 3.14159274f) : 0.25f);
+				this.coolingRate = Mathf.Max(this.coolingRate, (pullProgress < 0.5f) ? 0.35f : 0f) * dimmed;
+				if (plantDistance < this.ReleasePlant || pullProgress >= 1.2f)
 				{
-					int gone = this.ActiveStroke;
+					int finishedSide = this.ActiveStroke;
 					this.ActiveStroke = -1;
 					this.coolingRate = 0f;
-					this.Strokes[gone] = Stroke.Tucked;
+					this.Strokes[finishedSide] = Stroke.Tucked;
 					this.stageIndex++;
 					// The chance of a pause grows with throes progress. Rest 0.2 at progress 0.5
 					// gives 0.4. The pause lasts 0.4–1.1 s times (1 + progress).
@@ -505,43 +505,43 @@ namespace DeathCore
 				}
 			}
 
-			for (int sideIx3 = 0; sideIx3 < 2; sideIx3++)
+			for (int handSide = 0; handSide < 2; handSide++)
 			{
-				if (this.StrokeDurations[sideIx3] <= 0f)
+				if (this.StrokeDurations[handSide] <= 0f)
 				{
 					continue;
 				}
-				RagdollHand hand = (sideIx3 == 0) ? this.leftHand : this.rightHand;
-				Vector3 tag;
-				switch (this.Strokes[sideIx3])
+				RagdollHand hand = (handSide == 0) ? this.leftHand : this.rightHand;
+				Vector3 target;
+				switch (this.Strokes[handSide])
 				{
 				case Stroke.Reach:
 				{
-					float tnorm = Mathf.Clamp01((now - this.StrokeSpeeds[sideIx3]) / (this.ReachTime * Mathf.Lerp(1.5f, 1f, dimmed)));
-					tag = Vector3.Lerp(this.StrokeEnds[sideIx3], this.GetReachTarget(sideIx3), Mathf.SmoothStep(0f, 1f, tnorm)) + Vector3.up * (Mathf.Sin(tnorm * 3.14159274f) * this.ReachArc);
+					float reachProgress = Mathf.Clamp01((now - this.StrokeSpeeds[handSide]) / (this.ReachTime * Mathf.Lerp(1.5f, 1f, dimmed)));
+					target = Vector3.Lerp(this.StrokeEnds[handSide], this.GetReachTarget(handSide), Mathf.SmoothStep(0f, 1f, reachProgress)) + Vector3.up * (Mathf.Sin(reachProgress * 3.14159274f) * this.ReachArc);
 					break;
 				}
 				case Stroke.Planted:
-					tag = this.StrokeStarts[sideIx3];
+					target = this.StrokeStarts[handSide];
 					break;
 				case Stroke.Pull:
-					tag = this.StrokeStarts[sideIx3] - this.lastPosition * (this.PullDepth * this.coolingRate);
+					target = this.StrokeStarts[handSide] - this.lastPosition * (this.PullDepth * this.coolingRate);
 					break;
 				default:
-					tag = this.GetRestTarget(sideIx3);
+					target = this.GetRestTarget(handSide);
 					break;
 				}
-				Vector3 lat = this.GetSideOffset(sideIx3, this.lastPosition);
-				this.TryReachHand(hand, this.ClampToFloor(sideIx3, tag), lat * 0.8f + Vector3.up * 0.55f - this.lastPosition * 0.15f, Vector3.down, this.StrokeDurations[sideIx3]);
+				Vector3 lateral = this.GetSideOffset(handSide, this.lastPosition);
+				this.TryReachHand(hand, this.ClampToFloor(handSide, target), lateral * 0.8f + Vector3.up * 0.55f - this.lastPosition * 0.15f, Vector3.down, this.StrokeDurations[handSide]);
 			}
 
-			for (int sideIx4 = 0; sideIx4 < 2; sideIx4++)
+			for (int legSide = 0; legSide < 2; legSide++)
 			{
-				int off = 1 - sideIx4;
-				bool active = !this.IsLimbBlocked(sideIx4) && (this.Strokes[off] == Stroke.Reach || this.Strokes[off] == Stroke.Planted);
+				int oppositeArm = 1 - legSide;
+				bool active = !this.IsLimbBlocked(legSide) && (this.Strokes[oppositeArm] == Stroke.Reach || this.Strokes[oppositeArm] == Stroke.Planted);
 				// Drives the leg opposite a reaching or planted arm.
-				this.LimbLoads[sideIx4] = Mathf.MoveTowards(this.LimbLoads[sideIx4], active ? 0.7f * dimmed : 0f, deltaTime * ((!active) ? 2.6f : 1.6f));
-				this.DriveLimb((sideIx4 == 0) ? this.LeftThigh : this.RightThigh, (sideIx4 == 0) ? this.LeftShin : this.RightShin, (sideIx4 == 0) ? (-side) : side, outward, back, this.LimbLoads[sideIx4], this.OffArmV);
+				this.LimbLoads[legSide] = Mathf.MoveTowards(this.LimbLoads[legSide], active ? 0.7f * dimmed : 0f, deltaTime * ((!active) ? 2.6f : 1.6f));
+				this.DriveLimb((legSide == 0) ? this.LeftThigh : this.RightThigh, (legSide == 0) ? this.LeftShin : this.RightShin, (legSide == 0) ? (-side) : side, outward, back, this.LimbLoads[legSide], this.OffArmV);
 			}
 
 			Transform head = this.headPart.bone.animation;
@@ -569,17 +569,17 @@ namespace DeathCore
 			return (thigh != null && thigh.isSliced) || (shin != null && shin.isSliced);
 		}
 
-		private void DriveLimb(RagdollPart upper, RagdollPart lower, Vector3 sign, Vector3 outward, Vector3 back, float scale, float vel)
+		private void DriveLimb(RagdollPart upper, RagdollPart lower, Vector3 sideDirection, Vector3 outward, Vector3 back, float scale, float amount)
 		{
-			if (vel <= 0f)
+			if (amount <= 0f)
 			{
 				return;
 			}
 			// A scale of 0–0.7 maps to a bend of 0–42°.
-			float ph = scale * 60f * 0.017453292f;
-			Vector3 pos = -outward * Mathf.Cos(ph) + sign * Mathf.Sin(ph) + back * 0.08f;
-			Vector3 point = -outward * Mathf.Cos(ph * 0.4f) - sign * (0.25f * scale) + back * 0.03f;
-			this.ApplyLimbChain(upper, lower, pos, point, vel);
+			float bendAngle = scale * 60f * 0.017453292f;
+			Vector3 upperDirection = -outward * Mathf.Cos(bendAngle) + sideDirection * Mathf.Sin(bendAngle) + back * 0.08f;
+			Vector3 lowerDirection = -outward * Mathf.Cos(bendAngle * 0.4f) - sideDirection * (0.25f * scale) + back * 0.03f;
+			this.ApplyLimbChain(upper, lower, upperDirection, lowerDirection, amount);
 		}
 
 		private void ApplyGripForces()
@@ -608,10 +608,10 @@ namespace DeathCore
 			}
 		}
 
-		private void ApplyBodyPush(float w)
+		private void ApplyBodyPush(float ramp)
 		{
-			Vector3 away = (this.lastPosition != Vector3.zero) ? this.lastPosition : this.GetBodyForward();
-			if (away == Vector3.zero)
+			Vector3 pushDirection = (this.lastPosition != Vector3.zero) ? this.lastPosition : this.GetBodyForward();
+			if (pushDirection == Vector3.zero)
 			{
 				return;
 			}
@@ -622,15 +622,15 @@ namespace DeathCore
 				// 0.0025 is 5 cm squared. A closer target gives no usable direction.
 				if (toTarget.sqrMagnitude > 0.0025f)
 				{
-					away = Vector3.Slerp(away, toTarget.normalized, 0.4f).normalized;
+					pushDirection = Vector3.Slerp(pushDirection, toTarget.normalized, 0.4f).normalized;
 				}
 			}
 
-			bool contact = this.CheckGroundContact(away);
+			bool contact = this.CheckGroundContact(pushDirection);
 			this.UpdateAttackWindow(Time.time, contact);
-			float strength = (contact || this.isSuffocating) ? 0f : this.AntiTwist * this.coolingRate * w * this.GetBalanceFactor();
+			float strength = (contact || this.isSuffocating) ? 0f : this.AntiTwist * this.coolingRate * ramp * this.GetBalanceFactor();
 
-			Vector3 push = away * strength;
+			Vector3 push = pushDirection * strength;
 			RagdollPart neck = this.headPart.parentPart;
 			foreach (RagdollPart part in this.ragdoll.parts)
 			{
@@ -659,28 +659,28 @@ namespace DeathCore
 				{
 					share = this.YawPreserve * this.LimbYawShare;
 				}
-				Vector3 excess = part.physicBody.velocity;
-				excess.y = 0f;
+				Vector3 horizontalVelocity = part.physicBody.velocity;
+				horizontalVelocity.y = 0f;
 				// Nudges horizontal velocity toward the push, capped at 0.2 m/s per step. Arms are
 				// skipped above.
-				Vector3 want = Vector3.ClampMagnitude((push - excess) * share, 0.2f);
+				Vector3 want = Vector3.ClampMagnitude((push - horizontalVelocity) * share, 0.2f);
 				part.physicBody.AddForce(want, ForceMode.VelocityChange);
 			}
 		}
 
-		private void UpdateStumble(float now, float deltaTime, float w, Vector3 outward, Vector3 back, Vector3 side)
+		private void UpdateStumble(float now, float deltaTime, float blend, Vector3 outward, Vector3 back, Vector3 side)
 		{
-			Vector3 away = this.GetBodyForward();
-			if (away == Vector3.zero)
+			Vector3 bodyForward = this.GetBodyForward();
+			if (bodyForward == Vector3.zero)
 			{
 				return;
 			}
-			this.lastPosition = away;
+			this.lastPosition = bodyForward;
 
-			float magX = Mathf.Clamp01(w);
-			// Besides the cooldown, a stumble needs w above 0.35, progress under 0.7 and a ready
+			float clampedBlend = Mathf.Clamp01(blend);
+			// Besides the cooldown, a stumble needs blend above 0.35, progress under 0.7 and a ready
 			// hand. The next one waits for the duration plus 2.5–5.5 s.
-			if (this.ScrapeTimer < 0f && now >= this.stumbleChance && magX > 0.35f && this.GetThroesProgress() < 0.7f && (this.IsHandReady(0) || this.IsHandReady(1)))
+			if (this.ScrapeTimer < 0f && now >= this.stumbleChance && clampedBlend > 0.35f && this.GetThroesProgress() < 0.7f && (this.IsHandReady(0) || this.IsHandReady(1)))
 			{
 				this.ScrapeTimer = now;
 				this.swayAmount = UnityEngine.Random.Range(0.9f, 1.5f);
@@ -692,69 +692,69 @@ namespace DeathCore
 			this.rigidity = 0f;
 			if (this.ScrapeTimer >= 0f)
 			{
-				float prog = (now - this.ScrapeTimer) / this.swayAmount;
-				if (prog >= 1f)
+				float stumbleProgress = (now - this.ScrapeTimer) / this.swayAmount;
+				if (stumbleProgress >= 1f)
 				{
 					this.ScrapeTimer = -1f;
 				}
 				else
 				{
-					// A sine bell whose second half is damped toward 0.3×. At prog 0.75 this is
+					// A sine bell whose second half is damped toward 0.3×. At stumbleProgress 0.75 this is
 					// 0.707 × 0.65, about 0.46.
-					this.rigidity = Mathf.Sin(prog * 3.14159274f) * ((prog < 0.5f) ? 1f : Mathf.Lerp(1f, 0.3f, (prog - 0.5f) * 2f));
+					this.rigidity = Mathf.Sin(stumbleProgress * 3.14159274f) * ((stumbleProgress < 0.5f) ? 1f : Mathf.Lerp(1f, 0.3f, (stumbleProgress - 0.5f) * 2f));
 				}
 			}
 
-			if (this.LastFlinchTime < 0f && now >= this.coughTimer && magX > 0.3f && this.rigidity <= 0f)
+			if (this.LastFlinchTime < 0f && now >= this.coughTimer && clampedBlend > 0.3f && this.rigidity <= 0f)
 			{
 				this.LastFlinchTime = now;
 				// Integer Random.Range excludes the upper bound, so this picks side 0 or 1.
 				this.vomitCount = UnityEngine.Random.Range(0, 2);
 				this.coughTimer = now + UnityEngine.Random.Range(2.2f, 4.5f);
 			}
-			float aloPulse = 0f;
+			float flinchProgress = 0f;
 			if (this.LastFlinchTime >= 0f)
 			{
-				float prog2 = (now - this.LastFlinchTime) / 1.4f;
-				if (prog2 >= 1f)
+				float flinchRatio = (now - this.LastFlinchTime) / 1.4f;
+				if (flinchRatio >= 1f)
 				{
 					this.LastFlinchTime = -1f;
 				}
 				else
 				{
-					aloPulse = prog2;
+					flinchProgress = flinchRatio;
 				}
 			}
 			for (int i = 0; i < 2; i++)
 			{
-				bool res = this.CanPlantHand(i);
-				this.StrokeDurations[i] = Mathf.MoveTowards(this.StrokeDurations[i], res ? Mathf.Lerp(0.55f, 1f, Mathf.Max(this.rigidity, (aloPulse > 0f && i == this.vomitCount) ? 1f : 0f)) : 0f, deltaTime * 3f);
+				bool canPlant = this.CanPlantHand(i);
+				this.StrokeDurations[i] = Mathf.MoveTowards(this.StrokeDurations[i], canPlant ? Mathf.Lerp(0.55f, 1f, Mathf.Max(this.rigidity, (flinchProgress > 0f && i == this.vomitCount) ? 1f : 0f)) : 0f, deltaTime * 3f);
 				if (this.StrokeDurations[i] <= 0f)
 				{
 					continue;
 				}
-				Vector3 tag = this.GetRestTarget(i) + this.lastPosition * (0.06f * this.rigidity);
-				if (aloPulse > 0f && i == this.vomitCount)
+				Vector3 target = this.GetRestTarget(i) + this.lastPosition * (0.06f * this.rigidity);
+				if (flinchProgress > 0f && i == this.vomitCount)
 				{
-					Vector3 pulsetag = this.GetReachTarget(i);
+					Vector3 reachTarget = this.GetReachTarget(i);
 					// The envelope rises over the first 35% of the flinch and falls over the rest.
-					float envelope = (aloPulse < 0.35f) ? Mathf.SmoothStep(0f, 1f, aloPulse / 0.35f) : (1f - Mathf.SmoothStep(0f, 1f, (aloPulse - 0.35f) / 0.65f));
-					tag = Vector3.Lerp(tag, pulsetag, envelope) + Vector3.up * (Mathf.Sin(Mathf.Clamp01(aloPulse / 0.35f) * 3.14159274f) * this.ReachArc);
+					float envelope = (flinchProgress < 0.35f) ? Mathf.SmoothStep(0f, 1f, flinchProgress / 0.35f) : (1f - Mathf.SmoothStep(0f, 1f, (flinchProgress - 0.35f) / 0.65f));
+					target = Vector3.Lerp(target, reachTarget, envelope) + Vector3.up * (Mathf.Sin(Mathf.Clamp01(flinchProgress / 0.35f) * 3.14159274f) * this.ReachArc);
 				}
-				Vector3 lat = this.GetSideOffset(i, this.lastPosition);
+				Vector3 lateral = this.GetSideOffset(i, this.lastPosition);
 				// The floor clamp is skipped while the stumble lifts the body, so the hands can
 				// rise with it.
 				if (this.rigidity <= 0.05f)
 				{
-					tag = this.ClampToFloor(i, tag);
+					target = this.ClampToFloor(i, target);
 				}
-				this.TryReachHand((i == 0) ? this.leftHand : this.rightHand, tag, lat * 0.8f + Vector3.up * 0.55f - this.lastPosition * 0.15f, Vector3.down, this.StrokeDurations[i] * Mathf.Lerp(0.6f, 1f, magX));
+				this.TryReachHand((i == 0) ? this.leftHand : this.rightHand, target, lateral * 0.8f + Vector3.up * 0.55f - this.lastPosition * 0.15f, Vector3.down, this.StrokeDurations[i] * Mathf.Lerp(0.6f, 1f, clampedBlend));
 			}
 
 			for (int j = 0; j < 2; j++)
 			{
 				this.LimbLoads[j] = Mathf.MoveTowards(this.LimbLoads[j], (this.rigidity > 0.2f && !this.IsLimbBlocked(j)) ? 0.6f : 0f, deltaTime * 1.5f);
-				this.DriveLimb((j == 0) ? this.LeftThigh : this.RightThigh, (j == 0) ? this.LeftShin : this.RightShin, (j == 0) ? (-side) : side, outward, back, this.LimbLoads[j], this.OffArmV * Mathf.Lerp(0.7f, 1f, magX));
+				this.DriveLimb((j == 0) ? this.LeftThigh : this.RightThigh, (j == 0) ? this.LeftShin : this.RightShin, (j == 0) ? (-side) : side, outward, back, this.LimbLoads[j], this.OffArmV * Mathf.Lerp(0.7f, 1f, clampedBlend));
 			}
 
 			Transform head = this.headPart.bone.animation;
@@ -770,23 +770,23 @@ namespace DeathCore
 			}
 			float impulse = this.Lift * this.rigidity * Mathf.Clamp01(this.ThroesBlend + 0.2f);
 			this.spinePart.physicBody.AddForce(Vector3.up * impulse, ForceMode.Acceleration);
-			RagdollPart parent = this.headPart.parentPart;
-			if (parent != null)
+			RagdollPart neck = this.headPart.parentPart;
+			if (neck != null)
 			{
-				parent.physicBody.AddForce(Vector3.up * impulse * 0.6f, ForceMode.Acceleration);
+				neck.physicBody.AddForce(Vector3.up * impulse * 0.6f, ForceMode.Acceleration);
 			}
 			this.headPart.physicBody.AddForce(Vector3.up * impulse * 0.5f, ForceMode.Acceleration);
 		}
 
 		internal float GetHandOffset(int side)
 		{
-			RagdollPart part = this.GetArmRoot(side);
-			if (part == null)
+			RagdollPart armRoot = this.GetArmRoot(side);
+			if (armRoot == null)
 			{
 				return 0f;
 			}
-			Vector3 away = this.GetBodyForward();
-			return Vector3.Dot(this.GetHandPosition(side) - part.transform.position, away);
+			Vector3 bodyForward = this.GetBodyForward();
+			return Vector3.Dot(this.GetHandPosition(side) - armRoot.transform.position, bodyForward);
 		}
 
 		internal int FrameCount()
@@ -835,23 +835,23 @@ namespace DeathCore
 			return true;
 		}
 
-		internal static bool IsFootTouching(Creature creature, RagdollPart foot)
+		internal static bool IsFootTouching(Creature creature, RagdollPart part)
 		{
-			if (foot == null || creature.footLeft == null || creature.footRight == null)
+			if (part == null || creature.footLeft == null || creature.footRight == null)
 			{
 				return false;
 			}
-			return Throe.IsAncestorOf(creature.footLeft, creature.ragdoll.rootPart, foot) || Throe.IsAncestorOf(creature.footRight, creature.ragdoll.rootPart, foot);
+			return Throe.IsAncestorOf(creature.footLeft, creature.ragdoll.rootPart, part) || Throe.IsAncestorOf(creature.footRight, creature.ragdoll.rootPart, part);
 		}
 
-		internal static bool IsHandTouching(Creature creature, RagdollPart hand)
+		internal static bool IsHandTouching(Creature creature, RagdollPart part)
 		{
-			if (hand == null || creature.handLeft == null || creature.handRight == null || creature.ragdoll.headPart == null || creature.ragdoll.headPart.parentPart == null)
+			if (part == null || creature.handLeft == null || creature.handRight == null || creature.ragdoll.headPart == null || creature.ragdoll.headPart.parentPart == null)
 			{
 				return false;
 			}
-			RagdollPart shoulder = creature.ragdoll.headPart.parentPart.parentPart;
-			return Throe.IsAncestorOf(creature.handLeft, shoulder, hand) || Throe.IsAncestorOf(creature.handRight, shoulder, hand);
+			RagdollPart chest = creature.ragdoll.headPart.parentPart.parentPart;
+			return Throe.IsAncestorOf(creature.handLeft, chest, part) || Throe.IsAncestorOf(creature.handRight, chest, part);
 		}
 
 		internal static bool IsLimbTouching(Creature creature, RagdollPart part)
@@ -866,18 +866,18 @@ namespace DeathCore
 		/// <summary>
 		/// Returns 0 for left, 1 for right, and -1 for neither or when parts are missing.
 		/// </summary>
-		internal static int GetTouchingSide(Creature creature, RagdollPart hand)
+		internal static int GetTouchingSide(Creature creature, RagdollPart part)
 		{
-			if (hand == null || creature.handLeft == null || creature.handRight == null || creature.ragdoll.headPart == null || creature.ragdoll.headPart.parentPart == null)
+			if (part == null || creature.handLeft == null || creature.handRight == null || creature.ragdoll.headPart == null || creature.ragdoll.headPart.parentPart == null)
 			{
 				return -1;
 			}
-			RagdollPart shoulder = creature.ragdoll.headPart.parentPart.parentPart;
-			if (Throe.IsAncestorOf(creature.handLeft, shoulder, hand))
+			RagdollPart chest = creature.ragdoll.headPart.parentPart.parentPart;
+			if (Throe.IsAncestorOf(creature.handLeft, chest, part))
 			{
 				return 0;
 			}
-			if (Throe.IsAncestorOf(creature.handRight, shoulder, hand))
+			if (Throe.IsAncestorOf(creature.handRight, chest, part))
 			{
 				return 1;
 			}

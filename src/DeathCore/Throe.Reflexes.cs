@@ -8,8 +8,8 @@ namespace DeathCore
     internal sealed partial class Throe
     {
         // What the body does on its own: trunk curls, arms fold or flail.
-        private void UpdateDeathPose(float time, float settle, float progress, float window,
-            float blend, Vector3 axis, Vector3 bendAxis, Vector3 trunkAxis)
+        private void UpdateDeathPose(float time, float deltaTime, float progress, float intensity,
+            float blend, Vector3 axis, Vector3 bendAxis, Vector3 right)
         {
             float keep = Mathf.Clamp01(blend);
             Posture held;
@@ -17,8 +17,8 @@ namespace DeathCore
 
             for (int i = 0; i < 2; i++)
             {
-                LimbTargets[i] = Mathf.MoveTowards(LimbTargets[i], 0f, settle * 2.5f);
-                StrokeDurations[i] = Mathf.MoveTowards(StrokeDurations[i], 0f, settle * 2.5f);
+                LimbTargets[i] = Mathf.MoveTowards(LimbTargets[i], 0f, deltaTime * 2.5f);
+                StrokeDurations[i] = Mathf.MoveTowards(StrokeDurations[i], 0f, deltaTime * 2.5f);
             }
             held = Posture.None;
             amount = 0f;
@@ -51,7 +51,7 @@ namespace DeathCore
             forcedGripWeight = held != Posture.None ? amount * keep : 0f;
             if (held != Posture.None)
             {
-                ApplyPostureLimbs(held, amount * keep, axis, bendAxis, trunkAxis);
+                ApplyPostureLimbs(held, amount * keep, axis, bendAxis, right);
 
                 if (held == Posture.Tetany)
                 {
@@ -71,19 +71,19 @@ namespace DeathCore
 
             // dripDecay eases toward dripSpeed, and the head is tilted by 0.6 of it. For example,
             // a dripSpeed of 25 settles into a 15° head roll.
-            dripDecay = Mathf.MoveTowards(dripDecay, dripSpeed, 90f * settle);
+            dripDecay = Mathf.MoveTowards(dripDecay, dripSpeed, 90f * deltaTime);
             if (IsPastTonic(progress))
             {
-                LeanBody(axis, trunkAxis, 0.85f);
-                // The chance per call is settle * 0.35, so larger settle steps twitch more often.
+                LeanBody(axis, right, 0.85f);
+                // The chance per call is deltaTime * 0.35, so larger deltaTime steps twitch more often.
                 if (RealisticDeaths.Settings.Spasms && cause != Cause.Spine &&
-                    UnityEngine.Random.value < settle * 0.35f)
+                    UnityEngine.Random.value < deltaTime * 0.35f)
                 {
                     StartTwitch(UnityEngine.Random.Range(0, 7),
                         UnityEngine.Random.Range(6f, 12f));
                 }
                 if (cause == Cause.Spine &&
-                    UnityEngine.Random.value < settle * 0.4f)
+                    UnityEngine.Random.value < deltaTime * 0.4f)
                 {
                     dripSpeed = UnityEngine.Random.Range(-25f, 25f);
                 }
@@ -91,7 +91,7 @@ namespace DeathCore
             RotateTransform(headPart.bone.animation,
                 Quaternion.AngleAxis(dripDecay * 0.6f, axis));
             ApplyGutSway(time - ThroesStartTime,
-                Mathf.Max(0.2f, window * 0.5f), bendAxis);
+                Mathf.Max(0.2f, intensity * 0.5f), bendAxis);
         }
 
         // Rise and fall of a window returning 0..1.
@@ -126,34 +126,34 @@ namespace DeathCore
 
         // One distress posture, blended by its weight.
         private void ApplyPostureLimbs(Posture posture, float weight,
-            Vector3 axis, Vector3 bendAxis, Vector3 trunkAxis)
+            Vector3 axis, Vector3 bendAxis, Vector3 right)
         {
             if (weight <= 0f)
             {
                 return;
             }
-            Transform spineChest = headPart.bone.animation,
-                      pelvisBone = spinePart.bone.animation,
-                      neck = SpinePart != null ? SpinePart.bone.animation : null;
+            Transform head = headPart.bone.animation,
+                      spine = spinePart.bone.animation,
+                      lowerSpine = SpinePart != null ? SpinePart.bone.animation : null;
             switch (posture)
             {
                 case Posture.Extensor:
                     for (int side = 0; side < 2; side++)
                     {
-                        Vector3 s = side == 0 ? -trunkAxis : trunkAxis;
-                        Vector3 up = -axis * 0.95f - bendAxis * 0.12f - s * 0.06f;
+                        Vector3 outward = side == 0 ? -right : right;
+                        Vector3 up = -axis * 0.95f - bendAxis * 0.12f - outward * 0.06f;
                         ApplyArmChain(side == 0 ? leftHand : rightHand, up, up, weight);
                         ApplyLimbChain(side == 0 ? LeftThigh : RightThigh,
                             side == 0 ? LeftShin : RightShin,
-                            -axis - s * 0.04f, -axis, weight);
+                            -axis - outward * 0.04f, -axis, weight);
                     }
-                    RotateTowardsDirection(spineChest, spineChest.position - pelvisBone.position,
+                    RotateTowardsDirection(head, head.position - spine.position,
                         -bendAxis, 20f * weight);
-                    RotateTowardsDirection(pelvisBone, spineChest.position - pelvisBone.position,
+                    RotateTowardsDirection(spine, head.position - spine.position,
                         -bendAxis, 7f * weight);
-                    if (neck != null)
+                    if (lowerSpine != null)
                     {
-                        RotateTowardsDirection(neck, pelvisBone.position - neck.position,
+                        RotateTowardsDirection(lowerSpine, spine.position - lowerSpine.position,
                             -bendAxis, 8f * weight);
                     }
                     break;
@@ -161,16 +161,16 @@ namespace DeathCore
                 case Posture.Flexor:
                     for (int side = 0; side < 2; side++)
                     {
-                        Vector3 s = side == 0 ? -trunkAxis : trunkAxis;
+                        Vector3 outward = side == 0 ? -right : right;
                         ApplyArmChain(side == 0 ? leftHand : rightHand,
-                            -axis * 0.85f + bendAxis * 0.3f + s * 0.08f,
-                            axis * 0.7f + bendAxis * 0.45f - s * 0.5f, weight);
+                            -axis * 0.85f + bendAxis * 0.3f + outward * 0.08f,
+                            axis * 0.7f + bendAxis * 0.45f - outward * 0.5f, weight);
                         ApplyLimbChain(side == 0 ? LeftThigh : RightThigh,
                             side == 0 ? LeftShin : RightShin,
-                            -axis - s * 0.04f, -axis, weight);
+                            -axis - outward * 0.04f, -axis, weight);
                     }
-                    RotateTowardsDirection(spineChest,
-                        spineChest.position - pelvisBone.position,
+                    RotateTowardsDirection(head,
+                        head.position - spine.position,
                         -bendAxis, 8f * weight);
                     break;
 
@@ -179,52 +179,52 @@ namespace DeathCore
                     float bodyLean;
                     for (int side = 0; side < 2; side++)
                     {
-                        Vector3 s = side == 0 ? -trunkAxis : trunkAxis;
+                        Vector3 outward = side == 0 ? -right : right;
                         // Only the fencingSide arm is thrown out straight. The other folds toward
                         // the chest.
                         if (side == fencingSide)
                         {
                             Vector3 high = IsBellyFall
-                                ? axis * 0.75f + s * 0.55f
-                                : bendAxis * 0.9f + axis * 0.3f + s * 0.25f;
+                                ? axis * 0.75f + outward * 0.55f
+                                : bendAxis * 0.9f + axis * 0.3f + outward * 0.25f;
                             ApplyArmChain(side == 0 ? leftHand : rightHand, high, high, weight);
                         }
                         else
                         {
                             ApplyArmChain(side == 0 ? leftHand : rightHand,
-                                -axis * 0.6f + bendAxis * 0.35f + s * 0.35f,
+                                -axis * 0.6f + bendAxis * 0.35f + outward * 0.35f,
                                 axis * 0.75f + bendAxis * 0.5f, weight);
                         }
                     }
                     // The lean sign comes from whether bendAxis, turned 10° about axis, points
                     // toward the extended arm. The chest then rolls ±38° scaled by weight.
-                    extended = fencingSide == 0 ? -trunkAxis : trunkAxis;
+                    extended = fencingSide == 0 ? -right : right;
                     bodyLean = Vector3.Dot(Quaternion.AngleAxis(10f, axis) * bendAxis,
                         extended) > 0f ? 1f : -1f;
-                    RotateTransform(spineChest, Quaternion.AngleAxis(
+                    RotateTransform(head, Quaternion.AngleAxis(
                         bodyLean * 38f * weight, axis));
                     break;
 
                 case Posture.Tetany:
                     for (int side = 0; side < 2; side++)
                     {
-                        Vector3 s = side == 0 ? -trunkAxis : trunkAxis;
+                        Vector3 outward = side == 0 ? -right : right;
                         ApplyArmChain(side == 0 ? leftHand : rightHand,
-                            -axis * 0.5f + bendAxis * 0.55f + s * 0.35f,
-                            axis * 0.6f + bendAxis * 0.55f - s * 0.25f, weight);
+                            -axis * 0.5f + bendAxis * 0.55f + outward * 0.35f,
+                            axis * 0.6f + bendAxis * 0.55f - outward * 0.25f, weight);
                         ApplyLimbChain(side == 0 ? LeftThigh : RightThigh,
                             side == 0 ? LeftShin : RightShin,
                             -axis, -axis, weight);
                     }
-                    RotateTowardsDirection(spineChest,
-                        spineChest.position - pelvisBone.position,
+                    RotateTowardsDirection(head,
+                        head.position - spine.position,
                         -bendAxis, 25f * weight);
-                    RotateTowardsDirection(pelvisBone,
-                        spineChest.position - pelvisBone.position,
+                    RotateTowardsDirection(spine,
+                        head.position - spine.position,
                         -bendAxis, 8f * weight);
-                    if (neck != null)
+                    if (lowerSpine != null)
                     {
-                        RotateTowardsDirection(neck, pelvisBone.position - neck.position,
+                        RotateTowardsDirection(lowerSpine, spine.position - lowerSpine.position,
                             -bendAxis, 10f * weight);
                     }
                     break;
@@ -235,18 +235,18 @@ namespace DeathCore
         // (never a sliced bone).
         private void ApplyArmChain(RagdollHand hand, Vector3 upperArm, Vector3 forearm, float amount)
         {
-            RagdollPart part = hand != null ? hand.parentPart : null;
-            RagdollPart parent = part != null ? part.parentPart : null;
+            RagdollPart forearmPart = hand != null ? hand.parentPart : null;
+            RagdollPart upperArmPart = forearmPart != null ? forearmPart.parentPart : null;
             // If the upper arm or forearm is sliced, or any bone lacks an animation transform, the
-            // whole arm is left alone. A non-null parent also implies a non-null part.
-            if (parent == null || parent.isSliced || part.isSliced ||
-                parent.bone.animation == null || part.bone.animation == null ||
+            // whole arm is left alone. A non-null upperArmPart also implies a non-null forearmPart.
+            if (upperArmPart == null || upperArmPart.isSliced || forearmPart.isSliced ||
+                upperArmPart.bone.animation == null || forearmPart.bone.animation == null ||
                 hand.bone.animation == null)
             {
                 return;
             }
-            Transform shoulder = parent.bone.animation,
-                      elbow = part.bone.animation;
+            Transform shoulder = upperArmPart.bone.animation,
+                      elbow = forearmPart.bone.animation;
             RotateTowardsNormal(shoulder, elbow.position - shoulder.position, upperArm, amount);
             RotateTowardsNormal(elbow, hand.bone.animation.position - elbow.position, forearm, amount);
         }
@@ -260,9 +260,9 @@ namespace DeathCore
             {
                 return;
             }
-            Transform p = part.bone.animation, c = child.bone.animation;
-            RotateTowardsNormal(p, c.position - p.position, toward, amount);
-            RotateTowardsNormal(c, GetArmOffset(child, c), toChild, amount);
+            Transform partBone = part.bone.animation, childBone = child.bone.animation;
+            RotateTowardsNormal(partBone, childBone.position - partBone.position, toward, amount);
+            RotateTowardsNormal(childBone, GetArmOffset(child, childBone), toChild, amount);
         }
 
         // Gentle continuous shake on the limbs, each bone on its own axis
@@ -274,21 +274,21 @@ namespace DeathCore
             {
                 return;
             }
-            RagdollPart[] bones = new RagdollPart[] { LeftThigh, RightThigh, LeftShin, RightShin,
+            RagdollPart[] parts = new RagdollPart[] { LeftThigh, RightThigh, LeftShin, RightShin,
                 leftHand, rightHand, headPart, spinePart };
-            foreach (RagdollPart b in bones)
+            foreach (RagdollPart part in parts)
             {
-                if (b == null || b.bone.animation == null)
+                if (part == null || part.bone.animation == null)
                 {
                     continue;
                 }
                 // The seed is fixed per part for its lifetime, so each bone keeps its own axis and
                 // frequency. C# % keeps the sign, so the added frequency lies between -3 and 3.
                 // For example, ID 1000 gives seed 17 and adds 2.
-                float seed = b.GetInstanceID() * 0.017f;
+                float seed = part.GetInstanceID() * 0.017f;
                 Vector3 shakeAxis = new Vector3(Mathf.Sin(seed * 3f), Mathf.Cos(seed * 5f),
                     Mathf.Sin(seed * 7f + 1f)).normalized;
-                RotateTransform(b.bone.animation,
+                RotateTransform(part.bone.animation,
                     Quaternion.AngleAxis(
                         Mathf.Sin(time * 2f * Mathf.PI * (shakeSpeed + seed % 3f) + seed) * strength,
                         shakeAxis));
@@ -413,13 +413,13 @@ namespace DeathCore
             {
                 return;
             }
-            Transform spineChest = headPart.bone.animation,
-                      pelvisBone = spinePart.bone.animation;
-            RotateTowardsDirection(spineChest, spineChest.position - pelvisBone.position, -axis, 16f * blend);
+            Transform head = headPart.bone.animation,
+                      spine = spinePart.bone.animation;
+            RotateTowardsDirection(head, head.position - spine.position, -axis, 16f * blend);
             if (SpinePart != null && SpinePart.bone.animation != null)
             {
                 RotateTowardsDirection(SpinePart.bone.animation,
-                    pelvisBone.position - SpinePart.bone.animation.position, -axis, 7f * blend);
+                    spine.position - SpinePart.bone.animation.position, -axis, 7f * blend);
             }
         }
 
@@ -438,16 +438,16 @@ namespace DeathCore
                 return;
             }
             float strength = Mathf.Sin(progress * Mathf.PI);
-            Transform spineChest = headPart.bone.animation,
-                      pelvisBone = spinePart.bone.animation;
+            Transform head = headPart.bone.animation,
+                      spine = spinePart.bone.animation;
             if (SpinePart != null && SpinePart.bone.animation != null)
             {
                 RotateTowardsDirection(SpinePart.bone.animation,
-                    pelvisBone.position - SpinePart.bone.animation.position, axis, 16f * strength);
+                    spine.position - SpinePart.bone.animation.position, axis, 16f * strength);
             }
-            RotateTowardsDirection(pelvisBone, spineChest.position - pelvisBone.position, axis,
+            RotateTowardsDirection(spine, head.position - spine.position, axis,
                 10f * strength);
-            RotateTowardsDirection(spineChest, spineChest.position - pelvisBone.position, axis,
+            RotateTowardsDirection(head, head.position - spine.position, axis,
                 14f * strength);
         }
 
@@ -492,19 +492,19 @@ namespace DeathCore
 
         private bool HasEnoughHiddenRenderers()
         {
-            int rendered = CountHiddenRenderers();
+            int hiddenCount = CountHiddenRenderers();
             // While a slice is still recent, the baseline is raised to the current count.
             // Renderers hidden by that fresh cut then never count toward the threshold.
             if (RealisticDeaths.Throes.WasRecentlySliced(creature, throesThreshold))
             {
-                hiddenRendererBaseline = Mathf.Max(hiddenRendererBaseline, rendered);
+                hiddenRendererBaseline = Mathf.Max(hiddenRendererBaseline, hiddenCount);
                 return false;
             }
             // At least minHiddenRenderers must be newly hidden, but not all of them. For example,
             // with a baseline of 2 and a minimum of 3, 5 hidden of 12 passes, while 12 of 12
             // fails.
-            return rendered - hiddenRendererBaseline >= minHiddenRenderers &&
-                rendered < creature.renderers.Count;
+            return hiddenCount - hiddenRendererBaseline >= minHiddenRenderers &&
+                hiddenCount < creature.renderers.Count;
         }
 
         private bool ShouldSliceNow()

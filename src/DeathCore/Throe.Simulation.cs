@@ -116,10 +116,10 @@ namespace DeathCore
             // lay always follows it. Example: one LayingInjured entry ending at 1 with D 0.4 and E
             // 0.7 becomes LayingInjured to 0.4, LayingSeizure to 0.7, then the original entry to
             // 1.
-            var srt = FallProgressD;
+            var start = FallProgressD;
             var end = UnityEngine.Mathf.Min(FallProgressE, 0.95f);
             // An empty or inverted window leaves the timeline as it is.
-            if (end <= srt)
+            if (end <= start)
             {
                 return;
             }
@@ -127,26 +127,26 @@ namespace DeathCore
             ClipEntries.Clear();
             var prevEnd = 0f;
             var added = false;
-            foreach (var p in orig)
+            foreach (var entry in orig)
             {
                 // The entry lies wholly before the window, or the window has already been passed;
                 // either way it is kept unchanged.
-                if (p.endProgress <= srt || prevEnd >= end)
+                if (entry.endProgress <= start || prevEnd >= end)
                 {
                     if (prevEnd >= end && !added)
                     {
                         QueuePose("LayingSeizure", end, 1f);
                         added = true;
                     }
-                    ClipEntries.Add(p);
-                    prevEnd = p.endProgress;
+                    ClipEntries.Add(entry);
+                    prevEnd = entry.endProgress;
                     continue;
                 }
                 // An entry that straddles the window start keeps a copy cut at the window start,
                 // at its own speed.
-                if (prevEnd < srt)
+                if (prevEnd < start)
                 {
-                    QueuePose(p.clipName, srt, p.speed);
+                    QueuePose(entry.clipName, start, entry.speed);
                 }
                 if (!added)
                 {
@@ -155,11 +155,11 @@ namespace DeathCore
                 }
                 // The original entry survives only if it runs past the window. Entries that end
                 // inside the window are replaced by the seizure.
-                if (p.endProgress > end)
+                if (entry.endProgress > end)
                 {
-                    ClipEntries.Add(p);
+                    ClipEntries.Add(entry);
                 }
-                prevEnd = p.endProgress;
+                prevEnd = entry.endProgress;
             }
             if (!added)
             {
@@ -173,9 +173,9 @@ namespace DeathCore
             }
         }
 
-        private void QueuePose(string cl, float en, float spd, bool rl = false)
+        private void QueuePose(string clipName, float endProgress, float speed, bool startsRoll = false)
         {
-            ClipEntries.Add(new PoseEntry { clipName = cl, endProgress = en, speed = spd, startsRoll = rl });
+            ClipEntries.Add(new PoseEntry { clipName = clipName, endProgress = endProgress, speed = speed, startsRoll = startsRoll });
         }
 
         /// <summary>Randomized start times per limb and per effect so they do not fire in sync.</summary>
@@ -197,62 +197,62 @@ namespace DeathCore
             stainRate = tm + UnityEngine.Random.Range(0.5f, 1.5f);
         }
 
-        private void PlayPoseClip(UnityEngine.AnimationClip cl)
+        private void PlayPoseClip(UnityEngine.AnimationClip clip)
         {
-            ClipName = cl.name;
-            ClipHistory += (ClipHistory.Length > 0 ? ">" : "") + cl.name;
+            ClipName = clip.name;
+            ClipHistory += (ClipHistory.Length > 0 ? ">" : "") + clip.name;
             // The speed comes from the current entry, so ClipIndex must already point at it.
-            creature.PlayAnimation(cl, true, ClipEntries[ClipIndex].speed, null, IsLooping, false, false);
+            creature.PlayAnimation(clip, true, ClipEntries[ClipIndex].speed, null, IsLooping, false, false);
         }
 
         /// <summary>
         /// Clips are looked up by name in the creature's runtime animator controller
         /// and cached for later calls.
         /// </summary>
-        internal static UnityEngine.AnimationClip FindCachedClip(ThunderRoad.Creature cr, string nm)
+        internal static UnityEngine.AnimationClip FindCachedClip(ThunderRoad.Creature creature, string clipName)
         {
-            if (string.IsNullOrEmpty(nm))
+            if (string.IsNullOrEmpty(clipName))
             {
                 return null;
             }
             // The cache is static and keyed by name only. A destroyed clip fails the Unity null
             // check and is looked up again. A missing name is not cached, so it is searched on
             // every call.
-            if (ClipCache.TryGetValue(nm, out var cached) && cached != null)
+            if (ClipCache.TryGetValue(clipName, out var cached) && cached != null)
             {
                 return cached;
             }
-            var ctrl = cr.animator != null ? cr.animator.runtimeAnimatorController : null;
-            if (ctrl == null)
+            var controller = creature.animator != null ? creature.animator.runtimeAnimatorController : null;
+            if (controller == null)
             {
                 return null;
             }
-            foreach (var cl in ctrl.animationClips)
+            foreach (var clip in controller.animationClips)
             {
-                if (cl != null && cl.name == nm)
+                if (clip != null && clip.name == clipName)
                 {
-                    ClipCache[nm] = cl;
-                    return cl;
+                    ClipCache[clipName] = clip;
+                    return clip;
                 }
             }
             return null;
         }
 
-        private float ComputeSwayStrength(float u, float nz)
+        private float ComputeSwayStrength(float progress, float noiseTime)
         {
-            // Full strength until u reaches 1 - FadeFraction, then a smooth fall to zero at 1.
-            // Example: FadeFraction 0.2 and u 0.9 give 0.5. The noise factor stays within 0.85 to
+            // Full strength until progress reaches 1 - FadeFraction, then a smooth fall to zero at 1.
+            // Example: FadeFraction 0.2 and progress 0.9 give 0.5. The noise factor stays within 0.85 to
             // 1.
-            var f = 1f - UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.InverseLerp(1f - FadeFraction, 1f, u));
-            var mod = 0.85f + 0.15f * UnityEngine.Mathf.PerlinNoise(RandomSeed, nz * 0.7f);
-            return UnityEngine.Mathf.Max(0f, RealisticDeaths.Settings.Strength) * f * mod;
+            var fade = 1f - UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.InverseLerp(1f - FadeFraction, 1f, progress));
+            var noiseFactor = 0.85f + 0.15f * UnityEngine.Mathf.PerlinNoise(RandomSeed, noiseTime * 0.7f);
+            return UnityEngine.Mathf.Max(0f, RealisticDeaths.Settings.Strength) * fade * noiseFactor;
         }
 
         /// <summary>
         /// One fixed tick of the simulation. Returns false, through Stop, once
         /// the held body has been dragged too far.
         /// </summary>
-        private bool UpdateBalance(float u, float strength, float tm)
+        private bool UpdateBalance(float progress, float strength, float tm)
         {
             // Before the throes start, pin forces are zeroed every tick.
             if (LastPullTime < 0f)
@@ -262,19 +262,19 @@ namespace DeathCore
             }
 
             // --- pose timeline ---------------------------------------------
-            var tgt = UnityEngine.Mathf.Max(ClipIndex, stunFrames);
+            var targetIndex = UnityEngine.Mathf.Max(ClipIndex, stunFrames);
             // Entries are ordered by ascending end progress, and the last one is never passed.
             // While a roll is locked, the timeline waits for it to succeed or fail.
             if (!crawlLocked)
             {
-                while (tgt < ClipEntries.Count - 1 && u >= ClipEntries[tgt].endProgress)
+                while (targetIndex < ClipEntries.Count - 1 && progress >= ClipEntries[targetIndex].endProgress)
                 {
-                    tgt++;
+                    targetIndex++;
                 }
             }
-            if (tgt != ClipIndex)
+            if (targetIndex != ClipIndex)
             {
-                SetCurrentPose(tgt, tm);
+                SetCurrentPose(targetIndex, tm);
             }
 
             if (crawlLocked)
@@ -306,38 +306,38 @@ namespace DeathCore
             DisableIk();
             // Ramps from 0 to 1 over the death duration since LastPullTime. The pull scale blends
             // from PullScale to 1 along the same curve.
-            var msmth = UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((tm - LastPullTime) / GetDeathDuration()));
-            var pf = UnityEngine.Mathf.Lerp(PullScale, 1f, msmth);
+            var ramp = UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((tm - LastPullTime) / GetDeathDuration()));
+            var pullFactor = UnityEngine.Mathf.Lerp(PullScale, 1f, ramp);
 
-            var dr = PullForce * pf * strength * (held ? GrabbedForceScale : 1f);
+            var pinForce = PullForce * pullFactor * strength * (held ? GrabbedForceScale : 1f);
 
-            var cba = MeasureGroundHeight(torsoPart) > (IsCrawlingBackwards() ? CrawlLiftHeight : LiftHeight);
+            var lifted = MeasureGroundHeight(torsoPart) > (IsCrawlingBackwards() ? CrawlLiftHeight : LiftHeight);
             // A lifted torso weakens pin forces quickly (1 to 0.2 in about 0.13 s) and recovers
             // slowly (about 0.53 s).
-            ResistanceScale = UnityEngine.Mathf.MoveTowards(ResistanceScale, cba ? 0.2f : 1f, UnityEngine.Time.fixedDeltaTime * (cba ? 6f : 1.5f));
-            dr *= ResistanceScale;
+            ResistanceScale = UnityEngine.Mathf.MoveTowards(ResistanceScale, lifted ? 0.2f : 1f, UnityEngine.Time.fixedDeltaTime * (lifted ? 6f : 1.5f));
+            pinForce *= ResistanceScale;
 
             if (crawlLocked)
             {
-                dr *= RollForceScale;
+                pinForce *= RollForceScale;
             }
 
-            StrengthScale = UnityEngine.Mathf.MoveTowards(StrengthScale, IsPastTonic(u) ? TonicStrengthScale : 1f, UnityEngine.Time.fixedDeltaTime * 2f);
+            StrengthScale = UnityEngine.Mathf.MoveTowards(StrengthScale, IsPastTonic(progress) ? TonicStrengthScale : 1f, UnityEngine.Time.fixedDeltaTime * 2f);
 
-            ApplyPinForces(dr);
+            ApplyPinForces(pinForce);
             // The Max guards against a zero Strength setting. Animator speed stays between 0.35
             // and 1.
             creature.animator.speed = UnityEngine.Mathf.Lerp(0.35f, 1f, UnityEngine.Mathf.Clamp01(strength / UnityEngine.Mathf.Max(0.01f, RealisticDeaths.Settings.Strength)));
 
             if (IsBellyFall && !held)
             {
-                var je = Awake(u) && !IsGroaning;
-                if (je && IsCrawling)
+                var awake = Awake(progress) && !IsGroaning;
+                if (awake && IsCrawling)
                 {
-                    ApplyBodyPush(msmth);
+                    ApplyBodyPush(ramp);
                     ApplyGripForces();
                 }
-                else if (je)
+                else if (awake)
                 {
                     ApplyLiftForce();
                 }
@@ -354,7 +354,7 @@ namespace DeathCore
             }
             else if (IsCrawlingBackwards() && !held && !IsGroaning)
             {
-                DriveLegMotion(msmth);
+                DriveLegMotion(ramp);
             }
             else if (IsBackFall && !held && !crawlLocked)
             {
@@ -378,10 +378,10 @@ namespace DeathCore
         }
 
         /// <summary>Swaps the lay pose and arms a roll when the new entry asks for one.</summary>
-        private void SetCurrentPose(int tgt, float tm)
+        private void SetCurrentPose(int entryIndex, float tm)
         {
-            ClipIndex = tgt;
-            var clip = FindCachedClip(creature, ClipEntries[tgt].clipName);
+            ClipIndex = entryIndex;
+            var clip = FindCachedClip(creature, ClipEntries[entryIndex].clipName);
             // Consecutive entries with the same clip only change the speed multiplier, so the clip
             // is not restarted.
             if (clip != null && clip.name != ClipName)
@@ -390,11 +390,11 @@ namespace DeathCore
             }
             else if (clip != null)
             {
-                creature.animator.SetFloat(ThunderRoad.Creature.hashDynamicSpeedMultiplier, ClipEntries[tgt].speed);
+                creature.animator.SetFloat(ThunderRoad.Creature.hashDynamicSpeedMultiplier, ClipEntries[entryIndex].speed);
             }
             // A looping entry arms a roll. isPulseWeak is set after a failed roll and blocks any
             // second attempt.
-            if (ClipEntries[tgt].startsRoll && !isPulseWeak)
+            if (ClipEntries[entryIndex].startsRoll && !isPulseWeak)
             {
                 crawlLocked = true;
                 PinElapsed = tm;
@@ -402,9 +402,9 @@ namespace DeathCore
             }
         }
 
-        private void StartPoseClip(UnityEngine.AnimationClip cl)
+        private void StartPoseClip(UnityEngine.AnimationClip clip)
         {
-            PlayPoseClip(cl);
+            PlayPoseClip(clip);
             if (SimulateAnimator() && !IsStanding())
             {
                 AlignBodyToHips();
@@ -414,12 +414,12 @@ namespace DeathCore
         /// <summary>Spins the ragdoll about its body axis until it lies on its back, or gives up after the roll time.</summary>
         private void ApplyRollForce(float tm)
         {
-            var groundU = headPart.transform.position - torsoPart.transform.position;
-            if (groundU.sqrMagnitude < 0.0001f)
+            var bodyAxis = headPart.transform.position - torsoPart.transform.position;
+            if (bodyAxis.sqrMagnitude < 0.0001f)
             {
                 return;
             }
-            groundU.Normalize();
+            bodyAxis.Normalize();
             // A facing pitch below -0.45 counts as a finished roll. The body switches to belly
             // handling from here.
             if (GetFacingPitch() < -0.45f)
@@ -439,14 +439,14 @@ namespace DeathCore
                     {
                         continue;
                     }
-                    var av = part.physicBody.angularVelocity;
+                    var angularVelocity = part.physicBody.angularVelocity;
                     // Removes 85% of the spin about the body axis and any upward velocity, so the
                     // body lands and stays face down.
-                    part.physicBody.angularVelocity = av - groundU * (UnityEngine.Vector3.Dot(av, groundU) * 0.85f);
-                    var pv = part.physicBody.velocity;
-                    if (pv.y > 0f)
+                    part.physicBody.angularVelocity = angularVelocity - bodyAxis * (UnityEngine.Vector3.Dot(angularVelocity, bodyAxis) * 0.85f);
+                    var velocity = part.physicBody.velocity;
+                    if (velocity.y > 0f)
                     {
-                        part.physicBody.velocity = new UnityEngine.Vector3(pv.x, 0f, pv.z);
+                        part.physicBody.velocity = new UnityEngine.Vector3(velocity.x, 0f, velocity.z);
                     }
                 }
                 return;
@@ -460,12 +460,12 @@ namespace DeathCore
                 isPulseWeak = true;
                 for (var i = ClipIndex + 1; i < ClipEntries.Count; i++)
                 {
-                    var q = ClipEntries[i];
-                    if (q.clipName != "LayingSeizure")
+                    var entry = ClipEntries[i];
+                    if (entry.clipName != "LayingSeizure")
                     {
-                        q.clipName = "LayingInjured";
-                        q.speed = 1f;
-                        ClipEntries[i] = q;
+                        entry.clipName = "LayingInjured";
+                        entry.speed = 1f;
+                        ClipEntries[i] = entry;
                     }
                 }
                 return;
@@ -473,31 +473,31 @@ namespace DeathCore
             if (tm >= bloodAmount)
             {
                 bloodAmount = tm + 0.25f;
-                ModLogger.LogDebug($"roll {creature.name} facing={GetFacingPitch():0.00} spin={UnityEngine.Vector3.Dot(torsoPart.physicBody.angularVelocity, groundU):0.00} dir={woundWidth}");
+                ModLogger.LogDebug($"roll {creature.name} facing={GetFacingPitch():0.00} spin={UnityEngine.Vector3.Dot(torsoPart.physicBody.angularVelocity, bodyAxis):0.00} dir={woundWidth}");
             }
             // The target spin starts at 25% and reaches full speed after 3/8 of RollDuration.
             // Example: RollDuration 1 s gives 25% at 0 s and 100% at 0.375 s.
-            var spinT = woundWidth * RollSpinSpeed * UnityEngine.Mathf.Clamp01((tm - PinElapsed) / RollDuration * 2f + 0.25f);
+            var targetSpin = woundWidth * RollSpinSpeed * UnityEngine.Mathf.Clamp01((tm - PinElapsed) / RollDuration * 2f + 0.25f);
             var maxStep = RollMaxStep * UnityEngine.Time.fixedDeltaTime;
-            var pp = torsoPart.transform.position;
+            var torsoPosition = torsoPart.transform.position;
             foreach (var part in ragdoll.parts)
             {
                 if (part == null || part.isSliced || part.physicBody.isKinematic)
                 {
                     continue;
                 }
-                var have = UnityEngine.Vector3.Dot(part.physicBody.angularVelocity, groundU);
+                var currentSpin = UnityEngine.Vector3.Dot(part.physicBody.angularVelocity, bodyAxis);
                 // Each tick changes the spin by at most RollMaxStep × fixedDeltaTime, which keeps
                 // the roll from snapping.
-                var step = UnityEngine.Mathf.Clamp(spinT - have, -maxStep, maxStep);
-                part.physicBody.AddTorque(groundU * step, UnityEngine.ForceMode.VelocityChange);
-                var off = part.transform.position - pp;
-                off -= groundU * UnityEngine.Vector3.Dot(off, groundU);
+                var step = UnityEngine.Mathf.Clamp(targetSpin - currentSpin, -maxStep, maxStep);
+                part.physicBody.AddTorque(bodyAxis * step, UnityEngine.ForceMode.VelocityChange);
+                var offset = part.transform.position - torsoPosition;
+                offset -= bodyAxis * UnityEngine.Vector3.Dot(offset, bodyAxis);
                 // This is the tangential velocity of a rigid rotation about the torso axis. Its
                 // upward part is capped at 1 so the roll does not throw parts into the air.
-                var torque = UnityEngine.Vector3.Cross(groundU * step, off);
-                torque.y = UnityEngine.Mathf.Min(torque.y, 1f);
-                part.physicBody.AddForce(torque, UnityEngine.ForceMode.VelocityChange);
+                var tangentialVelocity = UnityEngine.Vector3.Cross(bodyAxis * step, offset);
+                tangentialVelocity.y = UnityEngine.Mathf.Min(tangentialVelocity.y, 1f);
+                part.physicBody.AddForce(tangentialVelocity, UnityEngine.ForceMode.VelocityChange);
             }
         }
 
@@ -590,8 +590,8 @@ namespace DeathCore
                 vel.y = 0f;
                 // The velocity change is capped at 0.3 per tick. Limbs get half the gain of the
                 // torso and spine.
-                var dv = UnityEngine.Vector3.ClampMagnitude((target - vel) * (core ? DriveGain : DriveGain * 0.5f), 0.3f);
-                part.physicBody.AddForce(dv, UnityEngine.ForceMode.VelocityChange);
+                var velocityChange = UnityEngine.Vector3.ClampMagnitude((target - vel) * (core ? DriveGain : DriveGain * 0.5f), 0.3f);
+                part.physicBody.AddForce(velocityChange, UnityEngine.ForceMode.VelocityChange);
                 if (core)
                 {
                     part.physicBody.AddForce(UnityEngine.Vector3.down * DriveDownForce, UnityEngine.ForceMode.Acceleration);
@@ -614,8 +614,8 @@ namespace DeathCore
             }
             dripVolume = now + 0.1f;
             isPlayingSplat = false;
-            var n = UnityEngine.Physics.SphereCastNonAlloc(headPart.transform.position + UnityEngine.Vector3.up * 0.12f, 0.1f, dir, GroundHits, 0.4f, -5, UnityEngine.QueryTriggerInteraction.Ignore);
-            for (var i = 0; i < n; i++)
+            var hitCount = UnityEngine.Physics.SphereCastNonAlloc(headPart.transform.position + UnityEngine.Vector3.up * 0.12f, 0.1f, dir, GroundHits, 0.4f, -5, UnityEngine.QueryTriggerInteraction.Ignore);
+            for (var i = 0; i < hitCount; i++)
             {
                 var hit = GroundHits[i];
                 if (hit.collider == null)
@@ -672,7 +672,7 @@ namespace DeathCore
             }
             var tm = UnityEngine.Time.time;
             var ramp = UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((tm - LastPullTime) / GetDeathDuration()));
-            var face = ThroesIntensity * ThroesBlend * ramp;
+            var intensity = ThroesIntensity * ThroesBlend * ramp;
             var pelvis = torsoPart.bone.animation;
             var head = headPart.bone.animation;
             var spine = spinePart.bone.animation;
@@ -700,7 +700,7 @@ namespace DeathCore
                 side.Normalize();
             }
             var up = UnityEngine.Vector3.Cross(side, axis).normalized;
-            var loc = tm - ThroesStartTime;
+            var elapsed = tm - ThroesStartTime;
 
             // During a roll only the pelvis turn is applied. clotTimer keeps the angle so a
             // finished roll continues from it.
@@ -742,28 +742,28 @@ namespace DeathCore
                 var up2 = UnityEngine.Vector3.Cross(side, axis).normalized;
                 if (!awake)
                 {
-                    UpdateDeathPose(tm, dt, progress, face, ramp, axis, up2, side);
+                    UpdateDeathPose(tm, dt, progress, intensity, ramp, axis, up2, side);
                 }
                 else
                 {
-                    ScheduleSpasms(tm, dt, face);
+                    ScheduleSpasms(tm, dt, intensity);
                     if (IsCrawling && ArmsEnabled && !ShouldEndThroes())
                     {
-                        UpdateArms(dt, face, axis, up2, side);
+                        UpdateArms(dt, intensity, axis, up2, side);
                     }
                     else
                     {
-                        UpdateStumble(tm, dt, face, axis, up2, side);
+                        UpdateStumble(tm, dt, intensity, axis, up2, side);
                     }
                     UpdateWeaponReach(dt, axis, up2, side);
-                    RotateTransform(head, UnityEngine.Quaternion.AngleAxis(dripDecay * 0.5f * face, axis));
+                    RotateTransform(head, UnityEngine.Quaternion.AngleAxis(dripDecay * 0.5f * intensity, axis));
                 }
                 UpdateGrip(dt, tm, axis, up2, side, awake);
                 if (ClipName == "LayingSeizure")
                 {
-                    ShakeRagdoll(loc, face);
+                    ShakeRagdoll(elapsed, intensity);
                 }
-                ApplySpasmRotation(tm, face);
+                ApplySpasmRotation(tm, intensity);
                 ApplyCrawlPull(up2);
                 return;
             }
@@ -771,12 +771,12 @@ namespace DeathCore
             var onBack = IsBackFall && !IsCrawlingBackwards();
             if (!awake)
             {
-                UpdateDeathPose(tm, dt, progress, face, ramp, axis, up, side);
+                UpdateDeathPose(tm, dt, progress, intensity, ramp, axis, up, side);
                 if (ClipName == "LayingSeizure")
                 {
-                    ShakeRagdoll(loc, face);
+                    ShakeRagdoll(elapsed, intensity);
                 }
-                ApplySpasmRotation(tm, face);
+                ApplySpasmRotation(tm, intensity);
                 ApplyCrawlPull(up);
                 // A body that is not awake on this path has its assist fixed at 1.
                 assistLoss = 1f;
@@ -787,29 +787,29 @@ namespace DeathCore
             {
                 AlignPelvisToGoal(pelvis);
             }
-            ScheduleSpasms(tm, dt, face);
+            ScheduleSpasms(tm, dt, intensity);
             if (onBack)
             {
-                RotateTransform(pelvis, UnityEngine.Quaternion.AngleAxis(poolTimer * face, axis));
-                ApplyGutSway(loc, face, up);
-                ApplyLimbShake(tm, face, up);
-                ApplyLimbJitter(tm, dt, face, axis, up, side);
+                RotateTransform(pelvis, UnityEngine.Quaternion.AngleAxis(poolTimer * intensity, axis));
+                ApplyGutSway(elapsed, intensity, up);
+                ApplyLimbShake(tm, intensity, up);
+                ApplyLimbJitter(tm, dt, intensity, axis, up, side);
                 if (cause == RealisticDeaths.Cause.Gut && SpinePart != null && SpinePart.bone.animation != null)
                 {
-                    RotateTowardsDirection(SpinePart.bone.animation, spine.position - SpinePart.bone.animation.position, up, 12f * face);
+                    RotateTowardsDirection(SpinePart.bone.animation, spine.position - SpinePart.bone.animation.position, up, 12f * intensity);
                 }
             }
             else
             {
-                ApplyGutSway(loc, face * 0.6f, IsBackFall ? up : -up);
+                ApplyGutSway(elapsed, intensity * 0.6f, IsBackFall ? up : -up);
             }
-            UpdateHandHold(tm, dt, loc, face, axis, up, side, onBack);
-            RotateTransform(head, UnityEngine.Quaternion.AngleAxis(dripDecay * face, axis));
+            UpdateHandHold(tm, dt, elapsed, intensity, axis, up, side, onBack);
+            RotateTransform(head, UnityEngine.Quaternion.AngleAxis(dripDecay * intensity, axis));
             if (ClipName == "LayingSeizure")
             {
-                ShakeRagdoll(loc, face);
+                ShakeRagdoll(elapsed, intensity);
             }
-            ApplySpasmRotation(tm, face);
+            ApplySpasmRotation(tm, intensity);
             ApplyImpactPush(up);
             ApplyCrawlPull(up);
             // Assist ramps from 0 to 1 between progress 1 - FadeFraction - AssistLeadIn and 1 -
@@ -834,10 +834,10 @@ namespace DeathCore
         }
 
         /// <summary>Picks new head-turn and pelvis-roll targets and schedules the next spasm.</summary>
-        private void ScheduleSpasms(float tm, float dt, float face)
+        private void ScheduleSpasms(float tm, float dt, float intensity)
         {
             // Intervals are divided by this rate, so stronger throes re-roll targets more often.
-            var rate = UnityEngine.Mathf.Clamp(face, 0.3f, 1.2f);
+            var rate = UnityEngine.Mathf.Clamp(intensity, 0.3f, 1.2f);
             if (tm >= stainRate)
             {
                 var range = cause == RealisticDeaths.Cause.Throat || cause == RealisticDeaths.Cause.Strangle ? 55f : 40f;
@@ -853,7 +853,7 @@ namespace DeathCore
                 splatterTimer = tm + UnityEngine.Random.Range(1.8f, 4f) / rate;
             }
             poolTimer = UnityEngine.Mathf.MoveTowards(poolTimer, splatterRate, 30f * dt);
-            if (RealisticDeaths.Settings.Spasms && tm >= spillRadius && face > 0.15f)
+            if (RealisticDeaths.Settings.Spasms && tm >= spillRadius && intensity > 0.15f)
             {
                 SwayTimer = tm;
                 arterialPressure = UnityEngine.Random.Range(0.1f, 0.2f);
@@ -869,7 +869,7 @@ namespace DeathCore
             }
         }
 
-        private void ApplySpasmRotation(float tm, float face)
+        private void ApplySpasmRotation(float tm, float intensity)
         {
             if (SwayTimer < 0f || tm > SwayTimer + arterialPressure)
             {
@@ -883,7 +883,7 @@ namespace DeathCore
             var t = (tm - SwayTimer) / arterialPressure;
             // sin(πt) rises and falls once over the spasm duration. The strength never drops below
             // 40%.
-            RotateTransform(part.bone.animation, UnityEngine.Quaternion.AngleAxis(twitchStrength * UnityEngine.Mathf.Sin(t * UnityEngine.Mathf.PI) * UnityEngine.Mathf.Max(face, 0.4f), cachedNormal));
+            RotateTransform(part.bone.animation, UnityEngine.Quaternion.AngleAxis(twitchStrength * UnityEngine.Mathf.Sin(t * UnityEngine.Mathf.PI) * UnityEngine.Mathf.Max(intensity, 0.4f), cachedNormal));
         }
 
         private ThunderRoad.RagdollPart GetSpasmPart(int index)
@@ -908,25 +908,25 @@ namespace DeathCore
             }
         }
 
-        private void ApplyGutSway(float loc, float face, UnityEngine.Vector3 up)
+        private void ApplyGutSway(float elapsed, float intensity, UnityEngine.Vector3 up)
         {
             if (SpinePart == null || SpinePart.bone.animation == null || spinePart.bone.animation == null)
             {
                 return;
             }
-            // Example: face 1 gives 0.9 Hz. The sway is ±4°, scaled by face with a floor of 0.3.
-            var freq = 0.55f + 0.35f * UnityEngine.Mathf.Clamp01(face);
-            var angle = UnityEngine.Mathf.Sin(loc * 2f * UnityEngine.Mathf.PI * freq + RandomSeed) * 4f;
-            RotateTowardsDirection(SpinePart.bone.animation, spinePart.bone.animation.position - SpinePart.bone.animation.position, up, angle * UnityEngine.Mathf.Max(face, 0.3f));
+            // Example: intensity 1 gives 0.9 Hz. The sway is ±4°, scaled by intensity with a floor of 0.3.
+            var frequency = 0.55f + 0.35f * UnityEngine.Mathf.Clamp01(intensity);
+            var angle = UnityEngine.Mathf.Sin(elapsed * 2f * UnityEngine.Mathf.PI * frequency + RandomSeed) * 4f;
+            RotateTowardsDirection(SpinePart.bone.animation, spinePart.bone.animation.position - SpinePart.bone.animation.position, up, angle * UnityEngine.Mathf.Max(intensity, 0.3f));
         }
 
         /// <summary>Occasional heave that bends spine and head together for a second or two.</summary>
-        private void ApplyLimbShake(float tm, float face, UnityEngine.Vector3 up)
+        private void ApplyLimbShake(float tm, float intensity, UnityEngine.Vector3 up)
         {
             // A heave starts only when none is running and progress is below 0.7. The next can
             // start no sooner than its duration plus 3 to 6 s. BreathTimer -1 marks no heave
             // running.
-            if (BreathTimer < 0f && tm >= poolSpread && face > 0.45f && GetThroesProgress() < 0.7f)
+            if (BreathTimer < 0f && tm >= poolSpread && intensity > 0.45f && GetThroesProgress() < 0.7f)
             {
                 BreathTimer = tm;
                 dripTimer = UnityEngine.Random.Range(1.1f, 1.8f);
@@ -943,23 +943,23 @@ namespace DeathCore
                 BreathTimer = -1f;
                 return;
             }
-            var w = UnityEngine.Mathf.Sin(t * UnityEngine.Mathf.PI);
+            var heave = UnityEngine.Mathf.Sin(t * UnityEngine.Mathf.PI);
             // The squared sine peaks at mid-heave and eases at both ends.
-            w = w * w * face;
+            heave = heave * heave * intensity;
             var spine = spinePart.bone.animation;
             var head = headPart.bone.animation;
             if (SpinePart != null && SpinePart.bone.animation != null)
             {
-                RotateTowardsDirection(SpinePart.bone.animation, spine.position - SpinePart.bone.animation.position, up, 22f * w);
+                RotateTowardsDirection(SpinePart.bone.animation, spine.position - SpinePart.bone.animation.position, up, 22f * heave);
             }
-            RotateTowardsDirection(spine, head.position - spine.position, up, 16f * w);
-            RotateTowardsDirection(head, head.position - spine.position, up, 18f * w);
+            RotateTowardsDirection(spine, head.position - spine.position, up, 16f * heave);
+            RotateTowardsDirection(head, head.position - spine.position, up, 18f * heave);
         }
 
         /// <summary>Per-leg bend targets, re-rolled at random intervals, with occasional kicks.</summary>
-        private void ApplyLimbJitter(float tm, float dt, float face, UnityEngine.Vector3 axis, UnityEngine.Vector3 up, UnityEngine.Vector3 side)
+        private void ApplyLimbJitter(float tm, float dt, float intensity, UnityEngine.Vector3 axis, UnityEngine.Vector3 up, UnityEngine.Vector3 side)
         {
-            var rate = UnityEngine.Mathf.Clamp(face, 0.3f, 1.2f);
+            var rate = UnityEngine.Mathf.Clamp(intensity, 0.3f, 1.2f);
             for (var j = 0; j < 2; j++)
             {
                 if (HasAnyLimbWound(j))
@@ -970,7 +970,7 @@ namespace DeathCore
                 // and a bent one straightens, less fully for Gut.
                 if (tm >= LimbPhases[j])
                 {
-                    if (RealisticDeaths.Settings.Spasms && UnityEngine.Random.value < SpasmChance && face > 0.3f)
+                    if (RealisticDeaths.Settings.Spasms && UnityEngine.Random.value < SpasmChance && intensity > 0.3f)
                     {
                         LimbOffsets[j] = tm;
                         frameCounter++;
@@ -996,7 +996,7 @@ namespace DeathCore
                 // The kick pulse lasts TwitchDuration. With no kick yet, or once it ends, the
                 // pulse is 0.
                 var kick = LimbOffsets[j] >= 0f ? UnityEngine.Mathf.Clamp01((tm - LimbOffsets[j]) / TwitchDuration) : 1f;
-                RotateLimbPair(j == 0 ? LeftThigh : RightThigh, j == 0 ? LeftShin : RightShin, axis, up, j == 0 ? -side : side, LimbAngles[j], kick < 1f ? UnityEngine.Mathf.Sin(kick * UnityEngine.Mathf.PI) : 0f, UnityEngine.Mathf.Clamp01(face * JitterScale));
+                RotateLimbPair(j == 0 ? LeftThigh : RightThigh, j == 0 ? LeftShin : RightShin, axis, up, j == 0 ? -side : side, LimbAngles[j], kick < 1f ? UnityEngine.Mathf.Sin(kick * UnityEngine.Mathf.PI) : 0f, UnityEngine.Mathf.Clamp01(intensity * JitterScale));
             }
         }
     }

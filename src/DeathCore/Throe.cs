@@ -893,9 +893,9 @@ namespace DeathCore
         /// This stays true only for a non-critical cause while progress is still before
         /// FallProgressA.
         /// </summary>
-        private bool Awake(float p)
+        private bool Awake(float progress)
         {
-            return IsNonCritical() && p < FallProgressA;
+            return IsNonCritical() && progress < FallProgressA;
         }
 
         internal string GetCauseName()

@@ -219,12 +219,12 @@ namespace DeathCore
 		/// </summary>
 		internal static void TryKnockOut(Creature creature, CollisionInstance instance)
 		{
-			if (!knockoutFrames.TryGetValue(creature, out var value))
+			if (!knockoutFrames.TryGetValue(creature, out var queuedFrame))
 			{
 				return;
 			}
 			knockoutFrames.Remove(creature);
-			if (value != Time.frameCount || !RealisticDeaths.Settings.Enabled || creature.isKilled || RealisticDeaths.Throes.FindThroe(creature) != null)
+			if (queuedFrame != Time.frameCount || !RealisticDeaths.Settings.Enabled || creature.isKilled || RealisticDeaths.Throes.FindThroe(creature) != null)
 			{
 				return;
 			}
@@ -296,7 +296,7 @@ namespace DeathCore
 		/// </summary>
 		private static void KeepFooting(Creature creature, CollisionInstance instance, bool footing)
 		{
-			if (!RealisticDeaths.Settings.SureFooting || knockoutFrames.TryGetValue(creature, out var value) && value == Time.frameCount)
+			if (!RealisticDeaths.Settings.SureFooting || knockoutFrames.TryGetValue(creature, out var queuedFrame) && queuedFrame == Time.frameCount)
 			{
 				return;
 			}
@@ -388,10 +388,10 @@ namespace DeathCore
 				return;
 			}
 			RagdollPart headPart = creature.ragdoll.headPart;
-			RagdollPart parentPart = headPart.parentPart;
+			RagdollPart neckPart = headPart.parentPart;
 			// The part two steps below the head is treated as the upper chest, where the low
 			// throat and the heart are checked.
-			RagdollPart upperChest = ((parentPart != null) ? parentPart.parentPart : null);
+			RagdollPart upperChest = ((neckPart != null) ? neckPart.parentPart : null);
 			Vector3 hitPoint = ((instance.contactPoint != Vector3.zero) ? instance.contactPoint : ragdollPart.transform.position);
 			bool stab = damageStruct.damageType == DamageType.Pierce;
 			if (ragdollPart == headPart)
@@ -408,7 +408,7 @@ namespace DeathCore
 					TrackStab(creature, instance, ragdollPart, hitPoint, DeathRules.IsBehindHead(creature, hitPoint) && Vector3.Dot(hitPoint - DeathRules.GetMouthPosition(creature), up) < 0f ? Aim.Nape : Aim.Brain);
 				}
 			}
-			else if (ragdollPart == parentPart)
+			else if (ragdollPart == neckPart)
 			{
 				// A neck hit from the front counts as a throat cut whether it slices or stabs.
 				if (!DeathRules.IsBehindHead(creature, hitPoint))
@@ -696,14 +696,14 @@ namespace DeathCore
 		}
 
 		// Cripples a leg directly.
-		internal static void DisableLimb(Creature creature, CollisionInstance instance, int limb)
+		internal static void DisableLimb(Creature creature, CollisionInstance instance, int leg)
 		{
 			if (!injuries.TryGetValue(creature, out var value))
 			{
 				value = (injuries[creature] = new LimbInjury());
 			}
-			value.Legs[limb] = Mathf.Max(value.Legs[limb], LimbCrippleThreshold);
-			WoundTracker.SetLegDamage(creature, limb, value.Legs[limb], true);
+			value.Legs[leg] = Mathf.Max(value.Legs[leg], LimbCrippleThreshold);
+			WoundTracker.SetLegDamage(creature, leg, value.Legs[leg], true);
 			WoundTracker.AddShock(creature, 0.3f);
 			if (RealisticDeaths.Settings.Crippling && value.Legs[0] >= LimbCrippleThreshold && value.Legs[1] >= LimbCrippleThreshold)
 			{
@@ -719,24 +719,24 @@ namespace DeathCore
 			{
 				return;
 			}
-			bool stab = damageStruct.penetration != DamageStruct.Penetration.None;
+			bool penetrated = damageStruct.penetration != DamageStruct.Penetration.None;
 			RagdollPart headPart = creature.ragdoll.headPart;
 			RagdollPart neckPart = headPart.parentPart;
 			float intensity;
-			bool fault = false;
-			if (!stab)
+			bool artery = false;
+			if (!penetrated)
 			{
 				intensity = SurfaceDepth;
 			}
 			else if (leg >= 0 && HitsFemoralArtery(creature, part, hitPoint, leg))
 			{
 				intensity = FemoralArteryDepth;
-				fault = true;
+				artery = true;
 			}
 			else if (part == neckPart)
 			{
 				intensity = NeckDepth;
-				fault = !DeathRules.IsBehindHead(creature, hitPoint);
+				artery = !DeathRules.IsBehindHead(creature, hitPoint);
 			}
 			else if (part == headPart)
 			{
@@ -753,7 +753,7 @@ namespace DeathCore
 				intensity = DefaultDepth;
 			}
 			Vector3 offset = hitPoint - part.physicBody.worldCenterOfMass;
-			WoundTracker.AddBleed(creature, part, hitPoint, offset, intensity, fault, CollisionSnapshot.FromCollision(instance));
+			WoundTracker.AddBleed(creature, part, hitPoint, offset, intensity, artery, CollisionSnapshot.FromCollision(instance));
 		}
 
 		// A thrust reaching the femoral artery bleeds out.

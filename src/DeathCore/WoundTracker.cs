@@ -523,7 +523,7 @@ namespace DeathCore
 
             if (target.brain != null)
             {
-                target.brain.AddNoStandUpModifier((object)wound);
+                target.brain.AddNoStandUpModifier(wound);
             }
         }
 
@@ -844,7 +844,7 @@ namespace DeathCore
 
             try
             {
-                creature.ragdoll.forcePhysic.Add((object)this);
+                creature.ragdoll.forcePhysic.Add(this);
                 physicsForced = true;
                 ModLogger.LogDebug("physics held " + creature.name + ((LimpLeg >= 0) ? " limp" : "") + ((armDead[0] || armDead[1]) ? " dead arm" : ""));
             }
@@ -961,7 +961,7 @@ namespace DeathCore
             {
                 // The modifier is keyed by this tracker, so EndWound can remove exactly this entry
                 // with RemoveSpeedModifier.
-                creature.locomotion.SetSpeedModifier((object)this, walk, walk, walk * 0.9f, run, UnityEngine.Mathf.Min(walk, run) * 0.6f, 1f);
+                creature.locomotion.SetSpeedModifier(this, walk, walk, walk * 0.9f, run, UnityEngine.Mathf.Min(walk, run) * 0.6f, 1f);
                 speedModified = true;
 
                 ThunderRoad.BrainModuleMelee melee = GetMelee();
@@ -1388,7 +1388,7 @@ namespace DeathCore
 
                         // The physic modifier that the ragdoll keyed to itself is removed from the
                         // arm parts every tick as well.
-                        part.collisionHandler.RemovePhysicModifier((object)ragdoll);
+                        part.collisionHandler.RemovePhysicModifier(ragdoll);
                     }
 
                     armPinChanged = true;
@@ -1470,7 +1470,7 @@ namespace DeathCore
             // The no-stand-up modifier is added again every tick while the leg is down, keyed by
             // this tracker so EndWound can remove it. Any attempt to get up is cancelled or the
             // creature is destabilised.
-            brain.AddNoStandUpModifier((object)this);
+            brain.AddNoStandUpModifier(this);
             ThunderRoad.Ragdoll ragdoll = creature.ragdoll;
 
             try
@@ -1706,8 +1706,8 @@ namespace DeathCore
                     return;
                 }
 
-                if (fleeing) { move.TurnToNavDirection((object)this, 1f); if (distance < 8f) { Whimper(now); } return; }
-                move.TurnTo(-awayDirection, (object)this, 0.6f);
+                if (fleeing) { move.TurnToNavDirection(this, 1f); if (distance < 8f) { Whimper(now); } return; }
+                move.TurnTo(-awayDirection, this, 0.6f);
 
                 if (farEnough || !hasGoal)
                 {
@@ -1815,7 +1815,7 @@ namespace DeathCore
             {
                 if (creature.brain != null) { creature.brain.isManuallyControlled = false; }
                 ThunderRoad.BrainModuleMove move = GetBrainModule<ThunderRoad.BrainModuleMove>();
-                if (move != null) { move.StopTurn((object)this); if (move.moveType == ThunderRoad.BrainModuleMove.MoveType.NavMesh) { move.StopMove(); } }
+                if (move != null) { move.StopTurn(this); if (move.moveType == ThunderRoad.BrainModuleMove.MoveType.NavMesh) { move.StopMove(); } }
             }
             catch (Exception error)
             {
@@ -1854,9 +1854,7 @@ namespace DeathCore
 
                 source.clip = clip;
                 source.volume = ribsOnly ? 0.4f : UnityEngine.Mathf.Lerp(0.45f, 0.8f, UnityEngine.Mathf.InverseLerp(bloodLossThreshold, collapseBlood, bloodLoss));
-                float pitch = ribsOnly ? UnityEngine.Random.Range(1.02f, 1.1f) : (UnityEngine.Random.Range(0.94f, 1.04f) + drain * 0.06f);
-
-                source.pitch = pitch;
+                source.pitch = ribsOnly ? UnityEngine.Random.Range(1.02f, 1.1f) : (UnityEngine.Random.Range(0.94f, 1.04f) + drain * 0.06f);
                 source.Play();
                 breathCount++;
                 if (!loggedBreathing)
@@ -2076,7 +2074,7 @@ namespace DeathCore
             if (creature == null) { return; }
             try
             {
-                if (creature.brain != null) { creature.brain.RemoveNoStandUpModifier((object)this); }
+                if (creature.brain != null) { creature.brain.RemoveNoStandUpModifier(this); }
                 // Eyes are reopened unless the creature died or went into throes, which leave them
                 // closed.
                 if (eyesClosed && endReason != "dying" && endReason != "killed") { Throe.OpenEyes(creature); }
@@ -2086,14 +2084,14 @@ namespace DeathCore
                     ThunderRoad.BrainModuleMelee melee = GetMelee();
                     if (melee != null) { melee.animationSpeedMultiplier = 1f; }
                 }
-                if (speedModified && creature.locomotion != null) { creature.locomotion.RemoveSpeedModifier((object)this); }
+                if (speedModified && creature.locomotion != null) { creature.locomotion.RemoveSpeedModifier(this); }
                 speedModified = false;
                 for (int side = 0; side < 2; side++)
                 {
                     ThunderRoad.RagdollHand hand = (side == 0) ? creature.handLeft : creature.handRight;
                     if (hand != null) { hand.OnGrabEvent -= OnHandGrab; }
                 }
-                if (physicsForced && creature.ragdoll != null && creature.ragdoll.forcePhysic != null) { creature.ragdoll.forcePhysic.Remove((object)this); }
+                if (physicsForced && creature.ragdoll != null && creature.ragdoll.forcePhysic != null) { creature.ragdoll.forcePhysic.Remove(this); }
                 physicsForced = false;
 
                 // Pin forces are reset only for a living creature that is standing and not in
