@@ -12,7 +12,7 @@ namespace DeathCore
     /// </summary>
     internal static class BoneBreakHandler
     {
-        internal static bool AllowWithoutBody;
+        internal static bool AllowWithoutHandler;
         internal static float LastImpulse;
         private static int breakCount;
 
@@ -28,7 +28,7 @@ namespace DeathCore
                 return false;
 
             CollisionHandler handler = collisionInstance.sourceColliderGroup != null ? collisionInstance.sourceColliderGroup.collisionHandler : null;
-            if (handler == null && !AllowWithoutBody)
+            if (handler == null && !AllowWithoutHandler)
                 return false;
 
             RagdollPart part = VitalHitHandler.FindHitPart(creature, collisionInstance);
@@ -60,11 +60,11 @@ namespace DeathCore
             // so an off-center hit is not mistaken for a hit on the center of mass.
             PhysicBody body = handler != null && handler.item != null ? handler.item.physicBody : null;
             float mass = handler == null
-                ? NoPartMass
+                ? NoHandlerMass
                 : body != null ? InstantCenterMass(handler.item, body, collisionInstance.contactPoint != Vector3.zero ? collisionInstance.contactPoint : body.worldCenterOfMass, normal) : FallbackImpulse;
             bool heldHit = body != null && handler.item.handlers.Count > 0;
-            float speedCap = unarmedHit ? UnheldImpulseCap : heldHit
-                ? HeldMassScale * Mathf.Pow(Mathf.Max(body.mass, 0.2f), -MassExponent) : float.MaxValue;
+            float speedCap = unarmedHit ? UnarmedSpeedCap : heldHit
+                ? HeldSpeedCapScale * Mathf.Pow(Mathf.Max(body.mass, 0.2f), -MassExponent) : float.MaxValue;
             // Heavier held items add up to 40% effective speed: 1 + 0.06·m, which reaches the 1.4
             // cap at about m = 6.7.
             float speedFactor = heldHit ? Mathf.Min(1f + MassWeight * body.mass, MaxMassFactor) : 1f;
@@ -92,7 +92,7 @@ namespace DeathCore
             // Only blows of 1 J or more are logged, to keep light taps out of the log.
             if (kinetic >= 1f)
             {
-                string effective = body != null ? "/" + body.mass.ToString("0.00") + " r=" + (collisionInstance.contactPoint - body.worldCenterOfMass).magnitude.ToString("0.00") + " k=" + (kMassCache.TryGetValue(handler.item, out float lengthScale) ? lengthScale : 0f).ToString("0.00") : "";
+                string effective = body != null ? "/" + body.mass.ToString("0.00") + " r=" + (collisionInstance.contactPoint - body.worldCenterOfMass).magnitude.ToString("0.00") + " k=" + (lengthScaleCache.TryGetValue(handler.item, out float lengthScale) ? lengthScale : 0f).ToString("0.00") : "";
                 ModLogger.LogDebug("bone roll " + creature.name + " " + BoneName(zone, side) + " m=" + mass.ToString("0.00") + effective
                     + " mu=" + mobileMass.ToString("0.00") + " v=" + speed.ToString("0.0") + " vn=" + normalSpeed.ToString("0.0") + " J=" + kinetic.ToString("0")
                     + " need=" + breakEnergy.ToString("0") + " p=" + chance.ToString("0.00") + (braced ? " braced" : ""));
@@ -113,13 +113,13 @@ namespace DeathCore
             float mass = Mathf.Min(body.mass, MaxMassCap);
             if (mass <= 0f)
                 return FallbackImpulse;
-            if (!kMassCache.TryGetValue(item, out float lengthScale))
+            if (!lengthScaleCache.TryGetValue(item, out float lengthScale))
             {
                 Vector3 size = item.GetLocalBounds().size;
                 // Per-item length scale is 0.25 of the largest bounds axis, never below 0.04. A
                 // 1.2 m item gives 0.3. It is cached per Item until ResetAll.
                 lengthScale = Mathf.Max(0.04f, BoundsScale * Mathf.Max(size.x, Mathf.Max(size.y, size.z)));
-                kMassCache[item] = lengthScale;
+                lengthScaleCache[item] = lengthScale;
             }
             float radius = Vector3.Cross(contact - body.worldCenterOfMass, normal).magnitude;
             // The mass felt at the contact is lower the farther the hit lands from the centre of
@@ -134,7 +134,7 @@ namespace DeathCore
             crosswiseBlow = false;
             // Arms are checked before feet, and the head before the torso. The first match decides
             // zone and side.
-            side = Throe.GetTouchingSide(creature, part);
+            side = Throe.GetArmIndex(creature, part);
             if (side >= 0)
             {
                 RagdollHand hand = side == 0 ? creature.handLeft : creature.handRight;
@@ -164,7 +164,7 @@ namespace DeathCore
                 // Accepts only a window around the mouth. The upper limit widens from 0.01 to 0.03
                 // when the hit is more than 0.035 sideways. Hits more than 0.08 below or 0.1
                 // behind the mouth do not count as head breaks.
-                if (vertical > (Mathf.Abs(Vector3.Dot(offset, crosswise)) > HeadSideTolerance ? HeadDepthTolerance : 0.01f) || vertical < -0.08f || Vector3.Dot(offset, forward) < -0.1f)
+                if (vertical > (Mathf.Abs(Vector3.Dot(offset, crosswise)) > HeadSideTolerance ? HeadSideHeightTolerance : 0.01f) || vertical < -0.08f || Vector3.Dot(offset, forward) < -0.1f)
                     return false;
                 Vector3 incoming = collisionInstance.impactVelocity.sqrMagnitude > 0.01f ? collisionInstance.impactVelocity.normalized : -collisionInstance.contactNormal;
                 crosswiseBlow = Mathf.Abs(Vector3.Dot(incoming, crosswise)) > 0.6f;
@@ -194,7 +194,7 @@ namespace DeathCore
             ModLogger.LogDebug("broken " + creature.name + " " + BoneName(zone, side) + " " + LastImpulse.ToString("0") + "J");
 
             if (zone == Phase.Final)
-                DropSkull(creature, side);
+                ShiftJaw(creature, side);
             // A creature already in a throe gets only the mask, the sound and the jaw shift, with
             // no limb reactions.
             if (RealisticDeaths.Throes.FindThroe(creature) != null)
@@ -222,17 +222,17 @@ namespace DeathCore
                     WoundTracker.TriggerCry(creature, 1);
                     break;
                 case Phase.Final:
-                    WoundTracker.StartJawSpasm(creature);
+                    WoundTracker.StartJawBleed(creature);
                     WoundTracker.TriggerCry(creature, 1);
                     break;
                 default:
-                    WoundTracker.RibPuncture(creature);
+                    WoundTracker.AddRibBreak(creature);
                     WoundTracker.TriggerCry(creature, 1);
                     break;
             }
         }
 
-        private static void DropSkull(Creature creature, int side)
+        private static void ShiftJaw(Creature creature, int side)
         {
             // The ContainsKey guard keeps the first stored rotation, so repeated breaks neither
             // stack the shift nor lose the value RestoreSkull puts back.
@@ -361,7 +361,7 @@ namespace DeathCore
         internal static void ResetAll()
         {
             breaks.Clear();
-            kMassCache.Clear();
+            lengthScaleCache.Clear();
             // Iterates over a copy because RestoreSkull removes keys from jawTurns.
             foreach (Creature creature in new List<Creature>(jawTurns.Keys))
                 RestoreSkull(creature);
@@ -372,16 +372,16 @@ namespace DeathCore
         internal static float ReserveRatio = 0.25f;
         internal static float JawShiftAmount = 16f;
         internal static float HeadSideTolerance = 0.035f;
-        internal static float HeadDepthTolerance = 0.03f;
+        internal static float HeadSideHeightTolerance = 0.03f;
         internal static float CrackVolume = 1f;
         internal static float FallbackImpulse = 2.6f;
-        internal static float UnheldImpulseCap = 11f;
-        internal static float HeldMassScale = 26f;
+        internal static float UnarmedSpeedCap = 11f;
+        internal static float HeldSpeedCapScale = 26f;
         internal static float MassExponent = 0.3f;
         internal static float MassWeight = 0.06f;
         internal static float MaxMassFactor = 1.4f;
         internal static float MaxMassCap = 20f;
-        internal static float NoPartMass = 2f;
+        internal static float NoHandlerMass = 2f;
         internal static float ProbabilitySteepness = 0.45f;
         internal static float BoundsScale = 0.25f;
 
@@ -400,6 +400,6 @@ namespace DeathCore
         /// </summary>
         private static readonly Dictionary<Creature, int> breaks = new Dictionary<Creature, int>();
         private static readonly Dictionary<Creature, Vector3> jawTurns = new Dictionary<Creature, Vector3>();
-        private static readonly Dictionary<Item, float> kMassCache = new Dictionary<Item, float>();
+        private static readonly Dictionary<Item, float> lengthScaleCache = new Dictionary<Item, float>();
     }
 }

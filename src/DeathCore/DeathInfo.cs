@@ -30,14 +30,14 @@ namespace DeathCore
 		public Vector3 HitPoint;
 		public Vector3 HitNormal;
 		public DamageType DamageKind;
-		public bool IsFatal;
-		public RagdollPart ImpactPart;
-		public float ImpactForce;
-		public bool IsSevered;
-		public Vector3 ExitPoint;
-		public Vector3 ExitNormal;
-		public float Intensity;
-		public bool IsInstant;
+		public bool LeavesStump;
+		public RagdollPart CutPart;
+		public float ImpactSpeed;
+		public bool IsStab;
+		public Vector3 StabEntryPoint;
+		public Vector3 StabDirection;
+		public float StabDepth;
+		public bool IsDepthMeasured;
 		public RealisticDeaths.Organ AffectedOrgan;
 		public string Description;
 	}

@@ -72,7 +72,7 @@ namespace DeathCore
             if (collision == null) return info;
             DamageStruct damage = collision.damageStruct;
             info.DamageKind = damage.damageType;
-            info.ImpactForce = collision.impactVelocity.magnitude;
+            info.ImpactSpeed = collision.impactVelocity.magnitude;
             // A part cut off is no longer found on the body: the damage names it.
             RagdollPart cut = damage.sliceDone ? damage.hitRagdollPart : null;
             RagdollPart part = cut != null && cut.ragdoll == creature.ragdoll ? cut : VitalHitHandler.FindHitPart(creature, collision);
@@ -93,8 +93,8 @@ namespace DeathCore
             if (damage.sliceDone)
             {
                 // A limb cut off leaves a stump; the head, neck or trunk cut through is a sever.
-                info.IsFatal = limb;
-                info.ImpactPart = part;
+                info.LeavesStump = limb;
+                info.CutPart = part;
                 info.CauseOfDeath = limb ? Cause.Limb : Cause.Severed;
                 return info;
             }
@@ -107,11 +107,11 @@ namespace DeathCore
             if (sharp && damage.penetration != DamageStruct.Penetration.None)
             {
                 // A blade still in the body is traced again by the throe as it goes deeper.
-                info.IsSevered = true;
-                info.ExitPoint = info.HitPoint;
-                info.ExitNormal = part.transform.InverseTransformDirection(inward);
-                info.Intensity = depth;
-                info.IsInstant = damage.penetrationPoint != null;
+                info.IsStab = true;
+                info.StabEntryPoint = info.HitPoint;
+                info.StabDirection = part.transform.InverseTransformDirection(inward);
+                info.StabDepth = depth;
+                info.IsDepthMeasured = damage.penetrationPoint != null;
             }
             bool behind = IsBehindHead(creature, point);
             float below = -Vector3.Dot(point - GetMouthPosition(creature), creature.centerEyes != null ? creature.centerEyes.up : Vector3.up);
@@ -120,7 +120,7 @@ namespace DeathCore
                 // The same throat and nape lines VitalHitHandler draws on the head.
                 if (!sharp) info.CauseOfDeath = Cause.Skull;
                 else if (behind) info.CauseOfDeath = below > 0f ? Cause.Spine : Cause.Brain;
-                else if (below > VitalHitHandler.BelowEyeMargin) info.CauseOfDeath = Cause.Throat;
+                else if (below > VitalHitHandler.BelowMouthMargin) info.CauseOfDeath = Cause.Throat;
                 else info.CauseOfDeath = damage.damageType == DamageType.Pierce ? Cause.Brain : Cause.Skull;
             }
             else if (part.type == RagdollPart.Type.Neck)

@@ -231,7 +231,7 @@ namespace DeathCore
             }
             // Uses the same 20 ms step as BuildEnvelope. At 1.23 s the index is 61, and times past
             // the end use the last frame.
-            int index = Mathf.Clamp((int)(time / 0.02f), 0, envelope.Length - 1);
+            int index = Mathf.Clamp((int)(time / EnvelopeStep), 0, envelope.Length - 1);
             return envelope[index];
         }
 
@@ -247,7 +247,7 @@ namespace DeathCore
                 if (!clip.GetData(samples, 0)) return null;
                 // A window is 20 ms of frames across all channels. At 44100 Hz in stereo that is
                 // 882 × 2 = 1764 samples.
-                int window = Mathf.Max(1, Mathf.RoundToInt(clip.frequency * 0.02f)) * channels;
+                int window = Mathf.Max(1, Mathf.RoundToInt(clip.frequency * EnvelopeStep)) * channels;
                 // Rounds up so a partial window at the end still gets a frame.
                 int frames = (total + window - 1) / window;
                 float[] envelope = new float[frames];

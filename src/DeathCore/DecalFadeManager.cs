@@ -8,7 +8,7 @@ namespace DeathCore
 	{
 		internal static float DecalSizeFactor = 0.45f;
 
-		internal static float FadeSpeed = 2.5f;
+		internal static float GrowSpeed = 2.5f;
 
 		private static readonly List<ShrinkingDecal> decals = new List<ShrinkingDecal>();
 
@@ -22,12 +22,12 @@ namespace DeathCore
 
 		internal static void UpdateAll()
 		{
-			// Frame-rate independent easing: at FadeSpeed 2.5 about 92% of the gap closes per
+			// Frame-rate independent easing: at GrowSpeed 2.5 about 92% of the gap closes per
 			// second.
-			float step = 1f - Mathf.Exp(-Time.deltaTime * FadeSpeed);
+			float step = 1f - Mathf.Exp(-Time.deltaTime * GrowSpeed);
 			for (int i = decals.Count - 1; i >= 0; i--)
 			{
-				if (!decals[i].Shrink(step))
+				if (!decals[i].UpdateGrowth(step))
 				{
 					decals.RemoveAt(i);
 				}

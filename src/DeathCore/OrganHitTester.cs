@@ -11,12 +11,12 @@ namespace DeathCore
     /// </summary>
     internal static class OrganHitTester
     {
-        private const float MaleHipHalfWidthCm = 175.6f;
-        private const float FemaleHipHalfWidthCm = 162.9f;
-        private const float PelvicDepthCm = 25.4f;
+        private const float MaleReferenceHeightCm = 175.6f;
+        private const float FemaleReferenceHeightCm = 162.9f;
+        private const float CalibrationDepthCm = 25.4f;
         private const float TorsoBaseGroundCm = 7.25f;
         private const float TorsoHalfDepthCm = 4.25f;
-        private const float BodyHalfWidthCm = 3.8f;
+        private const float HeartRimWidthCm = 3.8f;
         private const float TorsoHalfThicknessCm = 3.5f;
         private const float TailLateralRunOffCm = 4.5f;
         private const float TailMarginCm = 3f;
@@ -197,7 +197,7 @@ namespace DeathCore
             // edge is the distance in from the outline, scaled so it reaches 1 at 3.8 units in.
             // The heart's thickness follows a quarter circle, from 0 at the outline to
             // TorsoHalfDepthCm at the core, centred at z = TorsoBaseGroundCm.
-            float edge = Mathf.Min(1f, DistanceToOutline(flat, HeartOutline) / BodyHalfWidthCm);
+            float edge = Mathf.Min(1f, DistanceToOutline(flat, HeartOutline) / HeartRimWidthCm);
             float halfThickness = TorsoHalfDepthCm * Mathf.Sqrt(1f - (1f - edge) * (1f - edge));
             return Mathf.Abs(local.z - TorsoBaseGroundCm) <= halfThickness;
         }
@@ -329,7 +329,7 @@ namespace DeathCore
                 float heightCm = Mathf.Max(1f, creature.GetHeight() * 100f);
                 // Scale is anatomical units per metre, relative to creature height. Female width
                 // and height are stretched by the fixed 0.94 and 0.864 ratios.
-                float scale = (female ? FemaleHipHalfWidthCm : MaleHipHalfWidthCm) / heightCm * 100f;
+                float scale = (female ? FemaleReferenceHeightCm : MaleReferenceHeightCm) / heightCm * 100f;
                 space.WidthScale = female ? scale / 0.94f : scale;
                 space.HeightScale = female ? scale / 0.864f : scale;
                 float sizeScale = creature.transform.lossyScale.y;
@@ -341,7 +341,7 @@ namespace DeathCore
                 float depth = space.MeasureDepth(depthPoint);
                 // Depth is calibrated from one thickness measurement. If it is under 5 cm or not
                 // found, the width scale is used instead.
-                space.DepthScale = depth > 0.05f ? PelvicDepthCm / depth : scale;
+                space.DepthScale = depth > 0.05f ? CalibrationDepthCm / depth : scale;
                 return space;
             }
             /// <summary>

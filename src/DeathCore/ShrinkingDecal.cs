@@ -99,7 +99,7 @@ namespace DeathCore
 		/// Moves a fraction step of the remaining gap each call and snaps to full size within
 		/// 0.002. Returns false once done or no longer valid, which removes it from the manager.
 		/// </summary>
-		internal bool Shrink(float step)
+		internal bool UpdateGrowth(float step)
 		{
 			try
 			{

@@ -46,7 +46,7 @@ private void ResolveDeath() {
   try{if(ragdoll.state!=Ragdoll.State.Inert)ragdoll.SetState(Ragdoll.State.Inert);creature.Kill(DamageContext.ToDamageStruct(creature));}catch(System.Exception ex){ModLogger.LogError("bleed out",ex);}
   StopDeathModule();ModLogger.LogDebug("bled out "+creature.name+" reason="+EndReason);
 }
-internal string GetStatus() { return HandPose; }
+internal string GetEyeState() { return HandPose; }
 private void CloseEyes() {
   if(!RealisticDeaths.Settings.CloseEyes)return;bool headCause=cause==RealisticDeaths.Cause.Brain||cause==RealisticDeaths.Cause.Skull;
   if(UnityEngine.Random.value<(headCause?BrainDroopChance:DroopChance)){PlayEyeDroop();return;}
@@ -69,16 +69,16 @@ internal static void OpenEyes(Creature target) {
   // Only creatures recorded as closed are reopened, and their automatic eye clips come back.
   if(target==null||!closedEyes.Remove(target))return;try{target.autoEyeClipsActive=true;foreach(var eye in target.allEyes){if(eye==null)continue;eye.closeAmount=0f;eye.SetClose();}}catch(System.Exception ex){ModLogger.LogError("eyes open",ex);}
 }
-internal static void ClearPending() { closedEyes.Clear(); }
+internal static void ClearClosedEyes() { closedEyes.Clear(); }
 internal static void ForgetCreature(Creature target) { closedEyes.Remove(target); }
 private static System.Collections.IEnumerator EyeClipRoutine(CreatureData.EyeClip eyeClip, float targetDuration) {
   for(float elapsed=0f;elapsed<targetDuration;elapsed+=Time.deltaTime){eyeClip.lastEndTime=Time.time-eyeClip.duration;eyeClip.nextPlayDelay=-1f;yield return null;}
 }
-private void UpdateSpeech(float deltaTime) {
+private void UpdateJawMotion(float deltaTime) {
   var speak=GetSpeakModule();if(speak==null||speak.isSpeaking){return;}
   // When finished, noise above 0.62 opens the jaw by (noise-0.62)*1.2, at most about 0.46.
   // Otherwise it drifts to half the rest weight, and only within FinishedJawWindow.
-  if(IsFinished){float since=Time.time-LastGripTime;if(since>FinishedJawWindow)return;float noise=Mathf.PerlinNoise(RandomSeed,since*3.5f);crawlLimit=Mathf.MoveTowards(crawlLimit,noise>0.62f?(noise-0.62f)*1.2f:JawRestWeight*0.5f,deltaTime*JawSpeed*0.6f);isCrawlingLeft=true;ApplyJawWeight(speak,crawlLimit);return;}
+  if(HasSevered){float since=Time.time-LastGripTime;if(since>FinishedJawWindow)return;float noise=Mathf.PerlinNoise(RandomSeed,since*3.5f);crawlLimit=Mathf.MoveTowards(crawlLimit,noise>0.62f?(noise-0.62f)*1.2f:JawRestWeight*0.5f,deltaTime*JawSpeed*0.6f);isCrawlingLeft=true;ApplyJawWeight(speak,crawlLimit);return;}
   // A final-phase break holds the jaw at least ReserveRatio open.
   float reserve=BoneBreakHandler.HasBreak(creature,DeathCore.Phase.Final,0)?BoneBreakHandler.ReserveRatio:0f,target=-1f;
   // Later sources overwrite earlier ones: head-wound noise (0.08 to 0.43), then the groan
@@ -88,7 +88,7 @@ private void UpdateSpeech(float deltaTime) {
   float flinch=GetFlinchEase();if(flinch>0f)target=Mathf.Max(target,flinch*0.8f);
   // -1 means nothing drove the jaw. If the jaw was never driven, no posture is active and there is
   // no reserve, it stays untouched. During a posture it closes fully.
-  if(target<0f){if(!isCrawlingLeft&&posture==Posture.None&&reserve<=0f)return;target=posture!=Posture.None&&GetThroesProgress()<postureDuration?0f:JawRestWeight;}
+  if(target<0f){if(!isCrawlingLeft&&posture==Posture.None&&reserve<=0f)return;target=posture!=Posture.None&&GetThroesProgress()<postureEndProgress?0f:JawRestWeight;}
   target=Mathf.Max(target,reserve);isCrawlingLeft=true;crawlLimit=Mathf.MoveTowards(crawlLimit,target,deltaTime*JawSpeed);crawlStamina=Mathf.Max(crawlStamina,crawlLimit);
   ApplyJawWeight(speak,crawlLimit);
 }
@@ -107,21 +107,21 @@ private void RefreshJaw(bool open) {
 }
 internal float GetJawWeight() { return crawlLimit; }
 internal float GetPeakJaw() { return crawlStamina; }
-internal bool IsPlayingPossum() { return IsGroaning; }
-internal int GetPossumCount() { return collisionCount; }
+internal bool IsPlayingPossum() { return IsPossumActive; }
+internal int GetPossumCount() { return possumCount; }
 private void RollPossum() {
   // Range(0,100) gives 0 to 99, so a setting of 100 always rolls true and 0 never does.
   isAnchored=IsLiving&&RealisticDeaths.Settings.PlayingPossum>0&&UnityEngine.Random.Range(0,100)<RealisticDeaths.Settings.PlayingPossum;
 }
 private void UpdatePossum(float progress, float time) {
-  if(!isAnchored&&!IsGroaning)return;
-  var player=Player.local!=null?Player.local.creature:null;if(player==null||player.ragdoll==null||player.ragdoll.headPart==null){IsGroaning=false;return;}
+  if(!isAnchored&&!IsPossumActive)return;
+  var player=Player.local!=null?Player.local.creature:null;if(player==null||player.ragdoll==null||player.ragdoll.headPart==null){IsPossumActive=false;return;}
   var eyes=player.centerEyes!=null?player.centerEyes:player.ragdoll.headPart.transform;
   // Distance is horizontal only, while being watched uses the full 3D direction from the player's
   // eyes.
   Vector3 offset=headPart.transform.position-eyes.position,flat=new Vector3(offset.x,0f,offset.z);float distance=flat.magnitude;bool watched=offset.sqrMagnitude>0.0001f&&Vector3.Dot(eyes.forward,offset.normalized)>PossumViewDot;
-  if(!IsGroaning){
-    if(distance<PossumStartDistance&&watched&&progress<PossumMaxProgress&&!IsFinished&&!IsSuspended){IsGroaning=true;collisionCount++;LastClipTime=-1f;ModLogger.LogDebug("possum "+creature.name+" plays dead dist="+distance.ToString("0.0"));}
+  if(!IsPossumActive){
+    if(distance<PossumStartDistance&&watched&&progress<PossumMaxProgress&&!HasSevered&&!IsSuspended){IsPossumActive=true;possumCount++;LastClipTime=-1f;ModLogger.LogDebug("possum "+creature.name+" plays dead dist="+distance.ToString("0.0"));}
     return;
   }
   // Watching within keep distance resets the timer. Otherwise the possum ends when the player is
@@ -130,14 +130,14 @@ private void UpdatePossum(float progress, float time) {
 }
 private void EndPossum(string reason) {
   // Clearing isAnchored stops the possum from starting again until it is rolled again.
-  if(!IsGroaning)return;IsGroaning=false;isAnchored=false;ModLogger.LogDebug("possum "+creature.name+" moves again ("+reason+")");
+  if(!IsPossumActive)return;IsPossumActive=false;isAnchored=false;ModLogger.LogDebug("possum "+creature.name+" moves again ("+reason+")");
 }
 internal string GetLastOrgan() { return OrganHit.ToString(); }
 internal string GetWoundSummary() { return ExitTag; }
 private void RecordStab(DeathInfo info, CollisionInstance collision) {
   // An instant hit counts as already measured, so UpdateStab treats its first depth as a later
   // one.
-  lastCollision=collision;isCollisionFatal=true;isReleased=info.IsInstant;collisionPoint=info.ExitPoint;collisionNormal=info.ExitNormal;collisionForce=info.Intensity;OrganHit=info.AffectedOrgan;ExitTag=info.Description;ModLogger.LogDebug("stab "+creature.name+" "+ExitTag+" measured="+isReleased.ToString());
+  lastCollision=collision;isCollisionFatal=true;isReleased=info.IsDepthMeasured;collisionPoint=info.StabEntryPoint;collisionNormal=info.StabDirection;collisionForce=info.StabDepth;OrganHit=info.AffectedOrgan;ExitTag=info.Description;ModLogger.LogDebug("stab "+creature.name+" "+ExitTag+" measured="+isReleased.ToString());
 }
 private void UpdateStab(float time) {
   if(!isCollisionFatal)return;
@@ -164,21 +164,21 @@ private void SetCause(RealisticDeaths.Cause newCause, string detail) {
   cause=newCause;if(!IsLiving)Duration=cause==RealisticDeaths.Cause.Heart?Mathf.Min(RolledDuration,UnityEngine.Random.Range(HeartMinDelay,HeartMaxDelay)):RolledDuration;
   RollCrawlAndSeizure();LimbGripped[0]=LimbGripped[1]=false;ChooseGrip();UpdateHandGrip();RollDeathTimeline();
 }
-private bool IsClampingSide(int side) { return side==LimbCheckIndex&&impactForce>0.05f; }
-private float GetClampWeight(int side) { return side==LimbCheckIndex?impactForce:0f; }
+private bool IsClampingSide(int side) { return side==LimbCheckIndex&&clampWeight>0.05f; }
+private float GetClampWeight(int side) { return side==LimbCheckIndex?clampWeight:0f; }
 private int GetStumpSide() { return HasStump&&WoundPart!=null?BrokenLimbIndex:-1; }
-internal bool IsArmStump() { return IsArmStump2; }
+internal bool IsArmStump() { return HasArmStump; }
 private bool IsLimbGrip() { return GripState==Grip.LegL||GripState==Grip.LegR||GripState==Grip.ArmL||GripState==Grip.ArmR; }
 private bool HasArmWound(int side) { return BoneBreakHandler.HasBreak(creature,DeathCore.Phase.Start,side)||BoneBreakHandler.HasBreak(creature,DeathCore.Phase.StartAlt,side)||BoneBreakHandler.HasBreak(creature,DeathCore.Phase.Middle,side); }
 private bool HasLegWound(int side) { return BoneBreakHandler.HasBreak(creature,DeathCore.Phase.EndAlt,side)||BoneBreakHandler.HasBreak(creature,DeathCore.Phase.End,side); }
 private bool HasAnyLimbWound(int side) { return HasLegWound(side)||BoneBreakHandler.HasBreak(creature,DeathCore.Phase.MiddleAlt,side); }
-private bool IsHandHeld(int side) { return HasArmWound(side)||(IsArmStump2&&BrokenLimbIndex==side); }
-private bool IsFootHeld(int side) { return HasLegWound(side)||(HasStump&&!IsArmStump2&&BrokenLimbIndex==side); }
+private bool IsHandHeld(int side) { return HasArmWound(side)||(HasArmStump&&BrokenLimbIndex==side); }
+private bool IsFootHeld(int side) { return HasLegWound(side)||(HasStump&&!HasArmStump&&BrokenLimbIndex==side); }
 private bool AreBothHandsHeld() { return IsHandHeld(0) && IsHandHeld(1); }
 private bool AreBothFeetHeld() { return IsFootHeld(0) && IsFootHeld(1); }
-private bool IsSqueezed() { return impactForce > 0.6f || (IsLimbGrip() && LimbTargets[gripFrames] > 0.6f && LimbTargetWeights[gripFrames] >= 0f && LimbTargetWeights[gripFrames] < 0.12f); }
+private bool IsSqueezed() { return clampWeight > 0.6f || (IsLimbGrip() && LimbTargets[mainGripHand] > 0.6f && LimbTargetWeights[mainGripHand] >= 0f && LimbTargetWeights[mainGripHand] < 0.12f); }
 private void UpdateGrip(float deltaTime, float time, Vector3 up, Vector3 forward, Vector3 right, bool allowed) {
-  int stumpSide=GetStumpSide();bool canHold=allowed&&stumpSide>=0&&!IsArmStump2&&RealisticDeaths.Settings.HoldWounds;
+  int stumpSide=GetStumpSide();bool canHold=allowed&&stumpSide>=0&&!HasArmStump&&RealisticDeaths.Settings.HoldWounds;
   if(LastSlumpTime<0f)LastSlumpTime=time+UnityEngine.Random.Range(3f,5f);
   // A new hold starts only after the previous one has expired and no stroke is active.
   if(canHold&&time>=PostSlideTimer&&time>=LastSlumpTime&&ActiveStroke<0){
@@ -187,25 +187,25 @@ private void UpdateGrip(float deltaTime, float time, Vector3 up, Vector3 forward
     if(IsHandReady(stumpSide)&&hand.grabbedHandle==null&&(!hasForcedHand||stumpSide!=forcedHand)){LimbCheckIndex=stumpSide;PostSlideTimer=time+GripHoldTime*UnityEngine.Random.Range(0.8f,1.3f);impactFrames++;isStunned=true;}
   }
   // The weight ramps up at 2.5/s (0 to 1 in 0.4 s) and down at 2/s (0.5 s).
-  bool holding=canHold&&time<PostSlideTimer;impactForce=Mathf.MoveTowards(impactForce,holding?1f:0f,deltaTime*(holding?2.5f:2f));
-  if(impactForce<=0.001f||LimbCheckIndex<0)return;
+  bool holding=canHold&&time<PostSlideTimer;clampWeight=Mathf.MoveTowards(clampWeight,holding?1f:0f,deltaTime*(holding?2.5f:2f));
+  if(clampWeight<=0.001f||LimbCheckIndex<0)return;
   RagdollHand grippingHand=LimbCheckIndex==0?leftHand:rightHand;RagdollPart thigh=LimbCheckIndex==0?LeftThigh:RightThigh,shin=LimbCheckIndex==0?LeftShin:RightShin;
   if(grippingHand==null||thigh==null)return;
   Vector3 top=thigh.transform.position,bottom=shin!=null?shin.transform.position:top-up*0.4f,side=LimbCheckIndex==0?-right:right;
   // The aim point is 30% of the way from thigh to shin, pulled 0.07 toward the back and 0.03
   // outward.
   impactDirection=Vector3.Lerp(top,bottom,0.3f)-forward*0.07f+side*0.03f;
-  TryReachHand(grippingHand,impactDirection,side*0.6f-forward*0.5f+up*0.2f,forward,impactForce);
+  TryReachHand(grippingHand,impactDirection,side*0.6f-forward*0.5f+up*0.2f,forward,clampWeight);
 }
 private void ApplyGripForce() {
-  if(LimbCheckIndex<0||impactForce<0.2f)return;var hand=LimbCheckIndex==0?leftHand:rightHand;if(hand==null||hand.isSliced||hand.physicBody.isKinematic)return;
+  if(LimbCheckIndex<0||clampWeight<0.2f)return;var hand=LimbCheckIndex==0?leftHand:rightHand;if(hand==null||hand.isSliced||hand.physicBody.isKinematic)return;
   // Lift cancels gravity in proportion to the weight. Pull is a spring-damper capped at
   // GripMaxAccel.
-  Vector3 lift=-Physics.gravity*impactForce,pull=Vector3.ClampMagnitude((impactDirection-GetHandPosition(LimbCheckIndex))*GripSpring*impactForce-hand.physicBody.velocity*GripDamping,GripMaxAccel);
+  Vector3 lift=-Physics.gravity*clampWeight,pull=Vector3.ClampMagnitude((impactDirection-GetHandPosition(LimbCheckIndex))*GripSpring*clampWeight-hand.physicBody.velocity*GripDamping,GripMaxAccel);
   // Acceleration mode ignores mass. The forearm gets half the pull and the upper arm only lift.
   hand.physicBody.AddForce(pull+lift,ForceMode.Acceleration);var forearm=hand.parentPart;var upperArm=forearm!=null?forearm.parentPart:null;if(forearm!=null&&!forearm.physicBody.isKinematic)forearm.physicBody.AddForce(lift+pull*0.5f,ForceMode.Acceleration);if(upperArm!=null&&!upperArm.physicBody.isKinematic)upperArm.physicBody.AddForce(lift,ForceMode.Acceleration);
 }
-internal string DescribeClamp() { return"clampW="+impactForce.ToString("0.00")+" clampSide="+LimbCheckIndex+" clamps="+impactFrames+" pulses="+bleedStartCount+" squeezed="+IsSqueezed()+" stump="+(GetStumpSide()<0?"none":(IsArmStump2?"arm":"leg")+GetStumpSide())+" bpm="+GetPoolCurve(GetThroesProgress()).ToString("0"); }
+internal string DescribeClamp() { return"clampW="+clampWeight.ToString("0.00")+" clampSide="+LimbCheckIndex+" clamps="+impactFrames+" pulses="+bleedStartCount+" squeezed="+IsSqueezed()+" stump="+(GetStumpSide()<0?"none":(HasArmStump?"arm":"leg")+GetStumpSide())+" bpm="+GetPoolCurve(GetThroesProgress()).ToString("0"); }
 internal int GetClampCount() { return impactFrames; }
 internal int GetPulseCount() { return bleedStartCount; }
 private bool IsThroatOrLung() { return cause==RealisticDeaths.Cause.Throat || cause==RealisticDeaths.Cause.Lung; }
@@ -218,15 +218,15 @@ private bool IsFemale() { return creature.data!=null && creature.data.gender==Cr
 /// Brain causes and throat hush at once, heart and lung at ChokeThreshold, and any other cause
 /// never does.
 /// </summary>
-private float GetGroanThreshold() { if(IsBrainCause())return 0f;if(IsBreathingCause())return cause!=RealisticDeaths.Cause.Throat?ChokeThreshold:0f;return float.MaxValue; }
+private float GetHushThreshold() { if(IsBrainCause())return 0f;if(IsBreathingCause())return cause!=RealisticDeaths.Cause.Throat?ChokeThreshold:0f;return float.MaxValue; }
 private void StopSpeech(BrainModuleSpeak speak) {
   if(speak==null || !speak.isSpeaking)return;try{speak.StopSpeak(true);hushCount++;PreviousProgress=Time.time;}catch(System.Exception ex){ModLogger.LogError("hush",ex);}
 }
 private void UpdateGroans(float progress, float time) {
   if(!RealisticDeaths.Settings.Groans)return;
-  var speak=GetSpeakModule();if(progress>=GetGroanThreshold()){hushed=true;StopSpeech(speak);}
+  var speak=GetSpeakModule();if(progress>=GetHushThreshold()){hushed=true;StopSpeech(speak);}
   // The first choke gurgle plays only once, and the next is scheduled 1.2 to 2 s later.
-  if(CanChoke()&&!isLeaking&&progress>ChokeThreshold){isLeaking=true;stainTimer=time+UnityEngine.Random.Range(1.2f,2f);PlayGurgle(1f,false);}
+  if(CanChoke()&&!chokeStarted&&progress>ChokeThreshold){chokeStarted=true;stainTimer=time+UnityEngine.Random.Range(1.2f,2f);PlayGurgle(1f,false);}
 }
 private void UpdateSpeechCause(float progress, float time) {
   var speak=GetSpeakModule();
@@ -270,7 +270,7 @@ private void PlayCauseVocal(float progress, float time) {
 }
 private void PlayDeathLong() {
   if(!RealisticDeaths.Settings.Groans)return;var speak=GetSpeakModule();if(speak==null||!TrySay(speak,BrainModuleSpeak.hashDeathLong))return;
-  cryCount++;isFaceDown=true;
+  cryCount++;firstCryDone=true;
 }
 private void PlayHitVocal(BrainModuleSpeak speak, float pain, float time) {
   // isStunned is used up on every call. When set, it lets a cry play up to 1 s before the timer.
@@ -278,7 +278,7 @@ private void PlayHitVocal(BrainModuleSpeak speak, float pain, float time) {
   if(speak==null){ThroesEndTime=time+UnityEngine.Random.Range(1f,2f);PlayBreath(0.8f,1f);return;}
   float hitChance=IsLiving?LivingHitChance:cause==RealisticDeaths.Cause.Burn?0.6f:cause==RealisticDeaths.Cause.Limb?0.42f:cause==RealisticDeaths.Cause.Gut?0.35f:cause==RealisticDeaths.Cause.Skull?0.12f:0.3f;
   // The first cry is a death-long 60% of the time, and the LocomotionHash moan for skull.
-  int hash;if(!isFaceDown){isFaceDown=true;hash=cause==RealisticDeaths.Cause.Skull?LocomotionHash:UnityEngine.Random.value<0.6f?BrainModuleSpeak.hashDeathLong:BrainModuleSpeak.hashHit;}
+  int hash;if(!firstCryDone){firstCryDone=true;hash=cause==RealisticDeaths.Cause.Skull?LocomotionHash:UnityEngine.Random.value<0.6f?BrainModuleSpeak.hashDeathLong:BrainModuleSpeak.hashHit;}
   else if(ragdoll.isGrabbed||ragdoll.isTkGrabbed)hash=BrainModuleSpeak.hashHit;
   else if(urgent)hash=cause==RealisticDeaths.Cause.Skull?LocomotionHash:BrainModuleSpeak.hashHit;
   else{float roll=UnityEngine.Random.value+pain*(IsLiving?0.15f:cause==RealisticDeaths.Cause.Burn?0.1f:0.35f);hash=roll<hitChance?BrainModuleSpeak.hashHit:roll<hitChance+0.35f?LocomotionHash:BreathHash;}

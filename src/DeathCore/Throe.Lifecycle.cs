@@ -11,7 +11,7 @@ namespace DeathCore
 		private readonly List<RevealMaterialController> RevealMaterials = new List<RevealMaterialController>();
 		private readonly float SideSign = UnityEngine.Random.value < 0.5f ? -1f : 1f;
 		private float PreviousFrameTime = -1f;
-		private readonly List<GripTarget> ContactRecords = new List<GripTarget>();
+		private readonly List<GripTarget> DecalTrail = new List<GripTarget>();
 		private float ReleaseTimer = -1f;
 		private float FallProgressA = 0.65f;
 		private float FallProgressB = 0.8f;
@@ -27,8 +27,8 @@ namespace DeathCore
 		private float LastBendTime = -1f;
 		private readonly Stroke[] Strokes = new Stroke[2];
 		private readonly Vector3[] StrokeStarts = new Vector3[2];
-		private readonly Vector3[] StrokeEnds = new Vector3[2];
-		private readonly float[] StrokeSpeeds = new float[2];
+		private readonly Vector3[] ReachStartPoints = new Vector3[2];
+		private readonly float[] StrokeStartTimes = new float[2];
 		private readonly float[] StrokeDurations = new float[2];
 		private int ActiveStroke = -1;
 		private float ScrapeTimer = -1f;
@@ -40,10 +40,10 @@ namespace DeathCore
 		private float FirstContactTime = -1f;
 		private float LastPullTime = -1f;
 		private readonly float[] LimbAngles = new float[2];
-		private readonly float[] LimbWeights = new float[2];
+		private readonly float[] LimbTargetAngles = new float[2];
 		private readonly float[] LimbSpeeds = new float[2];
-		private readonly float[] LimbPhases = new float[2];
-		private readonly float[] LimbOffsets = new float[] { -1f, -1f };
+		private readonly float[] LimbRetargetTimes = new float[2];
+		private readonly float[] LimbKickStartTimes = new float[] { -1f, -1f };
 		private float SwayTimer = -1f;
 		private float TwitchTimer = -1f;
 		private float BreathTimer = -1f;
@@ -88,7 +88,7 @@ namespace DeathCore
 			int leg = GetFootIndex(target, part);
 			RagdollPart foot = leg == 0 ? target.footLeft : leg == 1 ? target.footRight : null;
 			// Of a leg only the foot and the shin count; the thigh is no lower leg.
-			return foot != null ? part == foot || part == foot.parentPart : GetTouchingSide(target, part) >= 0;
+			return foot != null ? part == foot || part == foot.parentPart : GetArmIndex(target, part) >= 0;
 		}
 
 		// Walks up the parent chain from the start part until it hits the stop part or the root.
@@ -162,17 +162,17 @@ namespace DeathCore
 			// A heart death may end sooner than the rolled duration, never later.
 			Duration = cause == RealisticDeaths.Cause.Heart ? Mathf.Min(RolledDuration, UnityEngine.Random.Range(HeartMinDelay, HeartMaxDelay)) : RolledDuration;
 			DamageKind = info.DamageKind != DamageType.Unknown ? info.DamageKind : collision != null ? collision.damageStruct.damageType : DamageType.Unknown;
-			HasStump = info.IsFatal && cause != RealisticDeaths.Cause.Severed;
+			HasStump = info.LeavesStump && cause != RealisticDeaths.Cause.Severed;
 			if (HasStump)
 			{
-				BrokenLimbIndex = FindHitLimb(target, info.ImpactPart, out IsArmStump2);
+				BrokenLimbIndex = FindHitLimb(target, info.CutPart, out HasArmStump);
 			}
 			if (living)
 			{
 				// Living sessions last at least 10 s. Arm stump takes precedence over the blood
 				// fall, then blunt damage; e.g. BleedOut 20 with no scale and a 0.85 roll gives 17
 				// s.
-				Duration = RolledDuration = Mathf.Max(10f, RealisticDeaths.Settings.BleedOut * (IsArmStump2 ? StumpBleedScale : fall == RealisticDeaths.Fall.Blood ? BleedScaleBlood : DamageKind == DamageType.Blunt ? BleedScaleSharp : 1f) * UnityEngine.Random.Range(0.85f, 1.15f));
+				Duration = RolledDuration = Mathf.Max(10f, RealisticDeaths.Settings.BleedOut * (HasArmStump ? StumpBleedScale : fall == RealisticDeaths.Fall.Blood ? BleedScaleBlood : DamageKind == DamageType.Blunt ? BluntBleedScale : 1f) * UnityEngine.Random.Range(0.85f, 1.15f));
 			}
 			WoundPart = info.HitPart;
 			if (WoundPart != null)
@@ -209,16 +209,16 @@ namespace DeathCore
 			RightThigh = RightShin != null ? RightShin.parentPart : null;
 			SpinePart = spinePart.parentPart != null && spinePart.parentPart != torsoPart ? spinePart.parentPart : null;
 			RollCrawlAndSeizure();
-			CanCrawl2 = !AreBothHandsHeld() && (AreBothFeetHeld() || (living ? !IsArmStump2 : UnityEngine.Random.value < InjuryChance));
+			CanCrawl2 = !AreBothHandsHeld() && (AreBothFeetHeld() || (living ? !HasArmStump : UnityEngine.Random.value < RollOverChance));
 			IsLooping = UnityEngine.Random.value < 0.5f;
 			WeaponItem = FindHeldItem();
 			ShouldSettleOnWound = !IsFireOrElectric() && cause != RealisticDeaths.Cause.Strangle && WoundPart != null && (HasStump || cause == RealisticDeaths.Cause.Severed || DamageKind == DamageType.Slash || DamageKind == DamageType.Pierce);
-			WoundOffset = GetPartWeight(WoundPart);
+			WoundOffset = GetMaxPoolWidth(WoundPart);
 			ChooseGrip();
 			UpdateHandGrip();
 			RollDeathTimeline();
 			RollPossum();
-			if (info.IsSevered && WoundPart != null && info.HitPart == WoundPart)
+			if (info.IsStab && WoundPart != null && info.HitPart == WoundPart)
 			{
 				RecordStab(info, collision);
 			}
@@ -326,7 +326,7 @@ namespace DeathCore
 			return ClipHistory;
 		}
 
-		internal float GetSwayTime()
+		internal float GetAlignAngle()
 		{
 			return SwingTime;
 		}
@@ -352,7 +352,7 @@ namespace DeathCore
 				+ " seizure=" + IsSeizing.ToString()
 				+ " cause=" + cause.ToString()
 				+ (OrganHit != default(RealisticDeaths.Organ) ? " organ=" + OrganHit.ToString() : "")
-				+ (HasStump ? (IsArmStump2 ? " stump=arm" : " stump=leg") : "")
+				+ (HasStump ? (HasArmStump ? " stump=arm" : " stump=leg") : "")
 				+ " brokenArms=" + (HasArmWound(0) ? "L" : "-") + (HasArmWound(1) ? "R" : "-")
 				+ " brokenLegs=" + (HasLegWound(0) ? "L" : "-") + (HasLegWound(1) ? "R" : "-")
 				+ " grip=" + GripState.ToString()
@@ -488,16 +488,16 @@ namespace DeathCore
 			{
 				return SetEndReason("revived");
 			}
-			if (!IsFinished && HasSlicedPart())
+			if (!HasSevered && HasSlicedPart())
 			{
 				BeginSever(UnityEngine.Time.time, false);
 			}
-			if (!IsFinished && ShouldSliceNow())
+			if (!HasSevered && ShouldSliceNow())
 			{
 				BeginSever(UnityEngine.Time.time, true);
 			}
 			// While settling or severed, ragdoll state changes do not trigger a spasm.
-			if (IsFinished || phase == Phase.Settling)
+			if (HasSevered || phase == Phase.Settling)
 			{
 				return true;
 			}
@@ -565,9 +565,9 @@ namespace DeathCore
 			StartTime += delta;
 			ThroesStartTime += delta;
 			PinTimer += delta;
-			PinElapsed += delta;
+			RollStartTime += delta;
 			SettleTimer += delta;
-			HoldTimer += delta;
+			PullStartTime += delta;
 			GripTimer += delta;
 			AddIfStarted(ref LastPullTime, delta);
 			AddIfStarted(ref LastGripTime, delta);
@@ -621,7 +621,7 @@ namespace DeathCore
 				return EndReason == null;
 			}
 			float now = UnityEngine.Time.time;
-			if (IsFinished)
+			if (HasSevered)
 			{
 				return UpdateSevered(now);
 			}
@@ -698,23 +698,23 @@ namespace DeathCore
 			{
 				UpdatePossum(progress, now);
 			}
-			strength = ComputeSwayStrength(progress, now) * (IsGroaning ? ThroesSpeedScale : 1f);
+			strength = ComputeSwayStrength(progress, now) * (IsPossumActive ? PossumStrengthScale : 1f);
 			ThroesBlend = strength;
-			if (IsThroesActive && !UpdateBalance(progress, strength, now))
+			if (IsThroesActive && !SimulateStep(progress, strength, now))
 			{
 				return false;
 			}
-			// UpdateBalance may have switched to a spasm this frame.
+			// SimulateStep may have switched to a spasm this frame.
 			if (IsSuspended)
 			{
 				return true;
 			}
 			UpdateBleeding(progress, now);
-			if (!IsGroaning && RealisticDeaths.Settings.Groans)
+			if (!IsPossumActive && RealisticDeaths.Settings.Groans)
 			{
 				UpdateSpeechCause(progress, now);
 			}
-			else if (!IsGroaning && ExceedsPainThreshold(progress))
+			else if (!IsPossumActive && ExceedsPainThreshold(progress))
 			{
 				UpdateFlinchTimer(now);
 			}
@@ -740,7 +740,7 @@ namespace DeathCore
 			}
 			try
 			{
-				ShouldStopDying = StopDeathModule();
+				StoppedDeathModule = StopDeathModule();
 				ReleaseHands();
 				FreezeLocomotion();
 				// The body is moved to the hips and the clip started before the ragdoll is
@@ -785,7 +785,7 @@ namespace DeathCore
 				if (!HasAnnounced)
 				{
 					HasAnnounced = true;
-					CoroutineRunner.StartRoutine(RunGripRoutine());
+					CoroutineRunner.StartRoutine(CreateThroeLoopRoutine());
 				}
 			}
 			catch (Exception ex)
@@ -823,9 +823,9 @@ namespace DeathCore
 
 		private void ApplyPinForces(float force)
 		{
-			float torsoForce = IsBellyFall ? force * BellyScaleB : IsCrawlingBackwards() ? force : force * StrideScale;
-			float legForce = (IsBellyFall ? force * BellyScaleA : force) * StrengthScale;
-			float armForce = (IsBellyFall ? force * BellyScaleC : force) * StrengthScale;
+			float torsoForce = IsBellyFall ? force * BellyTorsoScale : IsCrawlingBackwards() ? force : force * TorsoForceScale;
+			float legForce = (IsBellyFall ? force * BellyLegScale : force) * StrengthScale;
+			float armForce = (IsBellyFall ? force * BellyArmScale : force) * StrengthScale;
 			// A wounded arm gets PinnedForceScale; a healthy one scales from 1 up to
 			// LimbStrengthRatio by grip strength, e.g. ratio 2 and grip 0.5 give ×1.5.
 			float leftArm = HasArmWound(0) ? armForce * PinnedForceScale : armForce * (1f + (LimbStrengthRatio - 1f) * GetGripStrength(0));

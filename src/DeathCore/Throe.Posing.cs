@@ -47,14 +47,14 @@ namespace DeathCore
                 // Random.Range returns 0 or 1.
                 gripHandIndex = HasArmWound(0) ? 1 : (HasArmWound(1) ? 0 : Random.Range(0, 2));
                 isHoldingWeapon = LimbGripped[gripHandIndex] && Random.value < WoundHoldChance;
-                grabDuration = isHoldingWeapon ? Random.Range(1.6f, 2.6f) : Random.Range(1.1f, 1.9f);
+                reachDuration = isHoldingWeapon ? Random.Range(1.6f, 2.6f) : Random.Range(1.1f, 1.9f);
                 // The next reach can start no sooner than 2.5 to 6 s after this one ends.
-                dripInterval = now + grabDuration + Random.Range(2.5f, 6f);
+                dripInterval = now + reachDuration + Random.Range(2.5f, 6f);
             }
             float reach = 0f;
             if (TwitchTimer >= 0f)
             {
-                float progress = (now - TwitchTimer) / grabDuration;
+                float progress = (now - TwitchTimer) / reachDuration;
                 if (progress >= 1f)
                 {
                     // A negative timer marks "no reach in progress" for the start check above.
@@ -100,7 +100,7 @@ namespace DeathCore
             if (forearmCurrent.sqrMagnitude > 0.0001f) forearmBone.rotation = Quaternion.FromToRotation(forearmCurrent, Vector3.Slerp(forearmCurrent.normalized, forearmTarget, reach * 0.85f)) * forearmBone.rotation;
         }
 
-        private void LeanBody(Vector3 up, Vector3 right, float weight)
+        private void StraightenLimbs(Vector3 up, Vector3 right, float weight)
         {
             BendJoint(LeftThigh, LeftShin, up, -right, weight);
             BendJoint(RightThigh, RightShin, up, right, weight);
@@ -278,28 +278,28 @@ namespace DeathCore
         {
             GripState = Grip.None;
             if (WoundPart == null || IsFireOrElectric() || !IsNonCritical()) return;
-            // Throat wounds use both hands. gripFrames is set to the hand closer to the wound.
-            if (cause == RealisticDeaths.Cause.Throat || cause == RealisticDeaths.Cause.Strangle) { GripState = Grip.Throat; gripFrames = GetCloserHandIndex(GetWoundPoint()); LimbGripped[0] = LimbGripped[1] = true; return; }
-            if (IsArmStump2 && BrokenLimbIndex >= 0)
+            // Throat wounds use both hands. mainGripHand is set to the hand closer to the wound.
+            if (cause == RealisticDeaths.Cause.Throat || cause == RealisticDeaths.Cause.Strangle) { GripState = Grip.Throat; mainGripHand = GetCloserHandIndex(GetWoundPoint()); LimbGripped[0] = LimbGripped[1] = true; return; }
+            if (HasArmStump && BrokenLimbIndex >= 0)
             {
                 GripState = BrokenLimbIndex == 0 ? Grip.ArmL : Grip.ArmR;
                 // With a stump, the opposite hand grips.
-                gripFrames = 1 - BrokenLimbIndex;
-                LimbGripped[gripFrames] = true;
+                mainGripHand = 1 - BrokenLimbIndex;
+                LimbGripped[mainGripHand] = true;
                 return;
             }
-            gripFrames = GetCloserHandIndex(GetWoundPoint());
+            mainGripHand = GetCloserHandIndex(GetWoundPoint());
             switch (WoundPart.type)
             {
                 case RagdollPart.Type.Neck: GripState = Grip.Throat; LimbGripped[0] = LimbGripped[1] = true; break;
-                case RagdollPart.Type.Head: GripState = Grip.Head; LimbGripped[gripFrames] = true; break;
-                case RagdollPart.Type.LeftHand: case RagdollPart.Type.LeftArm: GripState = Grip.ArmL; gripFrames = 1; LimbGripped[1] = true; break;
-                case RagdollPart.Type.RightHand: case RagdollPart.Type.RightArm: GripState = Grip.ArmR; gripFrames = 0; LimbGripped[0] = true; break;
-                case RagdollPart.Type.LeftFoot: case RagdollPart.Type.LeftLeg: GripState = Grip.LegL; gripFrames = 0; LimbGripped[0] = true; LimbGripped[1] = Random.value < 0.5f; break;
-                case RagdollPart.Type.RightFoot: case RagdollPart.Type.RightLeg: GripState = Grip.LegR; gripFrames = 1; LimbGripped[1] = true; LimbGripped[0] = Random.value < 0.5f; break;
+                case RagdollPart.Type.Head: GripState = Grip.Head; LimbGripped[mainGripHand] = true; break;
+                case RagdollPart.Type.LeftHand: case RagdollPart.Type.LeftArm: GripState = Grip.ArmL; mainGripHand = 1; LimbGripped[1] = true; break;
+                case RagdollPart.Type.RightHand: case RagdollPart.Type.RightArm: GripState = Grip.ArmR; mainGripHand = 0; LimbGripped[0] = true; break;
+                case RagdollPart.Type.LeftFoot: case RagdollPart.Type.LeftLeg: GripState = Grip.LegL; mainGripHand = 0; LimbGripped[0] = true; LimbGripped[1] = Random.value < 0.5f; break;
+                case RagdollPart.Type.RightFoot: case RagdollPart.Type.RightLeg: GripState = Grip.LegR; mainGripHand = 1; LimbGripped[1] = true; LimbGripped[0] = Random.value < 0.5f; break;
                 // For the torso, the farther hand always grips and the closer one grips 70% of the
                 // time.
-                default: GripState = Grip.Torso; gripFrames = 1 - gripFrames; LimbGripped[gripFrames] = true; LimbGripped[1 - gripFrames] = Random.value < 0.7f; break;
+                default: GripState = Grip.Torso; mainGripHand = 1 - mainGripHand; LimbGripped[mainGripHand] = true; LimbGripped[1 - mainGripHand] = Random.value < 0.7f; break;
             }
         }
 
@@ -326,7 +326,7 @@ namespace DeathCore
             // targeted.
             RagdollPart target = BoneBreakHandler.HasBreak(creature, DeathCore.Phase.Middle, woundedHand) && !BoneBreakHandler.HasBreak(creature, DeathCore.Phase.End, woundedHand) ? GetArmRoot(woundedHand) : hand.parentPart;
             if (GripState != woundedArm && target != null && (holdingOtherArm || (!HasStump && GripState != Grip.Throat && Random.value < RegripChance))) { GripState = woundedArm; gripTarget = target; }
-            gripFrames = otherHand; LimbGripped[otherHand] = true; LimbGripped[woundedHand] = false;
+            mainGripHand = otherHand; LimbGripped[otherHand] = true; LimbGripped[woundedHand] = false;
         }
 
         private float GetGripStrength(int hand)
@@ -335,7 +335,7 @@ namespace DeathCore
             // A forced weight overrides all else. Belly falls use the forced or stroke values, and
             // back falls use the blended target minus the assist loss. The clamp weight is a floor
             // either way.
-            return Mathf.Max(IsBellyFall ? Mathf.Max(hasForcedHand && hand == forcedHand ? forcedStrength : 0f, StrokeDurations[hand]) : IsBackFall && (!IsCrawlingBackwards() || IsArmStump2 || gripTarget != null) ? LimbTargets[hand] * (1f - assistLoss) : 0f, GetClampWeight(hand));
+            return Mathf.Max(IsBellyFall ? Mathf.Max(hasForcedHand && hand == forcedHand ? forcedStrength : 0f, StrokeDurations[hand]) : IsBackFall && (!IsCrawlingBackwards() || HasArmStump || gripTarget != null) ? LimbTargets[hand] * (1f - assistLoss) : 0f, GetClampWeight(hand));
         }
         private int GetCloserHandIndex(Vector3 point)
         {
@@ -351,7 +351,7 @@ namespace DeathCore
             LimbTargetWeights[0] = LimbTargetWeights[1] = -1f;
             if (GripState == Grip.None || !RealisticDeaths.Settings.HoldWounds) return;
             // && binds tighter than ||, so LayingSeizure blocks regardless of reaching.
-            bool blocked = !reaching && ((!IsArmStump2 && gripTarget == null) || !IsCrawlingBackwards()) || ClipName == "LayingSeizure";
+            bool blocked = !reaching && ((!HasArmStump && gripTarget == null) || !IsCrawlingBackwards()) || ClipName == "LayingSeizure";
             float strongestReach = 0f; Vector3 reachSide = Vector3.zero;
             for (int index = 0; index < 2; index++)
             {
@@ -366,7 +366,7 @@ namespace DeathCore
                 Vector3 target = GetGripPoint(index, forward, up, side, out normal);
                 // Rests SwingAmount off the surface with a wobble of up to 8 mm.
                 target += normal * (SwingAmount + Mathf.Sin(time * 4.4f + index * 1.9f + RandomSeed) * 0.008f);
-                Vector3 handUp = GetGripOffset(side, up, forward), palmDir = -normal;
+                Vector3 handUp = GetGripHandUp(side, up, forward), palmDir = -normal;
                 if (reach > 0f && isHoldingWeapon)
                 {
                     Transform head = headPart.bone.animation;
@@ -395,7 +395,7 @@ namespace DeathCore
             Vector3 point = GetWoundPoint();
             normal = GetWoundDirection();
             // True only for the second hand when both hands grip.
-            bool bothHands = LimbGripped[0] && LimbGripped[1] && hand != gripFrames;
+            bool bothHands = LimbGripped[0] && LimbGripped[1] && hand != mainGripHand;
             switch (GripState)
             {
                 case Grip.Throat:
@@ -424,7 +424,7 @@ namespace DeathCore
             }
         }
 
-        private Vector3 GetGripOffset(Vector3 side, Vector3 up, Vector3 forward)
+        private Vector3 GetGripHandUp(Vector3 side, Vector3 up, Vector3 forward)
         {
             switch (GripState)
             {

@@ -87,7 +87,7 @@ namespace DeathCore
 		{
 			this.hasForcedHand = false;
 			this.isSuffocating = false;
-			if (this.crawlGoal != Goal.Weapon || this.isDismembered || !this.IsItemGrabbable() || (!this.IsHandReady(0) && !this.IsHandReady(1)))
+			if (this.crawlGoal != Goal.Weapon || this.isWeaponGrabbed || !this.IsItemGrabbable() || (!this.IsHandReady(0) && !this.IsHandReady(1)))
 			{
 				this.forcedStrength = Mathf.MoveTowards(this.forcedStrength, 0f, deltaTime * 3f);
 				this.LastRollTime = -1f;
@@ -121,9 +121,9 @@ namespace DeathCore
 			// under 0.644 m. isSuffocating stops the balance torque and the body push.
 			bool inReach = distance < armLength * 1.35f;
 			this.isSuffocating = distance < armLength * 0.92f;
-			if (ModLogger.DebugEnabled() && Time.time >= this.pulseRate)
+			if (ModLogger.DebugEnabled() && Time.time >= this.nextReachLogTime)
 			{
-				this.pulseRate = Time.time + 0.5f;
+				this.nextReachLogTime = Time.time + 0.5f;
 				ModLogger.LogDebug("weapon reach " + this.creature.name + " dist=" + distance.ToString("0.00") + " arm=" + armLength.ToString("0.00") + " w=" + this.forcedStrength.ToString("0.00") + " side=" + this.forcedHand.ToString() + " root=" + this.torsoPart.transform.position.ToString("F2") + " head=" + this.headPart.transform.position.ToString("F2") + " handle=" + handlePosition.ToString("F2") + " err=" + this.crawlAngle.ToString("0"));
 			}
 			// The weight rises 2.5 per second, so it goes from 0 to 1 in 0.4 s and passes the 0.7
@@ -147,7 +147,7 @@ namespace DeathCore
 
 		private void TryGrabWeapon()
 		{
-			if (!this.hasForcedHand || this.isDismembered || this.forcedStrength < 0.7f || this.grabbingHand == null || this.grabbingHand.grabbedHandle != null)
+			if (!this.hasForcedHand || this.isWeaponGrabbed || this.forcedStrength < 0.7f || this.grabbingHand == null || this.grabbingHand.grabbedHandle != null)
 			{
 				return;
 			}
@@ -160,9 +160,9 @@ namespace DeathCore
 			// After 1.2 s of reaching, a grab is accepted up to 2.5× GrabDistance. With
 			// GrabDistance 0.1 that is 0.25 m.
 			bool forceGrab = this.LastRollTime > 0f && Time.time - this.LastRollTime > 1.2f && distance < this.GrabDistance * 2.5f;
-			if (ModLogger.DebugEnabled() && Time.time >= this.oxygenLevel)
+			if (ModLogger.DebugEnabled() && Time.time >= this.nextGripLogTime)
 			{
-				this.oxygenLevel = Time.time + 0.5f;
+				this.nextGripLogTime = Time.time + 0.5f;
 				ModLogger.LogDebug("weapon grip " + this.creature.name + " dist=" + distance.ToString("0.00") + " w=" + this.forcedStrength.ToString("0.00"));
 			}
 			if (distance > this.GrabDistance && !forceGrab)
@@ -181,8 +181,8 @@ namespace DeathCore
 				this.grabbingHand.Grab(handle, true, false);
 				// The flag is set only when the grab actually took this handle. ReleaseIfContested
 				// and ReleaseWeapon act only while it is set.
-				this.isDismembered = this.grabbingHand.grabbedHandle == handle;
-				ModLogger.LogDebug("grab weapon " + this.creature.name + " " + this.WeaponItem.data.id + " dist=" + distance.ToString("0.00") + " ok=" + this.isDismembered.ToString());
+				this.isWeaponGrabbed = this.grabbingHand.grabbedHandle == handle;
+				ModLogger.LogDebug("grab weapon " + this.creature.name + " " + this.WeaponItem.data.id + " dist=" + distance.ToString("0.00") + " ok=" + this.isWeaponGrabbed.ToString());
 			}
 			catch (Exception ex)
 			{
@@ -194,13 +194,13 @@ namespace DeathCore
 
 		private void ReleaseIfContested()
 		{
-			if (!this.isDismembered || this.grabbingHand == null)
+			if (!this.isWeaponGrabbed || this.grabbingHand == null)
 			{
 				return;
 			}
 			if (this.grabbingHand.grabbedHandle == null || this.WeaponItem == null)
 			{
-				this.isDismembered = false;
+				this.isWeaponGrabbed = false;
 				return;
 			}
 			// The weapon counts as contested if it is held by telekinesis or by any hand belonging
@@ -226,16 +226,16 @@ namespace DeathCore
 				ModLogger.LogError("drop", ex);
 			}
 			// The flag is cleared even if TryRelease threw, so the release is not attempted again.
-			this.isDismembered = false;
+			this.isWeaponGrabbed = false;
 		}
 
 		private void ReleaseWeapon()
 		{
-			if (!this.isDismembered || this.grabbingHand == null)
+			if (!this.isWeaponGrabbed || this.grabbingHand == null)
 			{
 				return;
 			}
-			this.isDismembered = false;
+			this.isWeaponGrabbed = false;
 			if (this.grabbingHand.grabbedHandle == null)
 			{
 				return;
@@ -252,15 +252,15 @@ namespace DeathCore
 
 		internal int StrokeCount()
 		{
-			return this.stageIndex;
+			return this.strokeCount;
 		}
 
 		internal int StumbleCount()
 		{
-			return this.eyeDilation;
+			return this.stumbleCount;
 		}
 
-		internal float ArmLift()
+		internal float PullStrength()
 		{
 			return this.coolingRate;
 		}
@@ -372,8 +372,8 @@ namespace DeathCore
 		private void BeginReach(int side, float startTime)
 		{
 			this.Strokes[side] = Stroke.Reach;
-			this.StrokeSpeeds[side] = startTime;
-			this.StrokeEnds[side] = this.GetHandPosition(side);
+			this.StrokeStartTimes[side] = startTime;
+			this.ReachStartPoints[side] = this.GetHandPosition(side);
 		}
 
 		/// <summary>
@@ -434,10 +434,10 @@ namespace DeathCore
 			{
 				// Low blend slows the reach. Blend 0 gives dimmed 0.3 and stretches ReachTime by
 				// 1.35×.
-				if (this.Strokes[handSide] == Stroke.Reach && now - this.StrokeSpeeds[handSide] >= this.ReachTime * Mathf.Lerp(1.5f, 1f, dimmed))
+				if (this.Strokes[handSide] == Stroke.Reach && now - this.StrokeStartTimes[handSide] >= this.ReachTime * Mathf.Lerp(1.5f, 1f, dimmed))
 				{
 					this.Strokes[handSide] = Stroke.Planted;
-					this.StrokeSpeeds[handSide] = now;
+					this.StrokeStartTimes[handSide] = now;
 					// The plant point is fixed at this moment, and the hand is held there until
 					// its pull ends.
 					this.StrokeStarts[handSide] = this.GetReachTarget(handSide);
@@ -450,7 +450,7 @@ namespace DeathCore
 				// body drags past the hand this value drops, and once it falls below ReleasePlant
 				// the pull ends.
 				float plantDistance = (pullRoot != null) ? Vector3.Dot(this.StrokeStarts[this.ActiveStroke] - pullRoot.transform.position, this.lastPosition) : 0f;
-				float pullProgress = (now - this.HoldTimer) / (this.PullBeat * Mathf.Lerp(1.4f, 1f, dimmed));
+				float pullProgress = (now - this.PullStartTime) / (this.PullBeat * Mathf.Lerp(1.4f, 1f, dimmed));
 				int alternateIx = 1 - this.ActiveStroke;
 				// The other hand starts reaching 35% into the pull, so the strokes overlap instead
 				// of alternating with a stall.
@@ -469,10 +469,10 @@ namespace DeathCore
 					this.ActiveStroke = -1;
 					this.coolingRate = 0f;
 					this.Strokes[finishedSide] = Stroke.Tucked;
-					this.stageIndex++;
-					// The chance of a pause grows with throes progress. Rest 0.2 at progress 0.5
+					this.strokeCount++;
+					// The chance of a pause grows with throes progress. RestChance 0.2 at progress 0.5
 					// gives 0.4. The pause lasts 0.4–1.1 s times (1 + progress).
-					if (UnityEngine.Random.value < this.Rest * (1f + this.GetThroesProgress() * 2f))
+					if (UnityEngine.Random.value < this.RestChance * (1f + this.GetThroesProgress() * 2f))
 					{
 						this.GripTimer = now + UnityEngine.Random.Range(0.4f, 1.1f) * (1f + this.GetThroesProgress());
 					}
@@ -492,7 +492,7 @@ namespace DeathCore
 				for (int plantedIx = 0; plantedIx < 2; plantedIx++)
 				{
 					// The hand planted earliest pulls first.
-					if (this.Strokes[plantedIx] == Stroke.Planted && (planted < 0 || this.StrokeSpeeds[plantedIx] < this.StrokeSpeeds[planted]))
+					if (this.Strokes[plantedIx] == Stroke.Planted && (planted < 0 || this.StrokeStartTimes[plantedIx] < this.StrokeStartTimes[planted]))
 					{
 						planted = plantedIx;
 					}
@@ -500,7 +500,7 @@ namespace DeathCore
 				if (planted >= 0)
 				{
 					this.ActiveStroke = planted;
-					this.HoldTimer = now;
+					this.PullStartTime = now;
 					this.Strokes[planted] = Stroke.Pull;
 				}
 			}
@@ -517,8 +517,8 @@ namespace DeathCore
 				{
 				case Stroke.Reach:
 				{
-					float reachProgress = Mathf.Clamp01((now - this.StrokeSpeeds[handSide]) / (this.ReachTime * Mathf.Lerp(1.5f, 1f, dimmed)));
-					target = Vector3.Lerp(this.StrokeEnds[handSide], this.GetReachTarget(handSide), Mathf.SmoothStep(0f, 1f, reachProgress)) + Vector3.up * (Mathf.Sin(reachProgress * 3.14159274f) * this.ReachArc);
+					float reachProgress = Mathf.Clamp01((now - this.StrokeStartTimes[handSide]) / (this.ReachTime * Mathf.Lerp(1.5f, 1f, dimmed)));
+					target = Vector3.Lerp(this.ReachStartPoints[handSide], this.GetReachTarget(handSide), Mathf.SmoothStep(0f, 1f, reachProgress)) + Vector3.up * (Mathf.Sin(reachProgress * 3.14159274f) * this.ReachArc);
 					break;
 				}
 				case Stroke.Planted:
@@ -541,7 +541,7 @@ namespace DeathCore
 				bool active = !this.IsLimbBlocked(legSide) && (this.Strokes[oppositeArm] == Stroke.Reach || this.Strokes[oppositeArm] == Stroke.Planted);
 				// Drives the leg opposite a reaching or planted arm.
 				this.LimbLoads[legSide] = Mathf.MoveTowards(this.LimbLoads[legSide], active ? 0.7f * dimmed : 0f, deltaTime * ((!active) ? 2.6f : 1.6f));
-				this.DriveLimb((legSide == 0) ? this.LeftThigh : this.RightThigh, (legSide == 0) ? this.LeftShin : this.RightShin, (legSide == 0) ? (-side) : side, outward, back, this.LimbLoads[legSide], this.OffArmV);
+				this.DriveLimb((legSide == 0) ? this.LeftThigh : this.RightThigh, (legSide == 0) ? this.LeftShin : this.RightShin, (legSide == 0) ? (-side) : side, outward, back, this.LimbLoads[legSide], this.LegDriveWeight);
 			}
 
 			Transform head = this.headPart.bone.animation;
@@ -551,7 +551,7 @@ namespace DeathCore
 
 		private bool IsLimbBlocked(int side)
 		{
-			if (this.IsFallingDown() || this.HasAnyLimbWound(side))
+			if (this.AreLegsCrippled() || this.HasAnyLimbWound(side))
 			{
 				return true;
 			}
@@ -626,9 +626,9 @@ namespace DeathCore
 				}
 			}
 
-			bool contact = this.CheckGroundContact(pushDirection);
+			bool contact = this.IsHeadBlocked(pushDirection);
 			this.UpdateAttackWindow(Time.time, contact);
-			float strength = (contact || this.isSuffocating) ? 0f : this.AntiTwist * this.coolingRate * ramp * this.GetBalanceFactor();
+			float strength = (contact || this.isSuffocating) ? 0f : this.PushStrength * this.coolingRate * ramp * this.GetBalanceFactor();
 
 			Vector3 push = pushDirection * strength;
 			RagdollPart neck = this.headPart.parentPart;
@@ -657,7 +657,7 @@ namespace DeathCore
 				}
 				else
 				{
-					share = this.YawPreserve * this.LimbYawShare;
+					share = this.YawPreserve * this.LegPushShare;
 				}
 				Vector3 horizontalVelocity = part.physicBody.velocity;
 				horizontalVelocity.y = 0f;
@@ -680,19 +680,19 @@ namespace DeathCore
 			float clampedBlend = Mathf.Clamp01(blend);
 			// Besides the cooldown, a stumble needs blend above 0.35, progress under 0.7 and a ready
 			// hand. The next one waits for the duration plus 2.5–5.5 s.
-			if (this.ScrapeTimer < 0f && now >= this.stumbleChance && clampedBlend > 0.35f && this.GetThroesProgress() < 0.7f && (this.IsHandReady(0) || this.IsHandReady(1)))
+			if (this.ScrapeTimer < 0f && now >= this.nextStumbleTime && clampedBlend > 0.35f && this.GetThroesProgress() < 0.7f && (this.IsHandReady(0) || this.IsHandReady(1)))
 			{
 				this.ScrapeTimer = now;
-				this.swayAmount = UnityEngine.Random.Range(0.9f, 1.5f);
-				this.stumbleChance = now + this.swayAmount + UnityEngine.Random.Range(2.5f, 5.5f);
-				this.eyeDilation++;
+				this.stumbleDuration = UnityEngine.Random.Range(0.9f, 1.5f);
+				this.nextStumbleTime = now + this.stumbleDuration + UnityEngine.Random.Range(2.5f, 5.5f);
+				this.stumbleCount++;
 				this.isStunned = true;
 			}
 
 			this.rigidity = 0f;
 			if (this.ScrapeTimer >= 0f)
 			{
-				float stumbleProgress = (now - this.ScrapeTimer) / this.swayAmount;
+				float stumbleProgress = (now - this.ScrapeTimer) / this.stumbleDuration;
 				if (stumbleProgress >= 1f)
 				{
 					this.ScrapeTimer = -1f;
@@ -705,12 +705,12 @@ namespace DeathCore
 				}
 			}
 
-			if (this.LastFlinchTime < 0f && now >= this.coughTimer && clampedBlend > 0.3f && this.rigidity <= 0f)
+			if (this.LastFlinchTime < 0f && now >= this.nextHandFlinchTime && clampedBlend > 0.3f && this.rigidity <= 0f)
 			{
 				this.LastFlinchTime = now;
 				// Integer Random.Range excludes the upper bound, so this picks side 0 or 1.
-				this.vomitCount = UnityEngine.Random.Range(0, 2);
-				this.coughTimer = now + UnityEngine.Random.Range(2.2f, 4.5f);
+				this.handFlinchSide = UnityEngine.Random.Range(0, 2);
+				this.nextHandFlinchTime = now + UnityEngine.Random.Range(2.2f, 4.5f);
 			}
 			float flinchProgress = 0f;
 			if (this.LastFlinchTime >= 0f)
@@ -728,13 +728,13 @@ namespace DeathCore
 			for (int i = 0; i < 2; i++)
 			{
 				bool canPlant = this.CanPlantHand(i);
-				this.StrokeDurations[i] = Mathf.MoveTowards(this.StrokeDurations[i], canPlant ? Mathf.Lerp(0.55f, 1f, Mathf.Max(this.rigidity, (flinchProgress > 0f && i == this.vomitCount) ? 1f : 0f)) : 0f, deltaTime * 3f);
+				this.StrokeDurations[i] = Mathf.MoveTowards(this.StrokeDurations[i], canPlant ? Mathf.Lerp(0.55f, 1f, Mathf.Max(this.rigidity, (flinchProgress > 0f && i == this.handFlinchSide) ? 1f : 0f)) : 0f, deltaTime * 3f);
 				if (this.StrokeDurations[i] <= 0f)
 				{
 					continue;
 				}
 				Vector3 target = this.GetRestTarget(i) + this.lastPosition * (0.06f * this.rigidity);
-				if (flinchProgress > 0f && i == this.vomitCount)
+				if (flinchProgress > 0f && i == this.handFlinchSide)
 				{
 					Vector3 reachTarget = this.GetReachTarget(i);
 					// The envelope rises over the first 35% of the flinch and falls over the rest.
@@ -754,7 +754,7 @@ namespace DeathCore
 			for (int j = 0; j < 2; j++)
 			{
 				this.LimbLoads[j] = Mathf.MoveTowards(this.LimbLoads[j], (this.rigidity > 0.2f && !this.IsLimbBlocked(j)) ? 0.6f : 0f, deltaTime * 1.5f);
-				this.DriveLimb((j == 0) ? this.LeftThigh : this.RightThigh, (j == 0) ? this.LeftShin : this.RightShin, (j == 0) ? (-side) : side, outward, back, this.LimbLoads[j], this.OffArmV * Mathf.Lerp(0.7f, 1f, clampedBlend));
+				this.DriveLimb((j == 0) ? this.LeftThigh : this.RightThigh, (j == 0) ? this.LeftShin : this.RightShin, (j == 0) ? (-side) : side, outward, back, this.LimbLoads[j], this.LegDriveWeight * Mathf.Lerp(0.7f, 1f, clampedBlend));
 			}
 
 			Transform head = this.headPart.bone.animation;
@@ -789,12 +789,12 @@ namespace DeathCore
 			return Vector3.Dot(this.GetHandPosition(side) - armRoot.transform.position, bodyForward);
 		}
 
-		internal int FrameCount()
+		internal int KickCount()
 		{
-			return this.frameCounter;
+			return this.kickCount;
 		}
 
-		private bool IsFallingDown()
+		private bool AreLegsCrippled()
 		{
 			return this.FallKind == RealisticDeaths.Fall.Legs || this.FallKind == RealisticDeaths.Fall.Spine;
 		}
@@ -835,7 +835,7 @@ namespace DeathCore
 			return true;
 		}
 
-		internal static bool IsFootTouching(Creature creature, RagdollPart part)
+		internal static bool IsLegPart(Creature creature, RagdollPart part)
 		{
 			if (part == null || creature.footLeft == null || creature.footRight == null)
 			{
@@ -844,7 +844,7 @@ namespace DeathCore
 			return Throe.IsAncestorOf(creature.footLeft, creature.ragdoll.rootPart, part) || Throe.IsAncestorOf(creature.footRight, creature.ragdoll.rootPart, part);
 		}
 
-		internal static bool IsHandTouching(Creature creature, RagdollPart part)
+		internal static bool IsArmPart(Creature creature, RagdollPart part)
 		{
 			if (part == null || creature.handLeft == null || creature.handRight == null || creature.ragdoll.headPart == null || creature.ragdoll.headPart.parentPart == null)
 			{
@@ -854,11 +854,11 @@ namespace DeathCore
 			return Throe.IsAncestorOf(creature.handLeft, chest, part) || Throe.IsAncestorOf(creature.handRight, chest, part);
 		}
 
-		internal static bool IsLimbTouching(Creature creature, RagdollPart part)
+		internal static bool IsLimbPart(Creature creature, RagdollPart part)
 		{
-			if (!Throe.IsFootTouching(creature, part))
+			if (!Throe.IsLegPart(creature, part))
 			{
-				return Throe.IsHandTouching(creature, part);
+				return Throe.IsArmPart(creature, part);
 			}
 			return true;
 		}
@@ -866,7 +866,7 @@ namespace DeathCore
 		/// <summary>
 		/// Returns 0 for left, 1 for right, and -1 for neither or when parts are missing.
 		/// </summary>
-		internal static int GetTouchingSide(Creature creature, RagdollPart part)
+		internal static int GetArmIndex(Creature creature, RagdollPart part)
 		{
 			if (part == null || creature.handLeft == null || creature.handRight == null || creature.ragdoll.headPart == null || creature.ragdoll.headPart.parentPart == null)
 			{

@@ -22,13 +22,13 @@ namespace DeathCore
             }
             held = Posture.None;
             amount = 0f;
-            if (posture != Posture.None && progress < postureDuration)
+            if (posture != Posture.None && progress < postureEndProgress)
             {
                 held = posture;
                 amount = Mathf.SmoothStep(0f, 1f,
                     Mathf.Min(
                         Mathf.Min(1f, (time - LastPullTime) / 0.35f),
-                        (postureDuration - progress) * Duration / 0.5f)) * postureMaxStrength;
+                        (postureEndProgress - progress) * Duration / 0.5f)) * postureMaxStrength;
             }
             else if (cause == Cause.Strangle && progress >= FallProgressB &&
                      progress < FallProgressC)
@@ -74,7 +74,7 @@ namespace DeathCore
             dripDecay = Mathf.MoveTowards(dripDecay, dripSpeed, 90f * deltaTime);
             if (IsPastTonic(progress))
             {
-                LeanBody(axis, right, 0.85f);
+                StraightenLimbs(axis, right, 0.85f);
                 // The chance per call is deltaTime * 0.35, so larger deltaTime steps twitch more often.
                 if (RealisticDeaths.Settings.Spasms && cause != Cause.Spine &&
                     UnityEngine.Random.value < deltaTime * 0.35f)
@@ -298,18 +298,18 @@ namespace DeathCore
         private void StartTwitch(int zone, float amount)
         {
             SwayTimer = Time.time;
-            arterialPressure = UnityEngine.Random.Range(0.08f, 0.16f);
+            twitchLength = UnityEngine.Random.Range(0.08f, 0.16f);
             // The sign is random, so the twitch can go either way around cachedNormal.
             twitchStrength = amount * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
             cachedNormal = UnityEngine.Random.onUnitSphere;
-            cachedHitCount = zone;
+            twitchPartIndex = zone;
         }
 
         internal void OnPartHit(RagdollPart part)
         {
             // Possum ends on any hit, even when the phase check below rejects the hit.
             EndPossum("hit");
-            if (phase != Phase.Throes || IsFinished || IsSuspended)
+            if (phase != Phase.Throes || HasSevered || IsSuspended)
             {
                 return;
             }
@@ -358,10 +358,10 @@ namespace DeathCore
                 isStunned = true;
             }
             // Only hits that pass the phase check are counted. HitCount exposes this.
-            fallCount++;
+            partHitCount++;
         }
 
-        internal int HitCount { get { return fallCount; } }
+        internal int HitCount { get { return partHitCount; } }
 
         private void StartFlinch()
         {
@@ -495,7 +495,7 @@ namespace DeathCore
             int hiddenCount = CountHiddenRenderers();
             // While a slice is still recent, the baseline is raised to the current count.
             // Renderers hidden by that fresh cut then never count toward the threshold.
-            if (RealisticDeaths.Throes.WasRecentlySliced(creature, throesThreshold))
+            if (RealisticDeaths.Throes.WasRecentlySliced(creature, recentSliceWindow))
             {
                 hiddenRendererBaseline = Mathf.Max(hiddenRendererBaseline, hiddenCount);
                 return false;
@@ -525,12 +525,12 @@ namespace DeathCore
 
         private void BeginSever(float time, bool visible = false)
         {
-            // IsFinished makes this run at most once per body.
-            if (IsFinished)
+            // HasSevered makes this run at most once per body.
+            if (HasSevered)
             {
                 return;
             }
-            IsFinished = true;
+            HasSevered = true;
             // When the mesh is visibly cut, no stump is kept, so no drips or floor stain follow.
             isDying = visible || HasEnoughHiddenRenderers();
             cause = Cause.Severed;
@@ -802,7 +802,7 @@ namespace DeathCore
 
         internal Item CrawlItem { get { return WeaponItem; } }
 
-        internal bool IsWeaponGrabbed { get { return isDismembered; } }
+        internal bool IsWeaponGrabbed { get { return isWeaponGrabbed; } }
 
         internal string CrawlGoalName { get { return crawlGoal.ToString(); } }
 
@@ -962,7 +962,7 @@ namespace DeathCore
             get
             {
                 return RealisticDeaths.Settings.CrawlAway &&
-                    (IsBellyFall || IsCrawlingBackwards()) && !crawlLocked;
+                    (IsBellyFall || IsCrawlingBackwards()) && !isRolling;
             }
         }
 
@@ -979,10 +979,10 @@ namespace DeathCore
             {
                 DecideCrawlGoal();
             }
-            // A lost weapon goal becomes Away if isDismembered is set, and None otherwise.
-            if (crawlGoal == Goal.Weapon && (isDismembered || !IsItemGrabbable()))
+            // A lost weapon goal becomes Away if isWeaponGrabbed is set, and None otherwise.
+            if (crawlGoal == Goal.Weapon && (isWeaponGrabbed || !IsItemGrabbable()))
             {
-                crawlGoal = isDismembered ? Goal.Away : Goal.None;
+                crawlGoal = isWeaponGrabbed ? Goal.Away : Goal.None;
             }
             if (crawlGoal == Goal.None)
             {

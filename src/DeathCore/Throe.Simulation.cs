@@ -186,15 +186,15 @@ namespace DeathCore
             for (var j = 0; j < 2; j++)
             {
                 LimbAngles[j] = 0.5f;
-                LimbWeights[j] = 0.5f;
+                LimbTargetAngles[j] = 0.5f;
                 LimbSpeeds[j] = 1.5f;
-                LimbPhases[j] = tm + UnityEngine.Random.Range(0.3f, 1.2f);
+                LimbRetargetTimes[j] = tm + UnityEngine.Random.Range(0.3f, 1.2f);
             }
-            spillRadius = tm + UnityEngine.Random.Range(0.8f, 2f);
+            nextTwitchTime = tm + UnityEngine.Random.Range(0.8f, 2f);
             dripInterval = tm + UnityEngine.Random.Range(2.5f, 5f);
-            poolSpread = tm + UnityEngine.Random.Range(2f, 4.5f);
-            splatterTimer = tm + UnityEngine.Random.Range(1.5f, 3.5f);
-            stainRate = tm + UnityEngine.Random.Range(0.5f, 1.5f);
+            nextHeaveTime = tm + UnityEngine.Random.Range(2f, 4.5f);
+            nextPelvisSwayTime = tm + UnityEngine.Random.Range(1.5f, 3.5f);
+            nextHeadTurnTime = tm + UnityEngine.Random.Range(0.5f, 1.5f);
         }
 
         private void PlayPoseClip(UnityEngine.AnimationClip clip)
@@ -252,7 +252,7 @@ namespace DeathCore
         /// One fixed tick of the simulation. Returns false, through Stop, once
         /// the held body has been dragged too far.
         /// </summary>
-        private bool UpdateBalance(float progress, float strength, float tm)
+        private bool SimulateStep(float progress, float strength, float tm)
         {
             // Before the throes start, pin forces are zeroed every tick.
             if (LastPullTime < 0f)
@@ -262,10 +262,10 @@ namespace DeathCore
             }
 
             // --- pose timeline ---------------------------------------------
-            var targetIndex = UnityEngine.Mathf.Max(ClipIndex, stunFrames);
+            var targetIndex = UnityEngine.Mathf.Max(ClipIndex, minClipIndex);
             // Entries are ordered by ascending end progress, and the last one is never passed.
             // While a roll is locked, the timeline waits for it to succeed or fail.
-            if (!crawlLocked)
+            if (!isRolling)
             {
                 while (targetIndex < ClipEntries.Count - 1 && progress >= ClipEntries[targetIndex].endProgress)
                 {
@@ -277,7 +277,7 @@ namespace DeathCore
                 SetCurrentPose(targetIndex, tm);
             }
 
-            if (crawlLocked)
+            if (isRolling)
             {
                 ApplyRollForce(tm);
             }
@@ -306,7 +306,7 @@ namespace DeathCore
             DisableIk();
             // Ramps from 0 to 1 over the death duration since LastPullTime. The pull scale blends
             // from PullScale to 1 along the same curve.
-            var ramp = UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((tm - LastPullTime) / GetDeathDuration()));
+            var ramp = UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((tm - LastPullTime) / GetRampTime()));
             var pullFactor = UnityEngine.Mathf.Lerp(PullScale, 1f, ramp);
 
             var pinForce = PullForce * pullFactor * strength * (held ? GrabbedForceScale : 1f);
@@ -317,7 +317,7 @@ namespace DeathCore
             ResistanceScale = UnityEngine.Mathf.MoveTowards(ResistanceScale, lifted ? 0.2f : 1f, UnityEngine.Time.fixedDeltaTime * (lifted ? 6f : 1.5f));
             pinForce *= ResistanceScale;
 
-            if (crawlLocked)
+            if (isRolling)
             {
                 pinForce *= RollForceScale;
             }
@@ -331,7 +331,7 @@ namespace DeathCore
 
             if (IsBellyFall && !held)
             {
-                var awake = Awake(progress) && !IsGroaning;
+                var awake = Awake(progress) && !IsPossumActive;
                 if (awake && IsCrawling)
                 {
                     ApplyBodyPush(ramp);
@@ -352,13 +352,13 @@ namespace DeathCore
                     PullPartDownWithLimit(spinePart, SpineClearance + 0.05f, null, PullLimit);
                 }
             }
-            else if (IsCrawlingBackwards() && !held && !IsGroaning)
+            else if (IsCrawlingBackwards() && !held && !IsPossumActive)
             {
-                DriveLegMotion(ramp);
+                DriveCrawlMotion(ramp);
             }
-            else if (IsBackFall && !held && !crawlLocked)
+            else if (IsBackFall && !held && !isRolling)
             {
-                SupportLegsOnGround();
+                PullHeadAndTorsoDown();
             }
 
             if (!held)
@@ -396,8 +396,8 @@ namespace DeathCore
             // second attempt.
             if (ClipEntries[entryIndex].startsRoll && !isPulseWeak)
             {
-                crawlLocked = true;
-                PinElapsed = tm;
+                isRolling = true;
+                RollStartTime = tm;
                 woundWidth = UnityEngine.Random.value < 0.5f ? -1f : 1f;
             }
         }
@@ -424,13 +424,13 @@ namespace DeathCore
             // handling from here.
             if (GetFacingPitch() < -0.45f)
             {
-                crawlLocked = false;
+                isRolling = false;
                 IsBackFall = false;
                 IsBellyFall = true;
                 // The target is ±180 in the roll direction, so the pelvis angle built up in
                 // LateTick keeps moving the same way.
                 rollTargetAngle = woundWidth * 180f;
-                stunFrames = ClipIndex + 1;
+                minClipIndex = ClipIndex + 1;
                 // Resetting this restarts the pull-force ramp from the moment the roll ended.
                 LastPullTime = tm;
                 foreach (var part in ragdoll.parts)
@@ -453,10 +453,10 @@ namespace DeathCore
             }
             // The roll gives up 1.6 s past its nominal duration. Later non-seizure entries become
             // plain LayingInjured at speed 1, and their roll flag no longer arms a roll.
-            if (tm - PinElapsed > RollDuration + 1.6f)
+            if (tm - RollStartTime > RollDuration + 1.6f)
             {
                 ModLogger.LogDebug($"roll failed {creature.name} facing={GetFacingPitch():0.00}");
-                crawlLocked = false;
+                isRolling = false;
                 isPulseWeak = true;
                 for (var i = ClipIndex + 1; i < ClipEntries.Count; i++)
                 {
@@ -470,14 +470,14 @@ namespace DeathCore
                 }
                 return;
             }
-            if (tm >= bloodAmount)
+            if (tm >= nextRollLogTime)
             {
-                bloodAmount = tm + 0.25f;
+                nextRollLogTime = tm + 0.25f;
                 ModLogger.LogDebug($"roll {creature.name} facing={GetFacingPitch():0.00} spin={UnityEngine.Vector3.Dot(torsoPart.physicBody.angularVelocity, bodyAxis):0.00} dir={woundWidth}");
             }
             // The target spin starts at 25% and reaches full speed after 3/8 of RollDuration.
             // Example: RollDuration 1 s gives 25% at 0 s and 100% at 0.375 s.
-            var targetSpin = woundWidth * RollSpinSpeed * UnityEngine.Mathf.Clamp01((tm - PinElapsed) / RollDuration * 2f + 0.25f);
+            var targetSpin = woundWidth * RollSpinSpeed * UnityEngine.Mathf.Clamp01((tm - RollStartTime) / RollDuration * 2f + 0.25f);
             var maxStep = RollMaxStep * UnityEngine.Time.fixedDeltaTime;
             var torsoPosition = torsoPart.transform.position;
             foreach (var part in ragdoll.parts)
@@ -501,7 +501,7 @@ namespace DeathCore
             }
         }
 
-        private void SupportLegsOnGround()
+        private void PullHeadAndTorsoDown()
         {
             // During a heave the head is meant to lift, so it is only pulled down when no heave is
             // running. The spine gets the same push.
@@ -517,7 +517,7 @@ namespace DeathCore
             var pos = part.transform.position;
             // The ray starts 0.1 above the part so a part resting on or slightly in the floor
             // still hits it. With no ground within 2.5 the result is 0, read as not lifted.
-            if (UnityEngine.Physics.Raycast(pos + UnityEngine.Vector3.up * 0.1f, UnityEngine.Vector3.down, out var hit, 2.5f, GetGroundLayerMask(), UnityEngine.QueryTriggerInteraction.Ignore))
+            if (UnityEngine.Physics.Raycast(pos + UnityEngine.Vector3.up * 0.1f, UnityEngine.Vector3.down, out var hit, FloorRayDistance, GetGroundLayerMask(), UnityEngine.QueryTriggerInteraction.Ignore))
             {
                 return pos.y - hit.point.y;
             }
@@ -537,7 +537,7 @@ namespace DeathCore
                 return;
             }
             var pos = part.transform.position;
-            if (!UnityEngine.Physics.Raycast(pos + UnityEngine.Vector3.up * 0.1f, UnityEngine.Vector3.down, out var hit, 2.5f, GetGroundLayerMask(), UnityEngine.QueryTriggerInteraction.Ignore))
+            if (!UnityEngine.Physics.Raycast(pos + UnityEngine.Vector3.up * 0.1f, UnityEngine.Vector3.down, out var hit, FloorRayDistance, GetGroundLayerMask(), UnityEngine.QueryTriggerInteraction.Ignore))
             {
                 return;
             }
@@ -558,7 +558,7 @@ namespace DeathCore
         }
 
         /// <summary>Drags the body along the crawl direction unless the head is blocked ahead.</summary>
-        private void DriveLegMotion(float blend)
+        private void DriveCrawlMotion(float blend)
         {
             var dir = GetBodyForward();
             if (dir == UnityEngine.Vector3.zero)
@@ -573,7 +573,7 @@ namespace DeathCore
                 speed = CrawlDriveSpeed * ClipEntries[ClipIndex].speed * creature.animator.speed;
             }
             var target = dir * UnityEngine.Mathf.Min(speed, 1.2f) * blend * GetBalanceFactor();
-            var blocked = CheckGroundContact(dir);
+            var blocked = IsHeadBlocked(dir);
             UpdateAttackWindow(UnityEngine.Time.time, blocked);
             if (blocked)
             {
@@ -604,15 +604,15 @@ namespace DeathCore
         /// and reports whether something solid blocks it: the body's own parts
         /// and light loose props do not count, nor do floor-like hits ahead.
         /// </summary>
-        private bool CheckGroundContact(UnityEngine.Vector3 dir)
+        private bool IsHeadBlocked(UnityEngine.Vector3 dir)
         {
             var now = UnityEngine.Time.time;
             // Between casts the previous result is returned.
-            if (now < dripVolume)
+            if (now < nextBlockCheckTime)
             {
                 return isPlayingSplat;
             }
-            dripVolume = now + 0.1f;
+            nextBlockCheckTime = now + 0.1f;
             isPlayingSplat = false;
             var hitCount = UnityEngine.Physics.SphereCastNonAlloc(headPart.transform.position + UnityEngine.Vector3.up * 0.12f, 0.1f, dir, GroundHits, 0.4f, -5, UnityEngine.QueryTriggerInteraction.Ignore);
             for (var i = 0; i < hitCount; i++)
@@ -652,7 +652,7 @@ namespace DeathCore
             }
             var dt = UnityEngine.Time.deltaTime;
             // Speech keeps updating outside the throes phase.
-            UpdateSpeech(dt);
+            UpdateJawMotion(dt);
             if (phase != Throe.Phase.Throes || !IsThroesActive || LastPullTime < 0f)
             {
                 return;
@@ -671,7 +671,7 @@ namespace DeathCore
                 return;
             }
             var tm = UnityEngine.Time.time;
-            var ramp = UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((tm - LastPullTime) / GetDeathDuration()));
+            var ramp = UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((tm - LastPullTime) / GetRampTime()));
             var intensity = ThroesIntensity * ThroesBlend * ramp;
             var pelvis = torsoPart.bone.animation;
             var head = headPart.bone.animation;
@@ -704,9 +704,9 @@ namespace DeathCore
 
             // During a roll only the pelvis turn is applied. clotTimer keeps the angle so a
             // finished roll continues from it.
-            if (crawlLocked)
+            if (isRolling)
             {
-                var flip = UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((tm - PinElapsed) / RollDuration));
+                var flip = UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((tm - RollStartTime) / RollDuration));
                 clotTimer = woundWidth * 180f * flip * RollAngleScale;
                 RotateTransform(pelvis, UnityEngine.Quaternion.AngleAxis(clotTimer, axis));
                 return;
@@ -790,9 +790,9 @@ namespace DeathCore
             ScheduleSpasms(tm, dt, intensity);
             if (onBack)
             {
-                RotateTransform(pelvis, UnityEngine.Quaternion.AngleAxis(poolTimer * intensity, axis));
+                RotateTransform(pelvis, UnityEngine.Quaternion.AngleAxis(pelvisSwayAngle * intensity, axis));
                 ApplyGutSway(elapsed, intensity, up);
-                ApplyLimbShake(tm, intensity, up);
+                ApplyHeave(tm, intensity, up);
                 ApplyLimbJitter(tm, dt, intensity, axis, up, side);
                 if (cause == RealisticDeaths.Cause.Gut && SpinePart != null && SpinePart.bone.animation != null)
                 {
@@ -818,7 +818,7 @@ namespace DeathCore
             assistLoss = assist;
             if (assist > 0f)
             {
-                LeanBody(axis, side, assist);
+                StraightenLimbs(axis, side, assist);
             }
         }
 
@@ -838,30 +838,30 @@ namespace DeathCore
         {
             // Intervals are divided by this rate, so stronger throes re-roll targets more often.
             var rate = UnityEngine.Mathf.Clamp(intensity, 0.3f, 1.2f);
-            if (tm >= stainRate)
+            if (tm >= nextHeadTurnTime)
             {
                 var range = cause == RealisticDeaths.Cause.Throat || cause == RealisticDeaths.Cause.Strangle ? 55f : 40f;
                 dripSpeed = UnityEngine.Random.Range(-range, range);
-                stainRate = tm + UnityEngine.Random.Range(1.2f, 3.2f) / rate;
+                nextHeadTurnTime = tm + UnityEngine.Random.Range(1.2f, 3.2f) / rate;
             }
             dripDecay = UnityEngine.Mathf.MoveTowards(dripDecay, dripSpeed, 55f * dt);
-            if (tm >= splatterTimer)
+            if (tm >= nextPelvisSwayTime)
             {
                 // A roll away from rest is always followed by a return to 0. From rest, there is a
                 // 35% chance to stay there.
                 splatterRate = UnityEngine.Mathf.Abs(splatterRate) > 1f || UnityEngine.Random.value < 0.35f ? 0f : UnityEngine.Random.Range(15f, 32f) * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
-                splatterTimer = tm + UnityEngine.Random.Range(1.8f, 4f) / rate;
+                nextPelvisSwayTime = tm + UnityEngine.Random.Range(1.8f, 4f) / rate;
             }
-            poolTimer = UnityEngine.Mathf.MoveTowards(poolTimer, splatterRate, 30f * dt);
-            if (RealisticDeaths.Settings.Spasms && tm >= spillRadius && intensity > 0.15f)
+            pelvisSwayAngle = UnityEngine.Mathf.MoveTowards(pelvisSwayAngle, splatterRate, 30f * dt);
+            if (RealisticDeaths.Settings.Spasms && tm >= nextTwitchTime && intensity > 0.15f)
             {
                 SwayTimer = tm;
-                arterialPressure = UnityEngine.Random.Range(0.1f, 0.2f);
+                twitchLength = UnityEngine.Random.Range(0.1f, 0.2f);
                 twitchStrength = UnityEngine.Random.Range(12f, 26f) * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
                 cachedNormal = UnityEngine.Random.onUnitSphere;
                 // The integer Range excludes 7, so the index covers cases 0 to 6.
-                cachedHitCount = UnityEngine.Random.Range(0, 7);
-                spillRadius = tm + UnityEngine.Random.Range(0.9f, 3.2f) / rate;
+                twitchPartIndex = UnityEngine.Random.Range(0, 7);
+                nextTwitchTime = tm + UnityEngine.Random.Range(0.9f, 3.2f) / rate;
                 if (UnityEngine.Random.value < 0.3f)
                 {
                     isStunned = true;
@@ -871,16 +871,16 @@ namespace DeathCore
 
         private void ApplySpasmRotation(float tm, float intensity)
         {
-            if (SwayTimer < 0f || tm > SwayTimer + arterialPressure)
+            if (SwayTimer < 0f || tm > SwayTimer + twitchLength)
             {
                 return;
             }
-            var part = GetSpasmPart(cachedHitCount);
+            var part = GetSpasmPart(twitchPartIndex);
             if (part == null || part.bone.animation == null)
             {
                 return;
             }
-            var t = (tm - SwayTimer) / arterialPressure;
+            var t = (tm - SwayTimer) / twitchLength;
             // sin(πt) rises and falls once over the spasm duration. The strength never drops below
             // 40%.
             RotateTransform(part.bone.animation, UnityEngine.Quaternion.AngleAxis(twitchStrength * UnityEngine.Mathf.Sin(t * UnityEngine.Mathf.PI) * UnityEngine.Mathf.Max(intensity, 0.4f), cachedNormal));
@@ -921,23 +921,23 @@ namespace DeathCore
         }
 
         /// <summary>Occasional heave that bends spine and head together for a second or two.</summary>
-        private void ApplyLimbShake(float tm, float intensity, UnityEngine.Vector3 up)
+        private void ApplyHeave(float tm, float intensity, UnityEngine.Vector3 up)
         {
             // A heave starts only when none is running and progress is below 0.7. The next can
             // start no sooner than its duration plus 3 to 6 s. BreathTimer -1 marks no heave
             // running.
-            if (BreathTimer < 0f && tm >= poolSpread && intensity > 0.45f && GetThroesProgress() < 0.7f)
+            if (BreathTimer < 0f && tm >= nextHeaveTime && intensity > 0.45f && GetThroesProgress() < 0.7f)
             {
                 BreathTimer = tm;
-                dripTimer = UnityEngine.Random.Range(1.1f, 1.8f);
-                poolSpread = tm + dripTimer + UnityEngine.Random.Range(3f, 6f);
+                heaveDuration = UnityEngine.Random.Range(1.1f, 1.8f);
+                nextHeaveTime = tm + heaveDuration + UnityEngine.Random.Range(3f, 6f);
                 isStunned = true;
             }
             if (BreathTimer < 0f)
             {
                 return;
             }
-            var t = (tm - BreathTimer) / dripTimer;
+            var t = (tm - BreathTimer) / heaveDuration;
             if (t >= 1f)
             {
                 BreathTimer = -1f;
@@ -968,13 +968,13 @@ namespace DeathCore
                 }
                 // A kick pulls the leg toward straight. Otherwise a straight leg bends (0.55 to 1)
                 // and a bent one straightens, less fully for Gut.
-                if (tm >= LimbPhases[j])
+                if (tm >= LimbRetargetTimes[j])
                 {
-                    if (RealisticDeaths.Settings.Spasms && UnityEngine.Random.value < SpasmChance && intensity > 0.3f)
+                    if (RealisticDeaths.Settings.Spasms && UnityEngine.Random.value < KickChance && intensity > 0.3f)
                     {
-                        LimbOffsets[j] = tm;
-                        frameCounter++;
-                        LimbWeights[j] = UnityEngine.Random.Range(0f, 0.2f);
+                        LimbKickStartTimes[j] = tm;
+                        kickCount++;
+                        LimbTargetAngles[j] = UnityEngine.Random.Range(0f, 0.2f);
                         if (UnityEngine.Random.value < 0.4f)
                         {
                             isStunned = true;
@@ -982,20 +982,20 @@ namespace DeathCore
                     }
                     else if (LimbAngles[j] < 0.45f)
                     {
-                        LimbWeights[j] = UnityEngine.Random.Range(0.55f, 1f);
+                        LimbTargetAngles[j] = UnityEngine.Random.Range(0.55f, 1f);
                     }
                     else
                     {
-                        LimbWeights[j] = cause == RealisticDeaths.Cause.Gut ? UnityEngine.Random.Range(0.4f, 0.7f) : UnityEngine.Random.Range(0f, 0.25f);
+                        LimbTargetAngles[j] = cause == RealisticDeaths.Cause.Gut ? UnityEngine.Random.Range(0.4f, 0.7f) : UnityEngine.Random.Range(0f, 0.25f);
                     }
                     LimbSpeeds[j] = UnityEngine.Random.Range(0.9f, 2.4f) * rate * (cause == RealisticDeaths.Cause.Throat || cause == RealisticDeaths.Cause.Strangle ? 1.5f : 1f);
                     // There is a 20% chance of an extra pause of 0.8 to 2 s.
-                    LimbPhases[j] = tm + UnityEngine.Random.Range(0.7f, 2.4f) / rate + (UnityEngine.Random.value < 0.2f ? UnityEngine.Random.Range(0.8f, 2f) : 0f);
+                    LimbRetargetTimes[j] = tm + UnityEngine.Random.Range(0.7f, 2.4f) / rate + (UnityEngine.Random.value < 0.2f ? UnityEngine.Random.Range(0.8f, 2f) : 0f);
                 }
-                LimbAngles[j] = UnityEngine.Mathf.MoveTowards(LimbAngles[j], LimbWeights[j], LimbSpeeds[j] * dt);
+                LimbAngles[j] = UnityEngine.Mathf.MoveTowards(LimbAngles[j], LimbTargetAngles[j], LimbSpeeds[j] * dt);
                 // The kick pulse lasts TwitchDuration. With no kick yet, or once it ends, the
                 // pulse is 0.
-                var kick = LimbOffsets[j] >= 0f ? UnityEngine.Mathf.Clamp01((tm - LimbOffsets[j]) / TwitchDuration) : 1f;
+                var kick = LimbKickStartTimes[j] >= 0f ? UnityEngine.Mathf.Clamp01((tm - LimbKickStartTimes[j]) / TwitchDuration) : 1f;
                 RotateLimbPair(j == 0 ? LeftThigh : RightThigh, j == 0 ? LeftShin : RightShin, axis, up, j == 0 ? -side : side, LimbAngles[j], kick < 1f ? UnityEngine.Mathf.Sin(kick * UnityEngine.Mathf.PI) : 0f, UnityEngine.Mathf.Clamp01(intensity * JitterScale));
             }
         }

@@ -62,7 +62,7 @@ namespace DeathCore
         /// <summary>
         /// Returns an absolute time compared against Time.time, not a length.
         /// </summary>
-        private float TotalDuration()
+        private float GetEndTime()
         {
             if (IsSuspended)
             {
@@ -92,7 +92,7 @@ namespace DeathCore
             // time. Playback time is clip.length / pitch. Example: a 1.2 s clip at pitch 1.2 plays
             // 1.0 s. Started at 10.0 with an end of 11.3, it would finish at 11.0, past 10.9, so
             // it is skipped. Heavy gurgles bypass this check.
-            if (!heavy && phase == Phase.Throes && Time.time + clip.length / pitch > TotalDuration() - gurgleEndMargin)
+            if (!heavy && phase == Phase.Throes && Time.time + clip.length / pitch > GetEndTime() - gurgleEndMargin)
             {
                 return;
             }
@@ -235,13 +235,13 @@ namespace DeathCore
             return cryCount;
         }
 
-        internal float GetRevealAmount()
+        internal float GetLastHushTime()
         {
             return PreviousProgress;
         }
 
-        internal static float fallBleedInterval = 1.7f;
-        internal static float dripBleedInterval = 1f;
+        internal static float woundDripInterval = 1.7f;
+        internal static float woundDripIntensity = 1f;
         internal static float mouthIntensity = 0.45f;
         internal static float mouthSlerpWeight = 0.6f;
         internal static float bloodStainMergeDistance = 0.3f;
@@ -258,7 +258,7 @@ namespace DeathCore
         internal static float lerpLow = 100f;
         internal static float lerpMid = 140f;
         internal static float lerpHigh = 50f;
-        internal static float decalRepeatDelay = 0.12f;
+        internal static float followUpSpurtDelay = 0.12f;
         internal static float KinematicTimeout = 120f;
         internal static float minSeverDuration = 4f;
         internal static float maxSeverDuration = 7f;
@@ -281,7 +281,7 @@ namespace DeathCore
         internal static float HeartMaxDelay = 7f;
         internal static float recentHitWindow = 2f;
         internal static int minHiddenRenderers = 2;
-        internal static float throesThreshold = 1f;
+        internal static float recentSliceWindow = 1f;
         internal static float maxTurnAngle = 35f;
         internal static float turnSpeed = 1.2f;
         internal static float crawlFacingAngle = 110f;
@@ -331,16 +331,16 @@ namespace DeathCore
         internal float ReachTime = 0.5f;
         internal float PullBeat = 0.8f;
         internal float ReleasePlant = 0.15f;
-        internal float Rest = 0.2f;
+        internal float RestChance = 0.2f;
         internal float ReachArc = 0.08f;
         internal float PullDepth = 0.15f;
-        internal float OffArmV = 0.5f;
+        internal float LegDriveWeight = 0.5f;
         internal float DragSpring = 60f;
         internal float DragDamp = 8f;
         internal float DragMax = 25f;
-        internal float AntiTwist = 0.5f;
+        internal float PushStrength = 0.5f;
         internal float YawPreserve = 0.25f;
-        internal float LimbYawShare = 0.5f;
+        internal float LegPushShare = 0.5f;
         internal float Lift = 6f;
         internal static float graceDelay = 1.2f;
         internal static float GraceTime = 1.2f;
@@ -364,17 +364,17 @@ namespace DeathCore
         internal static float pullCooldown = 2f;
         internal static float ReviveProgressThreshold = 0.8f;
         internal static float strideHeight = 0.12f;
-        internal static float StrideScale = 0.45f;
+        internal static float TorsoForceScale = 0.45f;
         internal static bool UseBlendAnim = true;
         internal static float hipLift = 0.2f;
         internal static float hipDrop = 0.2f;
         internal static float hipTurnAngle = 90f;
         internal static float hipTiltAngle = 25f;
-        internal static float BellyScaleA = 0.2f;
-        internal static float BellyScaleB = 0.8f;
+        internal static float BellyLegScale = 0.2f;
+        internal static float BellyTorsoScale = 0.8f;
         internal static float bellyOffset = 0.16f;
         internal static float bellyWidth = 0.28f;
-        internal static float BellyScaleC = 0.7f;
+        internal static float BellyArmScale = 0.7f;
         internal static float RollForceScale = 0.4f;
         internal static float RollDuration = 1.2f;
         /// <summary>Target spin in rad/s about the body axis while rolling, and its largest change per second.</summary>
@@ -402,7 +402,7 @@ namespace DeathCore
         internal static bool UseHeightRatio = true;
         internal static float MinThrowTime = 0f;
         internal static float throwScale = 1f;
-        internal static float InjuryChance = 0.55f;
+        internal static float RollOverChance = 0.55f;
         internal static float injuryScale = 1.1f;
         internal static float GripSpring = 4.5f;
         internal static float GripDamping = 20f;
@@ -436,7 +436,7 @@ namespace DeathCore
         private static readonly int ClipModeHash = Animator.StringToHash("DynamicOneShot");
         internal static int MaxRetakes = 4;
         internal static float bleedScaleBlunt = 1f;
-        internal static float BleedScaleSharp = 2f;
+        internal static float BluntBleedScale = 2f;
         internal static float BleedScaleBlood = 0.5f;
         private static int LayerMaskCache = -1;
         internal static float SwingAmount = 0.035f;
@@ -471,8 +471,8 @@ namespace DeathCore
         internal static float twitchDecay = 0.75f;
         internal static float TwitchDuration = 2f;
         /// <summary>Chance that a leg re-roll is a kick.</summary>
-        internal static float SpasmChance = 0.25f;
-        internal static float ThroesSpeedScale = 0.05f;
+        internal static float KickChance = 0.25f;
+        internal static float PossumStrengthScale = 0.05f;
         internal static float throesFade = 0.85f;
         internal static float throesRampTime = 1.5f;
         /// <summary>Last share of the throes over which their strength fades out.</summary>
@@ -488,7 +488,7 @@ namespace DeathCore
         internal static float jitterFrequency = 7f;
         internal static float JitterScale = 0.6f;
         internal static float groanInterval = 2f;
-        internal static float strongIntensity = 0.3f;
+        internal static float squeezedSpurtScale = 0.3f;
         internal static float groanAngle = 110f;
         internal static float StumpBleedScale = 1.5f;
         internal static float PinnedForceScale = 0.05f;
@@ -668,7 +668,7 @@ namespace DeathCore
             }
         }
 
-        private IEnumerator RunGripRoutine()
+        private IEnumerator CreateThroeLoopRoutine()
         {
             return new ThroeLoopRoutine(0) { owner = this };
         }
@@ -780,7 +780,7 @@ namespace DeathCore
                 }
                 else if (playing && throe.IsStanding())
                 {
-                    throe.PendingState = "rig standing head=" + throe.heightAboveGround.ToString("0.00") + " rolling=" + throe.crawlLocked.ToString() + " supine=" + throe.IsBackFall.ToString() + " " + throe.DescribeAnimatorState();
+                    throe.PendingState = "rig standing head=" + throe.heightAboveGround.ToString("0.00") + " rolling=" + throe.isRolling.ToString() + " supine=" + throe.IsBackFall.ToString() + " " + throe.DescribeAnimatorState();
                 }
             }
 

@@ -36,12 +36,12 @@ namespace DeathCore
         private float pendingDripIntensity;
         private Posture posture;
         private int fencingSide;
-        private float postureDuration;
+        private float postureEndProgress;
         private float strangleEndTerminal;
         private float deathTimer;
         private bool hasHeadWound;
         private bool AnimationStopped;
-        private bool IsFinished;
+        private bool HasSevered;
         private float sequenceDelay;
         private bool IsSuspended;
         private float SettleTimer;
@@ -57,31 +57,31 @@ namespace DeathCore
         private int hiddenRendererBaseline;
         private int damageTicks;
         private bool isDying;
-        private int fallCount;
+        private int partHitCount;
         private Item WeaponItem;
         private Goal crawlGoal;
         private bool goalDecided;
-        private bool isDismembered;
+        private bool isWeaponGrabbed;
         private RagdollHand grabbingHand;
         private int forcedHand;
         private float forcedStrength;
         private bool hasForcedHand;
         private float crawlAngle;
         private float bloodVolume;
-        private float pulseRate;
-        private float oxygenLevel;
+        private float nextReachLogTime;
+        private float nextGripLogTime;
         private bool isSuffocating;
-        private float HoldTimer;
+        private float PullStartTime;
         private float coolingRate;
         private float GripTimer;
-        private int stageIndex;
+        private int strokeCount;
         private Vector3 lastPosition;
-        private float swayAmount;
-        private float stumbleChance;
+        private float stumbleDuration;
+        private float nextStumbleTime;
         private float rigidity;
-        private int eyeDilation;
-        private int vomitCount;
-        private float coughTimer;
+        private int stumbleCount;
+        private int handFlinchSide;
+        private float nextHandFlinchTime;
         internal const float MaxBloodTimeout = 3f;
         internal const float MaxBloodSpeed = 25f;
         private const float FloorRayDistance = 2.5f;
@@ -91,7 +91,7 @@ namespace DeathCore
         private const RagdollPart.Type ChestPartMask = RagdollPart.Type.RightArm | RagdollPart.Type.RightHand;
         private const RagdollPart.Type HeartPartMask = RagdollPart.Type.LeftLeg | RagdollPart.Type.LeftFoot;
         private const RagdollPart.Type BrainPartMask = RagdollPart.Type.RightLeg | RagdollPart.Type.RightFoot;
-        private int frameCounter;
+        private int kickCount;
         private const int BaseStateHash = 736359815;
         private int RetakeCount;
         internal readonly Creature creature;
@@ -115,7 +115,7 @@ namespace DeathCore
         private readonly bool CanCrawl2;
         private RealisticDeaths.Cause cause;
         private readonly bool HasStump;
-        private bool isLeaking;
+        private bool chokeStarted;
         private readonly Vector3 StartPosition;
         private Phase phase;
         private float ThroesStartTime;
@@ -129,34 +129,34 @@ namespace DeathCore
         private string PendingState;
         private float SwingTime;
         private bool isClotted;
-        private bool ShouldStopDying;
+        private bool StoppedDeathModule;
         private Vector3 Velocity;
         private Vector3 lastHitNormal;
         private float ThroesEndTime;
-        private bool isFaceDown;
+        private bool firstCryDone;
         private bool isStunned;
         private bool IsLooping;
-        private int stunFrames;
-        private bool crawlLocked;
+        private int minClipIndex;
+        private bool isRolling;
         private bool isPulseWeak;
-        private float PinElapsed;
+        private float RollStartTime;
         private float woundWidth;
-        private float arterialPressure;
+        private float twitchLength;
         private float twitchStrength;
         private Vector3 cachedNormal;
-        private int cachedHitCount;
-        private float spillRadius;
-        private float grabDuration;
+        private int twitchPartIndex;
+        private float nextTwitchTime;
+        private float reachDuration;
         private int gripHandIndex;
         private float dripInterval;
-        private float dripTimer;
-        private float poolSpread;
-        private float poolTimer;
+        private float heaveDuration;
+        private float nextHeaveTime;
+        private float pelvisSwayAngle;
         private float splatterRate;
-        private float splatterTimer;
+        private float nextPelvisSwayTime;
         private float dripDecay;
         private float dripSpeed;
-        private float stainRate;
+        private float nextHeadTurnTime;
         private float stainTimer;
         private AudioSource GroanSource;
         private bool GroanPaused;
@@ -164,12 +164,12 @@ namespace DeathCore
         private float forcedGripWeight;
         private bool IkDisabled;
         private bool isPlayingSplat;
-        private float dripVolume;
+        private float nextBlockCheckTime;
         private bool IsBellyFall;
         private float dripDelay;
         private float clotTimer;
         private float rollTargetAngle;
-        private float bloodAmount;
+        private float nextRollLogTime;
         private RagdollPart LeftThigh;
         private RagdollPart RightThigh;
         private RagdollPart LeftShin;
@@ -181,7 +181,7 @@ namespace DeathCore
         private bool isFalling;
         private readonly Item SourceItem;
         private Grip GripState;
-        private int gripFrames;
+        private int mainGripHand;
         private bool isHoldingWeapon;
         private float assistLoss;
         private float crawlLimit;
@@ -189,8 +189,8 @@ namespace DeathCore
         private float crawlStamina;
         private Transform bleedAnchor;
         private bool isAnchored;
-        private bool IsGroaning;
-        private int collisionCount;
+        private bool IsPossumActive;
+        private int possumCount;
         private CollisionInstance lastCollision;
         private bool isCollisionFatal;
         private bool isReleased;
@@ -198,10 +198,10 @@ namespace DeathCore
         private Vector3 collisionNormal;
         private float collisionForce;
         private RealisticDeaths.Organ OrganHit;
-        private bool IsArmStump2;
+        private bool HasArmStump;
         private RagdollPart gripTarget;
         private Vector3 impactDirection;
-        private float impactForce;
+        private float clampWeight;
         private int impactFrames;
         private bool hushed;
         private int gurgleCount;
@@ -249,7 +249,7 @@ namespace DeathCore
             }
         }
 
-        private static float GetPartWeight(RagdollPart part)
+        private static float GetMaxPoolWidth(RagdollPart part)
         {
             if (part == null)
             {
@@ -309,15 +309,15 @@ namespace DeathCore
                     // The curve value is used as a rate per minute. A value of 80 gives one spurt
                     // every 0.75 s, jittered by ±5%.
                     PreviousFrameTime = time + 60f / GetPoolCurve(progress) * Random.Range(0.95f, 1.05f);
-                    float intensity = sliceRadius * flow * (IsSqueezed() ? strongIntensity : 1f);
+                    float intensity = sliceRadius * flow * (IsSqueezed() ? squeezedSpurtScale : 1f);
                     if (SpawnBleedEffect(GetWoundPoint(), GetWoundDirection(), WoundPart.transform, intensity))
                     {
                         bleedCount++;
                         bleedStartCount++;
                     }
-                    // Each spurt arms a weaker follow-up after decalRepeatDelay, at 45% of the
+                    // Each spurt arms a weaker follow-up after followUpSpurtDelay, at 45% of the
                     // spurt's intensity. A value of -1 marks the follow-up as spent.
-                    ReleaseTimer = time + decalRepeatDelay;
+                    ReleaseTimer = time + followUpSpurtDelay;
                     pendingDripIntensity = intensity * 0.45f;
                 }
                 else if (ReleaseTimer >= 0f && time >= ReleaseTimer)
@@ -332,8 +332,8 @@ namespace DeathCore
             {
                 // Dividing by flow stretches the gap between drips as bleeding weakens. The 0.35
                 // floor sits above flow's minimum of 0.3, so the stretch never exceeds about 2.9x.
-                PreviousFrameTime = time + (HasStump ? strongDripInterval : fallBleedInterval) * Random.Range(0.75f, 1.25f) / Mathf.Max(0.35f, flow);
-                if (SpawnBleedEffect(GetWoundPoint(), GetWoundDirection(), WoundPart.transform, flow * (HasStump ? sliceRadius : dripBleedInterval)))
+                PreviousFrameTime = time + (HasStump ? strongDripInterval : woundDripInterval) * Random.Range(0.75f, 1.25f) / Mathf.Max(0.35f, flow);
+                if (SpawnBleedEffect(GetWoundPoint(), GetWoundDirection(), WoundPart.transform, flow * (HasStump ? sliceRadius : woundDripIntensity)))
                 {
                     bleedCount++;
                 }
@@ -371,7 +371,7 @@ namespace DeathCore
                     GripTarget record = default(GripTarget);
                     record.part = bloodStain;
                     record.offset = bloodStain.Position();
-                    ContactRecords.Add(record);
+                    DecalTrail.Add(record);
                 }
                 bloodStainWidth = bloodStainInitialWidth * Random.Range(0.8f, 1.2f);
                 bloodStainPosition = floorPoint;
@@ -670,7 +670,7 @@ namespace DeathCore
             }
             LoadBloodEffects();
             RaycastHit hit;
-            if (!Physics.Raycast(position + Vector3.up * 0.1f, Vector3.down, out hit, 2.5f, GetGroundLayerMask(), QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(position + Vector3.up * 0.1f, Vector3.down, out hit, FloorRayDistance, GetGroundLayerMask(), QueryTriggerInteraction.Ignore))
             {
                 return false;
             }
@@ -790,29 +790,29 @@ namespace DeathCore
         /// </summary>
         private void PruneDecalTrail()
         {
-            for (int i = ContactRecords.Count - 1; i >= 0; i--)
+            for (int i = DecalTrail.Count - 1; i >= 0; i--)
             {
-                ShrinkingDecal decal = ContactRecords[i].part;
-                if (decal != null && decal.IsActive() && !((decal.Position() - ContactRecords[i].offset).sqrMagnitude > 0.0001f))
+                ShrinkingDecal decal = DecalTrail[i].part;
+                if (decal != null && decal.IsActive() && !((decal.Position() - DecalTrail[i].offset).sqrMagnitude > 0.0001f))
                 {
                     continue;
                 }
-                ContactRecords.RemoveAt(i);
+                DecalTrail.RemoveAt(i);
             }
             int maxDecals = GameManager.options != null ? GameManager.options.maxDecals : 50;
             // The game's decal budget is split among all active throes, with at least 2 records
             // each. For example, 50 decals, 2 per throe and 5 throes give 50 / 10 = 5.
             int limit = Mathf.Max(2, maxDecals / (decalsPerThroe * Mathf.Max(1, RealisticDeaths.Throes.activeThroes.Count)));
             // Records are appended in order, so removing from index 0 drops the oldest first.
-            while (ContactRecords.Count > limit)
+            while (DecalTrail.Count > limit)
             {
-                ContactRecords.RemoveAt(0);
+                DecalTrail.RemoveAt(0);
             }
             // Kept records older than decalLifetimeThreshold are refreshed at their own current
             // size.
-            for (int i = 0; i < ContactRecords.Count; i++)
+            for (int i = 0; i < DecalTrail.Count; i++)
             {
-                ShrinkingDecal decal = ContactRecords[i].part;
+                ShrinkingDecal decal = DecalTrail[i].part;
                 if (decal.IsOlderThan(decalLifetimeThreshold))
                 {
                     decal.Refresh(decal.Size());
@@ -822,7 +822,7 @@ namespace DeathCore
 
         internal string DescribeBlood()
         {
-            return "bleeder=" + ShouldSettleOnWound.ToString() + " bleeds=" + bleedCount.ToString() + " mouth=" + mouthBleedCount.ToString() + " stains=" + stainCount.ToString() + " decals=" + bloodStainCount.ToString() + " trail=" + ContactRecords.Count.ToString() + " pool=" + bloodStainWidth.ToString("0.00") + "/" + WoundOffset.ToString("0.00") + " mouthPool=" + mouthPoolAmount.ToString("0.00");
+            return "bleeder=" + ShouldSettleOnWound.ToString() + " bleeds=" + bleedCount.ToString() + " mouth=" + mouthBleedCount.ToString() + " stains=" + stainCount.ToString() + " decals=" + bloodStainCount.ToString() + " trail=" + DecalTrail.Count.ToString() + " pool=" + bloodStainWidth.ToString("0.00") + "/" + WoundOffset.ToString("0.00") + " mouthPool=" + mouthPoolAmount.ToString("0.00");
         }
 
         internal int DecalCount()
@@ -903,22 +903,22 @@ namespace DeathCore
             return cause.ToString();
         }
 
-        internal bool HasStabilised()
+        internal bool WasSevered()
         {
-            return IsFinished;
+            return HasSevered;
         }
 
-        internal bool IsDyingState()
+        internal bool IsMeshCut()
         {
             return isDying;
         }
 
-        internal bool GetStumbling()
+        internal bool IsSpasming()
         {
             return IsSuspended;
         }
 
-        internal string GetDeathMessage()
+        internal string GetSpasmReason()
         {
             return deathMessage;
         }
@@ -928,7 +928,7 @@ namespace DeathCore
             return seizureCycles;
         }
 
-        internal int GetTremorCount()
+        internal int GetStumpBleedCount()
         {
             return sliceCount;
         }
@@ -945,7 +945,7 @@ namespace DeathCore
 
         internal string DescribeTerminal()
         {
-            return "terminal=" + FallProgressA.ToString("0.00") + "-" + FallProgressB.ToString("0.00") + " tonic=" + FallProgressC.ToString("0.00") + " posture=" + posture.ToString() + "/" + postureDuration.ToString("0.00");
+            return "terminal=" + FallProgressA.ToString("0.00") + "-" + FallProgressB.ToString("0.00") + " tonic=" + FallProgressC.ToString("0.00") + " posture=" + posture.ToString() + "/" + postureEndProgress.ToString("0.00");
         }
 
         /// <summary>
@@ -968,8 +968,8 @@ namespace DeathCore
                     // decorticate. For other damage: 35%, about 35.75% and about 29.25%.
                     posture = roll < threshold ? Posture.Fencing : roll < threshold + (1f - threshold) * 0.55f ? Posture.Extensor : Posture.Flexor;
                     fencingSide = Random.Range(0, 2);
-                    postureDuration = Mathf.Clamp((baseHealth + (posture == Posture.Fencing ? Random.Range(1.8f, 3.2f) : Random.Range(2.5f, 4f))) / duration, 0.1f, 0.5f);
-                    FallProgressA = postureDuration;
+                    postureEndProgress = Mathf.Clamp((baseHealth + (posture == Posture.Fencing ? Random.Range(1.8f, 3.2f) : Random.Range(2.5f, 4f))) / duration, 0.1f, 0.5f);
+                    FallProgressA = postureEndProgress;
                     // For example, with a 10 s duration and A at 0.3, seizing adds 0.3–0.5, so B
                     // lands at 0.6–0.8, under the 0.82 cap.
                     FallProgressB = Mathf.Min(0.82f, FallProgressA + (IsSeizing ? Random.Range(3f, 5f) : Random.Range(1.5f, 2.5f)) / duration);
@@ -977,8 +977,8 @@ namespace DeathCore
                     break;
                 case RealisticDeaths.Cause.Shock:
                     posture = Posture.Tetany;
-                    postureDuration = Mathf.Clamp((baseHealth + Random.Range(1.3f, 2f)) / duration, 0.08f, 0.35f);
-                    FallProgressA = postureDuration;
+                    postureEndProgress = Mathf.Clamp((baseHealth + Random.Range(1.3f, 2f)) / duration, 0.08f, 0.35f);
+                    FallProgressA = postureEndProgress;
                     FallProgressB = Mathf.Min(0.82f, FallProgressA + Random.Range(2.5f, 3.5f) / duration);
                     FallProgressC = Mathf.Min(0.88f, FallProgressB + 0.4f / duration);
                     break;
@@ -1045,14 +1045,14 @@ namespace DeathCore
             // A cause without a posture, such as spine, carries no posture time.
             if (posture == Posture.None)
             {
-                postureDuration = 0f;
+                postureEndProgress = 0f;
             }
         }
 
         /// <summary>
         /// Critical causes return baseHealth. Every other cause returns severedDuration.
         /// </summary>
-        private float GetDeathDuration()
+        private float GetRampTime()
         {
             if (!IsNonCritical())
             {

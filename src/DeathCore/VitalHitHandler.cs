@@ -84,7 +84,7 @@ namespace DeathCore
 		/// A head hit must lie this far below the mouth, along the eyes' up axis, to count as a
 		/// throat cut.
 		/// </summary>
-		internal static float BelowEyeMargin = 0.06f;
+		internal static float BelowMouthMargin = 0.06f;
 
 		/// <summary>
 		/// A shallow stab kept with its entry point and direction in the part's local space, so it
@@ -440,7 +440,7 @@ namespace DeathCore
 				return false;
 			}
 			Vector3 eyesUp = ((creature.centerEyes != null) ? creature.centerEyes.up : Vector3.up);
-			return Vector3.Dot(point - DeathRules.GetMouthPosition(creature), eyesUp) < -BelowEyeMargin;
+			return Vector3.Dot(point - DeathRules.GetMouthPosition(creature), eyesUp) < -BelowMouthMargin;
 		}
 
 		/// <summary>
@@ -654,7 +654,7 @@ namespace DeathCore
 			Vector3 hitPoint = ((instance.contactPoint != Vector3.zero && (instance.contactPoint - ragdollPart.transform.position).sqrMagnitude < 0.36f) ? instance.contactPoint : ragdollPart.transform.position);
 			int leg = Throe.GetFootIndex(creature, ragdollPart);
 			// Arm side is only looked up when the part is not a leg; -1 means neither.
-			int arm = ((leg < 0) ? Throe.GetTouchingSide(creature, ragdollPart) : (-1));
+			int arm = ((leg < 0) ? Throe.GetArmIndex(creature, ragdollPart) : (-1));
 			OpenWound(creature, instance, ragdollPart, hitPoint, leg);
 			float weight = HitWeight(damageStruct);
 			if (weight <= 0f)

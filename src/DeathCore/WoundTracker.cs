@@ -241,7 +241,7 @@ namespace DeathCore
 
         internal static float buckleIntervalMax = 8f;
 
-        internal static float guardDistance = 0.45f;
+        internal static float guardSpeed = 0.45f;
 
         internal static float cowerDistance = 1.6f;
 
@@ -249,7 +249,7 @@ namespace DeathCore
 
         internal static float fleeDistance = 8f;
 
-        internal static float guardOffset = 2.5f;
+        internal static float guardRange = 2.5f;
 
         internal static float limpWalkSpeed = 0.55f;
 
@@ -672,7 +672,7 @@ namespace DeathCore
             if (UnityEngine.Random.value < 0.35f) { AddFaceStain(0.6f); }
         }
 
-        internal static void StartJawSpasm(ThunderRoad.Creature target)
+        internal static void StartJawBleed(ThunderRoad.Creature target)
         {
             WoundTracker wound = GetOrCreate(target);
             float now = UnityEngine.Time.time;
@@ -685,7 +685,7 @@ namespace DeathCore
 
         // A broken rib: pain, a quicker breath, and now and then a punctured
         // lung some seconds later.
-        internal static void RibPuncture(ThunderRoad.Creature target)
+        internal static void AddRibBreak(ThunderRoad.Creature target)
         {
             WoundTracker wound = GetOrCreate(target);
 
@@ -1691,7 +1691,7 @@ namespace DeathCore
                     // creature now is.
                     if (!hasGoal || toGoal.magnitude < 1.2f || UnityEngine.Vector3.Dot(moveGoal - player.transform.position, awayDirection) < distance + 0.5f) { hasGoal = false; }
 
-                    if (!hasGoal || StepMove(move, moveGoal, fleeing ? fleeSpeed : guardDistance, fleeing ? 1f : 0f) == MoveFailure) { hasGoal = PickGoal(move, position, awayDirection, fleeing ? fleeDistance : guardOffset, fleeing ? fleeSpeed : guardDistance, fleeing ? 1f : 0f); }
+                    if (!hasGoal || StepMove(move, moveGoal, fleeing ? fleeSpeed : guardSpeed, fleeing ? 1f : 0f) == MoveFailure) { hasGoal = PickGoal(move, position, awayDirection, fleeing ? fleeDistance : guardRange, fleeing ? fleeSpeed : guardSpeed, fleeing ? 1f : 0f); }
                 }
 
                 if ((caught || fleeing && !hasGoal) && mood != Mood.BackOff)
@@ -1960,7 +1960,7 @@ namespace DeathCore
             }
             ThunderRoad.RagdollPart part = bleeds[worst].Part;
 
-            int woundSide = Throe.GetTouchingSide(creature, part);
+            int woundSide = Throe.GetArmIndex(creature, part);
             ThunderRoad.IkController ik = creature.ragdoll.ik;
 
             // A hand on the other side of the wound, not dead, not holding anything and not anchored elsewhere.

@@ -409,7 +409,7 @@ namespace RealisticDeaths
             VitalHitHandler.ClearAll();
             BoneBreakHandler.ResetAll();
             WoundTracker.ClearAll();
-            Throe.ClearPending();
+            Throe.ClearClosedEyes();
             // The list is cleared after the loop, because removing from it inside the foreach
             // would throw.
             foreach (var throe in activeThroes)
